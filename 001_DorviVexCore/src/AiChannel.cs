@@ -1,0 +1,18 @@
+namespace DorviVex.Core;
+
+/// <summary>Un canal d'un modèle de projecteur tel que l'assistant le voit.</summary>
+public sealed class AiChannel
+{
+    public int Index;
+    public byte Neutral;
+    public bool Locked;
+    public (int, int)? StrobeRange;
+    public string Name = "";
+    public string Role = "";
+    public int FineOf = -1;
+    public int Cell = -1;
+    public string Part = "";
+    public List<(int, int, string)> Forbidden = new();
+    public List<(int, byte, byte, byte, string)> Wheel = new();
+    public string Capabilities = "";
+}

@@ -1,0 +1,4 @@
+namespace DorviVex.Core
+{
+    public enum CueKind { ModuleCommand, MediaPlay, MediaStop }
+}

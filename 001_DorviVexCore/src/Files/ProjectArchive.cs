@@ -1,0 +1,104 @@
+/*
+ * Builds the ordered list of (source file, archive path) pairs for a project archive without
+ * writing anything itself. Entries adds candidates in a fixed order: the show file, the effect and
+ * palette libraries beside it, the media folder, the trajectories from ReferencedTrajectories,
+ * then the venue and its outside libraries. Each candidate passes a local filter that drops
+ * missing files and the excluded path, then Add, which keeps only the first file claiming each
+ * archive path. That order decides precedence: a palettes.json beside the show wins over one
+ * beside the venue.
+ */
+using System.Text.Json;
+
+namespace DorviVex.Core.Files;
+
+/// Assembles the project archive: the .dorvivex, the show.vmap plus its venue folder, the media, and
+/// only the trajectories the show actually uses.
+public static class ProjectArchive {
+    /// Each entry is (source file, path inside the archive, separators '/').
+    public static List<(string file, string rel)> Entries(string showPath, string venuePath, Venue? venue,
+        string? mediaDir, string? trajDir, Show show, string? excludeZipFull = null) {
+        var list = new List<(string, string)>();
+        // Keys are archive paths compared case-insensitively, so "medias/A.png" and "medias/a.png"
+        // collide and the later one is dropped.
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Normalized once so the comparison in AddFile matches any relative spelling of the
+        // excluded path.
+        string? exclude = excludeZipFull is null ? null : Path.GetFullPath(excludeZipFull);
+        string showDir = Path.GetDirectoryName(Path.GetFullPath(showPath)) ?? ".";
+
+        void AddFile(string path, string rel) {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
+            if (exclude != null && string.Equals(Path.GetFullPath(path), exclude, StringComparison.OrdinalIgnoreCase)) return;
+            Add(list, seen, path, rel);
+        }
+
+        AddFile(showPath, Path.GetFileName(showPath));
+        AddFile(Path.Combine(showDir, "effects.json"), "effects.json");   // user library of effects, in the project tree
+        AddFile(Path.Combine(showDir, "palettes.json"), "palettes.json"); // user library of palettes, in the project tree
+        if (!string.IsNullOrEmpty(mediaDir) && Directory.Exists(mediaDir)) {
+            // Trimming matters because GetFileName of "C:/proj/Media/" is empty; trimmed, it gives
+            // "Media", so "C:/proj/Media/sub/a.png" becomes "medias/Media/sub/a.png".
+            string dest = "medias/" + Path.GetFileName(Path.TrimEndingDirectorySeparator(mediaDir));
+            foreach (string f in Directory.EnumerateFiles(mediaDir, "*", SearchOption.AllDirectories)) {
+                // Only the file name is tested, so files inside dot-prefixed subfolders are still
+                // packed.
+                if (Path.GetFileName(f).StartsWith('.')) continue;
+                AddFile(f, dest + "/" + Path.GetRelativePath(mediaDir, f).Replace('\\', '/'));
+            }
+        }
+        // #34 – trajectories: only those used by the show, listed by normalized reference.
+        foreach (string reference in ReferencedTrajectories(show)) {
+            // AddFile skips a reference whose file does not exist, so an unresolved trajectory
+            // yields no entry instead of an error.
+            AddFile(Trajectory.PathFor(trajDir, reference), "trajectoires/" + reference + ".traj.json");
+        }
+        if (venuePath != null && File.Exists(venuePath)) {
+            AddFile(venuePath, Path.GetFileName(venuePath));
+            string? venueDir = Path.GetDirectoryName(Path.GetFullPath(venuePath));
+            // When the venue shares the show folder, its palettes.json was already added earlier.
+            if (venueDir != null && !SameDir(venueDir, showDir)) {
+                // Rarely, the venue and palette libraries live outside the .dorvivex folder: transport them
+                // with their own layout (relative to their folder, not flattened), otherwise the reopening
+                // resolves them relative to the new .dorvivex folder and fails.
+                AddFile(Path.Combine(venueDir, "palettes.json"), "palettes.json");
+                foreach (string lib in venue?.FixtureLibraries ?? new()) {
+                    if (Path.IsPathRooted(lib)) continue;  // an absolute path stays absolute on the reopening side
+                    string libFull = Path.Combine(venueDir, lib);
+                    if (!Directory.Exists(libFull)) continue;
+                    foreach (string f in Directory.EnumerateFiles(libFull, "*", SearchOption.AllDirectories)) {
+                        if (Path.GetFileName(f).StartsWith('.')) continue;
+                        AddFile(f, Path.GetRelativePath(venueDir, f).Replace('\\', '/'));
+                    }
+                }
+            }
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// Gathers Ref values of "trajectory" items across every step and track, trimmed and
+    /// deduplicated case-insensitively with the first spelling kept: " Orbit " then "orbit" gives
+    /// just "Orbit".
+    /// </summary>
+    public static IEnumerable<string> ReferencedTrajectories(Show show) =>
+        show.Steps.SelectMany(s => s.Tracks).SelectMany(t => t.Items)
+            .Where(it => it.Type.Equals("trajectory", StringComparison.OrdinalIgnoreCase)
+                      && !string.IsNullOrWhiteSpace(it.Ref))
+            .Select(it => it.Ref.Trim())
+            .Distinct(StringComparer.OrdinalIgnoreCase);
+
+    private static void Add(List<(string file, string rel)> list, HashSet<string> seen, string file, string rel) {
+        // Separators are unified before deduplication so the same path written with backslashes is
+        // not counted twice.
+        rel = rel.Replace('\\', '/');
+        if (seen.Add(rel)) list.Add((file, rel));
+    }
+
+    /// <summary>
+    /// Trailing separators are trimmed so "C:\a\" equals "C:\a"; case is ignored only on Windows.
+    /// </summary>
+    private static bool SameDir(string a, string b) =>
+        string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
+                      Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)),
+                      OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+}
