@@ -66,10 +66,10 @@ public sealed class AiFixtureType
             c.Neutral = NeutralOf(qc, c);
             // ... mais pas si cette valeur tombe en pleine zone interdite. On cherche alors la première
             // position sûre de la plage.
-            if (c.Forbidden.Any(f => c.Neutral >= f.min && c.Neutral <= f.max))
+            if (c.Forbidden.Any(f => c.Neutral >= f.Lo && c.Neutral <= f.Hi))
             {
                 for (var v = 0; v < 256; v++)
-                    if (!c.Forbidden.Any(f => v >= f.min && v <= f.max)) { c.Neutral = (byte)v; break; }
+                    if (!c.Forbidden.Any(f => v >= f.Lo && v <= f.Hi)) { c.Neutral = (byte)v; break; }
             }
 
             // Shutter = interrupteur TOUT-OU-RIEN, pas un dimmer. On retient donc la plage stroboscope,
@@ -98,7 +98,7 @@ public sealed class AiFixtureType
                 if (col == null) continue;
                 // Plage sans simple couleur : COUPLES comme "White/Yellow" ou Double* (co-affiche deux couleurs).
                 if (Label(cp).Contains('/') || cp.Preset.Contains("Double", System.StringComparison.OrdinalIgnoreCase)) continue;
-                c.Wheel.Add(((cp.Min + cp.Max) / 2, col.Value.r, col.Value.g, col.Value.b, Label(cp)));
+                c.Wheel.Add(((cp.Min + cp.Max) / 2, col.Value.R, col.Value.G, col.Value.B, Label(cp)));
             }
 
             // Roue sans position "none" sûre : neutre = le blanc de la roue s'il existe, sinon sa première couleur.
@@ -108,9 +108,9 @@ public sealed class AiFixtureType
                     && NoneText.IsMatch(Label(cp)) && !Dangerous.IsMatch(Label(cp)));
                 if (!noneCap)
                 {
-                    var blanc = c.Wheel.FirstOrDefault(w => System.Text.RegularExpressions.Regex.IsMatch(w.name, @"^\s*(white|blanc)\s*$",
+                    var blanc = c.Wheel.FirstOrDefault(w => System.Text.RegularExpressions.Regex.IsMatch(w.Name, @"^\s*(white|blanc)\s*$",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase));
-                    c.Neutral = (byte)(blanc.name != null ? blanc.dmx : c.Wheel[0].dmx);
+                    c.Neutral = (byte)(blanc.Name != null ? blanc.Value : c.Wheel[0].Value);
                 }
             }
 

@@ -174,7 +174,7 @@ public static class AiStreamPrompt
     /// <summary>Les groupes du montage, du seul point de vue des quelques projecteurs que le module donne à l'IA.</summary>
     private static Dictionary<string, List<string>> GroupsOf(PatchRuntime patch, AiRig rig)
     {
-        var ids = new HashSet<string>(rig.Fixtures.Select(f => f.Fixture.Id), StringComparer.OrdinalIgnoreCase);
+        var ids = new HashSet<string>(rig.Fixtures.Select(f => f.Fx.Id), StringComparer.OrdinalIgnoreCase);
         var result = new Dictionary<string, List<string>>();
         foreach (var g in patch.Venue.Groups)
         {
@@ -224,7 +224,7 @@ public static class AiStreamPrompt
 
         var fixtures = rig.Fixtures.Select(p =>
         {
-            var f = p.Fixture;
+            var f = p.Fx;
             var pos = f.Position is { Length: >= 3 } ? f.Position : [roomW / 2, 0.5, roomH - 0.5];
             patch.Definitions.TryGetValue(f.Definition, out var def);
             // le point où tombe le faisceau

@@ -646,6 +646,16 @@ public sealed class Engine : IDisposable
         Interlocked.Exchange(ref requestedStep, index);
     }
 
+    /// <summary>Jump to a scene from its start, entering it with a crossfade of
+    /// <paramref name="fadeSeconds"/> instead of a cut.</summary>
+    public void JumpWithFade(int index, double fadeSeconds)
+    {
+        if (index < 0 || index >= steps.Count) return;
+        entrySeekPending = false;
+        nextEntryFade = Math.Max(0, fadeSeconds);
+        Interlocked.Exchange(ref requestedStep, index);
+    }
+
     /// <summary>Jump to a scene, landing <paramref name="atSeconds"/> into it:
     /// the scene's blocks and cues run from there.</summary>
     private volatile bool entrySeekPending;

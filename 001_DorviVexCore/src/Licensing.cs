@@ -15,6 +15,8 @@ namespace DorviVex.Core;
 /// 
 /// Forme d'une licence : DSL1.&lt;charge&gt;.&lt;signature&gt;, en une ligne.
 /// Charge = édition, titulaire, commande, dates et plafonds, en JSON.
+///
+/// Niveaux ordonnés, du plus bas au plus haut (Free → Full) : les comparaisons suivent cet ordre.
 /// </summary>
 public enum LicenseLevel { Free, Trial, Solo, Pro, Unlimited, Full }
 

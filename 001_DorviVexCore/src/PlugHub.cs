@@ -324,6 +324,22 @@ public sealed partial class PlugHub : IDisposable
         return JsonDocument.Parse(await r.Content.ReadAsStringAsync());
     }
 
+    /// <summary>
+    /// Génération Shelly de la prise : 1 (ancienne API, /relay) ou 2 et
+    /// plus (/rpc). Gen2 et suivantes répondent à /shelly avec un champ
+    /// « gen », Gen1 sans. Demandé une fois, puis mémorisé ; une prise
+    /// muette n'est pas mémorisée, on redemandera.
+    /// </summary>
+    private async Task<int> ShellyGeneration(PlugDecl p)
+    {
+        lock (sync) if (shellyGen.TryGetValue(p.Name, out int known)) return known;
+        using var doc = await GetJson($"{HostUrl(p)}/shelly");
+        int gen = doc.RootElement.TryGetProperty("gen", out var v)
+                  && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) && n >= 2 ? n : 1;
+        lock (sync) shellyGen[p.Name] = gen;
+        return gen;
+    }
+
     private async Task<bool?> ShellySet(PlugDecl p, string cmd)
     {
         string host = HostUrl(p);

@@ -273,7 +273,7 @@ public sealed class SceneAssistant
             {
                 if (mode.IndexByPreset("IntensityRed") >= 0)
                     extras.Add("couleur RVB" + (mode.IndexByPreset("IntensityWhite") >= 0 ? "+blanc" : ""));
-                if (ZonePlanner.FindZoomChannel(mode).ch >= 0)
+                if (ZonePlanner.FindZoomChannel(mode).Index >= 0)
                     extras.Add(def is { LensMaxDeg: > 0 }
                         ? $"zoom {def.LensMinDeg.ToString("0.#", inv)}–{def.LensMaxDeg.ToString("0.#", inv)}°"
                         : "zoom");

@@ -5,14 +5,23 @@
  * then the venue and its outside libraries. Each candidate passes a local filter that drops
  * missing files and the excluded path, then Add, which keeps only the first file claiming each
  * archive path. That order decides precedence: a palettes.json beside the show wins over one
- * beside the venue.
+ * beside the venue. The second Entries overload packs a whole data folder instead (the WPF
+ * edition's project .zip), skipping autosaves, the UI layout, dot-files and top-level zips.
  */
+using System.IO;
 using System.Text.Json;
 
 namespace DorviVex.Core.Files;
 
+/// <summary>
 /// Assembles the project archive: the .dorvivex, the show.vmap plus its venue folder, the media, and
 /// only the trajectories the show actually uses.
+/// Or, from a data folder, what the project .zip contains: every file under the data folder, except
+/// the autosave slots, the editor UI layout, hidden dot-files, zip files at
+/// the top level and the archive being written. A venue file that lives
+/// outside the data folder is added too, with its palettes.json and the
+/// files of its relative fixture library folders.
+/// </summary>
 public static class ProjectArchive {
     /// Each entry is (source file, path inside the archive, separators '/').
     public static List<(string file, string rel)> Entries(string showPath, string venuePath, Venue? venue,
@@ -47,7 +56,7 @@ public static class ProjectArchive {
             }
         }
         // #34 – trajectories: only those used by the show, listed by normalized reference.
-        foreach (string reference in ReferencedTrajectories(show)) {
+        foreach (string reference in trajDir is null ? [] : ReferencedTrajectories(show)) {
             // AddFile skips a reference whose file does not exist, so an unresolved trajectory
             // yields no entry instead of an error.
             AddFile(Trajectory.PathFor(trajDir, reference), "trajectoires/" + reference + ".traj.json");
@@ -76,6 +85,60 @@ public static class ProjectArchive {
     }
 
     /// <summary>
+    /// The files to bundle, as (AbsolutePath, ZipEntryName) pairs. Zip entry
+    /// names are unique, compared case-insensitively.
+    /// </summary>
+    public static List<(string File, string Rel)> Entries(string dataDir, string? venuePath, Venue? venue, string? excludeZipFull = null)
+    {
+        var list = new List<(string, string)>();
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var ex = excludeZipFull == null ? null : Path.GetFullPath(excludeZipFull);
+
+        if (Directory.Exists(dataDir))
+        {
+            foreach (var p in Directory.EnumerateFiles(dataDir, "*", SearchOption.AllDirectories))
+            {
+                var rel = Path.GetRelativePath(dataDir, p).Replace('\\', '/');
+                var skip = rel.StartsWith("autosave", StringComparison.OrdinalIgnoreCase)
+                    || rel.Equals("dorvivex.ui.json", StringComparison.OrdinalIgnoreCase)
+                    || Path.GetFileName(rel).StartsWith('.')
+                    || (ex != null && string.Equals(Path.GetFullPath(p), ex, StringComparison.OrdinalIgnoreCase))
+                    || (!rel.Contains('/') && rel.EndsWith(".zip", StringComparison.OrdinalIgnoreCase));   // a zip at the top level is an archive, not the show
+                if (skip) continue;
+                if (!seen.Add(rel)) continue;                          // no duplicate zip names
+                list.Add((p, rel));
+            }
+        }
+
+        // A venue outside the data folder: the venue file, its palettes.json
+        // and the venue's own fixture libraries.
+        if (venuePath != null && File.Exists(venuePath))
+        {
+            var vdir = Path.GetDirectoryName(Path.GetFullPath(venuePath));
+            if (vdir != null && !SameDir(vdir, dataDir))
+            {
+                Add(list, seen, venuePath, Path.GetFileName(venuePath));
+
+                var pal = Path.Combine(vdir, "palettes.json");      // the venue's colour palette
+                if (File.Exists(pal)) Add(list, seen, pal, "palettes.json");
+
+                foreach (var lib in venue?.FixtureLibraries ?? new List<string>())
+                {
+                    if (Path.IsPathRooted(lib)) continue;           // absolute paths are not bundled
+                    var dir = Path.Combine(vdir, lib);              // relative to the venue's folder
+                    if (!Directory.Exists(dir)) continue;
+                    foreach (var p in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
+                    {
+                        if (Path.GetFileName(p).StartsWith('.')) continue;
+                        Add(list, seen, p, Path.GetRelativePath(vdir, p).Replace('\\', '/'));
+                    }
+                }
+            }
+        }
+        return list;
+    }
+
+    /// <summary>
     /// Gathers Ref values of "trajectory" items across every step and track, trimmed and
     /// deduplicated case-insensitively with the first spelling kept: " Orbit " then "orbit" gives
     /// just "Orbit".
@@ -95,7 +158,8 @@ public static class ProjectArchive {
     }
 
     /// <summary>
-    /// Trailing separators are trimmed so "C:\a\" equals "C:\a"; case is ignored only on Windows.
+    /// Same folder: path normalisation only, no symlink resolution;
+    /// trailing separators are trimmed so "C:\a\" equals "C:\a"; case is ignored only on Windows.
     /// </summary>
     private static bool SameDir(string a, string b) =>
         string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),

@@ -73,8 +73,8 @@ public sealed class AfficheursEditorWindow : Window
         connectedZones = getConnectedZones;
         // The escaped display name is appended to this prefix, so "Plateau 2" ends in
         // "?zone=Plateau%202".
-        baseUrl = $"http://{App.CallboardServer.LocalIp()}:8091/?zone=";
-        Title = T("DorviVex {0} — Afficheurs backstage : {1}", App.AppInfo.Version, venueName);
+        baseUrl = $"http://{DorviVex.App.CallboardServer.LocalIp()}:8091/?zone=";
+        Title = T("DorviVex {0} — Afficheurs backstage : {1}", DorviVex.App.AppInfo.Version, venueName);
         Width = 520; Height = 680;
         Background = B(20, 20, 24);
 

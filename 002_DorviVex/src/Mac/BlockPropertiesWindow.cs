@@ -84,9 +84,9 @@ public sealed class BlockPropertiesWindow : Window
         // Toutes les cases des propriétés n'existent pas dans les dialogues de chaque type de bloc : on
         // déclare à l'avance toutes les propriétés possibles et on les relie uniquement dans les bons cas.
         TextBox? durBox = null, fiBox = null, foBox = null, volLBox = null, volRBox = null, offBox = null,
-                 msgBox = null, parFadeBox = null, preloadBox = null, screenBox = null;
+                 msgBox = null, parFadeBox = null;
         var screenNames = venue.Screens.Select(s => s.Name).ToList();
-        ComboBox? gotoBox = null;
+        ComboBox? gotoBox = null, preloadBox = null, screenBox = null;
         CheckBox? allTracks = null;
         var trackChecks = new List<CheckBox>();
         var monitorChecks = new List<CheckBox>();
@@ -399,7 +399,7 @@ public sealed class BlockPropertiesWindow : Window
                 _ => "",
             };
             double value = 0;
-            if (kind == "duration") WaitSchedule.ParseDuration(durBox.Text ?? "", ref value);
+            if (kind == "duration") WaitSchedule.ParseDuration(durBox.Text ?? "", out value);
             else if (kind == "sun")
                 double.TryParse((offBox.Text ?? "").Replace(',', '.'),
                     System.Globalization.NumberStyles.Float, Inv, out value);

@@ -25,6 +25,7 @@ using DorviVex.Core.Files;
 using DorviVex.Core.Qlc;
 using DorviVex.Core.Render;
 using static DorviVex.Core.Starter;
+using Cue = DorviVex.Core.Starter.Cue;
 
 namespace DorviVex.Mac;
 

@@ -132,7 +132,7 @@ public sealed class LogPanel : DockPanel
     bool Shows(LogLevel l) => l switch
     {
         LogLevel.Error => fErr.IsChecked != false,
-        LogLevel.Warn => fWarn.IsChecked != false,
+        LogLevel.Warning => fWarn.IsChecked != false,
         LogLevel.Debug => fDebug.IsChecked == true,
         _ => fInfo.IsChecked != false,
     };
@@ -143,7 +143,7 @@ public sealed class LogPanel : DockPanel
     static IBrush BrushOf(LogLevel l) => new SolidColorBrush(l switch
     {
         LogLevel.Error => Color.FromRgb(240, 128, 128),
-        LogLevel.Warn => Color.FromRgb(250, 199, 117),
+        LogLevel.Warning => Color.FromRgb(250, 199, 117),
         LogLevel.Debug => Color.FromRgb(106, 106, 118),
         _ => Color.FromRgb(200, 200, 210),
     });
@@ -158,7 +158,7 @@ public sealed class LogPanel : DockPanel
         var tag = e.Level switch
         {
             LogLevel.Error => Loc.T("ERR "),
-            LogLevel.Warn => Loc.T("AVT "),
+            LogLevel.Warning => Loc.T("AVT "),
             LogLevel.Debug => Loc.T("dbg "),
             _ => "    ",
         };

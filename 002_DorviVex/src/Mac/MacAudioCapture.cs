@@ -276,7 +276,7 @@ public sealed class MacAudioCapture : IDisposable
 
   /// <summary>Sources entendables : ce que joue l'ordinateur (BlackHole sur macOS, monitor PipeWire sur Linux) puis les entrées.</summary>
   public static List<(string Uid, string Name)> SourceDevices()
-      => new() { (LoopbackId, HostOs.IsLinux ? Loc.T("Ce que joue cet ordinateur") : Loc.T("Ce que joue ce Mac (nécessite BlackHole)")) }.Concat(Devices()).ToList();
+      => new List<(string Uid, string Name)> { (LoopbackId, HostOs.IsLinux ? Loc.T("Ce que joue cet ordinateur") : Loc.T("Ce que joue ce Mac (nécessite BlackHole)")) }.Concat(Devices()).ToList();
 
   public void Start()
   {

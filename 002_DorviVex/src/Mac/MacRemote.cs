@@ -14,7 +14,6 @@ using System.Text.Json;
 using Avalonia.Threading;
 using DorviVex.App;
 using DorviVex.Core;
-using DorviVex.Core.Devices;
 using DorviVex.Core.Files;
 
 namespace DorviVex.Mac;

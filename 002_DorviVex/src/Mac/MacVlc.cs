@@ -68,16 +68,16 @@ public static class MacVlc
                         Environment.SetEnvironmentVariable("VLC_PLUGIN_PATH", plugins);
                     // If no bundle had libvlc.dylib, libDir is still the architecture path and the
                     // load fails into the catch.
-                    Core.Initialize(libDir);
+                    LibVLCSharp.Shared.Core.Initialize(libDir);
                 }
                 else if (HostOs.IsLinux)
                 {
                     // The resolver must be in place before Core.Initialize triggers the first
                     // libvlc import.
                     LinuxResolver();
-                    Core.Initialize();
+                    LibVLCSharp.Shared.Core.Initialize();
                 }
-                else Core.Initialize();   // résolution par défaut de LibVLCSharp
+                else LibVLCSharp.Shared.Core.Initialize();   // résolution par défaut de LibVLCSharp
             }
             catch (Exception ex)
             {

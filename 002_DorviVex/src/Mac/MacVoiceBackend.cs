@@ -14,7 +14,7 @@ namespace DorviVex.Mac;
 /// <summary>Suivi vocal du prompteur sous macOS.</summary>
 public sealed class MacVoiceBackend : IPrompterVoiceBackend
 {
-    public IReadOnlyList<string> Microphones() => MacMicInput.Devices().Select(d => d.name).ToList();
+    public IReadOnlyList<string> Microphones() => MacMicInput.Devices().Select(d => d.Name).ToList();
 
     public IPrompterVoice Start(CallboardServer server, PrompterScript script, string micPart, string language)
     {

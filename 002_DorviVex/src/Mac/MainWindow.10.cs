@@ -14,11 +14,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using DorviVex.Core;
-using DorviVex.Core.Consoles;
 using DorviVex.Core.Files;
-using DorviVex.Core.Fixtures;
-using DorviVex.Core.Patch;
-using DorviVex.Core.Usb;
 using SkiaSharp;
 
 namespace DorviVex.Mac;

@@ -374,7 +374,7 @@ public sealed partial class MainWindow : Window
         var dlg = new AddFixtureWindow(session.Patch.FullLibrary(), session.Patch.UniverseCount + 1);
         await dlg.ShowDialog(this);
         if (dlg.Result is not { } r) return;
-        var added = session.AddFixtures(r.Model, r.Dmx, r.Qty, r.Universe);
+        var added = session.AddFixtures(r.Marque, r.Mode, r.Univers, r.Nombre);
         // When the patch needs more universes than the engine was built with, the session is
         // rebuilt and then jumps back to the scene it was on; with no current scene (-1) there is
         // nothing to restore.

@@ -34,11 +34,11 @@ public sealed partial class MainWindow : Window
         // The hint overlay must not bleed past a floated simulation pane's edge.
         timeline.ClipToBounds = true;
         Add("steps", Loc.T("Scènes"),
-            p.Left, 300, 700, () => p.Upper.Children.Remove(p.Left), () => p.Upper.Children.Insert(0, p.Left), p.StepsButton);
+            p.Left, 300, 700, () => p.Root.Children.Remove(p.Left), () => p.Root.Children.Insert(p.Root.Children.Count - 1, p.Left), p.StepsButton);
         Add("sim", Loc.T("Salle"),
-            p.SimHost, 700, 900, () => Root().Remove(p.SimHost), () => AttachSim(), p.SimButton);
+            p.SimHost, 700, 900, () => { simOut = true; Root().Remove(p.SimHost); RelayoutWork(); }, () => AttachSim(), p.SimButton);
         Add("timeline", Loc.T("Timeline"),
-            timeline, 1000, 320, () => Root().Remove(timeline), () => AttachTimeline(), p.TimelineButton);
+            timeline, 1000, 320, () => { timelineOut = true; Root().Remove(timeline); RelayoutWork(); }, () => AttachTimeline(), p.TimelineButton);
         var tabKeys = new[] { "inspector", "lib", "log" };
         var names = new[] { Loc.T("Réglages des projecteurs"), Loc.T("Bibliothèque"), Loc.T("Journal") };
         var tabs = p.Side.Items.OfType<TabItem>().ToList();
@@ -93,6 +93,24 @@ public sealed partial class MainWindow : Window
             if (button != null)
                 button.Click += (_, _) => ToggleFloat(key);
         }
+    }
+
+    /// Where the docked simulation and timeline sit: the top row in wide-inspector mode, the
+    /// upper area otherwise.
+    private Avalonia.Controls.Controls Root() => WideInspector ? topRow.Children : fp!.Upper.Children;
+
+    /// Puts the simulation back after its floating window closed: the relayout re-docks it.
+    private void AttachSim()
+    {
+        simOut = false;
+        RelayoutWork();
+    }
+
+    /// Same for the timeline.
+    private void AttachTimeline()
+    {
+        timelineOut = false;
+        RelayoutWork();
     }
 
     /// Default inspector band height: half the work area, between 240 and 360 px.

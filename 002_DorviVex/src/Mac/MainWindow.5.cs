@@ -220,9 +220,9 @@ public sealed partial class MainWindow : Window
         help.Items.Add(Port(Loc.T("Rechercher les mises à jour…")));
         var statsItem = new NativeMenuItem(Loc.T("Statistiques anonymes d'utilisation"))
         { ToggleType = NativeMenuItemToggleType.CheckBox, IsChecked = settings.UsageStats };
-        // The handler reads the item's checked state and stores it in the usage-stats setting,
-        // then persists it through RememberStats.
-        statsItem.Click += (_, _) => { starter.UsageStats.Set(statsItem.IsChecked == true); RememberStats(); };
+        // The handler reads the item's checked state; MacUsage stores it in the usage-stats
+        // setting, saves it and starts or stops the sending.
+        statsItem.Click += (_, _) => usage.SetEnabled(statsItem.IsChecked == true);
         help.Items.Add(statsItem);
         var simpleItem = new NativeMenuItem(Loc.T("Mode simple"))
         { ToggleType = NativeMenuItemToggleType.CheckBox, IsChecked = MacUiMode.Simple };
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
         library.BeforeEffectEdit = lyres.CloseEditor;
         scenePanel.Calibrate = () => lyres.Calibrate(LyreTargets());
         scenePanel.EndTrajectoryEdit = lyres.CloseEditor;
-        scenePanel.ImportLyrescal = () => lyres.ImportCalibrations(silent: true);
+        scenePanel.ImportLyrescal = () => lyres.ImportCalibrations(ppshow: true);
         // Menu de la sélection sur le plan et la 3D.
         scenePanel.AttachSelectionMenu(plan);
         scenePanel.AttachSelectionMenu(view3d);
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window
         {
             Status = msg => status.Text = msg,
             OpenManual = _ => dmxMenu?.OpenManual(),
-            HasManual = () => dmxMenu != null && dmxMenu.HasManual,
+            HasManual = HasManualFixtures,
         };
         menuActions[Loc.T("Télécommande (touches GO)…")] = () => conduite.OpenKeys();
         menuActions[Loc.T("Prompteur…")] = conduite.OpenPrompter;
@@ -371,8 +371,33 @@ public sealed partial class MainWindow : Window
         MacPlatform.MicChanged = m => { conduite.Keys.SpeechMic = m; conduite.Keys.Save(); };
         // Sortie uDMX par libusb sur macOS et Linux.
         if (OperatingSystem.IsMacOS() || HostOs.IsLinux)
-            DorviVex.Core.RoutedOutput.UdmxFactory = addr => new LibUsbUdmxOutput(addr);
+            DorviVex.Core.RoutedOutput.UdmxFactory = addr => new UdmxOutput(addr);
     }
+
+    // Entrées du menu Fichier / Salle / DMX : chacune lance la tâche correspondante sans l'attendre.
+    void OnFileNew() => _ = NewShow();
+    void OnFileOpen() => _ = PickShow();
+    void OnExportShow() => _ = ExportProject();
+    void OnImportShow() => _ = ImportProject();
+    void OnImportPpshow() => _ = ImportPpshow();
+    void OnConnections() => _ = EditConnections();
+    void ImportLyrescal() => _ = ImportCalibrations();
+    void ExportLyrescal() => _ = ExportCalibrations();
+
+    /// <summary>Télécommandes : une seule fenêtre règle l'OSC et la télécommande web, modale sur la fenêtre principale.</summary>
+    void OnRemote() => _ = new RemoteWindow(settings, remote).ShowDialog(this);
+    void OnOscRemote() => OnRemote();
+
+    /// <summary>Vidéos jouées par PPVideoPlayer (jamais sur Linux) : le réglage est enregistré et suivi par la sortie vidéo.</summary>
+    void TogglePpvp()
+    {
+        settings.ExternalVideoPlayer = !settings.ExternalVideoPlayer;
+        settings.Save();
+        MacVideoSink.UseExternal = settings.ExternalVideoPlayer && !HostOs.IsLinux;
+    }
+
+    /// <summary>Mode simple : bascule et enregistre le réglage (les boutons de mode suivent par MacUiMode.Changed).</summary>
+    void ToggleSimple() => MacUiMode.Set(!MacUiMode.Simple);
 
     /// <summary>Dossier de données du show ouvert, sinon celui de l'utilisateur.</summary>
     string DataDirNow => session?.DataDir ?? UserData.Dir;

@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Window
                     // can be read before it is disposed asynchronously in the `finally`.
                     using (var zip = new ZipArchive(counting, ZipArchiveMode.Create, leaveOpen: true))
                     {
-                        foreach (var (entryName, srcPath) in entries) zip.CreateEntryFromFile(srcPath, entryName);
+                        foreach (var (srcPath, entryName) in entries) zip.CreateEntryFromFile(srcPath, entryName);
                     }
                     return counting.Written;
                 }

@@ -19,7 +19,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using DorviVex.Core;
-using CoreVersion = DorviVex.Core.Version;
 
 namespace DorviVex.Mac;
 
@@ -51,8 +50,12 @@ public sealed partial class MainWindow : Window
         var strip = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0) };
         // Returns the control so a caller can adjust it afterwards, as the "all" button does with
         // its margin.
-        Control Mode(string key, string label, string tip) =>
-            Remember(ModeButton(key, label, tip));
+        Control Mode(string key, string label, string tip)
+        {
+            var b = Remember(ModeButton(key, label, tip));
+            strip.Children.Add(b);
+            return b;
+        }
 
         Mode("essential", "⭐ Essentiel",
             "Pour débuter : l'écran se réduit à l'essentiel (scènes, salle, timeline, réglages) et les menus et outils avancés sont masqués. Rien n'est supprimé : le show est le même dans tous les modes.");
@@ -117,6 +120,48 @@ public sealed partial class MainWindow : Window
         Closed += (_, _) => { AppLog.Info("ui", "screen mode mode=" + (screenMode ?? "all")); SaveFloatsGeometry(); };
         // Gives the buttons their first checked state before any mode has been chosen.
         SyncModeButtons();
+    }
+
+    /// <summary>One mode switch of the strip: its label, its tooltip (shortcuts shown the platform's
+    /// way) and a click that goes through ToggleScreenMode like the keyboard shortcut.</summary>
+    private ToggleButton ModeButton(string key, string label, string tip)
+    {
+        var b = new ToggleButton { Content = Loc.T(label), Tag = key, FontSize = 12, Padding = new Thickness(6, 3), Margin = new Thickness(2, 0, 0, 0), Focusable = false };
+        ToolTip.SetTip(b, MacKeys(Loc.T(tip)));
+        b.Click += (_, _) => ToggleScreenMode(key);
+        return b;
+    }
+
+    /// <summary>Registers a mode switch under its key, so SyncModeButtons checks exactly the active one.</summary>
+    private ToggleButton Remember(ToggleButton b)
+    {
+        modeButtons[(string)b.Tag!] = b;
+        return b;
+    }
+
+    /// <summary>⟲: a Perso mode takes back its default slots and sizes; any other layout goes back
+    /// to the default layout.</summary>
+    private void ResetWorkspace()
+    {
+        if (IsCustom(workspace)) ResetCustomMode();
+        else ResetLayout();
+    }
+
+    /// <summary>Once the window is open and laid out, the screen mode chosen last time comes back
+    /// (the choice lives in settings.ScreenMode; none means the usual layout).</summary>
+    private void PersistMaximized()
+    {
+        if (settings.ScreenMode is { } mode) SelectScreenMode(mode, remember: false);
+    }
+
+    /// <summary>On exit: the geometry of the panels still floating and of the Perso mode is
+    /// written to the settings.</summary>
+    private void SaveFloatsGeometry()
+    {
+        foreach (var f in floats.Values)
+            if (f.Window is { } w) RememberFloat(f.Key, w);
+        SaveModeOnExit();
+        settings.Save();
     }
 
     /// <summary>Ctrl becomes ⌘ (the macOS command key) in shown shortcuts.</summary>

@@ -17,12 +17,7 @@ using Avalonia.Media;
 using Avalonia.Rendering;
 using Avalonia.Threading;
 using DorviVex.Core;
-using DorviVex.Core.Discovery;
-using DorviVex.Core.Engine;
 using DorviVex.Core.Files;
-using DorviVex.Core.Ipc;
-using DorviVex.Core.Outputs;
-using DorviVex.Core.Video;
 using System.Diagnostics;
 using System.Globalization;
 
@@ -70,6 +65,40 @@ public sealed partial class MainWindow : Window
         /// Set while the panel lives in its own window, left null while it sits in the layout.
         /// </summary>
         public Window? Window;            // when floated
+    }
+
+    /// <summary>One cell of the mode grid, built by BuildModeGrid: the panel it holds, its frame
+    /// and inner dock, and in Perso mode its header, title and "Affiché" checkbox.</summary>
+    private sealed class ModeSlot
+    {
+        public string Key = "";           // ModeSlots entry (left/topleft/topright/scene/insp/bottom/right)
+        public string Panel = "";         // ModePanels entry shown in this cell
+        public Border Box = new();        // the cell's frame, placed in the grid
+        public DockPanel Inner = new();   // header on top, panel body filling the rest
+        public DockPanel? Head;           // edit header (Perso), null otherwise
+        public TextBlock? Title;
+        public CheckBox? Shown;           // "Affiché" checkbox, only while editing
+    }
+
+    /// <summary>The four workspaces with a layout of their own (see SelectScreenMode).</summary>
+    private static class CustomWorkspace
+    {
+        public const string Essential = "custom1", Essential2 = "custom2", LightShow = "light", LightShow2 = "write";
+    }
+
+    /// <summary>A float of a Perso mode was closed by the user: its panel goes back into the grid
+    /// and the layout forgets the float. The built-in modes do not host floats.</summary>
+    private void HostIfCustom(string ws)
+    {
+        if (IsCustom(ws) && CustomOf(ws) is { } l) CustomChanged(l);
+    }
+
+    /// <summary>Releases the body of a closed float (it is still the closed window's content) and
+    /// has it drawn again wherever it is hosted next.</summary>
+    private static void ResumeRendering(Control body)
+    {
+        Detach(body);
+        body.InvalidateVisual();
     }
 
     /// <summary>Custom mode: open one slot as a floating window. The window shows the very
@@ -1010,5 +1039,26 @@ public sealed partial class MainWindow : Window
         /// Reports itself as not readable.
         /// </summary>
         public override bool CanRead => false;
+        // Write-only and forward-only: the zip is written in one pass.
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => Written;
+        public override long Position { get => Written; set => throw new NotSupportedException(); }
+        public override void Flush() => Inner.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            Inner.Write(buffer, offset, count);
+            Written += count;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

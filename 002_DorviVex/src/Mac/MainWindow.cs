@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -21,6 +22,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using DorviVex.Core;
 
 namespace DorviVex.Mac
 {
@@ -42,60 +44,63 @@ namespace DorviVex.Mac
         private readonly PlanView plan = new();
 
         /// <summary>
-        /// Label and tooltip are built once, at field initialization, so they keep the text L.T
-        /// returned when the window was created.
+        /// Hidden when built (IsVisible = false); the constructor gives it its label and click.
         /// </summary>
-        private readonly ToggleButton robotsArm = new() { Content = "⌖ " + L.T("plan.arm"), ToolTip = L.T("plan.armTip") };
+        private readonly ToggleButton robotsArm = new() { Margin = new Thickness(4, 0) };
 
+        /// <summary>
+        /// Starts hidden while planButton starts checked, so the plan is the first view shown;
+        /// ShowView3D switches between them.
+        /// </summary>
+        private readonly StageView3D view3d = new() { IsVisible = false };
+
+        // la scène 3D et le plan 2D sont deux visionneuses d'un même document, elles
+        // s'excluent
+        private readonly ToggleButton planButton = new() { Margin = new Thickness(4, 0), IsChecked = true };
+        private readonly ToggleButton view3dButton = new() { Margin = new Thickness(4, 0, 12, 0) };
         /// <summary>
         /// Readonly with no initializer, so only a constructor can set it; the same holds for the
         /// other readonly fields below that lack one.
         /// </summary>
-        private readonly StageView3D view3d;
-
-        // la scène 3D et le plan 2D sont deux visionneuses d'un même document, elles
-        // s'excluent
-        private readonly ToggleButton planButton = new()
-        {
-            Content = BandIcon.Create("Plan", 12, 12), ToolTip = L.T("plan.tip"),
-            Theme = Get<ControlTheme>("TabButton")
-        };
-        /// <summary>
-        /// Uses the same "TabButton" theme as planButton, so the two viewer buttons look like tabs
-        /// of one control.
-        /// </summary>
-        private readonly ToggleButton view3dButton = new()
-        {
-            Content = BandIcon.Create("Scene3D", 12, 12), ToolTip = L.T("plan.view3dTip"),
-            Theme = Get<ControlTheme>("TabButton")
-        };
         private readonly ScenePanel scenePanel;
         /// <summary>
         /// The null-forgiving initializer only silences the compiler: the field is really null
         /// until assigned, and any use before that throws.
         /// </summary>
         private Button goButton = null!;
-        private readonly TextBox renameBox;
+        /// <summary>
+        /// Scene-name editor; it commits through CommitStepRename when it loses focus, and on Enter.
+        /// </summary>
+        private readonly TextBox renameBox = new();
         private readonly LibraryPanel library;
         private readonly LogPanel logPanel;
-        private readonly TimelineBar timeline = new();
+        private readonly TimelineBar timeline;
         private readonly ListBox steps = new() { Width = 220 };
-        private readonly TextBlock status;
-        private readonly TextBlock title;
-        private readonly DispatcherTimer timer;
-        private readonly TextBlock nowName, nextName, clockLine, stateText;
-
-        private readonly ProgressBar progress;
-        private readonly ToggleButton blackout = new() { Content = "⏺ " + L.T("menu.blackout"), ToolTip = L.T("menu.blackoutTip") };
-        private readonly ToggleButton liveToggle = new() { Content = "▶ " + L.T("menu.liveMode"), ToolTip = L.T("menu.liveTip") };
-        private readonly ToggleButton pause = new() { Content = "⏸", ToolTip = L.T("menu.pause") };
+        private readonly TextBlock status = new() { Foreground = new SolidColorBrush(Color.FromRgb(154, 154, 165)), Margin = new Thickness(10, 4), TextWrapping = TextWrapping.Wrap };
+        private readonly TextBlock title = new() { FontSize = 18, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0) };
         /// <summary>
-        /// Both sliders span 0 to 1 and start at 0.8; the right slider and the link checkbox start
-        /// hidden, so one slider is visible until code shows the others.
+        /// 33 ms between ticks gives about 30 calls to Tick per second (1000 / 33 ≈ 30.3).
         /// </summary>
-        private readonly Slider volume = new() { Minimum = 0, Maximum = 1, Value = 0.8, Width = 110, VerticalAlignment = VerticalAlignment.Center };
-        private readonly Slider volumeRight = new() { Minimum = 0, Maximum = 1, Value = 0.8, Width = 110, VerticalAlignment = VerticalAlignment.Center, IsVisible = false };
-        private readonly CheckBox volumeLink = new() { Content = L.T("transport.linkVol"), IsChecked = true, VerticalAlignment = VerticalAlignment.Center, IsVisible = false };
+        private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(33) };
+        private readonly TextBlock nowName = new() { FontSize = 26, FontWeight = FontWeight.Bold, TextTrimming = TextTrimming.CharacterEllipsis };
+        private readonly TextBlock nextName = new() { FontSize = 14, Foreground = new SolidColorBrush(Color.FromRgb(154, 154, 165)), TextTrimming = TextTrimming.CharacterEllipsis };
+        private readonly TextBlock clockLine = new() { FontFamily = new FontFamily("Menlo, Consolas, monospace"), FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(154, 154, 165)), Margin = new Thickness(0, 4, 0, 0) };
+        private readonly TextBlock stateText = new() { FontSize = 14, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 4, 0, 0) };
+
+        private readonly ProgressBar progress = new() { Height = 6, Minimum = 0, Maximum = 1, Margin = new Thickness(0, 6, 0, 0) };
+        private readonly ToggleButton blackout = new() { Margin = new Thickness(4, 0) };
+        /// <summary>
+        /// Starts checked; a click goes to ApplyLive.
+        /// </summary>
+        private readonly ToggleButton liveToggle = new() { Content = " LIVE ", IsChecked = true, Margin = new Thickness(4, 0), FontWeight = FontWeight.SemiBold };
+        private readonly ToggleButton pause = new() { Margin = new Thickness(4, 0) };
+        /// <summary>
+        /// Both sliders run from 0 to 100, while settings keep the gain from 0 to 1, so the constructor
+        /// multiplies by 100 on load and the volume handlers divide by 100.
+        /// </summary>
+        private readonly Slider volume = new() { Minimum = 0, Maximum = 100, Width = 80, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 6, 0) };
+        private readonly Slider volumeRight = new() { Minimum = 0, Maximum = 100, Width = 80, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0) };
+        private readonly CheckBox volumeLink = new() { Content = Loc.T("Liés"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(2, 0, 10, 0), MinWidth = 0 };
         /// <summary>
         /// Starts at -1, below any valid list index, so no real step index matches it at first.
         /// </summary>
@@ -104,11 +109,15 @@ namespace DorviVex.Mac
         private bool syncingList;
         private bool closingConfirmed;
 
-        private readonly MacSettings settings;
+        /// <summary>
+        /// Loaded as a field initializer, so the settings already exist when the constructor body reads
+        /// LastShow to detect a first start.
+        /// </summary>
+        private readonly MacSettings settings = MacSettings.Load();
         private readonly MacUsage usage;   // statistiques d'utilisation (local, off par défaut)
         private readonly MacMcp mcp;
         private readonly MacPoursuite poursuite;
-        private readonly MacRemote remote = new();
+        private readonly MacRemote remote;
         private PoursuiteWindow? poursuiteWindow;
         private McpWindow? mcpWindow;
         private AssistantWindow? assistantWindow;
@@ -126,19 +135,22 @@ namespace DorviVex.Mac
 
         private bool floatsClosingForExit;
         private bool timelineDragged;
-        private double timelineHeight;
+        /// <summary>
+        /// Same 320 as the timeline row of the work grid ("*,6,320").
+        /// </summary>
+        private double timelineHeight = 320;
         /// <summary>
         /// Being a set, adding a key that is already present changes nothing.
         /// </summary>
         private readonly HashSet<Avalonia.Input.Key> held = new();
         private bool simOut, timelineOut, inspectorOut, propsOut;
-        private readonly Grid topRow;          // conducteur plan 2D | séparateur | panneaux
-        private readonly GridSplitter topSplit;
-        private readonly DockPanel inspectorHost;
-        private readonly DockPanel propsHost;
-        private readonly DockPanel bandStack;  // frise et inspecteur en bas
+        private readonly Grid topRow = new() { ColumnDefinitions = new ColumnDefinitions("*,6,*") };          // conducteur plan 2D | séparateur | panneaux
+        private readonly GridSplitter topSplit = new() { Background = new SolidColorBrush(Color.FromRgb(58, 58, 69)), ResizeDirection = GridResizeDirection.Columns };
+        private readonly DockPanel inspectorHost = new();
+        private readonly DockPanel propsHost = new();
+        private readonly DockPanel bandStack = new();  // frise et inspecteur en bas
         private bool inspectorDragged;
-        private double inspectorHeight;
+        private double inspectorHeight = 300;
         /// <summary>
         /// Fixed at compile time, 40 units wider than the step list's fixed width of 220.
         /// </summary>
@@ -152,19 +164,22 @@ namespace DorviVex.Mac
         /// as well as for a missing key.
         /// </summary>
         private readonly Dictionary<string, Action?> menuActions = new();
-        private readonly Dictionary<string, Action?> menuIndex = new();
+        /// <summary>
+        /// Compares with OrdinalIgnoreCase, so lookups here ignore letter case, unlike menuActions.
+        /// </summary>
+        private readonly Dictionary<string, Action?> menuIndex = new(StringComparer.OrdinalIgnoreCase);
         private bool projectBusy;
         private bool importing;
 
         private string? screenMode;    // null = Opérateur
-        private string workspace = "Plan";
+        private string? workspace;     // null = la disposition normale
 
         private bool modeSwitching;
         private bool customEditing;
         private bool customQuiet;                            // « Dispositions » personnalisées : montage en cours, le toast reste muet
         private DockPanel? modeTop, modeBar, modeCentre;     // zones du champ nu : bandeau, désignation, conducteur au centre
-        private readonly DockPanel modeHost;                 // colonne d'ongles à gauche
-        private readonly Grid modeGrid;                                          // la grille à mosaïque du champ nu
+        private readonly DockPanel modeHost = new();         // colonne d'ongles à gauche
+        private readonly Grid modeGrid = new();                                  // la grille à mosaïque du champ nu
         private readonly Dictionary<string, ModeSlot> modeSlots = new();          // le conducteur et ses volets
         private readonly Dictionary<string, ToggleButton> modeButtons = new();    // les ongles
         private readonly Dictionary<string, Window> customFloats = new();
@@ -205,16 +220,15 @@ namespace DorviVex.Mac
         private int perfTicks;
         private long perfPrev;
         private long perfSince;
-        private int perfGc0;
-        private int perfGc1;
-        private int perfGc2;
+        private int perfGc0 = GC.CollectionCount(0);
+        private int perfGc1 = GC.CollectionCount(1);
+        private int perfGc2 = GC.CollectionCount(2);
         private TimeSpan lastCpu;
         private long lastCpuTicks;
         /// <summary>
-        /// The cached strings start null, so the first comparison against a freshly built string
-        /// always differs.
+        /// Start empty, so the first computed text always counts as a change.
         /// </summary>
-        private string? lastCpuText;
-        private string? lastRateText;
+        private string lastCpuText = "";
+        private string lastRateText = "";
     }
 }

@@ -21,14 +21,9 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using DorviVex.Core.Cameras;
-using DorviVex.Core.Effects;
-using DorviVex.Core.Shows;
 using DorviVex.Core;
-using DorviVex.Core.Artnet;
 using DorviVex.Core.Files;
 using DorviVex.Core.Render;
-using DorviVex.Core.Sync;
 using DorviVex.Core.Qlc;
 
 namespace DorviVex.Mac;

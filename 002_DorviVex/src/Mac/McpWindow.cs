@@ -9,6 +9,7 @@
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
+using DorviVex.App;
 using DorviVex.Core;
 using DorviVex.Core.Mcp;
 

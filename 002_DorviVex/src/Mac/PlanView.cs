@@ -899,7 +899,7 @@ public sealed class PlanView : Control
         {
             if (ToStage(p) is { } st) AimMove(st.x, st.y, null);
         }
-        else if (Zone.Active != SimZone.Handle.None && session != null && planScale > 0)
+        else if (Zone.Active != SimZone.Gesture.None && session != null && planScale > 0)
         {
             Zone.Update((p.X - ox) / planScale, (p.Y - oy) / planScale, SimRoom.Of(session.Patch.Venue));
             // Zone.Update is given the room, then ZoneApply(true) re-applies the zone live,
@@ -936,7 +936,7 @@ public sealed class PlanView : Control
             e.Pointer.Capture(null);
             AimEnd();
         }
-        else if (Zone.Active != SimZone.Handle.None)
+        else if (Zone.Active != SimZone.Gesture.None)
         {
             // End reports whether the edit counts; only then is the zone committed, otherwise the
             // view just redraws.
@@ -976,7 +976,7 @@ public sealed class PlanView : Control
         // Capture left without a release we saw (focus loss, window unmapped, …): close the gesture the
         // normal way, so ZoneChanged still fires.
         if (aiming) { aiming = false; AimEnd(); }
-        if (Zone.Active != SimZone.Handle.None) { if (Zone.End()) ZoneApply(false); else ZoneRedraw(); }
+        if (Zone.Active != SimZone.Gesture.None) { if (Zone.End()) ZoneApply(false); else ZoneRedraw(); }
         // A move ended here raises no FixtureMoved.
         moving = null;
         dragFrom = dragTo = null;

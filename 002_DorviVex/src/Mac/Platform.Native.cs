@@ -109,7 +109,7 @@ public static class PlatformSelfTest
             return "chargée — modèle français " + (model != null ? Path.GetFileName(model) : "ABSENT");
         });
         // This is passed as a method group, so the caller evaluates it like the other checks.
-        check("uDMX (libusb)", LibUsbUdmxOutput.LibraryState);
+        check("uDMX (libusb)", DorviVex.Core.UdmxOutput.LibraryState);
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ public static class PlatformSelfTest
             var model = DorviVex.Core.SpeechModels.Find("fr");
             return "chargée — modèle français " + (model != null ? Path.GetFileName(model) : "ABSENT");
         });
-        check("uDMX (libusb)", LibUsbUdmxOutput.LibraryState);
+        check("uDMX (libusb)", DorviVex.Core.UdmxOutput.LibraryState);
         // Finding the rule in any one of the three locations is enough for it to count as
         // installed.
         check("Accès USB DMX (règle udev)", () =>

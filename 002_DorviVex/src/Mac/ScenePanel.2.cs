@@ -2,9 +2,10 @@
  * Builds the scene editing side panel: the constructor creates every control, fills the rows and
  * boxes, and wires events to the panel's apply, selection, group and venue handlers. Slider edits
  * for dim, zoom and strobe pass through 150 ms restartable timers, so the matching apply call runs
- * once after the slider rests rather than on every step. Scene fields take an undo snapshot before
- * each apply, and their handlers skip work while ownChange is set. Every handler reaches the show
- * through the session delegate, which may return null, and many finish by asking _host to refresh.
+ * once after the slider rests rather than on every step. Scene fields commit through
+ * StepPropsChanged, which skips work while the panel itself fills them. Every handler reaches the
+ * show through the session delegate, which may return null; the host's own actions go through the
+ * public hooks.
  * Arrange and ShowMode(null) run last, once every control exists.
  */
 using Avalonia;
@@ -19,8 +20,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using DorviVex.Core.Fixtures;
-using DorviVex.Core.Show;
 using DorviVex.Core;
 
 namespace DorviVex.Mac;
@@ -47,13 +46,13 @@ public sealed partial class ScenePanel : DockPanel
     /// </summary>
     private readonly TextBlock intensityValue = new TextBlock { Width = 44, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
     /// <summary>
-    /// Each intensity change stops and restarts this timer, so ApplyDim runs once, 150 ms after the
+    /// Each intensity change stops and restarts this timer, so set_light runs once, 150 ms after the
     /// last movement; its Tick stops the timer first so it does not repeat.
     /// </summary>
     private readonly DispatcherTimer intensityDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
     /// <summary>
-    /// Zoom and strobe both range from 0 to 1. Their labels come from PhysicalLabel rather than
-    /// from a raw number.
+    /// Zoom and strobe both range from 0 to 1, the width and speed the set_zoom and set_strobe
+    /// tools take.
     /// </summary>
     private readonly Slider zoom = new Slider { Minimum = 0, Maximum = 1, Value = 0.5 };
     private readonly Slider strobe = new Slider { Minimum = 0, Maximum = 1, Value = 0 };
@@ -170,8 +169,12 @@ public sealed partial class ScenePanel : DockPanel
     /// <summary>
     /// Public so code outside this panel can place these containers in its own layout.
     /// </summary>
-    public StackPanel LyreTools { get; } = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-    public DockPanel PropsView { get; } = new DockPanel { Margin = new Thickness(10, 6, 10, 4) };
+    public StackPanel LyreTools { get; } = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };   // les outils de lyre, dans la barre du guide (grand écran)
+    /// <summary>
+    /// Arrange empties this panel on every pass, so it holds the trigger, flag and note rows only
+    /// while both Wide and SplitProps are set.
+    /// </summary>
+    public DockPanel PropsView { get; } = new DockPanel { Margin = new Thickness(10, 6, 10, 4) };   // les propriétés dépliées à gauche
     /// <summary>
     /// Starts at 300, the same width the constructor gives the panel.
     /// </summary>
@@ -289,9 +292,9 @@ public sealed partial class ScenePanel : DockPanel
         InitSettings();
 
         endEffectBtn.Content = Loc.T("✔ Terminer l'édition de l'effet");
-        // Leaving effect edit is skipped when there is no session, but both refreshes still run,
-        // so the panel and host redraw either way.
-        endEffectBtn.Click += delegate { session()?.ExitEffectEdit(); Refresh(); _host?.RefreshAll(); };
+        // A trajectory's key image is closed by the host; an effect is left through the session,
+        // whose EffectModeChanged tells its listeners. The panel redraws either way.
+        endEffectBtn.Click += delegate { if (session()?.KeyLabel != null) EndTrajectoryEdit?.Invoke(); else session()?.EndEffectEdit(step()); Refresh(); };
         modeBanner.Child = new StackPanel
         {
             Children = { modeText, endEffectBtn }
@@ -340,43 +343,26 @@ public sealed partial class ScenePanel : DockPanel
 
         // Commit triggers: field exit, Return key, dropdown selection — never per keystroke (that
         // would mean a working-scene save per letter).
-        trigger.SelectionChanged += delegate { if (ownChange) return; SnapshotUndo(); ApplyTrigger(); };
-        autoDelay.ValueChanged += delegate { if (!ownChange) { SnapshotUndo(); ApplyTrigger(); } };
-        // Fade and loop changes also refresh the host, while trigger and delay changes only apply
-        // to the scene.
-        fade.ValueChanged += delegate { if (!ownChange) { SnapshotUndo(); ApplyTiming(); _host?.RefreshAll(); } };
-        // Unlike the other scene fields, this handler has no ownChange check and listens to Click
-        // instead of a value change.
-        loop.Click += delegate { SnapshotUndo(); ApplyTiming(); _host?.RefreshAll(); };
+        // StepPropsChanged writes every field at once and returns while Refresh fills them.
+        trigger.SelectionChanged += delegate { StepPropsChanged(); };
+        autoDelay.ValueChanged += delegate { StepPropsChanged(); };
+        fade.ValueChanged += delegate { StepPropsChanged(); };
+        // The loop box listens to Click instead of a value change.
+        loop.Click += delegate { StepPropsChanged(); };
         foreach (var box in new[] { label, loopMax, note, extra })
-            box.LostFocus += delegate { if (ownChange) return; SnapshotUndo(); ApplyText(); _host?.RefreshAll(); };
-        // The marker and max-duration boxes can also be committed from the keyboard through
-        // KeyCommit; the note and extra boxes accept returns as text, so they commit only on focus
-        // loss.
-        label.KeyDown += KeyCommit;
-        loopMax.KeyDown += KeyCommit;
+            box.LostFocus += delegate { StepPropsChanged(); };
+        // The marker and max-duration boxes can also be committed with Return; the note and extra
+        // boxes accept returns as text, so they commit only on focus loss.
+        foreach (var box in new[] { label, loopMax })
+            box.KeyDown += (_, e) => { if (e.Key == Key.Enter) StepPropsChanged(); };
 
         // ----- Selection (native TreeView): groups / projectors -----
         var allButton = new Button { Content = Loc.T("Tout"), FontSize = 11, Padding = new Thickness(6, 1), Margin = new Thickness(4, 0, 0, 0) };
-        // Selects every fixture in the venue by name. Clearing first drops any selected groups, so
-        // after "Tout" only fixtures are selected. The tree is synced before SelectionChanged
-        // runs, so the checkboxes already match.
-        allButton.Click += delegate
-        {
-            selectedTargets.Clear();
-            foreach (var f in _venue.Fixtures) selectedTargets.Add(f.Name);
-            SyncTree();
-            SelectionChanged();
-        };
+        // Checks every group and every ungrouped fixture, then raises one selection change.
+        allButton.Click += delegate { OnSelectAll(); };
         var noneButton = new Button { Content = Loc.T("Rien"), FontSize = 11, Padding = new Thickness(6, 1), Margin = new Thickness(4, 0, 0, 0) };
-        // Empties the selection, then syncs the tree and raises the change in the same order as
-        // "Tout".
-        noneButton.Click += delegate
-        {
-            selectedTargets.Clear();
-            SyncTree();
-            SelectionChanged();
-        };
+        // Empties the selection and raises one change, as "Tout" does.
+        noneButton.Click += delegate { OnSelectNone(); };
         // Both buttons dock right in the order added, so "Rien" sits at the far right with "Tout"
         // to its left; the caption, added last, fills the remaining width.
         DockPanel.SetDock(noneButton, Dock.Right);
@@ -403,10 +389,12 @@ public sealed partial class ScenePanel : DockPanel
         {
             if (e.Property != RangeBase.ValueProperty) return;
             intensityValue.Text = $"{Math.Round(intensity.Value)} %";
+            // A value loaded from the scene only moves the label; it is not written back.
+            if (loadingSliders) return;
             intensityDebounce.Stop();
             intensityDebounce.Start();
         };
-        intensityDebounce.Tick += delegate { intensityDebounce.Stop(); ApplyDim(); };
+        intensityDebounce.Tick += delegate { intensityDebounce.Stop(); Apply("set_light", new { targets = Selected(), intensity = intensity.Value }); };
         intensityValue.Text = "100 %";
 
         colourBox.Children.Add(colourCaption);
@@ -423,7 +411,11 @@ public sealed partial class ScenePanel : DockPanel
         venuePalBox.Children.Add(Caption(Loc.T("Palettes de la salle")));
         var applyPalette = new Button { Content = Loc.T("Appliquer") };
         // Applies the palette chosen in the combo box; choosing a palette alone does nothing.
-        applyPalette.Click += delegate { ApplyVenuePalette(); };
+        applyPalette.Click += delegate
+        {
+            if (palettes.SelectedIndex >= 0 && palettes.SelectedIndex < paletteNames.Count)
+                Apply("apply_palette", new { targets = Selected(), palette = paletteNames[palettes.SelectedIndex] });
+        };
         var venueRow = new DockPanel();
         // The apply button docks right, so the palette combo box fills the rest of the row.
         DockPanel.SetDock(applyPalette, Dock.Right);
@@ -432,7 +424,7 @@ public sealed partial class ScenePanel : DockPanel
         venuePalBox.Children.Add(venueRow);
         var openLib = new Button { Content = Loc.T("Palettes…"), HorizontalAlignment = HorizontalAlignment.Left };
         ToolTip.SetTip(openLib, Loc.T("Couleurs, positions et faisceaux nommés : un clic les applique à la sélection, et une palette mise à jour change toutes les scènes qui l'utilisent"));
-        openLib.Click += delegate { _host?.OpenPalettes(); };
+        openLib.Click += delegate { OpenPalettes?.Invoke(); };
         venuePalBox.Children.Add(openLib);
 
         var hexWrap = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
@@ -448,11 +440,9 @@ public sealed partial class ScenePanel : DockPanel
             // The foreach loop gives each iteration its own c, so every button keeps its own
             // colour instead of the last one in the list.
             var c = Color.Parse(hex);
-            // The three colour sliders are moved to the swatch's components first, then the colour
-            // change is handed to Schedule rather than applied at once. The blend takes the
-            // selection's Channels and WhiteGlass as well as the RGB values.
-            hit.Click += delegate { rS.Value = c.R; gS.Value = c.G; bS.Value = c.B;
-                Schedule(() => ApplyColour(DorviVex.Core.Engine.ColourBlender.FromRgb(c.R, c.G, c.B, Channels, WhiteGlass))); };
+            // The three colour sliders are moved to the swatch's components, then the colour goes
+            // through the throttle, to the targeted parts' cells or to the beam.
+            hit.Click += delegate { PickColour(c.R, c.G, c.B); };
             hexWrap.Children.Add(hit);
             swatchButtons.Add(hit);
         }
@@ -466,43 +456,41 @@ public sealed partial class ScenePanel : DockPanel
         zoom.PropertyChanged += (_, e) =>
         {
             if (e.Property != RangeBase.ValueProperty) return;
-            // The label is rebuilt from the raw 0 to 1 value on every change; the channel write
-            // itself waits for zoomDebounce.
-            zoomLabel.Text = PhysicalLabel(DorviVex.Core.Fixtures.ChannelPurpose.Zoom, 0, zoom.Value);
+            // The channel write waits for zoomDebounce; a value loaded from the scene is not
+            // written back.
+            if (loadingSliders) return;
             zoomDebounce.Stop();
             zoomDebounce.Start();
         };
-        // Stops the timer before writing, so one burst of zoom moves gives a single ApplyChannel
+        // Stops the timer before writing, so one burst of zoom moves gives a single set_zoom
         // call with the value the slider shows at that moment.
-        zoomDebounce.Tick += delegate { zoomDebounce.Stop(); ApplyChannel (DorviVex.Core.Fixtures.ChannelPurpose.Zoom, zoom.Value); };
+        zoomDebounce.Tick += delegate { zoomDebounce.Stop(); Apply("set_zoom", new { targets = Selected(), width = zoom.Value }); };
 
         strobeBox.Children.Add(strobeCaption);
         strobeBox.Children.Add(LabelledRow(strobeLabel, strobe));
         strobe.PropertyChanged += (_, e) =>
         {
             if (e.Property != RangeBase.ValueProperty) return;
-            // Same debounce pattern as zoom: label now, strobe channel write 150 ms after the last
-            // move.
-            strobeLabel.Text = PhysicalLabel(DorviVex.Core.Fixtures.ChannelPurpose.Strobe, 0, strobe.Value);
+            // Same debounce pattern as zoom: the strobe write comes 150 ms after the last move.
+            if (loadingSliders) return;
             strobeDebounce.Stop();
             strobeDebounce.Start();
         };
-        strobeDebounce.Tick += delegate { strobeDebounce.Stop(); ApplyChannel (DorviVex.Core.Fixtures.ChannelPurpose.Strobe, strobe.Value); };
+        strobeDebounce.Tick += delegate { strobeDebounce.Stop(); Apply("set_strobe", new { targets = Selected(), speed = strobe.Value }); };
 
         extraLabel.Text = Loc.T("Réglages spécifiques");
 
-        var toolButtons = new[] { aimTool, zoneTool, moveTool, selectTool, orientTool };
-        // The tool is read from the button's Tag by unboxing it as Tool?, so an unchecked button,
-        // or a Tag left null, sets no tool. Any half-drawn zone start is dropped on each click so
-        // a new tool does not inherit it.
-        foreach (var tb in toolButtons) tb.Click += delegate { _mode = tb.IsChecked == true ? (Tool?)tb.Tag : null; _zoneStart = null; RefreshTray(); };
+        // A checked button makes its tool the only one and reports it; unchecking sets no tool.
+        foreach (var (tb, tool) in new[] { (aimTool, PlanView.Tool.Aim), (zoneTool, PlanView.Tool.Zone),
+                     (moveTool, PlanView.Tool.Move), (selectTool, PlanView.Tool.Select), (orientTool, PlanView.Tool.Orient) })
+            tb.Click += delegate { SetTool(tb.IsChecked == true ? tool : PlanView.Tool.None); };
         ToolTip.SetTip(aimTool, Loc.T("Clic dans la salle = pointer les lyres sélectionnées"));
         ToolTip.SetTip(zoneTool, Loc.T("Tracer une zone = répartir les lyres sélectionnées dessus. Le plan montre les murs dépliés autour du sol : une zone poussée contre un mur y monte progressivement. Elle reste affichée : glisser = déplacer, poignées d'angle = taille, rond au-dessus = rotation."));
         faceHeight.Content = Loc.T("Viser à hauteur de visage (1,70 m)");
         ToolTip.SetTip(calibrateTool, Loc.T("Calibrage 4 points de la lyre sélectionnée : placez le faisceau sur chaque coin de scène (curseurs Pan/Tilt), capturez ; le modèle géométrique pré-remplit"));
 
-        // Calibration acts on the selected moving head through CalibrateSelectedTilt.
-        calibrateTool.Click += delegate { CalibrateSelectedTilt(); };
+        // Calibration of the selected moving head is the host's Calibrate hook.
+        calibrateTool.Click += delegate { Calibrate?.Invoke(); };
 
         finalBox.Children.Add(finalHeader);
         // The note states the rule shown to the user: anything missing from the final state is set
@@ -511,19 +499,19 @@ public sealed partial class ScenePanel : DockPanel
         finalBox.Children.Add(finalList);
         var finalButtons = new WrapPanel();
         var clearOne = new Button { Content = Loc.T("Retirer de l'état final"), Margin = new Thickness(0, 0, 4, 4) };
-        // Removes the target chosen in the final-state list through RemoveFromChaser.
-        clearOne.Click += delegate { RemoveFromChaser(); };
+        // Removes the selected targets' entries from the final state.
+        clearOne.Click += delegate { OnRemoveFromFinal(); };
         var clearAbsent = new Button { Content = Loc.T("Retirer les absentes"), FontSize = 11, Margin = new Thickness(0, 0, 4, 4) };
         ToolTip.SetTip(clearAbsent, Loc.T("Supprime de l'état final les réglages de fixtures ou groupes qui n'existent pas dans la salle actuelle (restes d'une autre salle)"));
         // Deletes final-state entries whose fixture or group is no longer in the current venue.
-        clearAbsent.Click += delegate { RemoveAbsentTargets(); };
+        clearAbsent.Click += delegate { OnPurgeAbsentFromFinal(); };
         finalButtons.Children.Add(clearOne);
         finalButtons.Children.Add(clearAbsent);
         finalBox.Children.Add(finalButtons);
 
         var coverVoid = new Button { Content = Loc.T("Éteindre dans cette scène"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
-        // Records the gaps through RecordVoidGaps so they are switched off in this scene.
-        coverVoid.Click += delegate { RecordVoidGaps(); };
+        // Records the selection at zero intensity, so it is switched off in this scene.
+        coverVoid.Click += delegate { Apply("set_light", new { targets = Selected(), intensity = 0 }); };
         finalBox.Children.Add(coverVoid);
 
         // ---------------------------------------------------------------
@@ -547,27 +535,30 @@ public sealed partial class ScenePanel : DockPanel
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center
         };
-        // The new group's name is taken from the groupName box by CreateGroup.
-        createGroup.Click += delegate { CreateGroup(); };
+        // The new group's name is taken from the groupName box, its fixtures from the plan.
+        createGroup.Click += delegate
+        { GroupOp(s => s.CreateGroup(groupName.Text ?? "", PlanSelection?.Invoke() ?? Array.Empty<string>()), Loc.T("Groupe « {0} » créé", groupName.Text ?? "")); };
         venueBox.Children.Add(createGroup);
         venueBox.Children.Add(groupPick);
-        // The group buttons' state is updated before the map selection is synced to the newly
-        // chosen group.
+        // Choosing a group selects it, which shows its fixtures on the plan; a pick made by the
+        // panel itself is skipped.
         groupPick.SelectionChanged += delegate
-        { UpdateGroupButtons(); SyncSelect(); };
+        { if (!syncingGroupPick && SelectedGroupName() is { } g) CheckOnly(new[] { g }); };
         var updateGroup = new Button { Content = Loc.T("Mettre à jour le groupe choisi"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         // Update and delete both act on the group currently chosen in groupPick.
-        updateGroup.Click += delegate { UpdateGroup(); };
+        updateGroup.Click += delegate
+        { GroupOp(s => s.UpdateGroup(SelectedGroupName() ?? "", PlanSelection?.Invoke() ?? Array.Empty<string>()), Loc.T("Groupe mis à jour")); };
         var deleteGroup = new Button { Content = Loc.T("Supprimer le groupe choisi"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
-        deleteGroup.Click += delegate { DeleteGroup(); };
+        deleteGroup.Click += delegate { GroupOp(s => s.DeleteGroup(SelectedGroupName() ?? ""), Loc.T("Groupe supprimé")); };
         venueBox.Children.Add(updateGroup);
         venueBox.Children.Add(deleteGroup);
 
         var addManual = new Button { Content = Loc.T("Ajouter des projecteurs…"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
-        addManual.Click += delegate { AddManualFixture(); };
+        addManual.Click += delegate { AddFixturesRequested?.Invoke(); };
         var deleteSel = new Button { Content = Loc.T("Supprimer les projecteurs choisis"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         // Deletes the fixtures currently chosen with the select tool from the venue.
-        deleteSel.Click += delegate { DeleteVenueFixtures(); };
+        deleteSel.Click += delegate
+        { GroupOp(s => s.DeleteFixtures(PlanSelection?.Invoke() ?? Array.Empty<string>()), Loc.T("Projecteurs supprimés")); };
         venueBox.Children.Add(addManual);
         venueBox.Children.Add(deleteSel);
 

@@ -39,7 +39,6 @@ public sealed partial class ScenePanel : DockPanel
             Arrange();
         }
     }
-    public StackPanel LyreTools { get; }               // les outils de lyre, dans la barre du guide (grand écran)
     /// <summary>
     /// Only ArrangeWide reads this flag, so in narrow mode the value is just stored and takes
     /// effect the next time Wide becomes true.
@@ -54,12 +53,6 @@ public sealed partial class ScenePanel : DockPanel
             if (wide) Arrange();
         }
     }
-
-    /// <summary>
-    /// Arrange empties this panel on every pass, so it holds the trigger, flag and note rows only
-    /// while both Wide and SplitProps are set.
-    /// </summary>
-    public DockPanel PropsView { get; }                // les propriétés dépliées à gauche
 
     public double NarrowWidth                          // largeur du panneau latéral (mode mobile)
     {

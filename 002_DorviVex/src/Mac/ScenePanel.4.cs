@@ -22,7 +22,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using DorviVex.Core;
-using DorviVex.Core.Cue;
 using DorviVex.Core.Files;
 using DorviVex.Core.Render;
 

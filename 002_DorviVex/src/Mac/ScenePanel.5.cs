@@ -8,6 +8,10 @@
  * it does so, loadingSliders is raised, and the ring-dimmer handler built in InitParts checks it
  * to skip writing back.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

@@ -275,7 +275,7 @@ public sealed partial class ScenePanel : DockPanel
                     if (e.Property != RangeBase.ValueProperty || syncing) return;
                     int v = (int)fine.Value;
                     fineVal.Text = v.ToString();
-                    WriteChannel(name, v);
+                    Throttled("ch:" + name, () => ApplyExtraChannel(name, v));
                 };
                 if (cmb.SelectedIndex >= 0) ShowCapability(ch.Capabilities[cmb.SelectedIndex], cur);
                 cmb.SelectionChanged += (_, _) =>
@@ -284,7 +284,7 @@ public sealed partial class ScenePanel : DockPanel
                     // Passing null resets the slider to the new range's minimum, and that minimum
                     // is written at once. Picking a 20 to 29 range therefore writes 20.
                     ShowCapability(ch.Capabilities[cmb.SelectedIndex], null);
-                    WriteChannel(name, (int)fine.Value);
+                    ApplyExtraChannel(name, (int)fine.Value);
                 };
                 row.Children.Add(cmb);
 
@@ -316,7 +316,7 @@ public sealed partial class ScenePanel : DockPanel
                     int v = (int)slider.Value;
                     val.Text = Shown(v);
                     ToolTip.SetTip(slider, Describe(v));
-                    WriteChannel(name, v);
+                    Throttled("ch:" + name, () => ApplyExtraChannel(name, v));
                 };
                 row.Children.Add(slider);
                 extraPanel.Children.Add(row);

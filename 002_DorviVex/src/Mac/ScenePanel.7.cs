@@ -19,12 +19,8 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
 using DorviVex.Core;
-using DorviVex.Core.Media;
 using DorviVex.Core.Render;
 using DorviVex.Core.Files;
-using DorviVex.Core.Ofl;
-using DorviVex.Core.Acn;
-using DorviVex.Core.Devices;
 
 namespace DorviVex.Mac;
 
@@ -162,6 +158,20 @@ public sealed partial class ScenePanel
             session.EditSceneChanged(step(), "channels");
             RefreshFinalList();
             RefreshPartSwatches(syncDim: true);
+        }
+
+        /// <summary>Une cible prend la couleur des parties si au moins une de ses fixtures a l'un de
+        /// ces canaux : les autres ne reçoivent pas d'entrée vide.</summary>
+        private static bool TakesPalette(ShowSession s, string target, List<(string Channel, int Value)> values) =>
+            s.Patch.Resolve(target).Any(fx => s.Patch.ModeOf(fx) is { } m && values.Any(v => m.IndexByName(v.Channel) >= 0));
+
+        /// <summary>Écrit les canaux des parties dans une entrée ; la couronne colorée est allumée si son
+        /// canal dédié est absent ou à zéro. Une cible (pas un membre) sans gradation prend celle du curseur.</summary>
+        private void WritePalette(GroupState gs, List<(string Channel, int Value)> values, string? lightRing, bool asMember) {
+            gs.Channels ??= new Dictionary<string, int>();
+            foreach (var (ch, v) in values) gs.Channels[ch] = v;
+            if (lightRing != null && gs.Channels.GetValueOrDefault(lightRing) == 0) gs.Channels[lightRing] = 255;
+            if (!asMember) gs.Dimmer ??= intensity.Value / 100;
         }
 
         private bool NoTargets() {

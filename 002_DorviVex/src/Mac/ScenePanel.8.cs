@@ -7,6 +7,9 @@
  * tree expansion. Static swatches, brushes, a channel-name pattern and a per-part UI record are
  * kept alongside.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -130,7 +133,7 @@ public sealed partial class ScenePanel : DockPanel
                 syncingPlan = true;
                 // The plan receives fixture ids resolved from the selection, not the target keys
                 // themselves.
-                try { SetPlanSelection(SelectedFixtures(s).Select(f => f.Id)); }
+                try { SetPlanSelection(SelectedFixtures(s, false).Select(f => f.Id)); }
                 finally { syncingPlan = false; }
             }
         }

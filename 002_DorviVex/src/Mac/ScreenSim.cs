@@ -162,7 +162,7 @@ public sealed class ScreenSim : IDisposable
         double last = double.MinValue;
         foreach (var c in step.Cues)
         {
-            if (c.Kind != CueKind.Video || c.MediaName is null) continue;
+            if (c.Kind != CueKind.MediaPlay || c.MediaName is null) continue;
             if (!IsImageFile(c.MediaName) && !IsVideoFile(c.MediaName)) continue;
             bool named = !string.IsNullOrEmpty(c.Screen);
             // A cue that names a screen matches by name, ignoring case. Otherwise it can only

@@ -256,7 +256,7 @@ public sealed class ShowWindow : Window
     {
         this.getSession = getSession;
         this.keys = keys;
-        Title = Loc.T("DorviVex {0} — Conduite", App.AppInfo.Version);
+        Title = Loc.T("DorviVex {0} — Conduite", DorviVex.App.AppInfo.Version);
         Width = 900;
         Height = 560;
         Background = B(20, 20, 24);

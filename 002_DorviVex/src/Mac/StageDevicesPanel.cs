@@ -175,7 +175,7 @@ public sealed class StageDevicesPanel : StackPanel
         plugPanel.IsVisible = true;
         // Example: plug A on and reachable, and plug B off with unknown reach, give
         // "A:True:True|B:False:", because a null bool? formats as empty.
-        string sig = string.Join("|", plugs.Select(p => $"{p.Device}:{p.On}:{p.Reachable}"));
+        string sig = string.Join("|", plugs.Select(p => $"{p.Name}:{p.On}:{p.Reachable}"));
         if (sig == plugSig) return;
         plugSig = sig;
         plugPanel.Children.Clear();

@@ -7,8 +7,10 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.Platform.Storage;
 using DorviVex.Core;
 using DorviVex.Core.Files;
+using Track = DorviVex.Core.Files.Track;
 using DorviVex.Core.Qlc;
 using DorviVex.Core.Render;
 
@@ -1371,7 +1373,7 @@ public sealed class TimelineBar : DockPanel
         {
             string k = kind.SelectedIndex switch { 0 => "duration", 2 => "date", 3 => "sun", _ => "time" };
             double v = 0;
-            if (k == "duration") WaitSchedule.ParseDuration(text.Text ?? "", ref v);
+            if (k == "duration") WaitSchedule.ParseDuration(text.Text ?? "", out v);
             else if (k == "sun") double.TryParse((offset.Text ?? "").Replace(',', '.'),
                 NumberStyles.Float, CultureInfo.InvariantCulture, out v);
             string mask = string.Concat(days.Select(c => c.IsChecked == true ? "1" : "0"));

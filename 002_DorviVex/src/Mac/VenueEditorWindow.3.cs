@@ -6,7 +6,12 @@
  * on every paint, so hit-tests and aiming use the geometry of the last drawn frame. Category
  * filtering lives in hiddenCats, and every change to it flows through FilterChanged.
  */
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -19,7 +24,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using DorviVex.Core;
 using DorviVex.Core.Files;
-using DorviVex.Core.Import;
 using DorviVex.Core.Qlc;
 using DorviVex.Core.Render;
 
@@ -109,6 +113,44 @@ public sealed partial class VenueEditorWindow : Window
 			}
 		}
 	}
+
+	private IEnumerable<ListBoxItem> ListItems => list.Items.OfType<ListBoxItem>();
+
+	/// <summary>
+	/// Refills the list in venue order with the fixtures of the shown categories (the current one
+	/// always stays), and marks the current fixture again without firing the selection handler.
+	/// </summary>
+	private void RebuildList()
+	{
+		var was = loading;
+		loading = true;
+		list.Items.Clear();
+		foreach (var f in venue.Fixtures)
+		{
+			if (!ReferenceEquals(f, cur) && hiddenCats.Contains(VenueUi.CategoryOf(f, defs.GetValueOrDefault(f.Definition)))) continue;
+			var item = new ListBoxItem { Content = ItemText(f), Tag = f };
+			list.Items.Add(item);
+			if (ReferenceEquals(f, cur)) list.SelectedItem = item;
+		}
+		loading = was;
+	}
+
+	private void RefreshListItem(PatchedFixture f)
+	{
+		foreach (var item in ListItems)
+			if (ReferenceEquals(item.Tag, f)) item.Content = ItemText(f);
+	}
+
+	/// <summary>
+	/// List line: universe.address, name, then the same marks as the plan's tooltip (out of order,
+	/// invisible, without direction).
+	/// </summary>
+	private static string ItemText(PatchedFixture f)
+		=> $"{f.Universe + 1}.{f.Address,-3}  {f.Name}" + (f.OutOfOrder ? "  ⛔" : "") + (f.Invisible ? "  ∅" : "") + (f.NoDirection ? "  ◌" : "");
+
+	/// <summary>Categories of the venue's fixtures, once each, in name order.</summary>
+	private List<string> AllCats() => venue.Fixtures.Select(f => VenueUi.CategoryOf(f, defs.GetValueOrDefault(f.Definition)))
+		.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList();
 
 	private void Redraw() => plan.InvalidateVisual();
 
@@ -204,7 +246,7 @@ public sealed partial class VenueEditorWindow : Window
 			// orientation and drawn only when they are oriented or selected.
 			if (IsMover(def))
 			{
-				var (dx, dy, _) = FixtureAim.Direction(FixtureAim.YawOf(f));
+				var (dx, dy, _) = FixtureAim.Direction(FixtureAim.YawOf(f), 0);
 				const double len = 14;
 				var far = Pn(arrow, sel ? 2 : 1);
 				ctx.DrawLine(far, new Point(sx, sy), new Point(sx + dx * (rad + len), sy + dy * (rad + len)));

@@ -7,6 +7,11 @@
  * cleared only once the host accepts it. The loading flag is raised around every write the code
  * makes to the position boxes.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -17,8 +22,6 @@ using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Core.Qlc;
 using DorviVex.Core.Render;
-using Temporis.Mac.Controls;
-using Temporis.Mac.Theme;
 
 namespace DorviVex.Mac;
 
@@ -210,15 +213,21 @@ public sealed partial class VenueEditorWindow : Avalonia.Controls.Window
         // The first fixture to claim a (universe, channel) pair keeps it, and each later claimant
         // is reported. Channels beyond 512 are skipped.
         var used = new Dictionary<(int universe, int channel), string>();
+        // Both fixtures of each conflict are kept for the plan's warning rings and tooltip.
+        var overlaps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var f in venue.Fixtures)
         {
             for (var ch = f.Address; ch < f.Address + ChanWidth(f) && ch <= 512; ch++)
             {
                 if (used.TryGetValue((f.Universe, ch), out var other))
+                {
                     warn.Add(Loc.T("canal {0} (univers {1}) : {2} et {3} se chevauchent", ch, f.Universe + 1, other, f.Id));
+                    overlaps.Add(other); overlaps.Add(f.Id);
+                }
                 else used[(f.Universe, ch)] = f.Id;
             }
         }
+        overlapIds = overlaps;
         // Distinct collapses identical messages, such as the same duplicate id listed three times.
         return (bad.Distinct().ToList(), warn.Distinct().ToList());
     }

@@ -18,13 +18,15 @@ using Avalonia.Media.Imaging;
 using Avalonia.Skia;
 using Avalonia.Threading;
 using DorviVex.Core;
-using DorviVex.Core.Engine;
 using DorviVex.Core.Files;
 
 namespace DorviVex.Mac
 {
     public sealed partial class VenueEditorWindow : Window
     {
+        /// <summary>Port d'automatisation (commande « ve ») : les commandes de test de <see cref="Drive"/>.</summary>
+        public Task<string> Automate(string[] a) => Drive(a);
+
         /// <summary>Commandes de test : mêmes gestes que l'opérateur.</summary>
         private async Task<string> Drive(string[] a)
         {

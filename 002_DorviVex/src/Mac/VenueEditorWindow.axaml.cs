@@ -3,9 +3,9 @@
  * top band edits room, stage and geographic values, plus the universe count, the display menu, the
  * grid, undo/redo and the background plan. The bottom bar holds close, save, the DMX connections
  * button and a status line. The body is a three-column grid: the fixture list, the drawn plan and
- * the property panel of the selected fixture. Venue-wide edits go through Mutate and per-fixture
- * edits through EditFixture on venue.Fixtures[sel]; the plan is redrawn with InvalidateVisual
- * after changes that affect it.
+ * the property panel of the selected fixture. Venue-wide edits write the venue and call Touch;
+ * per-fixture edits go through Edit on cur, which skips them while `loading` is set; the plan is
+ * redrawn with Redraw after changes that affect it.
  */
 using System;
 using System.Globalization;
@@ -18,6 +18,8 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DorviVex.Core;
+using DorviVex.Core.Files;
+using DorviVex.Core.Render;
 using SkiaSharp;
 
 namespace DorviVex.Mac;
@@ -40,30 +42,32 @@ public sealed partial class VenueEditorWindow : Window
         // WrapPanel in Add order and wrap when the window is narrow.
         var sizeRow = new WrapPanel { Orientation = Orientation.Horizontal };
         sizeRow.Children.Add(Lbl("Salle (m) — largeur"));
-        sizeRow.Children.Add(Num(roomWBox, RoomW, v => RoomW = v));
+        // RoomSize is indexed width 0, depth 1, height 2; width, depth and the stage's footprint
+        // trigger Redraw, while heights and coordinates are only stored.
+        sizeRow.Children.Add(Num(roomWBox, RoomW, v => { venue.RoomSize[0] = v; Redraw(); }));
         sizeRow.Children.Add(Lbl("profondeur"));
-        sizeRow.Children.Add(Num(roomDBox, RoomD, v => RoomD = v));
+        sizeRow.Children.Add(Num(roomDBox, RoomD, v => { venue.RoomSize[1] = v; Redraw(); }));
         sizeRow.Children.Add(Lbl("hauteur"));
         // The height box starts from the third element of venue.RoomSize, while width and depth
         // start from RoomW and RoomD.
-        sizeRow.Children.Add(Num(roomHBox, venue.RoomSize[2], v => RoomH = v));
+        sizeRow.Children.Add(Num(roomHBox, venue.RoomSize[2], v => venue.RoomSize[2] = v));
         var stageRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
         stageRow.Children.Add(Lbl("Scène (m) — profondeur"));
-        stageRow.Children.Add(Num(stageDBox, venue.StageDepth, v => StageD = v));
+        stageRow.Children.Add(Num(stageDBox, venue.StageDepth, v => { venue.StageDepth = v; Redraw(); }));
         stageRow.Children.Add(Lbl("largeur (0 = toute la salle)"));
         // The stage width, offset and height boxes, like the latitude and longitude boxes below,
         // are new TextBox instances kept in no field. After this point they reach the venue only
         // through the callback given to Num.
-        stageRow.Children.Add(Num(new TextBox(), venue.StageWidth, v => StageW = v, neg: true));
+        stageRow.Children.Add(Num(new TextBox(), venue.StageWidth, v => { venue.StageWidth = v; Redraw(); }, neg: true));
         stageRow.Children.Add(Lbl("décalage depuis le mur jardin"));
-        stageRow.Children.Add(Num(new TextBox(), venue.StageX, v => StageX = v, neg: true));
+        stageRow.Children.Add(Num(new TextBox(), venue.StageX, v => { venue.StageX = v; Redraw(); }, neg: true));
         stageRow.Children.Add(Lbl("hauteur du plateau"));
-        stageRow.Children.Add(Num(new TextBox(), venue.StageHeight, v => StageH = v, neg: true));
+        stageRow.Children.Add(Num(new TextBox(), venue.StageHeight, v => venue.StageHeight = v, neg: true));
         var geoRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
         geoRow.Children.Add(Lbl("Lieu (°) — latitude"));
-        geoRow.Children.Add(Num(new TextBox(), venue.Latitude, v => Lat = v, neg: true));
+        geoRow.Children.Add(Num(new TextBox(), venue.Latitude, v => venue.Latitude = v, neg: true));
         geoRow.Children.Add(Lbl("longitude"));
-        geoRow.Children.Add(Num(new TextBox(), venue.Longitude, v => Lon = v, neg: true));
+        geoRow.Children.Add(Num(new TextBox(), venue.Longitude, v => venue.Longitude = v, neg: true));
         geoRow.Children.Add(new TextBlock
         {
             Text = Loc.T("nord et est positifs — sert au calcul du lever et du coucher du soleil"),
@@ -86,14 +90,12 @@ public sealed partial class VenueEditorWindow : Window
             + Loc.T("est patchée au-delà — une fixture hors univers ne sortirait rien."));
         univ.TextChanging += (_, _) =>
         {
-            // The IsFocused check means only typing by the user changes the venue; text assigned
-            // while the box is unfocused triggers no Mutate. Text that does not parse as an int is
-            // ignored.
-            if (univ.IsFocused && int.TryParse(univ.Text, out int n))
+            // Reads the box on each keystroke and accepts only positive integers; "0", "-2" or
+            // partial text leave venue.Universes at its previous value.
+            if (int.TryParse(univ.Text, out var n) && n > 0)
             {
-                // Math.Max keeps at least one universe. Typing "0" or "-2" stores 1, while the box
-                // keeps showing what was typed.
-                Mutate(() => venue.Universes = Math.Max(1, n), resim: false);
+                venue.Universes = n;
+                Touch();
             }
         };
         sizeRow.Children.Add(univ);
@@ -105,18 +107,24 @@ public sealed partial class VenueEditorWindow : Window
         var catFlyout = new Flyout { Content = catPanel, Placement = PlacementMode.Bottom };
         // The panel is rebuilt on every Opening, so the flyout reflects the state at the moment it
         // opens rather than when the window was built.
-        catFlyout.Opening += (_, _) => BuildCatalogPanel();
+        catFlyout.Opening += (_, _) => BuildCatPanel();
         catToggle.Flyout = catFlyout;
         sizeRow.Children.Add(catToggle);
 
         var planBtn = new Button { Content = Loc.T("Plan de fond…"), Padding = new Thickness(8, 2, 8, 2),
             Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(planBtn, Loc.T("Image (plan, photo) étirée sur toute la salle, sous les fixtures — aussi dans la simulation"));
-        planBtn.Click += async (_, _) => await ChoosePlanAsync();
+        planBtn.Click += async (_, _) => await PickPlan();
         var planClear = new Button { Content = "×", Padding = new Thickness(6, 2, 6, 2),
             Margin = new Thickness(2, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(planClear, Loc.T("Retirer le plan de fond"));
-        planClear.Click += (_, _) => Mutate(() => venue.PlanImage = null, resim: false);
+        planClear.Click += (_, _) =>
+        {
+            venue.PlanImage = null;
+            planLabel.Text = "";
+            Touch();
+            Redraw();
+        };
         // Quadrillage + accrochage (les fixtures déplacées se calent sur la grille).
         var gridLbl = new TextBlock { Text = Loc.T("Grille"), Foreground = Muted, FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 4, 0) };
@@ -137,18 +145,18 @@ public sealed partial class VenueEditorWindow : Window
         ToolTip.SetTip(gridBox, Loc.T("Pas de la grille affichée sur le plan"));
         gridBox.SelectionChanged += (_, _) =>
         {
-            int idx = gridBox.SelectedIndex;
-            // An index outside the array, such as -1 when the selection is cleared, falls back to
-            // a 1.0 m step.
-            gridStep = idx >= 0 && idx < steps.Length ? steps[idx] : 1.0;
-            plan.InvalidateVisual();
+            // SelectedIndex is -1 when nothing is chosen; the static gridStep is then kept, but
+            // the plan is redrawn either way.
+            if (gridBox.SelectedIndex >= 0)
+                gridStep = steps[gridBox.SelectedIndex];
+            Redraw();
         };
         var snapBox = new CheckBox { Content = Loc.T("Aimanter"), IsChecked = gridSnap,
             Foreground = Fg, FontSize = 11, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(6, 0, 0, 0) };
         ToolTip.SetTip(snapBox, Loc.T("Les fixtures déplacées se calent sur la grille (sinon pas libre de 10 cm)"));
-        // The flag is written directly, without Mutate and without a redraw. It is only read when
-        // fixtures are dragged on the plan.
+        // gridSnap is static like gridStep, so the setting applies to every editor window. It is
+        // written without Touch or a redraw and only read when fixtures are dragged on the plan.
         snapBox.IsCheckedChanged += (_, _) => gridSnap = snapBox.IsChecked == true;
 
         sizeRow.Children.Add(gridLbl);
@@ -185,14 +193,14 @@ public sealed partial class VenueEditorWindow : Window
         ToolTip.SetTip(planOpacity, Loc.T("Opacité du plan de fond"));
         planOpacity.PropertyChanged += (_, e) =>
         {
-            // PropertyChanged fires for every property of the slider, so only changes of its Value
-            // are acted on.
-            if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty)
+            // PropertyChanged fires for every slider property, so only ValueProperty is handled,
+            // and not while the window is loading; the value is rounded to two places, for example
+            // 0.456 becomes 0.46.
+            if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty && !loading)
             {
-                // Each slider movement writes straight to venue.PlanOpacity through OpV and
-                // repaints, without going through Mutate.
-                venue.PlanOpacity = OpV(planOpacity.Value);
-                plan.InvalidateVisual();
+                venue.PlanOpacity = Math.Round(planOpacity.Value, 2);
+                Touch();
+                Redraw();
             }
         };
         sizeRow.Children.Add(planBtn);
@@ -212,19 +220,10 @@ public sealed partial class VenueEditorWindow : Window
         saveBtn.Content = Loc.T("Enregistrer la salle");
         saveBtn.Padding = new Thickness(14, 4, 14, 4);
         saveBtn.FontWeight = FontWeight.SemiBold;
-        saveBtn.Click += (_, _) => Save();
+        saveBtn.Click += async (_, _) => await Save();
         var connBtn = new Button { Content = Loc.T("Connexions DMX…"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(8, 0, 0, 0) };
         ToolTip.SetTip(connBtn, Loc.T("Univers et interfaces (Art-Net, USB PRO, uDMX) de cette salle — enregistrés avec elle"));
-        connBtn.Click += (_, _) => IoSettings.ConfigureVenueAsync(this, venue, res =>
-        {
-            // Universes only ever grows here. With MaxUniverse 3 and 2 universes stored, the count
-            // becomes 4; with 6 stored it stays 6.
-            venue.Universes = Math.Max(venue.Universes, res.MaxUniverse + 1);
-            venue.Dmx = res.Dmx;
-            // The new DMX settings are assigned to the venue in memory only; the status line asks
-            // the user to save the venue.
-            status.Text = Loc.T("Connexions DMX modifiées — « Enregistrer la salle ».");
-        });
+        connBtn.Click += async (_, _) => await EditConnections();
         // SetDock has to be set on each button before it is added, so the bottom DockPanel can lay
         // it out against the right edge.
         DockPanel.SetDock(close, Dock.Right);
@@ -255,26 +254,27 @@ public sealed partial class VenueEditorWindow : Window
         var add = new Button { Content = Loc.T("+ Ajouter"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 3, 0, 0) };
         var dup = new Button { Content = Loc.T("Dupliquer"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 3, 0, 0) };
         var del = new Button { Content = Loc.T("− Supprimer"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 3, 0, 0) };
-        add.Click += (_, _) => AddFixture();
-        dup.Click += (_, _) => DuplicateSelected();
+        add.Click += async (_, _) => await AddFixture(null);
+        dup.Click += async (_, _) => { if (cur != null) await DuplicateSeries(cur); };
         ToolTip.SetTip(dup, Loc.T("Duplique la fixture en série : nombre de copies, pas de position, ")
             + Loc.T("adresses DMX enchaînées et index du nom incrémenté"));
-        del.Click += (_, _) => DeleteSelected();
+        del.Click += async (_, _) => await DeleteCurrent();
         var import = new Button { Content = Loc.T("Importer…"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 3, 0, 0) };
         ToolTip.SetTip(import, Loc.T("Importer un profil de projecteur (GDTF, QLC+ ou DJworld) : il est converti en ")
             + Loc.T("définition QLC+ et rejoint la bibliothèque de la salle"));
-        import.Click += async (_, _) => await ImportFixtureProfileAsync();
+        import.Click += async (_, _) => await ImportFxt();
         var library = new Button { Content = Loc.T("Bibliothèque…"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 3, 0, 0) };
         ToolTip.SetTip(library, Loc.T("Définitions des projecteurs : rechercher, créer, modifier, importer et mettre à jour en ligne"));
-        // The library window receives a callback that reassigns defs by reloading the definitions
-        // file from Program.LocateDefs().
-        library.Click += (_, _) =>
-            new FixtureLibraryWindow(venue, () => defs = QueryFile.Load(Program.LocateDefs()))
-                .ShowDialog<bool?>(this);
+        // The library window refreshes this editor's definitions through RefreshDefinitions.
+        library.Click += async (_, _) => await OpenLibrary();
+        var aiBtn = new Button { Content = Loc.T("Implanter par IA…"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 3, 0, 0) };
+        ToolTip.SetTip(aiBtn, Loc.T("Copie une consigne décrivant la salle et ses fixtures pour une IA, puis place les fixtures d'après sa réponse"));
+        aiBtn.Click += async (_, _) => await AiLayout();
         leftBtns.Children.Add(add);
         leftBtns.Children.Add(dup);
         leftBtns.Children.Add(import);
         leftBtns.Children.Add(library);
+        leftBtns.Children.Add(aiBtn);
         leftBtns.Children.Add(del);
         // The buttons are docked before the list is added, because the list, as the last child,
         // must fill what remains.
@@ -283,22 +283,35 @@ public sealed partial class VenueEditorWindow : Window
 
         var sortBtn = new Button { Content = Loc.T("Trier par adresse DMX"), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 0, 4) };
         ToolTip.SetTip(sortBtn, Loc.T("Réordonne les fixtures de la salle par univers puis adresse (ordre enregistré avec la salle)"));
-        sortBtn.Click += (_, _) => SortByAddress();
+        sortBtn.Click += (_, _) =>
+        {
+            // The selection is saved before the sort because RebuildList replaces the list items,
+            // and SelectInList then finds the same fixture again. LINQ orderby is stable, so
+            // fixtures sharing universe and address keep their order.
+            var was = cur;
+            venue.Fixtures = venue.Fixtures.OrderBy(f => f.Universe).ThenBy(f => f.Address).ToList();
+            Touch();
+            RebuildList();
+            if (was != null) SelectInList(was);
+        };
         DockPanel.SetDock(sortBtn, Dock.Top);
         left.Children.Add(sortBtn);
 
         list.Background = PanelBg;
         list.Foreground = Fg;
-        // Several rows can be selected, but the handler follows only SelectedIndex, which is the
-        // first selected row.
         list.SelectionMode = SelectionMode.Multiple;
         list.SelectionChanged += (_, _) =>
         {
-            int i = list.SelectedIndex;
-            // Nothing is reloaded when the first selected row is unchanged, for example when rows
-            // are added to the selection. Clearing the selection (index -1) leaves sel and the
-            // property panel as they were.
-            if (i >= 0 && i != sel) { sel = i; LoadSelected(); plan.InvalidateVisual(); }
+            if (loading) return;
+            // multi is rebuilt from scratch on each change; a null SelectedItems counts as empty,
+            // and items without a PatchedFixture tag are skipped.
+            multi.Clear();
+            foreach (var item in list.SelectedItems ?? Array.Empty<object>())
+                if (item is ListBoxItem { Tag: PatchedFixture tag }) multi.Add(tag);
+            // The primary selected item goes through Select; when nothing is selected the plan is
+            // only redrawn so the old highlight is cleared.
+            if (list.SelectedItem is ListBoxItem selected) Select(selected.Tag as PatchedFixture);
+            else Redraw();
         };
         left.Children.Add(list);
         Grid.SetColumn(left, 0);
@@ -447,66 +460,110 @@ public sealed partial class VenueEditorWindow : Window
             defBox.Items.Add(k);
         }
 
-        // The first entry is localized and the second is the literal "maintien". The hold handler
-        // compares only against the localized first entry.
+        // Index 0 stores "zero" and index 1 ("maintien") stores "hold".
         holdBox.Items.Add(Loc.T("zéro (lumière)"));
         holdBox.Items.Add("maintien");
 
-        // Every fixture handler first checks sel >= 0 and then edits venue.Fixtures[sel] as it is
-        // at the time of the event, so typing with no fixture selected changes nothing.
-        idBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Id = idBox.Text); };
-        nameBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Name = nameBox.Text); };
-        defBox.SelectionChanged += (_, _) => { if (sel >= 0) SelectDef(); };
-        modeBox.SelectionChanged += (_, _) => ModeChanged();
-        univBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Universe = OptI(univBox.Text)); };
-        addrBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Address = OptI(addrBox.Text)); };
-        // For the position boxes, D also receives the fixture's current coordinate for that axis
-        // as its second argument.
-        xBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Pos[0] = D(xBox.Text, f.Pos[0])); };
-        yBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Pos[1] = D(yBox.Text, f.Pos[1])); };
-        zBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Pos[2] = D(zBox.Text, f.Pos[2])); };
-        yawBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Yaw = OptD(yawBox.Text)); };
-        pitchBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Pitch = OptD(pitchBox.Text)); };
-        // Setting both angles to null removes the stored aim. The plan is repainted right away so
-        // the aim line reflects the change.
-        deduceBtn.Click += (_, _) => { if (sel >= 0) { EditFixture(venue.Fixtures[sel], f => { f.Yaw = null; f.Pitch = null; }); plan.InvalidateVisual(); } };
-        holdBox.SelectionChanged += (_, _) =>
+        // Every fixture handler goes through Edit (or tests loading and cur itself), so the
+        // boxes filled by Select, with `loading` set, record nothing, and typing with no fixture
+        // selected changes nothing.
+        idBox.TextChanging += (_, _) => OnIdChanged();
+        nameBox.TextChanging += (_, _) => Edit(() => cur!.Name = nameBox.Text ?? "");
+        defBox.SelectionChanged += (_, _) => OnDefChanged();
+        modeBox.SelectionChanged += (_, _) => Edit(() => cur!.Mode = modeBox.SelectedItem as string ?? "");
+        univBox.TextChanging += (_, _) => Edit(() =>
         {
-            if (sel < 0)
+            // The box is 1-based and the stored universe 0-based: typing 3 stores 2, and if the
+            // venue has 2 universes the count grows to 3 and the total box is updated; the count
+            // never shrinks here.
+            if (int.TryParse(univBox.Text, out var u) && u >= 1)
             {
-                return;
+                cur!.Universe = u - 1;
+                if (u > venue.Universes)
+                {
+                    venue.Universes = u;
+                    if (univTotalBox != null) univTotalBox.Text = venue.Universes.ToString();
+                }
             }
-
-            var f = venue.Fixtures[sel];
-            // Any selection other than the localized zero entry means hold. A cleared selection
-            // (null) also compares unequal and so also counts as hold.
-            bool h = !Equals(holdBox.SelectedItem, Loc.T("zéro (lumière)"));
-            // The edit is skipped when the value already matches, so setting the combo box to the
-            // stored value does not trigger an edit.
-            if (f.Hold != h)
-            {
-                EditFixture(f, x => x.Hold = h);
-            }
-        };
+        });
+        // Only 1 to 512, the DMX channel range, is accepted; other or non-numeric text keeps the
+        // previous address.
+        addrBox.TextChanging += (_, _) => Edit(() => { if (int.TryParse(addrBox.Text, out var a) && a >= 1 && a <= 512) cur!.Address = a; });
+        xBox.TextChanging += (_, _) => Edit(() => SetPos(0, xBox.Text ?? ""));
+        yBox.TextChanging += (_, _) => Edit(() => SetPos(1, yBox.Text ?? ""));
+        zBox.TextChanging += (_, _) => Edit(() => SetPos(2, zBox.Text ?? ""));
+        // Yaw is set while the fixture's current pitch is kept, and the other way round;
+        // EnsureExplicitAim runs first so SetOrientation acts on an explicit aim, and the boxes
+        // and hint are refilled afterwards.
+        yawBox.TextChanging += (_, _) => Edit(() =>
+        {
+            if (!TryNum(yawBox.Text, out var yaw)) return;
+            EnsureExplicitAim(cur!);
+            FixtureAim.SetOrientation(cur!, yaw, FixtureAim.PitchOf(cur!));
+            FillAimBoxes(cur!);
+            UpdateAimHint();
+        });
+        pitchBox.TextChanging += (_, _) => Edit(() =>
+        {
+            if (!TryNum(pitchBox.Text, out var pitch)) return;
+            EnsureExplicitAim(cur!);
+            FixtureAim.SetOrientation(cur!, FixtureAim.YawOf(cur!), pitch);
+            FillAimBoxes(cur!);
+            UpdateAimHint();
+        });
+        // Removes the explicit orientation, then refills the yaw and pitch boxes and the hint from
+        // the fixture.
+        deduceBtn.Click += (_, _) => Edit(() =>
+        {
+            FixtureAim.ClearOrientation(cur!);
+            FillAimBoxes(cur!);
+            UpdateAimHint();
+        });
+        // Index 1 means "hold"; any other index, including -1 for no selection, stores "zero".
+        holdBox.SelectionChanged += (_, _) => Edit(() => cur!.OnUnmentioned = holdBox.SelectedIndex == 1 ? "hold" : "zero");
         // « En panne » : masque la fixture dans toute la simulation (2D+3D), sans
-        // toucher au patch/groupes.
-        brokenBox.IsCheckedChanged += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Broken = brokenBox.IsChecked == true); };
-        // Checked maps to AngleFactor -1 and unchecked to 0, and the edit runs only when the
-        // stored value is more than 0.5 away from that target. With -1 stored and the box checked,
-        // the difference is 0 and nothing is edited; unchecking gives a difference of 1 and stores
-        // 0.
-        uprightBox.IsCheckedChanged += (_, _) => { if (sel >= 0 && Math.Abs(venue.Fixtures[sel].AngleFactor - (uprightBox.IsChecked == true ? -1 : 0)) > 0.5) EditFixture(venue.Fixtures[sel], f => f.AngleFactor = uprightBox.IsChecked == true ? -1 : 0); };
-        // Unlike the upright box, "no direction" and "broken" write their flag on every change of
-        // the check box. The invisible box stores the inverse, so checked means Visible = false.
-        noDirBox.IsCheckedChanged += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.NoDirection = noDirBox.IsChecked == true); };
+        // toucher au patch/groupes. The check box state is read once, so the edit stores that
+        // value; the list entry is refreshed because the flag changes how the fixture appears
+        // there.
+        brokenBox.IsCheckedChanged += (_, _) =>
+        {
+            if (loading || cur == null) return;
+            bool v = brokenBox.IsChecked == true;
+            Edit(() => cur.OutOfOrder = v);
+            RefreshListItem(cur);
+            Redraw();
+        };
+        uprightBox.IsCheckedChanged += (_, _) =>
+        {
+            if (loading || cur == null) return;
+            bool v = uprightBox.IsChecked == true;
+            Edit(() => cur.Upright = v);
+            Redraw();
+        };
+        // "No direction" and "invisible" also refresh the aim hint, which these flags change.
+        void SetFlag(Action<PatchedFixture> set)
+        {
+            if (loading || cur == null) return;
+            Edit(() => set(cur));
+            RefreshListItem(cur);
+            UpdateAimHint();
+            Redraw();
+        }
+        noDirBox.IsCheckedChanged += (_, _) => { bool v = noDirBox.IsChecked == true; SetFlag(f => f.NoDirection = v); };
         // Visibilité par fixture : hors du plan et de la simulation.
-        invisibleBox.IsCheckedChanged += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Visible = invisibleBox.IsChecked != true); };
+        invisibleBox.IsCheckedChanged += (_, _) => { bool v = invisibleBox.IsChecked == true; SetFlag(f => f.Invisible = v); };
         foreach (var tb in new[] { photoDistBox, wideDegBox, wideLuxBox, narrowDegBox, narrowLuxBox })
         {
-            tb.TextChanging += (_, _) => { if (sel >= 0) LoadSelected(); };
+            tb.TextChanging += (_, _) => Edit(ApplyPhoto);
         }
-        // The lumen value goes through OptD, like yaw and pitch.
-        lumBox.TextChanging += (_, _) => { if (sel >= 0) EditFixture(venue.Fixtures[sel], f => f.Lumen = OptD(lumBox.Text)); };
+        // Ordinary, no-break and narrow no-break spaces are removed first, so "12 000" parses as
+        // 12000; empty, non-numeric, zero or negative input stores null and clears the lumen
+        // value.
+        lumBox.TextChanging += (_, _) => Edit(() =>
+        {
+            cur!.Lumens = TryNum((lumBox.Text ?? "").Replace(" ", "").Replace("\u202F", "").Replace("\u00A0", ""), out var lm) && lm > 0 ? lm : null;
+            UpdateLumHint();
+        });
 
         // The body grid is added last and has no dock set, so it fills the space left between the
         // top band and the bottom bar.

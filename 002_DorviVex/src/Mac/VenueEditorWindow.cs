@@ -20,7 +20,7 @@ namespace DorviVex.Mac;
 
 public sealed partial class VenueEditorWindow : Window
 {
-	private readonly Dictionary<PatchedFixture, ValueTuple<double, double>> dragStart = new();
+	private readonly Dictionary<PatchedFixture, (double x, double y)> dragStart = new();
 	private double ox, oy, scale = 1.0;
 
 	private Venue venue;

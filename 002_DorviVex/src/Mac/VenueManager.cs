@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using DorviVex.Core;
-using DorviVex.Core.Engine;
 using DorviVex.Core.Files;
 
 namespace DorviVex.Mac
@@ -133,7 +132,7 @@ namespace DorviVex.Mac
             // dialogs.
             VenueEditorWindow w = null;
             w = new VenueEditorWindow(s.Patch.Venue, s.VenueDir, s.Patch.FullLibrary(), Array.Empty<string>(),
-                onSave: async edited =>
+                onApply: async edited =>
                 {
                     var cur = session();
                     if (cur == null) { return false; }
@@ -158,8 +157,8 @@ namespace DorviVex.Mac
                     openedStamp = ns.VenueStamp();   // le contenu de l'éditeur est désormais celui en place
                     return true;
                 },
-                getRoutes: v => ShowSession.RoutesOf(v, fallbackRoutes),
-                onDefinitionsChanged: DefinitionsChanged)
+                routesFor: v => ShowSession.RoutesOf(v, fallbackRoutes),
+                definitionsChanged: DefinitionsChanged)
                 { EditedPath = editedPath };
             // Enregistrement sans dialogue : ne touche rien si la salle active a changé ou a bougé
             // depuis l'ouverture.
@@ -283,7 +282,7 @@ namespace DorviVex.Mac
             var name = await MacDialogs.Prompt(owner, Loc.T("Nouvelle salle"), Loc.T("Nom de la salle :"), "");
             if (string.IsNullOrWhiteSpace(name)) { return; }
             // Returns a message when the name is already used, otherwise null.
-            var taken = ShowSession.VenueNameTaken(dir, name);
+            var taken = ShowSession.VenueNameTaken(dir, name, null);
             if (taken != null) { await MacDialogs.Info(owner, taken, "DorviVex"); return; }
             var path = ShowSession.VenueSlugPath(dir, name);
             // Le fichier qu'on va créer existe peut-être sous ce slug alors que son nom diffère.
@@ -324,7 +323,7 @@ namespace DorviVex.Mac
             var name = await MacDialogs.Prompt(owner, Loc.T("Dupliquer la salle"),
                 Loc.T("Nom de la copie de « {0} » :", s.Patch.Venue.Name), "");
             if (string.IsNullOrWhiteSpace(name)) { return; }
-            var taken = ShowSession.VenueNameTaken(dir, name);
+            var taken = ShowSession.VenueNameTaken(dir, name, null);
             if (taken != null) { await MacDialogs.Info(owner, taken, "DorviVex"); return; }
             var path = ShowSession.VenueSlugPath(dir, name);
             if (File.Exists(path))

@@ -10,9 +10,8 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using DorviVex.Core;
 
-namespace DorviVex.Mac;
+namespace DorviVex.Core;
 
 /// <summary>
 /// Sortie DMX par l'interface USB uDMX, pilotée au moyen de libusb (macOS et Linux). Un univers de 512 canaux,
@@ -22,7 +21,7 @@ namespace DorviVex.Mac;
 /// sont envoyés ; tant que l'on est alimenté, un envoi d'entretien part toutes les 100&nbsp;ms et un rafraîchissement
 /// de toute la zone utilisée toutes les secondes.
 /// </summary>
-public sealed class LibUsbUdmxOutput : IDmxOutput
+public sealed class UdmxOutput : IDmxOutput
 {
     /// <summary>
     /// Used when the constructor gets no IDs, and always by Probe.
@@ -63,6 +62,8 @@ public sealed class LibUsbUdmxOutput : IDmxOutput
     /// until every export has been resolved.
     /// </summary>
     private static readonly object apiGate = new();
+    /// <summary>Linux proprement dit : Android se dit aussi Linux mais n'a pas libusb.</summary>
+    private static bool IsLinux => OperatingSystem.IsLinux() && !OperatingSystem.IsAndroid();
     private static Api? api;
 
     // Copie livrée avec l'application, puis Homebrew (Apple Silicon, Intel) et MacPorts.
@@ -84,10 +85,10 @@ public sealed class LibUsbUdmxOutput : IDmxOutput
         lock (apiGate)
         {
             if (api != null) return api;
-            if (!OperatingSystem.IsMacOS() && !HostOs.IsLinux)
+            if (!OperatingSystem.IsMacOS() && !IsLinux)
                 throw new PlatformNotSupportedException(Loc.T("la sortie uDMX par libusb est celle de la version Mac"));
             IntPtr lib = IntPtr.Zero;
-            if (HostOs.IsLinux)
+            if (IsLinux)
             {
                 // lib stays zero when no candidate loads, which the check below turns into an
                 // error.
@@ -173,7 +174,7 @@ public sealed class LibUsbUdmxOutput : IDmxOutput
     private const int FullRefreshMs = 1000;
 
     /// <param name="ids">« 16c0:05dc » ou, vide, l'uDMX par défaut.</param>
-    public LibUsbUdmxOutput(string? ids = null)
+    public UdmxOutput(string? ids = null)
     {
         vid = DefaultVid;
         pid = DefaultPid;
@@ -197,7 +198,7 @@ public sealed class LibUsbUdmxOutput : IDmxOutput
             // constructor.
             lu.Exit(ctx);
             throw new InvalidOperationException(Loc.T("uDMX {0:X4}:{1:X4} non branché (ou déjà ouvert par un autre logiciel)", vid, pid)
-                + (HostOs.IsLinux ? " " + Loc.T("(Linux : accès USB refusé sans la règle udev installée par le paquet .deb)") : ""));
+                + (IsLinux ? " " + Loc.T("(Linux : accès USB refusé sans la règle udev installée par le paquet .deb)") : ""));
         }
         Description = $"uDMX {vid:X4}:{pid:X4}";
         // Started only after the handle is valid, so Loop never works on a null usb.

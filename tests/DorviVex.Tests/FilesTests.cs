@@ -1,0 +1,143 @@
+using System.Security.Cryptography;
+using System.Xml.Linq;
+using DorviVex.Core;
+using DorviVex.Core.Files;
+using DorviVex.Core.Qlc;
+
+namespace DorviVex.Tests;
+
+/// <summary>Show and venue files, fixture definitions, the project archive, the prompter script, the licence.</summary>
+public class FilesTests
+{
+    [Fact]
+    public void VenueAndShowRoundTripThroughJsonStore()
+    {
+        using var rig = new TestRig();
+        var v = JsonStore.Load<Venue>(rig.VenuePath);
+        Assert.Equal(2, v.Fixtures.Count);
+        Assert.Equal("Test/Spot", v.Fixtures[1].Definition);
+        Assert.Equal(11, v.Fixtures[1].Address);
+        Assert.Equal(new double[] { 8, 2, 5 }, v.Fixtures[1].Position);
+        Assert.Equal(5210, new RobotDecl().Port);
+        Assert.Contains("\"fixtureLibraries\"", File.ReadAllText(rig.VenuePath));   // camelCase like the other files
+
+        var show = new Show { Name = "Essai", Venue = "test" };
+        show.Steps.Add(new ShowStep { Name = "Ouverture", FadeSeconds = 2, Final = new SceneState { Groups = [new GroupState { Group = "pars", Dimmer = 0.5, Rgb = [255, 0, 0] }] } });
+        var path = Path.Combine(rig.Dir, "essai.show.json");
+        JsonStore.Save(path, show);
+        JsonStore.Save(path, show);   // the second save keeps the first in autosave/
+        var back = JsonStore.Load<Show>(path);
+        Assert.Equal("Ouverture", back.Steps[0].Name);
+        Assert.Equal(0.5, back.Steps[0].Final.Groups[0].Dimmer);
+        Assert.Single(Directory.GetFiles(Path.Combine(rig.Dir, "autosave")));
+    }
+
+    [Fact]
+    public void UnknownKeysSurviveASave()
+    {
+        using var rig = new TestRig();
+        var json = File.ReadAllText(rig.VenuePath).TrimEnd().TrimEnd('}') + ",\"futureKey\": 7}";
+        File.WriteAllText(rig.VenuePath, json);
+        var v = JsonStore.Load<Venue>(rig.VenuePath);
+        JsonStore.Save(rig.VenuePath, v, autosave: false);
+        Assert.Contains("futureKey", File.ReadAllText(rig.VenuePath));
+    }
+
+    [Fact]
+    public void QxfDefinitionLoadsModesAndFinePairs()
+    {
+        using var rig = new TestRig();
+        var def = QlcFixtureDef.Load(Path.Combine(rig.Dir, "fixtures", "Test", "Test-Spot.qxf"));
+        Assert.Equal("Test/Spot", def.Key);
+        Assert.Equal(540, def.PanMaxDeg);
+        var mode = def.FindMode("16bit")!;
+        Assert.Equal(6, mode.Channels.Count);
+        Assert.Equal("Tilt", mode.Channels[2].Channel.Name);
+        Assert.Same(mode, def.FindMode("nope"));   // unknown mode name: the first mode
+        var shutter = mode.Channels[5].Channel.Capabilities;
+        Assert.Equal("ShutterOpen", shutter[1].Preset);
+    }
+
+    [Fact]
+    public void GdtfDescriptionBecomesADefinition()
+    {
+        var doc = XDocument.Parse("""
+            <GDTF DataVersion="1.1"><FixtureType Name="Wash" LongName="Wash 7" Manufacturer="Acme">
+             <AttributeDefinitions><Attributes>
+              <Attribute Name="Dimmer"/><Attribute Name="ColorAdd_R"/><Attribute Name="ColorAdd_G"/><Attribute Name="ColorAdd_B"/>
+             </Attributes></AttributeDefinitions>
+             <DMXModes><DMXMode Name="Basic" Geometry="Body"><DMXChannels>
+              <DMXChannel Offset="1" Geometry="Body"><LogicalChannel Attribute="Dimmer"><ChannelFunction Attribute="Dimmer" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
+              <DMXChannel Offset="2" Geometry="Body"><LogicalChannel Attribute="ColorAdd_R"><ChannelFunction Attribute="ColorAdd_R" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
+              <DMXChannel Offset="3" Geometry="Body"><LogicalChannel Attribute="ColorAdd_G"><ChannelFunction Attribute="ColorAdd_G" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
+              <DMXChannel Offset="4" Geometry="Body"><LogicalChannel Attribute="ColorAdd_B"><ChannelFunction Attribute="ColorAdd_B" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
+             </DMXChannels></DMXMode></DMXModes>
+            </FixtureType></GDTF>
+            """);
+        var r = GdtfImport.Parse(doc);
+        Assert.Equal("Acme/Wash 7", r.Def.Key);
+        var mode = Assert.Single(r.Def.Modes);
+        Assert.Equal(4, mode.Channels.Count);
+        Assert.Equal("IntensityRed", mode.Channels[1].Channel.Preset);
+    }
+
+    [Fact]
+    public void ProjectArchivePacksShowMediaUsedTrajectoriesAndVenue()
+    {
+        using var rig = new TestRig();
+        var showDir = Directory.CreateDirectory(Path.Combine(rig.Dir, "spectacle")).FullName;
+        var media = Directory.CreateDirectory(Path.Combine(showDir, "Media")).FullName;
+        File.WriteAllText(Path.Combine(media, "son.wav"), "x");
+        File.WriteAllText(Path.Combine(media, ".cache"), "x");
+        var traj = Directory.CreateDirectory(Path.Combine(showDir, "traj")).FullName;
+        File.WriteAllText(Trajectory.PathFor(traj, "vague"), "{}");
+        File.WriteAllText(Trajectory.PathFor(traj, "inutile"), "{}");
+        var show = new Show();
+        show.Steps.Add(new ShowStep { Tracks = [new Track { Items = [new TimelineItem { Type = "trajectory", Ref = "vague" }] }] });
+        var showPath = Path.Combine(showDir, "a.show.json");
+        JsonStore.Save(showPath, show);
+
+        var rels = ProjectArchive.Entries(showPath, rig.VenuePath, rig.Venue, media, traj, show).Select(e => e.rel).ToList();
+        Assert.Contains("a.show.json", rels);
+        Assert.Contains("medias/Media/son.wav", rels);
+        Assert.DoesNotContain(rels, r => r.EndsWith(".cache"));
+        Assert.Contains("trajectoires/vague.traj.json", rels);
+        Assert.DoesNotContain("trajectoires/inutile.traj.json", rels);
+        Assert.Contains("test.venue.json", rels);
+        Assert.Contains("fixtures/Test/Test-Spot.qxf", rels);   // the venue lives outside the show folder: its library comes along
+
+        // No trajectory folder: the show's trajectories are simply not packed.
+        var noTraj = ProjectArchive.Entries(showPath, rig.VenuePath, rig.Venue, null, null, show);
+        Assert.DoesNotContain(noTraj, e => e.rel.StartsWith("trajectoires/"));
+    }
+
+    [Fact]
+    public void PrompterScriptSplitsSpeakersAndScenes()
+    {
+        var lines = Prompter.Parse("""
+            # Acte 1
+            ROMÉO : Est-ce le jour ?
+            JULIETTE : Non, c'est la nuit.
+            @JULIETTE Reste encore.
+            # Acte 2
+            ROMÉO : Adieu.
+            """);
+        Assert.Equal(3, lines.Count);
+        Assert.Equal("ROMÉO", lines[0].Who);
+        Assert.Equal("Acte 1", lines[0].Scene);
+        Assert.Equal("Non, c'est la nuit. Reste encore.", lines[1].Text);   // same speaker, same scene: joined
+        Assert.Equal("Acte 2", lines[2].Scene);
+    }
+
+    [Fact]
+    public void LicenceSignedWithAnotherKeyIsRefused()
+    {
+        using var forger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var forged = Licensing.Sign(new LicenseData { Id = "x", Edition = "pro", Holder = "Moi", UpdatesUntil = DateTime.UtcNow.AddYears(5) }, forger);
+        Assert.False(Licensing.TryParse(forged, out var data, out var error));
+        Assert.Null(data);
+        Assert.NotEmpty(error);
+        Assert.False(Licensing.TryParse("bonjour", out _, out _));
+        Assert.False(Licensing.TryParse(forged.Split('.')[0] + "." + forged.Split('.')[1], out _, out _));   // cut short
+    }
+}

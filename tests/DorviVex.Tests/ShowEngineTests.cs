@@ -1,0 +1,56 @@
+using DorviVex.Core;
+using DorviVex.Core.Files;
+using DorviVex.Core.Render;
+
+namespace DorviVex.Tests;
+
+/// <summary>A show compiled against a venue, played by the 40 Hz engine into an output.</summary>
+public class ShowEngineTests
+{
+    private static Show TwoScenes() => new()
+    {
+        Steps =
+        [
+            new ShowStep { Name = "Rouge", Final = new SceneState { Groups = [new GroupState { Group = "pars", Dimmer = 1, Rgb = [255, 0, 0] }] } },
+            new ShowStep { Name = "Bleu", Final = new SceneState { Groups = [new GroupState { Group = "pars", Dimmer = 1, Rgb = [0, 0, 255] }] } },
+        ],
+    };
+
+    private static bool WaitFor(Func<bool> ok)
+    {
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (DateTime.UtcNow < until) { if (ok()) return true; Thread.Sleep(10); }
+        return false;
+    }
+
+    [Fact]
+    public void GoSendsEachSceneToTheOutput()
+    {
+        using var rig = new TestRig();
+        var patch = rig.Patch();
+        var steps = ShowCompiler.Compile(patch, TwoScenes());
+        var output = new CaptureOutput();
+        using var engine = new Engine(output, steps, patch.UniverseCount);
+        engine.Start();
+        engine.Go();
+        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[0] == 255 && f[1] == 255 && f[3] == 0), "scene 1 (red) never reached the output");
+        engine.Go();
+        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[1] == 0 && f[3] == 255), "scene 2 (blue) never reached the output");
+    }
+
+    [Fact]
+    public void BlackoutZeroesTheOutputUntilReleased()
+    {
+        using var rig = new TestRig();
+        var patch = rig.Patch();
+        var output = new CaptureOutput();
+        using var engine = new Engine(output, ShowCompiler.Compile(patch, TwoScenes()), patch.UniverseCount);
+        engine.Start();
+        engine.Go();
+        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[1] == 255));
+        engine.Blackout = true;
+        Assert.True(WaitFor(() => output.Frame(0) is { } f && f.All(b => b == 0)), "blackout left channels lit");
+        engine.Blackout = false;
+        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[1] == 255), "the scene did not come back");
+    }
+}
