@@ -9,6 +9,8 @@ using Avalonia.VisualTree;
 using DorviVex.Mac;
 
 [assembly: AvaloniaTestApplication(typeof(DorviVex.Tests.HeadlessApp))]
+// Tests share the UI thread, the catalogue of texts and fixed UDP/TCP ports: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DorviVex.Tests;
 
