@@ -101,6 +101,8 @@ public sealed partial class MainWindow : Window
         // outputs at a time.
         session?.Dispose();               // libère l'ancien show
         Adopt(s);
+        // Ouvert pendant que l'ancien show tenait encore le port 8091 : le serveur du prompteur démarre maintenant.
+        if (s.Show.Prompter is not null) s.EnsureCallboardServer();
         // With no scenes the list keeps no selection.
         if (s.Show.Steps.Count > 0) steps.SelectedIndex = 0;
         Title = "DorviVex — " + Path.GetFileName(path);
