@@ -175,6 +175,26 @@ public class RemotesTests
     }
 
     [AvaloniaFact]
+    public void PrompterPagesStayServedWhenTheShowIsOpenedAgain()
+    {
+        var dir = Directory.CreateTempSubdirectory("dorvivex-prompter-").FullName;
+        var data = DataLocator.FindDataDir()!;
+        File.Copy(Path.Combine(data, "demo.venue.json"), Path.Combine(dir, "demo.venue.json"));
+        var show = JsonStore.Load<Show>(Path.Combine(data, "demo-en.show.json"));
+        show.Prompter = new PrompterScript { Zone = "plateau", Lines = [new PrompterLine { Text = "Bonsoir." }] };
+        var path = Path.Combine(dir, "prompter.show.json");
+        JsonStore.Save(path, show);
+        var w = new MainWindow(["--no-welcome", "--no-recovery", "--mute"]);   // with devices: the servers start
+        w.Show();
+        HeadlessApp.SceneList(w);
+        Assert.Equal("ok", w.AutomationOpenShow(path));
+        Assert.Equal("ok", w.AutomationOpenShow(path));     // the new show opens while the old one still holds 8091
+        using var http = new HttpClient();
+        Assert.Contains("/ws", Off(() => http.GetStringAsync("http://127.0.0.1:8091/prompteur")));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void AutomationPortDrivesTheProgram()
     {
         var w = HeadlessApp.OpenMain();
