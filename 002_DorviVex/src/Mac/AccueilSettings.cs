@@ -34,7 +34,7 @@ public sealed class AccueilSettings
     public static string Dir => OperatingSystem.IsMacOS()
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             "Library", "Application Support", "DorviVex")
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DorviVex");
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "DorviVex");
 
     private static string PathOf => Path.Combine(Dir, "accueil.json");
 

@@ -82,7 +82,7 @@ public sealed class MacSettings
             // Non-macOS systems use the ApplicationData folder. macOS uses Library/Application
             // Support under the home folder.
             if (!OperatingSystem.IsMacOS())
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                     "DorviVex", "mac.json");
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library", "Application Support", "DorviVex", "mac.json");

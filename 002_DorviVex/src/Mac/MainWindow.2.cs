@@ -506,7 +506,7 @@ public sealed partial class MainWindow : Window
 
         // File passed at launch (e.g. by the OS "Open with DorviVex" association);
         // otherwise the last opened or saved file; otherwise no-op.
-        var soireePath = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
+        var soireePath = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal) && File.Exists(a));
         status.Text = Loc.T("Chargement de la salle et du show…");
         // Opens the given file, or the last show when there is none; the task is kept in
         // initialLoad.
