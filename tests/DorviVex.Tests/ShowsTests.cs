@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -62,11 +63,15 @@ public class ShowsTests
         Tool(w, "Supprimer la scène sélectionnée").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Click(Dialog(w), Loc.T("Oui"));
         HeadlessApp.Until(() => ((IEnumerable<string>)list.ItemsSource!).Count() == before.Count + 1 ? "" : null);
+        list.SelectedIndex = 2;
+        var rename = w.GetLogicalDescendants().OfType<TextBox>().First(t => t.Watermark == Loc.T("Nom de la scène"));
+        rename.Text = "  Entracte ";
+        rename.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
         Assert.Equal("ok", w.AutomationSave());
         Assert.DoesNotContain(" *", w.Title);
 
         var after = Names(path);
-        Assert.Equal([before[0], before[0] + " #2", "", .. before.Skip(2)], after.Select((n, i) => i == 2 ? "" : n));
+        Assert.Equal([before[0], before[0] + " #2", "Entracte", .. before.Skip(2)], after);
         w.Close();
     }
 
