@@ -1068,7 +1068,8 @@ public sealed class Engine : IDisposable
                 if (cue.MediaName != null)
                 {
                     if (cue.Kind == CueKind.MediaPlay)
-                        activeMedia[MediaKey(cue)] = (cue.Module, "stop:" + MediaKey(cue));
+                        activeMedia[MediaKey(cue)] = (cue.Module, cue.Module.Equals("ppip", StringComparison.OrdinalIgnoreCase)
+                            ? cue.Payload[..Math.Max(0, cue.Payload.IndexOf('|'))] + "|STOP" : "stop:" + MediaKey(cue));
                     else if (cue.Kind == CueKind.MediaStop) activeMedia.Remove(MediaKey(cue));
                 }
             }

@@ -513,8 +513,8 @@ public sealed partial class MainWindow : Window
         initialLoad = OpenInitialShow(soireePath);
         if (args.Contains("--go"))
         {
-            // GO after one second, so the show loaded above is ready first.
-            DispatcherTimer.RunOnce(() => session?.Engine.Go(), TimeSpan.FromSeconds(1));
+            // GO one second after the show loaded above is ready.
+            DispatcherTimer.RunOnce(async () => { await initialLoad!; await Task.Delay(1000); session?.Engine.Go(); }, TimeSpan.Zero);
         }
 
         // The test switches wait two seconds for the show.
@@ -586,12 +586,12 @@ public sealed partial class MainWindow : Window
             DispatcherTimer.RunOnce(TestFixture, TimeSpan.FromSeconds(2));
 
         if (args.Contains("--connections"))
-            Opened += OnEditConnections;
+            Opened += async (_, _) => { await initialLoad!; await EditConnections(); };
 
         // "--scene" needs a scene number after it (1 = the first); that scene is played after 1.5
         // seconds, after the show has loaded.
         var sceneAt = Array.IndexOf(args, "--scene");
         if (sceneAt >= 0 && sceneAt + 1 < args.Length && int.TryParse(args[sceneAt + 1], out int sn))
-            DispatcherTimer.RunOnce(() => JumpToStepNumber(sn), TimeSpan.FromSeconds(1.5));
+            DispatcherTimer.RunOnce(async () => { await initialLoad!; JumpToStepNumber(sn); }, TimeSpan.FromSeconds(1.5));
     }
 }
