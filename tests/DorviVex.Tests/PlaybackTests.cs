@@ -233,7 +233,7 @@ public sealed class PlaybackTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void FadersShowTheEngineLevelsAndOverrideAChannel()
+    public void FadersAndMonitorShowTheEngineLevelsAndAFaderOverridesAChannel()
     {
         using var input = new DmxInput(2, true, false, IPAddress.Loopback);
         var w = HeadlessApp.OpenMain(ShowPath);
@@ -247,8 +247,33 @@ public sealed class PlaybackTests : IDisposable
         sliders[2].Value = 200;                                 // the green of par 1, taken by hand
         Until(() => Seen(input, 0) == "255,255,200,0");
         Assert.True(tools.Faders.IsTaken(0, 2));
+        tools.OpenMonitor(w);                                   // the monitor shows the line as it goes out
+        var grid = HeadlessApp.Until(() => w.OwnedWindows.OfType<DmxMonitorWindow>().FirstOrDefault()?.GetVisualDescendants().OfType<DmxGrid>().FirstOrDefault());
+        Until(() => Field<byte[]>(grid) is [255, 255, 200, 0, ..]);
         tools.ReleaseAll();
         Until(() => Seen(input, 0) == "255,255,0,0");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void ManualControlHoldsAFixtureOverTheScenes()
+    {
+        var spot = rig.Venue.Fixtures.Single(f => f.Id == "spot-1");
+        spot.Manual = true;
+        spot.ManualLevels = new int[6];
+        JsonStore.Save(rig.VenuePath, rig.Venue);
+        using var input = new DmxInput(2, true, false, IPAddress.Loopback);
+        var w = HeadlessApp.OpenMain(ShowPath);
+        var s = Session(w);
+        s.Engine.JumpTo(0);
+        Field<DmxMenu>(w).OpenManual();
+        var manual = HeadlessApp.Until(() => w.OwnedWindows.OfType<ManualControlWindow>().FirstOrDefault());
+        var sliders = HeadlessApp.Until(() => manual.GetVisualDescendants().OfType<Slider>().ToList() is { Count: 6 } l ? l : null);
+        sliders[4].Value = 180;                                 // the spot's dimmer (address 15)
+        Until(() => input.CopyTo(null, 2)[0][14] == 180 && Seen(input, 0) == "255,255,0,0");
+        Press(w, Key.Enter, PhysicalKey.Enter);                 // the scenes move on, the spot stays
+        Until(() => Seen(input, 0) == "128,0,0,255");
+        Assert.Equal(180, input.CopyTo(null, 2)[0][14]);
         w.Close();
     }
 
