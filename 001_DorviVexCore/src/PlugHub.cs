@@ -103,7 +103,7 @@ public sealed partial class PlugHub : IDisposable
     /// </summary>
     public bool? StateOf(string name)
     {
-        lock (sync) return state.TryGetValue(name, out var b) ? b : null;
+        lock (sync) return state.TryGetValue(name.Trim(), out var b) ? b : null;
     }
 
     /// <summary>Toutes les prises de la page, avec leur état connu.</summary>
@@ -112,8 +112,8 @@ public sealed partial class PlugHub : IDisposable
         lock (sync)
             return plugs.Values
                 .Select(p => (p.Name,
-                    state.TryGetValue(p.Name, out var b) ? (bool?)b : null,
-                    reachable.TryGetValue(p.Name, out var r) ? (bool?)r : null))
+                    state.TryGetValue(p.Name.Trim(), out var b) ? (bool?)b : null,
+                    reachable.TryGetValue(p.Name.Trim(), out var r) ? (bool?)r : null))
                 .ToList();
     }
 
@@ -151,7 +151,7 @@ public sealed partial class PlugHub : IDisposable
 
     private void SetReachable(string name, bool ok)
     {
-        lock (sync) reachable[name] = ok;
+        lock (sync) reachable[name.Trim()] = ok;
     }
 
     // ── Commandes ─────────────────────────────────────────────────
@@ -257,6 +257,7 @@ public sealed partial class PlugHub : IDisposable
     private void SetState(string name, bool on)
     {
         bool changed;
+        name = name.Trim();
         lock (sync) { changed = !state.TryGetValue(name, out var prev) || prev != on; state[name] = on; }
         if (changed) { try { StateChanged?.Invoke(name, on); } catch { } }
     }

@@ -194,8 +194,9 @@ public sealed partial class ShowSession : IDisposable
     private void RegisterMaskSinks()
     {
         // Registers one handler per distinct non-empty mask module name, compared without case, so
-        // several masks on one module share a handler.
-        foreach (var m in Patch.Venue.Masks.Select(m => m.Module).Where(m => m.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
+        // several masks on one module share a handler. A module the venue declares (pipe or TCP)
+        // keeps its transport: a handler would take its commands before the bus sends them.
+        foreach (var m in Patch.Venue.Masks.Select(m => m.Module).Where(m => m.Length > 0 && !Patch.Venue.Modules.Any(d => d.Name.Equals(m, StringComparison.OrdinalIgnoreCase))).Distinct(StringComparer.OrdinalIgnoreCase))
             Bus.RegisterHandler(m, _ =>
             {
                 if (maskWarned) return;
