@@ -33,7 +33,7 @@ public static class McpStdioBridge
     private static string? argToken;
 
     public static string ConfigPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviVex", "mcp.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "DorviVex", "mcp.json");
 
     public static int Run(string[] args)
     {
