@@ -38,7 +38,7 @@ public static class SpeechModels
 
     /// <summary>Dossier des modèles téléchargés, propre à l'utilisateur.</summary>
     static string UserDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorviVex", "vosk");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DorviVex", "vosk");
 
     static readonly object gate = new();
     static readonly Dictionary<string, Task<string>> running = new();
