@@ -1,6 +1,11 @@
 using System.IO.Compression;
 using System.Net;
 using System.Runtime.InteropServices;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using DorviVex.App;
 using DorviVex.Core;
 using DorviVex.Core.Files;
@@ -70,6 +75,37 @@ public class PrompterTests
         public event Action<short[], int>? Samples;
         public void Start() => Task.Run(() => { foreach (var b in Blocks(wav)) Samples?.Invoke(b, b.Length); });
         public void Dispose() { }
+    }
+
+    [AvaloniaFact]
+    public void PrompterWindowTurnsTheImportedScriptsPages()
+    {
+        // The script as the window's import reads it: a .txt with its speakers.
+        var dir = Directory.CreateTempSubdirectory("dorvivex-prompter-").FullName;
+        var txt = Path.Combine(dir, "script.txt");
+        File.WriteAllText(txt, "ALICE : Bonsoir.\nBOB : Bienvenue.\n@ALICE Merci d'être venus.\n");
+        var data = DataLocator.FindDataDir()!;
+        File.Copy(Path.Combine(data, "demo.venue.json"), Path.Combine(dir, "demo.venue.json"));
+        var show = JsonStore.Load<Show>(Path.Combine(data, "demo-en.show.json"));
+        show.Prompter = new PrompterScript { Zone = "plateau", Lines = Prompter.Parse(Prompter.ReadText(txt)) };
+        Assert.Equal(["ALICE", "BOB"], Prompter.Speakers(show.Prompter));
+        var path = Path.Combine(dir, "prompter.show.json");
+        JsonStore.Save(path, show);
+
+        var w = new MainWindow(["--no-welcome", "--no-recovery", "--mute"]);   // with devices: 8091 starts
+        w.Show();
+        HeadlessApp.SceneList(w);
+        Assert.Equal("ok", w.AutomationOpenShow(path));
+        w.InvokeMenu(Loc.T("Prompteur…"));
+        var win = HeadlessApp.Until(() => w.OwnedWindows.OfType<PrompteurWindow>().FirstOrDefault());
+        Button B(string text) => win.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == Loc.T(text));
+        string Pos() => win.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").First(t => t.StartsWith(Loc.T("Écran {0} / {1}", "", "")[..5]));
+        foreach (var (b, want) in new[] { ("Suivant ▶", 2), ("Suivant ▶", 3), ("Suivant ▶", 3), ("◀ Précédent", 2) })
+        {
+            B(b).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            HeadlessApp.Until(() => Pos() == Loc.T("Écran {0} / {1}", want, 3) ? "" : null, 5);
+        }
+        w.Close();
     }
 
     [Fact]
