@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Runtime.InteropServices;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -92,6 +93,10 @@ public class PrompterTests
         var path = Path.Combine(dir, "prompter.show.json");
         JsonStore.Save(path, show);
 
+        // The conductor's view turns the prompter with the keys set in the remote-keys editor.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+        Directory.CreateDirectory(AccueilSettings.Dir);
+        File.WriteAllText(Path.Combine(AccueilSettings.Dir, "conduite.json"), """{ "prompterNextKeys": ["PageDown"], "prompterPrevKeys": ["PageUp"] }""");
         var w = new MainWindow(["--no-welcome", "--no-recovery", "--mute"]);   // with devices: 8091 starts
         w.Show();
         HeadlessApp.SceneList(w);
@@ -105,6 +110,12 @@ public class PrompterTests
             B(b).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             HeadlessApp.Until(() => Pos() == Loc.T("Écran {0} / {1}", want, 3) ? "" : null, 5);
         }
+        w.InvokeMenu(Loc.T("Mode show"));
+        var conductor = HeadlessApp.Until(() => w.OwnedWindows.OfType<ShowWindow>().FirstOrDefault());
+        conductor.KeyPress(Avalonia.Input.Key.PageUp, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.PageUp, null);
+        conductor.KeyRelease(Avalonia.Input.Key.PageUp, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.PageUp, null);
+        HeadlessApp.Until(() => Pos() == Loc.T("Écran {0} / {1}", 1, 3) ? "" : null, 5);
+        conductor.Close();
         w.Close();
     }
 
