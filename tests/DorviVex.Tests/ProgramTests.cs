@@ -23,6 +23,8 @@ public static class HeadlessApp
     internal static void IsolateHome()
     {
         Environment.SetEnvironmentVariable("HOME", Home);
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));         // as on a desktop that has been used
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "XDG_CACHE_HOME", "XDG_DOCUMENTS_DIR" })
             Environment.SetEnvironmentVariable(v, null);
         Environment.SetEnvironmentVariable("DORVIVEX_NO_USAGE", "1");
