@@ -88,7 +88,7 @@ public sealed class PixelMap
             case "rows":
                 // Grid: each fixture gets its own rows (a square head matrix stays square), by depth then X.
                 var ordered = fixtures
-                    .OrderByDescending(f => f.Position is { Length: >= 3 } p ? p[2] : 0)
+                    .OrderByDescending(f => f.Position is { Length: >= 2 } p ? p[1] : 0)
                     .ThenBy(f => f.Position is { Length: >= 1 } p2 ? p2[0] : 0).ToList();
                 double rowY = 0;
                 foreach (var f in ordered)
@@ -129,7 +129,7 @@ public sealed class PixelMap
         }).ToList();
 
         static double X(PatchedFixture f) => f.Position is { Length: >= 1 } p ? p[0] : 0;
-        static double Z(PatchedFixture f) => f.Position is { Length: >= 3 } p ? p[2] : 0;
+        static double Z(PatchedFixture f) => f.Position is { Length: >= 2 } p ? p[1] : 0;
     }
 
     // ---- Live-editor pieces ----
