@@ -204,7 +204,6 @@ public class VenueTests
         {
             if (type == typeof(CalibrationWindow)) main.AutomationPick("spot-1");   // one moving head at a time
             Assert.True(main.InvokeMenu(menu), menu);
-            Console.WriteLine("menu " + menu);
             var w = HeadlessApp.Until(() => Owned(main).FirstOrDefault(type.IsInstanceOfType), 10);
             Pump(100);
             w.Close();
@@ -233,11 +232,12 @@ public class VenueTests
     {
         using var rig = new TestRig();
         rig.Venue.Fixtures[1] = new PatchedFixture { Id = "par-2", Name = "Par 2", Definition = "Test/Par", Mode = "4ch", Address = 11, Position = [4, 6, 5] };
+        rig.Venue.Groups = [new FixtureGroup { Name = "pars", Fixtures = ["par-1", "par-2"] }];
         JsonStore.Save(rig.VenuePath, rig.Venue);
         var patch = rig.Patch();
         foreach (var layout in new[] { "rows", "stage" })
         {
-            var px = new PixelMap { Target = "all", Layout = layout }.Pixels(patch);
+            var px = new PixelMap { Target = "pars", Layout = layout }.Pixels(patch);
             Assert.True(px.Single(p => p.Fixture.Id == "par-2").V < px.Single(p => p.Fixture.Id == "par-1").V, layout);   // deeper first
         }
     }
