@@ -1,0 +1,268 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using DorviVex.Core;
+using DorviVex.Core.Files;
+using DorviVex.Core.Render;
+using DorviVex.Mac;
+using SkiaSharp;
+
+namespace DorviVex.Tests;
+
+/// <summary>The timeline: blocks compiled by ShowCompiler and played by the engine, the step extra
+/// commands, the wait rules, and the timeline and block editors as the main window opens them.</summary>
+public class TimelineTests
+{
+    private static readonly long Sec = Stopwatch.Frequency;
+
+    /// <summary>One scene holding the given blocks on one track, played tick by tick.</summary>
+    private static (Engine engine, CaptureOutput output) Play(TestRig rig, string? mediaDir, params TimelineItem[] items)
+    {
+        var patch = rig.Patch();
+        var show = new Show { Steps = [new ShowStep { Name = "T", Tracks = [new Track { Name = "Piste 1", Items = [.. items] }] }] };
+        var output = new CaptureOutput();
+        var engine = new Engine(output, ShowCompiler.Compile(patch, show, null, mediaDir), patch.UniverseCount);
+        engine.JumpTo(0);
+        engine.RenderTick(0);
+        return (engine, output);
+    }
+
+    private static byte At(Engine e, double seconds, int channel) { e.RenderTick((long)(seconds * Sec)); return e.RenderFrame[0][channel]; }
+
+    private static bool WaitFor(Func<bool> ok, int ms = 5000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < until) { if (ok()) return true; Thread.Sleep(10); }
+        return false;
+    }
+
+    [Fact]
+    public void LightBlockLightsItsSpanOnly()
+    {
+        using var rig = new TestRig();
+        var red = new SceneState { Groups = [new GroupState { Group = "pars", Dimmer = 1, Rgb = [255, 0, 0] }] };
+        var (e, _) = Play(rig, null, new TimelineItem { Type = "scene", Start = 1, Duration = 2, Scene = red });
+        using (e)
+        {
+            Assert.Equal(0, At(e, 0.5, 1));
+            Assert.Equal(255, At(e, 2, 1));
+            Assert.Equal(0, At(e, 4, 1));
+        }
+    }
+
+    [Fact]
+    public void DmxStreamBlockReplaysItsFileFromTheBlockStart()
+    {
+        using var rig = new TestRig();
+        var media = Directory.CreateDirectory(Path.Combine(rig.Dir, "medias")).FullName;
+        using (var w = new DmxStream2.Writer(Path.Combine(media, "flux" + DmxStream.Extension2), [(0, 1), (0, 2)], 0.5))
+        {
+            w.WriteFrame([10, 20]);
+            w.WriteFrame([200, 20]);
+        }
+        var (e, _) = Play(rig, media, new TimelineItem { Type = "dmx", Start = 1, Duration = 2, Ref = "flux.DmxStreaming" });
+        using (e)
+        {
+            Assert.Equal(0, At(e, 0.5, 0));
+            Assert.Equal(10, At(e, 1.2, 0));
+            Assert.Equal(200, At(e, 1.7, 0));
+            Assert.Equal(20, e.RenderFrame[0][1]);
+        }
+    }
+
+    [Fact]
+    public void DynamicEffectBlockDrivesItsTarget()
+    {
+        using var rig = new TestRig();
+        var fx = new DynFx { Target = "pars", Attribute = "dimmer", Shape = "square", Low = 1, High = 1 };
+        var (e, _) = Play(rig, null, new TimelineItem { Type = "dynfx", Start = 0, Duration = 4, Fx = fx });
+        using (e)
+        {
+            Assert.Equal(255, At(e, 1, 0));
+            Assert.Equal(0, At(e, 5, 0));
+        }
+    }
+
+    [Fact]
+    public void PixelMapBlockPaintsTheImageLoadedThroughMacImage()
+    {
+        using var rig = new TestRig();
+        var media = Directory.CreateDirectory(Path.Combine(rig.Dir, "medias")).FullName;
+        using (var bmp = new SKBitmap(4, 4))
+        {
+            bmp.Erase(new SKColor(0, 255, 0));
+            using var png = File.Create(Path.Combine(media, "vert.png"));
+            bmp.Encode(png, SKEncodedImageFormat.Png, 100);
+        }
+        PixelMap.ImageLoader = path => MacImage.Load(path) is { } i ? (i.w, i.h, i.rgb) : null;
+        var pix = new PixelMap { Target = "pars", Content = "image", Image = "vert.png" };
+        var (e, _) = Play(rig, media, new TimelineItem { Type = "pixelmap", Start = 0, Duration = 4, Pix = pix });
+        using (e)
+        {
+            e.RenderTick(Sec);
+            Assert.Equal(0, e.RenderFrame[0][1]);
+            Assert.True(e.RenderFrame[0][2] > 200, "the green image never reached the par");
+        }
+    }
+
+    [Fact]
+    public void ClockKeyAndPauseWaitsHoldTheScene()
+    {
+        using var rig = new TestRig();
+        var patch = rig.Patch();
+        var show = new Show
+        {
+            Steps =
+            [
+                new ShowStep { Tracks = [new Track { Items = [new TimelineItem { Type = "wait", Command = "duration", Value = 3600 }] }] },
+                new ShowStep { Tracks = [new Track { Items = [new TimelineItem { Type = "waitkey", Ref = "F5", Command = "Prêt ?" }] }] },
+                new ShowStep { Tracks = [new Track { Items = [new TimelineItem { Type = "togglepause" }] }] },
+            ],
+        };
+        using var engine = new Engine(new CaptureOutput(), ShowCompiler.Compile(patch, show), patch.UniverseCount);
+        engine.Start();
+        engine.Go();
+        Assert.True(WaitFor(() => engine.Snapshot().WaitUntil is { } u && u > DateTime.Now.AddMinutes(59) && engine.Paused));
+        engine.Go();
+        Assert.True(WaitFor(() => engine.Snapshot().WaitKey == "F5"));
+        Assert.Null(engine.Snapshot().WaitUntil);
+        Assert.False(engine.ReleaseWaitKey("Space"));
+        Assert.True(engine.ReleaseWaitKey("F5"));
+        Assert.False(engine.Paused);
+        engine.Go();
+        Assert.True(WaitFor(() => engine.Snapshot().CurrentStep == 2 && engine.Paused));
+    }
+
+    [Fact]
+    public void SunWaitFollowsTheVenuePosition()
+    {
+        // Paris, 21 June 2026: sunrise about 03:47 UTC, sunset about 19:58 UTC.
+        var rs = Solar.RiseSet(new DateTime(2026, 6, 21), 48.8566, 2.3522)!.Value;
+        Assert.InRange(rs.Rise.ToUniversalTime().TimeOfDay.TotalMinutes, 3 * 60 + 40, 3 * 60 + 55);
+        Assert.InRange(rs.Set.ToUniversalTime().TimeOfDay.TotalMinutes, 19 * 60 + 50, 20 * 60 + 5);
+        Assert.Null(Solar.RiseSet(new DateTime(2026, 12, 21), 78, 15));          // polar night
+        var now = new DateTime(2026, 6, 21, 12, 0, 0, DateTimeKind.Utc);
+        var sunset = WaitSchedule.NextUtc(WaitSchedule.Sun, "sunset", -30, WaitSchedule.EveryDay, now, 48.8566, 2.3522, TimeZoneInfo.Utc)!.Value;
+        Assert.Equal(rs.Set.ToUniversalTime().AddMinutes(-30), sunset);
+        var sunrise = WaitSchedule.NextUtc(WaitSchedule.Sun, "sunrise", 0, "", now, 48.8566, 2.3522, TimeZoneInfo.Utc)!.Value;
+        Assert.Equal(new DateTime(2026, 6, 22), sunrise.Date);                   // this morning's has passed
+    }
+
+    [Fact]
+    public void ClockAndDateWaitsTakeTheNextAllowedOccurrence()
+    {
+        var utc = TimeZoneInfo.Utc;
+        var now = new DateTime(2026, 12, 18, 20, 0, 0, DateTimeKind.Utc);   // a Friday
+        Assert.Equal(new DateTime(2026, 12, 18, 21, 30, 0), WaitSchedule.NextUtc(WaitSchedule.Time, "21h30", 0, "", now, 0, 0, utc));
+        Assert.Equal(new DateTime(2026, 12, 19, 8, 0, 0), WaitSchedule.NextUtc(WaitSchedule.Time, "8:00", 0, "", now, 0, 0, utc));
+        Assert.Equal(new DateTime(2026, 12, 21, 8, 0, 0), WaitSchedule.NextUtc(WaitSchedule.Time, "8:00", 0, "1000000", now, 0, 0, utc)); // Mondays
+        Assert.Equal(new DateTime(2028, 2, 29, 12, 0, 0), WaitSchedule.NextUtc(WaitSchedule.Date, "29/2 12:00", 0, "", now, 0, 0, utc));
+        Assert.Equal(new DateTime(2027, 1, 1), WaitSchedule.NextUtc(WaitSchedule.Date, "1/1", 0, "", now, 0, 0, utc));
+        Assert.Null(WaitSchedule.NextUtc(WaitSchedule.Time, "25:00", 0, "", now, 0, 0, utc));
+        Assert.True(WaitSchedule.ParseDuration("1:30", out var s) && s == 5400);
+        Assert.True(WaitSchedule.ParseDuration("2min", out s) && s == 120);
+    }
+
+    [Fact]
+    public void ExecAndChainExtrasRunAtTheSceneStart()
+    {
+        using var rig = new TestRig();
+        var patch = rig.Patch();
+        var mark = Path.Combine(rig.Dir, "exec mark");
+        var show = new Show { Steps = [new ShowStep { ExtraCommands = $"# commentaire\nEXEC=/bin/sh -c \"touch '{mark}'\"\nCHAIN=finale.show.json, 3" }] };
+        using var engine = new Engine(new CaptureOutput(), ShowCompiler.Compile(patch, show), patch.UniverseCount);
+        (string, int)? chained = null;
+        engine.ChainRequested += (f, n) => chained = (f, n);
+        engine.JumpTo(0);
+        engine.RenderTick(0);
+        Assert.Equal(("finale.show.json", 3), chained);
+        Assert.True(WaitFor(() => File.Exists(mark)), "EXEC= never ran its command");
+    }
+
+    [Fact]
+    public void ModuleExtrasReachTheirModules()
+    {
+        using var rig = new TestRig();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var venue = JsonStore.Load<Venue>(rig.VenuePath);
+        venue.Modules = [new ModuleDecl { Name = "holofan", Transport = "tcp", Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port }];
+        JsonStore.Save(rig.VenuePath, venue);
+        var patch = rig.Patch();
+        var show = new Show { Steps = [new ShowStep { ExtraCommands = "HOLOFAN=play:logo\nVP=play:intro.mp4\nPPIP=[12;13]DCIMA0\nPPIP=STOP" }] };
+        using var bus = new ModuleBus(patch.Venue.Modules);
+        var got = new List<string>();
+        bus.RegisterHandler("video", p => { lock (got) got.Add("video " + p); });
+        bus.RegisterHandler("ppip", p => { lock (got) got.Add("ppip " + p); });
+        using var engine = new Engine(new CaptureOutput(), ShowCompiler.Compile(patch, show), patch.UniverseCount);
+        engine.SetModuleSink(bus);
+        engine.JumpTo(0);
+        engine.RenderTick(0);
+        using var peer = listener.AcceptTcpClient();
+        var buf = new byte[64];
+        var n = peer.GetStream().Read(buf);
+        Assert.Equal("play:logo", System.Text.Encoding.Latin1.GetString(buf, 0, n).TrimEnd('\0'));
+        Assert.True(WaitFor(() => { lock (got) return got.Count == 3; }));
+        Assert.Equal(["video play:intro.mp4", "ppip 12;13|DCIMA0", "ppip *|STOP"], got);
+        listener.Stop();
+    }
+
+    [Fact]
+    public void ReplayDmxAndAmbilightExtrasFeedTheOutput()
+    {
+        using var rig = new TestRig();
+        var patch = rig.Patch();
+        using (var f = File.Create(Path.Combine(rig.Dir, "rec.bin")))
+            for (var i = 0; i < 400; i++) { f.Write([4, 0]); f.Write([7, 8, 9, 10]); }
+        var show = new Show
+        {
+            Steps =
+            [
+                new ShowStep { ExtraCommands = "REPLAYDMX=rec.bin" },
+                new ShowStep { ExtraCommands = "AMBILIGHT=20/30W" },
+            ],
+        };
+        var output = new CaptureOutput();
+        using var engine = new Engine(output, ShowCompiler.Compile(patch, show), patch.UniverseCount);
+        engine.Start();
+        engine.Go();
+        Assert.True(WaitFor(() => output.Frame(0) is { } fr && fr[0] == 7 && fr[3] == 10), "REPLAYDMX= never reached the output");
+        engine.Go();
+        Assert.True(WaitFor(() =>
+        {
+            engine.SetAmbiColors(200, 100, 50, 10, 20, 30);
+            return output.Frame(0) is { } fr && fr[19] == 200 && fr[21] == 50 && fr[29] == 10 && fr[32] == 10;
+        }), "AMBILIGHT= never coloured its fixtures");
+    }
+
+    // ------------------------------------------------------------------ the windows
+
+    private static TimelineBar Timeline(Window w) =>
+        HeadlessApp.Until(() => w.GetVisualDescendants().OfType<TimelineBar>().FirstOrDefault(t => t.View.Current is not null && t.View.Bounds.Width > 0));
+
+    [AvaloniaFact]
+    public void TimelineAddsAndDeletesABlock()
+    {
+        var w = HeadlessApp.OpenMain();
+        var bar = Timeline(w);
+        var st = bar.View.Current!;
+        var other = bar.GetVisualDescendants().OfType<Button>().First(b => (b.Content as string)?.EndsWith(" Autre…") == true);
+        var noir = ((MenuFlyout)other.Flyout!).Items.OfType<MenuItem>().First(m => m.Header as string == Loc.T("Noir"));
+        noir.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var block = HeadlessApp.Until(() => st.Tracks.SelectMany(t => t.Items).FirstOrDefault(i => i.Type == "blackout"));
+        Assert.Equal((0d, 10d), (block.Start, block.Duration ?? 0));
+
+        Assert.Same(block, bar.View.SelectedItem);
+        var delete = bar.GetVisualDescendants().OfType<Button>().First(b => b.IsEnabled && b.Content as string == Loc.T("Supprimer le bloc"));
+        delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.DoesNotContain(block, st.Tracks.SelectMany(t => t.Items));
+        w.Close();
+    }
+}
