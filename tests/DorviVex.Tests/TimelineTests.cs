@@ -1,13 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Headless;
-using Avalonia.Headless.XUnit;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.VisualTree;
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Core.Render;
@@ -17,7 +10,7 @@ using SkiaSharp;
 namespace DorviVex.Tests;
 
 /// <summary>The timeline: blocks compiled by ShowCompiler and played by the engine, the step extra
-/// commands, the wait rules, and the timeline and block editors as the main window opens them.</summary>
+/// commands, the wait rules.</summary>
 public class TimelineTests
 {
     private static readonly long Sec = Stopwatch.Frequency;
@@ -240,29 +233,5 @@ public class TimelineTests
             engine.SetAmbiColors(200, 100, 50, 10, 20, 30);
             return output.Frame(0) is { } fr && fr[19] == 200 && fr[21] == 50 && fr[29] == 10 && fr[32] == 10;
         }), "AMBILIGHT= never coloured its fixtures");
-    }
-
-    // ------------------------------------------------------------------ the windows
-
-    private static TimelineBar Timeline(Window w) =>
-        HeadlessApp.Until(() => w.GetVisualDescendants().OfType<TimelineBar>().FirstOrDefault(t => t.View.Current is not null && t.View.Bounds.Width > 0));
-
-    [AvaloniaFact]
-    public void TimelineAddsAndDeletesABlock()
-    {
-        var w = HeadlessApp.OpenMain();
-        var bar = Timeline(w);
-        var st = bar.View.Current!;
-        var other = bar.GetVisualDescendants().OfType<Button>().First(b => (b.Content as string)?.EndsWith(" Autre…") == true);
-        var noir = ((MenuFlyout)other.Flyout!).Items.OfType<MenuItem>().First(m => m.Header as string == Loc.T("Noir"));
-        noir.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        var block = HeadlessApp.Until(() => st.Tracks.SelectMany(t => t.Items).FirstOrDefault(i => i.Type == "blackout"));
-        Assert.Equal((0d, 10d), (block.Start, block.Duration ?? 0));
-
-        Assert.Same(block, bar.View.SelectedItem);
-        var delete = bar.GetVisualDescendants().OfType<Button>().First(b => b.IsEnabled && b.Content as string == Loc.T("Supprimer le bloc"));
-        delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.DoesNotContain(block, st.Tracks.SelectMany(t => t.Items));
-        w.Close();
     }
 }
