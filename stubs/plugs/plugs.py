@@ -11,17 +11,20 @@ address):
 Each change is printed as "SET <key> on|off" (stdout), after a first "LISTEN <port>".
 Usage: plugs.py HA_TOKEN
 """
-import json, sys
+import json, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs, unquote
 
 token = sys.argv[1]
 relays = {}
+out = threading.Lock()   # requests come on several threads: one whole line at a time
 
 def setv(key, cmd):
     on = (not relays.get(key, False)) if cmd == "toggle" else cmd in ("on", "true")
     relays[key] = on
-    print("SET %s %s" % (key, "on" if on else "off"), flush=True)
+    with out:
+        sys.stdout.write("SET %s %s\n" % (key, "on" if on else "off"))
+        sys.stdout.flush()
     return on
 
 class H(BaseHTTPRequestHandler):

@@ -46,10 +46,14 @@ public static class HeadlessApp
         throw new TimeoutException("the window never showed what the test waits for");
     }
 
-    /// <summary>The main window as the program opens it, with the devices and sound off.</summary>
+    /// <summary>
+    /// The main window as the program opens it, with the devices and sound off, on the user's copy
+    /// of the demo show unless a show is given (not on the last show another test left).
+    /// </summary>
     public static MainWindow OpenMain(params string[] extra)
     {
-        var w = new MainWindow(["--no-welcome", "--no-recovery", "--mute", "--no-devices", .. extra]);
+        string[] show = extra.Any(File.Exists) ? [] : [UserData.EnsureAndFindDemo()!];
+        var w = new MainWindow(["--no-welcome", "--no-recovery", "--mute", "--no-devices", .. show, .. extra]);
         w.Show();
         return w;
     }

@@ -197,7 +197,7 @@ public class RemotesTests
     [AvaloniaFact]
     public void AutomationPortDrivesTheProgram()
     {
-        var w = HeadlessApp.OpenMain();
+        var w = HeadlessApp.OpenMain(Path.Combine(DataLocator.FindDataDir()!, "demo-fr.show.json"));   // not the last show of another test
         HeadlessApp.SceneList(w);
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
