@@ -24,6 +24,7 @@ def declared(clip):
     return False
 
 class H(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keep-alive, as the program's HTTP client expects
     def log_message(self, *a):
         pass
 

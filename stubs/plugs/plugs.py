@@ -28,6 +28,7 @@ def setv(key, cmd):
     return on
 
 class H(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keep-alive, as the program's HTTP client expects
     def reply(self, obj, code=200):
         body = json.dumps(obj).encode()
         self.send_response(code); self.send_header("Content-Type", "application/json")
