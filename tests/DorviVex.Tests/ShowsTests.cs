@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -72,6 +73,38 @@ public class ShowsTests
 
         var after = Names(path);
         Assert.Equal([before[0], before[0] + " #2", "Entracte", .. before.Skip(2)], after);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlZTakesBackEachSceneEditAndCtrlYBringsItAgain()
+    {
+        var path = DemoCopy();
+        var before = Names(path);
+        var w = HeadlessApp.OpenMain(path);
+        var list = HeadlessApp.SceneList(w);
+        HeadlessApp.Until(() => w.Title?.Contains("a.show.json") == true ? w.Title : null);
+        List<string> Rows() => ((IEnumerable<string>)list.ItemsSource!).ToList();
+        void Keys(Key key, PhysicalKey at, RawInputModifiers mods) { w.KeyPress(key, mods, at, null); w.KeyRelease(key, mods, at, null); }
+        list.SelectedIndex = 0;
+        Tool(w, "Supprimer la scène sélectionnée").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(Dialog(w), Loc.T("Oui"));
+        HeadlessApp.Until(() => Rows().Count == before.Count - 1 ? "" : null);
+        await Task.Delay(700);                                          // the edit settles into its own step
+        Tool(w, "Nouvelle scène après la scène sélectionnée").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Keys(Key.Z, PhysicalKey.Z, RawInputModifiers.Control);          // takes back the new scene only
+        Assert.Equal(before.Count - 1, Rows().Count);
+        Assert.EndsWith(before[1], Rows()[0]);
+        Keys(Key.Z, PhysicalKey.Z, RawInputModifiers.Control);          // then the deletion
+        Assert.Equal(before.Count, Rows().Count);
+        Assert.EndsWith(before[0], Rows()[0]);
+        Keys(Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
+        Keys(Key.Z, PhysicalKey.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Assert.Equal("ok", w.AutomationSave());
+        var after = Names(path);
+        Assert.Equal(before.Count, after.Count);
+        Assert.Equal(before[1], after[0]);
         w.Close();
     }
 

@@ -244,6 +244,9 @@ public sealed class MacAutomation
                 return p.Length > 1 ? main.AutomationLive(p[1] == "1") : "err live 0|1";
             case "save":
                 return main.AutomationSave();
+            case "undo":
+            case "redo":
+                return main.AutomationUndo(p[0].ToLowerInvariant());
             case "plan":
                 return main.AutomationPlanGesture(p);
             case "perf":

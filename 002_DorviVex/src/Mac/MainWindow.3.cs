@@ -5,7 +5,8 @@
  * progress, state text, clock, status bar and Go button from it. The editor controls (Go, scene
  * click, play/pause, rewind, stop at end) share timelinePlaying and pendingGoStep. The fixture and
  * DMX connection dialogs rebuild the session and jump back to the current step. The importing flag
- * blocks opening and saving.
+ * blocks opening and saving. Undo and redo keep the show and its venue as saved, committed 400 ms
+ * after the session reports an edit and restored through the session.
  */
 using System;
 using System.Collections.Generic;
@@ -145,7 +146,10 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void Adopt(ShowSession s)
     {
+        // Another show or venue starts a fresh undo history; a rebuild of the same one keeps it.
+        bool fresh = session is null || session.Show != s.Show || session.VenuePath != s.VenuePath;
         session = s;
+        s.Edited = NoteChange;
         s.LiveOverlay = (m, v) => poursuite.AddOverlay(m, v);
         AdoptPorted(s);
         // Muted: master forced to 0; otherwise the stored left and right volumes are applied.
@@ -165,6 +169,7 @@ public sealed partial class MainWindow : Window
         scenePanel.Refresh();
         library.Refresh();
         UpdateTitle();
+        if (fresh) ResetHistory();
     }
 
     private void OpenManual()
@@ -368,6 +373,92 @@ public sealed partial class MainWindow : Window
         try { session.Save(); status.Text = Loc.T("Show enregistré : {0}", Path.GetFileName(session.ShowPath)); starter.StepDone("save"); }
         catch (Exception e) { status.Text = Loc.T("Enregistrement impossible : {0}", e.Message); }
         UpdateTitle();
+    }
+
+    // ---------- Annuler / Rétablir ----------
+    /// <summary>La salle, sans l'état manuel des projecteurs (niveaux réglés en direct : l'annuler trahirait ce qui est affiché).</summary>
+    private string VenueSnapshot()
+    {
+        var v = JsonStore.Clone(session!.Patch.Venue);
+        foreach (var f in v.Fixtures) f.ManualLevels = null;
+        return JsonStore.ToJson(v);
+    }
+    private UndoHistory.State CaptureState() => new(JsonStore.ToJson(session!.Show), VenueSnapshot());
+
+    /// <summary>Une édition vient d'avoir lieu : elle est consignée après 400 ms de calme.</summary>
+    private void NoteChange()
+    {
+        if (restoringUndo) return;
+        if (undoTimer == null)
+        {
+            undoTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+            undoTimer.Tick += (_, _) => CommitHistory();
+        }
+        undoTimer.Stop();
+        undoTimer.Start();
+    }
+    private void CommitHistory()
+    {
+        undoTimer?.Stop();
+        if (restoringUndo || session is null) return;
+        try { history.Commit(CaptureState()); }
+        catch (Exception ex) { AppLog.Warn("ui", Loc.T("Historique d'annulation : {0}", ex.Message)); }
+    }
+    private void ResetHistory()
+    {
+        undoTimer?.Stop();
+        try { history.Reset(CaptureState()); }
+        catch (Exception ex) { AppLog.Warn("ui", Loc.T("Historique d'annulation : {0}", ex.Message)); }
+    }
+    private void DoUndo()
+    {
+        CommitHistory();
+        string? what = history.UndoLabel;
+        var st = history.Undo();
+        if (st == null) { status.Text = Loc.T("Rien à annuler"); return; }
+        RestoreState(st);
+        status.Text = Loc.T("Annulé : {0}", what ?? "");
+    }
+    private void DoRedo()
+    {
+        CommitHistory();
+        string? what = history.RedoLabel;
+        var st = history.Redo();
+        if (st == null) { status.Text = Loc.T("Rien à rétablir"); return; }
+        RestoreState(st);
+        status.Text = Loc.T("Rétabli : {0}", what ?? "");
+    }
+    /// <summary>Remet le show et la salle sur un état capturé, en gardant les niveaux manuels des projecteurs
+    /// et la scène sélectionnée.</summary>
+    private void RestoreState(UndoHistory.State st)
+    {
+        if (session is null) return;
+        undoTimer?.Stop();
+        restoringUndo = true;
+        try
+        {
+            if (VenueSnapshot() != st.Venue)
+            {
+                var s = session;
+                var venue = JsonStore.FromJson<Venue>(st.Venue);
+                foreach (var f in venue.Fixtures)                   // le snapshot ne porte pas de niveaux manuels : ceux du direct se gardent
+                    f.ManualLevels = s.Patch.Venue.Fixtures.FirstOrDefault(c => string.Equals(c.Id, f.Id, StringComparison.OrdinalIgnoreCase))?.ManualLevels;
+                int pos = s.Engine.Snapshot().CurrentStep;
+                // Applied as the venue editor applies it; new universes or routes need a rebuild.
+                if (s.ApplyVenue(venue)) { Adopt(s.Rebuild(settings.RoutesFor)); if (pos >= 0) session.Engine.JumpTo(pos); }
+                VenueEdited();
+            }
+            if (JsonStore.ToJson(session.Show) != st.Show)
+            {
+                var show = JsonStore.FromJson<Show>(st.Show);
+                int sel = Math.Clamp(steps.SelectedIndex, 0, Math.Max(0, show.Steps.Count - 1));
+                session.RestoreShow(show, sel);
+                RefreshSteps(sel);
+            }
+            history.Rebase(CaptureState());
+        }
+        catch (Exception ex) { AppLog.Error("ui", Loc.T("Annulation impossible : {0}", ex.Message)); status.Text = Loc.T("Annulation impossible : {0}", ex.Message); }
+        finally { restoringUndo = false; undoTimer?.Stop(); UpdateTitle(); }
     }
 
     private async Task AddFixtures()

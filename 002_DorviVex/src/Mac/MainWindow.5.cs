@@ -6,8 +6,8 @@
  * conduite, platform) to the window's panels through lambdas over session, so each helper reads
  * whichever show is open at call time. BuildMenus calls RegisterPortedMenus first because the
  * venue submenu comes from the manager it creates. EditorKeyDown offers a key to active conduite
- * playback first, drops held-key repeats, then handles save, wait release, go, previous, blackout
- * and pause.
+ * playback first, drops held-key repeats, then handles save, wait release, undo and redo, go,
+ * previous, blackout and pause.
  */
 using System;
 using System.IO;
@@ -53,6 +53,9 @@ public sealed partial class MainWindow : Window
         // A key bound to a pending wait is consumed here, before the switch, so it releases the
         // wait instead of also triggering Go or blackout.
         if (Conduct.ReleaseWaitKey(engine, e.Key)) { e.Handled = true; return; }   // libérer une attente au clavier
+        // Annuler (Cmd/Ctrl+Z) et Rétablir (Cmd/Ctrl+Y ou Cmd/Ctrl+Maj+Z) ; une zone de texte garde les siennes.
+        if (e.Key == Key.Z && e.KeyModifiers == Cmd) { DoUndo(); e.Handled = true; return; }
+        if (e.Key == Key.Y && e.KeyModifiers == Cmd || e.Key == Key.Z && e.KeyModifiers == (Cmd | KeyModifiers.Shift)) { DoRedo(); e.Handled = true; return; }
         switch (e.Key)
         {
             case Key.Enter or Key.Space: EditorGo(); break;

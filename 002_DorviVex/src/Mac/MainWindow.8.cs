@@ -693,6 +693,13 @@ public sealed partial class MainWindow : Window
         return session == null || session.Dirty ? "err enregistrement" : "ok";
     }
 
+    /// <summary>Annuler / Rétablir comme au clavier ; répond les pas de l'historique, leurs libellés et « * » si le show est modifié.</summary>
+    public string AutomationUndo(string cmd)
+    {
+        if (cmd == "undo") DoUndo(); else DoRedo();
+        return $"ok {history.UndoCount} {history.RedoCount} | {history.UndoLabel} | {history.RedoLabel} | {(session is { Dirty: true } ? "*" : "")}";
+    }
+
     public string AutomationVenue(string path)
     {
         if (venues == null)
@@ -810,6 +817,7 @@ public sealed partial class MainWindow : Window
             : null);
         scenePanel.Refresh();
         UpdateTitle();
+        NoteChange();   // la salle appliquée est un pas de l'historique d'annulation
     }
     /// <summary>A cue sequence launched a show (CHAIN).</summary>
     private async Task Chain(string target, int scene)

@@ -37,6 +37,13 @@ namespace DorviVex.Mac
         /// </summary>
         private ShowSession? session;
         /// <summary>
+        /// Annuler / Rétablir : le show et sa salle tels qu'ils s'enregistrent, consignés après
+        /// chaque édition (NoteChange) ; restoringUndo fait taire la consignation pendant une restauration.
+        /// </summary>
+        private readonly Core.Files.UndoHistory history = new();
+        private DispatcherTimer? undoTimer;
+        private bool restoringUndo;
+        /// <summary>
         /// Kept as a Task rather than awaited at once, so later code can check it or await it; it
         /// stays null until assigned.
         /// </summary>

@@ -5,7 +5,9 @@
  * audio in a fixed order, then starts the engine. Editing methods change Show or Patch.Venue in
  * place and then call Changed or Recompile, so the engine always runs freshly compiled steps.
  * Rebuild and SwitchVenue dispose the current session and return a new one that keeps the dirty
- * state. Show and venue have separate dirty flags, so saving writes only what changed.
+ * state. Show and venue have separate dirty flags, so saving writes only what changed; raising
+ * either one calls Edited, where the window records its undo history. RestoreShow puts back a show
+ * from that history.
  */
 using System.Text.RegularExpressions;
 using Avalonia.Threading;
@@ -59,7 +61,12 @@ public sealed partial class ShowSession : IDisposable
     /// <summary>
     /// Unsaved show edits; VenueDirty tracks the venue separately and Dirty reports either of them.
     /// </summary>
-    private bool showDirty;
+    private bool showDirty, venueDirty;
+    /// <summary>
+    /// Appelé chaque fois qu'une édition marque le show ou la salle modifiés : la fenêtre y consigne
+    /// l'historique d'annulation.
+    /// </summary>
+    public Action? Edited;
     /// <summary>
     /// Optional layer that PushOverlays calls with the shared mask and value arrays; it returns
     /// true when it wrote anything.
@@ -487,7 +494,7 @@ public sealed partial class ShowSession : IDisposable
     }
 
     public string ShowPath { get; }
-    public Show Show { get; }
+    public Show Show { get; private set; }
     public PatchRuntime Patch { get; private set; }
     public Engine Engine { get; }
     public RoutedOutput Output { get; }
@@ -500,8 +507,8 @@ public sealed partial class ShowSession : IDisposable
     /// True if either the show or the venue has unsaved edits. The setter changes only the show
     /// flag, so Dirty = false leaves VenueDirty unchanged.
     /// </summary>
-    public bool Dirty { get => showDirty || VenueDirty; private set => showDirty = value; }
-    public bool VenueDirty { get; private set; }
+    public bool Dirty { get => showDirty || VenueDirty; private set { showDirty = value; if (value) Edited?.Invoke(); } }
+    public bool VenueDirty { get => venueDirty; private set { venueDirty = value; if (value) Edited?.Invoke(); } }
     public string VenuePath { get; }
     public int EngineUniverses { get; }
 
@@ -670,6 +677,13 @@ public sealed partial class ShowSession : IDisposable
         ScheduleRobotPrepare();
         // An out-of-range step still recompiles but leaves the engine on its current step.
         if (stepToShow >= 0 && stepToShow < compiled.Count) Engine.JumpTo(stepToShow);
+    }
+
+    /// <summary>Remet le show sur un état de l'historique (Annuler / Rétablir), recompile et montre la scène demandée.</summary>
+    public void RestoreShow(Show show, int stepToShow)
+    {
+        Show = show;
+        Changed(stepToShow);
     }
 
     public int AddStep(int after)
