@@ -149,7 +149,8 @@ public class SceneEditingTests
     {
         var (w, s, p) = Open(1);
         Click(p, Loc.T("Tout"));
-        var pal = (PalettesWindow)HeadlessApp.Until(() => { F<DmxMenu>(w, "dmxMenu").OpenPalettes(); return w.OwnedWindows.OfType<PalettesWindow>().FirstOrDefault(); });
+        Click(p, Loc.T("Palettes…"));
+        var pal = HeadlessApp.Until(() => w.OwnedWindows.OfType<PalettesWindow>().FirstOrDefault());
         // the selection's colour in scene 2 (index 1) becomes a palette
         var rgb = s.Show.Steps[1].Final.Groups.First(g => g.Group == "PAR").Rgb!;
         Assert.StartsWith(Loc.T("Palette « {0} » enregistrée.", "Essai").Split('.')[0], pal.SaveAs("color", "Essai").Result);
@@ -187,6 +188,7 @@ public class SceneEditingTests
         Assert.Equal(["par-1", "par-2"], venue.Groups.First(g => g.Name == "Face").Fixtures.Order());
         var pick = F<ComboBox>(p, "groupPick");
         Assert.Contains("Face", (IEnumerable<string>)pick.ItemsSource!);
+        Assert.Contains("Face", (IEnumerable<string>)F<ListBox>(F<LibraryPanel>(w, "library"), "groups").ItemsSource!);   // the timeline's group list too
         // the tree offers it as a target; the picker shows its fixtures on the plan
         pick.SelectedItem = "Face";
         w.AutomationPick("par-3");

@@ -105,8 +105,8 @@ public sealed partial class MainWindow : Window
         };
         scenePanel.PlanSelection = () => plan.Selection;
         scenePanel.SetPlanSelection = ids => plan.SetSelection(ids);
-        // A venue change redraws the plan (keeping its selection) and the title.
-        scenePanel.VenueChanged = () => { UpdateTitle(); plan.SetSessionKeepSelection(); };
+        // A venue change redraws the plan (keeping its selection), the title and the library's group list.
+        scenePanel.VenueChanged = () => { UpdateTitle(); plan.SetSessionKeepSelection(); library.Refresh(); };
         scenePanel.AddFixturesRequested = AddFixtures;
 
         var save = new Button { Content = Loc.T("Enregistrer"), Margin = new Thickness(4, 6, 4, 6) };
