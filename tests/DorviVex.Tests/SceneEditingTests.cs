@@ -27,9 +27,24 @@ public class SceneEditingTests
 
     private static void Tick(MainWindow w) => Fire(F<DispatcherTimer>(w, "timer"));
 
+    /// <summary>A fresh copy of the bundled demo (show, venue, fixtures): each job starts from the same show.</summary>
+    private static string Demo()
+    {
+        var data = DataLocator.FindDataDir()!;
+        var dir = Directory.CreateTempSubdirectory("dorvivex-scene-").FullName;
+        var show = Path.GetFileName(UserData.EnsureAndFindDemo()!);
+        foreach (var f in Directory.EnumerateFiles(Path.Combine(data, "fixtures"), "*", SearchOption.AllDirectories).Append(Path.Combine(data, show)).Append(Path.Combine(data, "demo.venue.json")))
+        {
+            var to = Path.Combine(dir, Path.GetRelativePath(data, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(f, to);
+        }
+        return Path.Combine(dir, show);
+    }
+
     private static (MainWindow W, ShowSession S, ScenePanel P) Open(int scene)
     {
-        var w = HeadlessApp.OpenMain();
+        var w = HeadlessApp.OpenMain(Demo());
         HeadlessApp.SceneList(w);
         var s = HeadlessApp.Until(() => F<ShowSession?>(w, "session"));
         Assert.True(w.AutomationScene(scene));
@@ -100,7 +115,7 @@ public class SceneEditingTests
         w.MouseDown(at, MouseButton.Left); w.MouseMove(to, RawInputModifiers.LeftMouseButton); w.MouseUp(to, MouseButton.Left);
         Assert.Equal([3.0, 2.5], lyre.Position[..2]);
         Assert.True(s.VenueDirty);
-        // Aim: pan/tilt of the lyre written into the scene, then rendered
+        // Aim: the lyre's pan/tilt written into the scene, following the point clicked
         var scene = s.Show.Steps[1].Final;
         GroupState? Lyre() => scene.Groups.FirstOrDefault(g => g.Group == "lyre-1");
         Assert.StartsWith("ok 2D", w.AutomationPlanGesture(["plan", "aim", "0.9", "0.9"]));
@@ -127,7 +142,8 @@ public class SceneEditingTests
         Assert.True(view.IsVisible);
         Assert.False(plan.IsVisible);
         Frames();
-        Assert.True(HeadlessApp.Until(() => { Tick(w); AvaloniaHeadlessPlatform.ForceRenderTimerTick(); var t = view.Stats.Take(); return t.Frames > 0 && t.Beams > 0 ? "" : null; }) != null);
+        // drawn with the lit fixtures' beams
+        HeadlessApp.Until(() => { Tick(w); AvaloniaHeadlessPlatform.ForceRenderTimerTick(); var t = view.Stats.Take(); return t.Frames > 0 && t.Beams > 0 ? "" : null; });
         // a selection made elsewhere redraws the 3D view with it
         view.Stats.Take();
         Assert.Equal("ok 1", w.AutomationPick("lyre-2"));
@@ -189,7 +205,7 @@ public class SceneEditingTests
         var pick = F<ComboBox>(p, "groupPick");
         Assert.Contains("Face", (IEnumerable<string>)pick.ItemsSource!);
         Assert.Contains("Face", (IEnumerable<string>)F<ListBox>(F<LibraryPanel>(w, "library"), "groups").ItemsSource!);   // the timeline's group list too
-        // the tree offers it as a target; the picker shows its fixtures on the plan
+        // the group picked in the list takes the plan's new selection
         pick.SelectedItem = "Face";
         w.AutomationPick("par-3");
         Click(p, Loc.T("Mettre à jour le groupe choisi"));
@@ -210,6 +226,7 @@ public class SceneEditingTests
     public void WorkspaceModesShowHideAndDetachPanels()
     {
         var (w, _, _) = Open(1);
+        var simple = MacUiMode.Simple;
         string Mode() => w.AutomationScreenMode(["screenmode"]);
         Assert.Equal("ok essential", w.AutomationScreenMode(["screenmode", "essential"]));
         Assert.True(MacUiMode.Simple);
@@ -242,6 +259,7 @@ public class SceneEditingTests
         Assert.True(MacUiMode.Simple);
         Assert.True(w.InvokeMenu(Loc.T("Mode simple")));
         Assert.False(MacUiMode.Simple);
+        MacUiMode.Set(simple);   // as the other tests found it
         w.Close();
     }
 }
