@@ -1,6 +1,17 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using ToggleButton = Avalonia.Controls.Primitives.ToggleButton;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Core.Render;
@@ -10,7 +21,7 @@ using SkiaSharp;
 namespace DorviVex.Tests;
 
 /// <summary>The timeline: blocks compiled by ShowCompiler and played by the engine, the step extra
-/// commands, the wait rules.</summary>
+/// commands, the wait rules; in the main window, block editing, the timeline player and the block editors.</summary>
 public class TimelineTests
 {
     private static readonly long Sec = Stopwatch.Frequency;
@@ -233,5 +244,161 @@ public class TimelineTests
             engine.SetAmbiColors(200, 100, 50, 10, 20, 30);
             return output.Frame(0) is { } fr && fr[19] == 200 && fr[21] == 50 && fr[29] == 10 && fr[32] == 10;
         }), "AMBILIGHT= never coloured its fixtures");
+    }
+
+    // ---- in the main window, from the program's start ----
+
+    /// <summary>A show on the test rig: scene A holds the given tracks, scene B is empty.</summary>
+    private static string ShowFile(TestRig rig, string tracks)
+    {
+        var path = Path.Combine(rig.Dir, "tl.show.json");
+        File.WriteAllText(path, "{\"schemaVersion\":1,\"name\":\"TL\",\"venue\":\"Test\",\"steps\":[" +
+            "{\"name\":\"A\",\"trigger\":\"go\",\"fadeSeconds\":0,\"tracks\":" + tracks + "}," +
+            "{\"name\":\"B\",\"trigger\":\"go\",\"fadeSeconds\":0}]}");
+        return path;
+    }
+
+    /// <summary>The main window on the show, at the size of the screen the program runs on (at 1280×800 the
+    /// side-by-side layout leaves the timeline no visible row), with its timeline on scene A.</summary>
+    private static (MainWindow w, ShowSession s, TimelineBar bar, TimelineView tv) Open(string show)
+    {
+        var w = HeadlessApp.OpenMain(show);
+        w.Width = 1600; w.Height = 1000;
+        var s = HeadlessApp.Until(() => typeof(MainWindow).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w) as ShowSession);
+        var bar = HeadlessApp.Until(() => w.GetVisualDescendants().OfType<TimelineBar>().FirstOrDefault());
+        var tv = bar.View;
+        UiUntil(() => tv.Step == 0 && tv.Bounds.Height > 0);
+        return (w, s, bar, tv);
+    }
+
+    /// <summary>Runs the UI, its timers included, until the condition holds.</summary>
+    private static void UiUntil(Func<bool> ok, int seconds = 15)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!ok())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("the program never reached the state the test waits for");
+            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
+        }
+    }
+
+    /// <summary>A point of the timeline view (ruler at y 10, first row's blocks at y 37) in window coordinates.</summary>
+    private static Point At(TimelineView tv, Window w, double x, double y) => tv.TranslatePoint(new Point(x, y), w)!.Value;
+
+    /// <summary>A mouse press, a few moves and a release, as a hand drags.</summary>
+    private static void Drag(Window w, Point from, double dx)
+    {
+        w.MouseDown(from, MouseButton.Left);
+        for (int k = 1; k <= 4; k++) w.MouseMove(from + new Point(dx * k / 4, 0));
+        w.MouseUp(from + new Point(dx, 0), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Picks an entry of the « ＋ Autre… » menu (by its place in the list).</summary>
+    private static void AddOther(TimelineBar bar, int entry) =>
+        ((MenuFlyout)bar.GetLogicalDescendants().OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!)
+            .Items.OfType<MenuItem>().ElementAt(entry).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    private static void Click(Control root, Func<Button, bool> which) =>
+        root.GetLogicalDescendants().OfType<Button>().First(which).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static List<TimelineItem> Saved(MainWindow w, string show)
+    {
+        Assert.StartsWith("ok", w.AutomationSave());
+        return JsonStore.Load<Show>(show).Steps[0].Tracks.SelectMany(t => t.Items).ToList();
+    }
+
+    [AvaloniaFact]
+    public void TimelineAddsMovesResizesAndDeletesABlock()
+    {
+        using var rig = new TestRig();
+        var show = ShowFile(rig, "[]");
+        var (w, s, bar, tv) = Open(show);
+        AddOther(bar, 5);                                              // « Noir » : 10 s at the red line
+        UiUntil(() => tv.SelectedItem is { Type: "blackout" });
+        Drag(w, At(tv, w, TimelineView.X0 + 10 * 20 - 3, 37), 40);     // right edge: +2 s
+        Drag(w, At(tv, w, TimelineView.X0 + 50, 37), 60);              // body: +3 s
+        var it = Assert.Single(Saved(w, show));
+        Assert.Equal(("blackout", 3.0, 12.0), (it.Type, it.Start, it.Duration!.Value));
+        Click(bar, b => b.Content as string == Loc.T("Supprimer le bloc"));
+        Assert.Empty(Saved(w, show));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void TimelinePlayerSeeksPlaysFromABlockAndStopsAtTheEnd()
+    {
+        using var rig = new TestRig();
+        var show = ShowFile(rig, """[{"name":"Lumière","items":[{"type":"scene","start":1,"duration":2,"scene":{"groups":[{"group":"pars","dimmer":1,"rgb":[255,0,0]}]}}]}]""");
+        var (w, s, bar, tv) = Open(show);
+        var e = s.Engine;
+        w.MouseDown(At(tv, w, TimelineView.X0 + 1.5 * 20, 10), MouseButton.Left);     // the ruler: seek into the block
+        w.MouseUp(At(tv, w, TimelineView.X0 + 1.5 * 20, 10), MouseButton.Left);
+        UiUntil(() => e.Snapshot() is { Paused: true, SecondsInStep: > 1.4 and < 1.6 } && e.RenderFrame[0][1] == 255);
+        var play = bar.GetLogicalDescendants().OfType<ToggleButton>().First(b => b.Content as string == "▶");
+        play.IsChecked = true;
+        play.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        UiUntil(() => e.Snapshot() is { Paused: false, SecondsInStep: > 1.8 });
+        play.IsChecked = false;                                                       // stop
+        play.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var held = e.Snapshot().SecondsInStep;
+        Thread.Sleep(300);
+        Assert.True(e.Snapshot().Paused && Math.Abs(e.Snapshot().SecondsInStep - held) < 0.05);
+        play.IsChecked = true;                                                        // on to the end of the timeline
+        play.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        UiUntil(() => e.Snapshot() is { Paused: true, SecondsInStep: > 3 } && e.RenderFrame[0][1] == 0);
+        Assert.InRange(e.Snapshot().SecondsInStep, 3, 3.5);
+        Click(w, b => b.Content as string == Loc.T("GO (Espace)"));                    // the step player: next scene
+        UiUntil(() => e.Snapshot().CurrentStep == 1);
+        w.AutomationSave();
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void BlockEditorsOpenFromTheTimelineAndWriteTheirBlock()
+    {
+        using var rig = new TestRig();
+        rig.Venue.Plugs = [new PlugDecl { Name = "lampe", Kind = "shelly", Target = "127.0.0.1:1" }];
+        rig.Venue.Robots = [new RobotDecl { Name = "R2", Host = "127.0.0.1" }];
+        JsonStore.Save(rig.VenuePath, rig.Venue);
+        var media = Directory.CreateDirectory(Path.Combine(rig.Dir, "medias", "tl")).FullName;   // the show's media folder
+        using (var bmp = new SKBitmap(4, 4))
+        {
+            bmp.Erase(new SKColor(0, 255, 0));
+            using var png = File.Create(Path.Combine(media, "vert.png"));
+            bmp.Encode(png, SKEncodedImageFormat.Png, 100);
+        }
+        var show = ShowFile(rig, "[]");
+        var (w, s, bar, tv) = Open(show);
+        T Editor<T>(int entry) where T : Window
+        {
+            AddOther(bar, entry);
+            return HeadlessApp.Until(() => w.OwnedWindows.OfType<T>().FirstOrDefault());
+        }
+        void Ok(Window dlg) { Click(dlg, b => b.Content as string == "OK"); UiUntil(() => !w.OwnedWindows.Contains(dlg)); }
+
+        Ok(Editor<StepPickWindow>(10));                                             // « Aller à la scène… » : the next one
+        var keyWait = Editor<BlockPropertiesWindow>(7);                             // « Attendre une touche… »
+        keyWait.GetLogicalDescendants().OfType<TextBox>().First(t => t.AcceptsReturn).Text = "Prêt ?";
+        Ok(keyWait);
+        Ok(Editor<PlugBlockWindow>(12));
+        Ok(Editor<RobotMaskBlockWindow>(13));
+        var dyn = Editor<DynFxWindow>(15);
+        dyn.GetLogicalDescendants().OfType<ComboBox>().ElementAt(1).SelectedIndex = Array.IndexOf(DynFx.Shapes, "square");
+        Ok(dyn);
+        var pix = Editor<PixelMapWindow>(17);
+        pix.GetLogicalDescendants().OfType<ComboBox>().ElementAt(1).SelectedIndex = Array.IndexOf(PixelMap.Contents, "image");
+        pix.GetLogicalDescendants().OfType<TextBox>().First(t => t.Width == 300).Text = "vert.png";
+        Ok(pix);
+
+        var items = Saved(w, show).ToDictionary(i => i.Type);
+        Assert.Equal(s.StepRef(1), items["goto"].Ref);
+        Assert.Equal("Prêt ?", items["waitkey"].Command);
+        Assert.Equal(("lampe", "on"), (items["plug"].Ref, items["plug"].Command));
+        Assert.Equal(("R2", RobotCatalog.Actions[0].Key), (items["robot"].Ref, items["robot"].Command));
+        Assert.Equal(("pars", "square"), (items["dynfx"].Fx!.Target, items["dynfx"].Fx!.Shape));
+        Assert.Equal(("image", "vert.png"), (items["pixelmap"].Pix!.Content, items["pixelmap"].Pix!.Image));
+        UiUntil(() => s.Engine.RenderFrame[0][2] > 200 && s.Engine.RenderFrame[0][1] == 0);   // the image, read through MacImage, on the par
+        w.Close();
     }
 }
