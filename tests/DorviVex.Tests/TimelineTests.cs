@@ -309,7 +309,7 @@ public class TimelineTests
     }
 
     [AvaloniaFact]
-    public void TimelineAddsMovesResizesAndDeletesABlock()
+    public void TimelineAddsMovesResizesEditsAndDeletesABlock()
     {
         using var rig = new TestRig();
         var show = ShowFile(rig, "[]");
@@ -320,6 +320,13 @@ public class TimelineTests
         Drag(w, At(tv, w, TimelineView.X0 + 50, 37), 60);              // body: +3 s
         var it = Assert.Single(Saved(w, show));
         Assert.Equal(("blackout", 3.0, 12.0), (it.Type, it.Start, it.Duration!.Value));
+        var body = At(tv, w, TimelineView.X0 + 5 * 20, 37);
+        for (int k = 0; k < 2; k++) { w.MouseDown(body, MouseButton.Left); w.MouseUp(body, MouseButton.Left); }   // double click: its sheet
+        var sheet = HeadlessApp.Until(() => w.OwnedWindows.OfType<BlockPropertiesWindow>().FirstOrDefault());
+        sheet.GetLogicalDescendants().OfType<TextBox>().First().Text = "4";
+        Click(sheet, b => b.Content as string == "OK");
+        UiUntil(() => !w.OwnedWindows.Contains(sheet));
+        Assert.Equal(4, Assert.Single(Saved(w, show)).Start);
         Click(bar, b => b.Content as string == Loc.T("Supprimer le bloc"));
         Assert.Empty(Saved(w, show));
         w.Close();
