@@ -4,11 +4,16 @@ using Avalonia.Controls.Documents;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Core.Render;
 using DorviVex.Mac;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace DorviVex.Tests;
 
@@ -92,5 +97,110 @@ public class HelpAndSettingsTests
             engine.RenderTick(0);
             Assert.Contains(engine.RenderFrame.SelectMany(u => u), b => b > 0);
         }
+    }
+
+    private static void Click(Window w, string text) =>
+        HeadlessApp.Until(() => w.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == text && b.IsEnabled))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static bool Shows(Window w, string text) => w.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text == text);
+
+    /// <summary>The page the help window shows is the one its contents list marks.</summary>
+    private static bool OnPage(HelpWindow h, string id) => h.GetVisualDescendants().OfType<ListBox>().Any(l => l.SelectedItem is ListBoxItem { Tag: string t } && t == id);
+
+    [AvaloniaFact]
+    public void FirstShowWizardTurnsASongIntoAShowThatPlaysAndTakesGo()
+    {
+        var song = Path.Combine(Directory.CreateTempSubdirectory("dorvivex-song-").FullName, "Ma chanson.wav");
+        WaveFileWriter.CreateWaveFile16(song, new SignalGenerator(44100, 1) { Type = SignalGeneratorType.Square, Frequency = 2, Gain = 0.5 }
+            .Take(TimeSpan.FromSeconds(6)));                  // a beat every quarter second
+        var w = HeadlessApp.OpenMain();
+        HeadlessApp.SceneList(w);
+        Assert.True(w.InvokeMenu(Loc.T("Bienvenue et premiers pas…")));
+        var welcome = HeadlessApp.Until(() => w.OwnedWindows.OfType<WelcomeWindow>().FirstOrDefault());
+        welcome.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == Loc.T("Créer mon premier show"))
+            .FindAncestorOfType<Button>()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var wiz = HeadlessApp.Until(() => w.OwnedWindows.OfType<FirstShowWizard>().FirstOrDefault());
+        Click(wiz, Loc.T("Suivant →"));                        // a musical show
+        Click(wiz, Loc.T("Suivant →"));                        // the small-room template
+        var data = new DataObject();
+        data.Set(DataFormats.Files, new[] { wiz.StorageProvider.TryGetFileFromPathAsync(song).Result! });
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })    // dropped on the window
+            wiz.DragDrop(new Point(100, 100), step, data, DragDropEffects.Copy);
+        HeadlessApp.Until(() => Shows(wiz, "1.  ♫  Ma chanson.wav") ? wiz : null);
+        Click(wiz, Loc.T("Suivant →"));
+        Click(wiz, Loc.T("Créer le show ✨"));                  // energetic mood; the song is analysed by ffmpeg
+        Click(wiz, Loc.T("Voir et écouter le show ▶"));
+        HeadlessApp.Until(() => w.Title!.Contains("Ma chanson.show.json") && w.AutomationPosition().EndsWith("playing") ? w : null);
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(wiz.CreatedShow)!, "medias", "Ma chanson", "Ma chanson.wav")));
+        Assert.Equal(0, w.AutomationStep());                   // the song plays; GO waits for its end
+        Click(w, Loc.T("GO (Espace)"));
+        HeadlessApp.Until(() => w.AutomationStep() == 1 ? w : null);   // the bows
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void FirstStepsListOpensFromItsMenuAndTicksAStepDoneInTheProgram()
+    {
+        AccueilSettings.Current.FirstStepsDone.Clear();
+        var w = HeadlessApp.OpenMain();
+        HeadlessApp.SceneList(w);
+        Assert.True(w.InvokeMenu(Loc.T("Liste des premiers pas…")));
+        var steps = HeadlessApp.Until(() => w.OwnedWindows.OfType<FirstStepsWindow>().FirstOrDefault());
+        Assert.True(Shows(steps, Loc.T("{0} sur {1}", 0, 6)));
+        var settled = DateTime.UtcNow.AddSeconds(1);           // the list takes the show's state first
+        HeadlessApp.Until(() => DateTime.UtcNow > settled ? w : null);
+        Click(w, "+");                                          // a scene added
+        var done = AccueilSettings.Current.FirstStepsDone;
+        HeadlessApp.Until(() => done.Contains("scene") && Shows(steps, Loc.T("{0} sur {1}", done.Count, 6)) ? steps : null);
+        Click(steps, Loc.T("Comment ?"));                      // the bubble beside the 3D button
+        Click(steps, Loc.T("Fermer"));
+        Assert.Equal("ok", w.AutomationSave());                // the scene kept, so the window closes without asking
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void AboutNamesTheVersionTheLicenceAndTheComponents()
+    {
+        var w = HeadlessApp.OpenMain();
+        Assert.True(w.InvokeMenu(Loc.T("À propos de DorviVex…")));
+        var about = HeadlessApp.Until(() => w.OwnedWindows.OfType<AboutWindow>().FirstOrDefault());
+        HeadlessApp.Until(() => Shows(about, Loc.T("Version {0}", DorviVex.App.AppInfo.Version)) ? about : null);
+        Assert.True(Shows(about, Loc.T("Licence : {0}", Licensing.EditionName(Licensing.Current.Level))));
+        Assert.True(Shows(about, "LibVLCSharp"));
+        Click(about, Loc.T("Fermer"));
+        HeadlessApp.Until(() => w.OwnedWindows.Count == 0 ? w : null);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void F1AndTheQuestionButtonOpenTheWindowsOwnPage()
+    {
+        HelpWindow? help = null;
+        Window.WindowOpenedEvent.AddClassHandler<HelpWindow>((h, _) => help = h);
+        var w = HeadlessApp.OpenMain();
+        var about = new AboutWindow();
+        about.Show(w);
+        about.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
+        HeadlessApp.Until(() => help != null && OnPage(help, "installation-et-mises-a-jour") ? help : null);
+        var steps = new FirstStepsWindow([], _ => true);
+        steps.Show(w);
+        HeadlessApp.Until(() => steps.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == "?"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        HeadlessApp.Until(() => OnPage(help!, "premiers-pas") ? help : null);
+        // A window no table names: its title, else its owner's page, else the welcome page.
+        var titled = new Window { Title = "Propriétés du robot" };
+        var plain = new Window();
+        titled.Show(about);
+        plain.Show(about);
+        Assert.Equal("robots", MacHelp.TopicFor(titled));
+        Assert.Equal("installation-et-mises-a-jour", MacHelp.TopicFor(plain));
+        plain.Close();
+        plain = new Window();
+        plain.Show();
+        Assert.Equal("bienvenue", MacHelp.TopicFor(plain));
+        MacHelp.Open("page-absente");                            // a page the manual lacks
+        HeadlessApp.Until(() => Shows(help!, Loc.T("Page introuvable : {0}", "page-absente")) ? help : null);
+        foreach (var x in new Window[] { plain, titled, steps, about, help!, w }) x.Close();
     }
 }

@@ -140,9 +140,9 @@ public static class MacHelp
         // Le point sous le pointeur est mémorisé pour F1 ; chaque fenêtre reçoit un bouton « ? » à l'ouverture.
         InputElement.PointerMovedEvent.AddClassHandler<Window>((w, e) =>
             pointers.GetOrCreateValue(w).Value = e.GetPosition(w), RoutingStrategies.Tunnel, handledEventsToo: true);
-        // The button is added on open because the window template's visual tree must exist before
-        // AttachButton can find the content presenter.
-        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => AttachButton(w));
+        // The button is added once the opened window is laid out, because the window template's
+        // visual tree must exist before AttachButton can find the content presenter.
+        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => AttachButton(w), Avalonia.Threading.DispatcherPriority.Loaded));
     }
 
     // Le point sous le pointeur vit au niveau de la fenêtre. Les fenêtres vont et viennent,
