@@ -48,6 +48,23 @@ public class VenueTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    private static void Answer(Window main, string title, string text)
+    {
+        var d = Dialog(main, title);
+        d.GetLogicalDescendants().OfType<TextBox>().First().Text = text;
+        Click(d, "OK");
+    }
+
+    /// <summary>Clicks an entry of the native menu bar, as the menu does.</summary>
+    private static void NativeClick(Window main, params string[] path)
+    {
+        var menu = NativeMenu.GetMenu(main)!;
+        NativeMenuItem item = null!;
+        foreach (var h in path) { item = menu.Items.OfType<NativeMenuItem>().FirstOrDefault(i => i.Header == Loc.T(h)) ?? throw new Exception(string.Join(",", menu.Items.OfType<NativeMenuItem>().Select(i => i.Header))); menu = item.Menu!; }
+        typeof(NativeMenuItem).GetInterfaces().Select(i => i.GetMethod("RaiseClicked")).First(m => m != null)!.Invoke(item, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
     private static void Pump(int ms = 200)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
@@ -96,6 +113,46 @@ public class VenueTests
         var copy = v.Fixtures.Single(f => f.Id == "par-3");
         Assert.Equal((1, 104, 4.5), (copy.Universe, copy.Address, copy.Position![0]));
         ed.Close();
+        main.Close();
+    }
+
+    /// <summary>The venue the open show is on, as the show file records it once saved.</summary>
+    private static string ShowVenue(MainWindow main, TestRig rig)
+    {
+        Assert.Equal("ok", main.AutomationSave());
+        return JsonStore.Load<Show>(Path.Combine(rig.Dir, "essai.show.json")).Venue;
+    }
+
+    [AvaloniaFact]
+    public void VenueManagerMakesRenamesDuplicatesSwitchesAndDeletes()
+    {
+        var (rig, main) = Open();
+        using var _ = rig;
+        NativeClick(main, "Salle", "Changer de salle", "Nouvelle salle…");
+        Answer(main, "Nouvelle salle", "Grande salle");
+        Pump();
+        var made = Path.Combine(rig.Dir, "grande-salle.venue.json");
+        Assert.Equal(("Grande salle", "Grande salle"), (JsonStore.Load<Venue>(made).Name, ShowVenue(main, rig)));
+
+        Assert.True(main.InvokeMenu("Renommer la salle"));
+        Answer(main, "Renommer la salle", "Salle B");
+        Pump();
+        Assert.Equal(("Salle B", "Salle B"), (JsonStore.Load<Venue>(made).Name, ShowVenue(main, rig)));
+
+        Assert.True(main.InvokeMenu("Dupliquer la salle"));
+        Answer(main, "Dupliquer la salle", "Salle C");
+        Pump();
+        Assert.Equal("Salle C", ShowVenue(main, rig));
+        Assert.Equal(3, Directory.GetFiles(rig.Dir, "*.venue.json").Length);
+
+        NativeClick(main, "Salle", "Changer de salle", "Test");
+        Pump();
+        Assert.Equal("Test", ShowVenue(main, rig));
+        Assert.True(main.InvokeMenu("Supprimer la salle"));
+        Click(Dialog(main, "Supprimer la salle"), "Oui");
+        Pump();
+        Assert.False(File.Exists(rig.VenuePath));
+        Assert.Equal("Salle B", ShowVenue(main, rig));   // the first other venue, by file name
         main.Close();
     }
 
