@@ -156,6 +156,36 @@ public class VenueTests
         main.Close();
     }
 
+    [AvaloniaFact]
+    public void VenueWizardMakesAVenueAndAShowOnIt()
+    {
+        var (rig, main) = Open();
+        using var _ = rig;
+        Assert.True(main.InvokeMenu("Bienvenue et premiers pas"));
+        Win<WelcomeWindow>(main).GetLogicalDescendants().OfType<Button>()
+            .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == Loc.T("Décrire ma salle")))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var wiz = Win<VenueWizard>(main);
+        var boxes = wiz.GetLogicalDescendants().OfType<TextBox>().ToList();   // name, search, count, group
+        boxes[0].Text = "Club";
+        boxes[1].Text = "spot";
+        Pump();
+        var results = wiz.GetLogicalDescendants().OfType<ListBox>().First();
+        results.SelectedIndex = 0;
+        boxes[2].Text = "3";
+        Click(wiz, "Ajouter ↓");
+        Click(wiz, "Créer la salle");
+        Click(HeadlessApp.Until(() => Owned(main).LastOrDefault(x => x is not VenueWizard && x.Title == Loc.T("Déclarer mes projecteurs"))), "Non");
+        Pump();
+
+        var v = JsonStore.Load<Venue>(Path.Combine(rig.Dir, "Club.venue.json"));
+        Assert.Equal(new[] { "spot-1", "spot-2", "spot-3" }, v.Fixtures.Select(f => f.Id));
+        Assert.Equal(new[] { 1, 7, 13 }, v.Fixtures.Select(f => f.Address));
+        Assert.Equal("Spot", v.Groups.Single().Name);
+        Assert.Equal("Club", JsonStore.Load<Show>(Path.Combine(rig.Dir, "Club.show.json")).Venue);
+        main.Close();
+    }
+
     private static string Root()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
