@@ -230,6 +230,44 @@ public class VenueTests
     }
 
     [AvaloniaFact]
+    public void FixtureLibraryImportsGdtfAndFxt()
+    {
+        var (rig, main) = Open();
+        using var _ = rig;
+        var gdtf = Path.Combine(rig.Dir, "spot.gdtf");
+        using (var zip = System.IO.Compression.ZipFile.Open(gdtf, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("description.xml").Open()))
+            w.Write("""
+                <GDTF DataVersion="1.2"><FixtureType Name="Spot" LongName="Mini Spot" Manufacturer="Acme">
+                 <Geometries><Geometry Name="Base"><Axis Name="Yoke"><Axis Name="Head"><Beam Name="Beam" BeamAngle="14" LuminousFlux="8000"/></Axis></Axis></Geometry></Geometries>
+                 <DMXModes><DMXMode Name="Std" Geometry="Base"><DMXChannels>
+                  <DMXChannel Offset="1,2" Geometry="Yoke"><LogicalChannel Attribute="Pan"><ChannelFunction Attribute="Pan" DMXFrom="0/2" PhysicalFrom="-270" PhysicalTo="270"/></LogicalChannel></DMXChannel>
+                  <DMXChannel Offset="3,4" Geometry="Head"><LogicalChannel Attribute="Tilt"><ChannelFunction Attribute="Tilt" DMXFrom="0/2" PhysicalFrom="-135" PhysicalTo="135"/></LogicalChannel></DMXChannel>
+                  <DMXChannel Offset="5" Geometry="Beam"><LogicalChannel Attribute="Dimmer"><ChannelFunction Attribute="Dimmer" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
+                 </DMXChannels></DMXMode></DMXModes>
+                </FixtureType></GDTF>
+                """);
+        var fxt = Path.Combine(rig.Dir, "wash.fxt");
+        File.WriteAllText(fxt, "DJworld\nWash 4\n4\nRed\nGreen\nBlue\nDimmer\n0\n");
+
+        Assert.True(main.InvokeMenu("Bibliothèque de projecteurs"));
+        var lib = Win<FixtureLibraryWindow>(main);
+        var libDir = Path.Combine(rig.Dir, "fixtures");
+        var saved = new[] { gdtf, fxt }.Select(f => FixtureLibraryWindow.ImportFile(libDir, f).Path).ToList();
+        lib.Rescan();
+        var rows = lib.GetLogicalDescendants().OfType<ListBox>().First().Items.OfType<ListBoxItem>().Select(i => i.Tag as string);
+        Assert.All(saved, p => Assert.Contains(p, rows));
+        var defs = FixtureLibrary.Scan(libDir).Where(e => e.Source == FixtureLibrary.Source.Imported).ToDictionary(e => e.Key, e => e.Def);
+        var spot = defs["Acme/Mini Spot"];
+        Assert.Equal(("Moving Head", 14.0), (spot.Type, spot.LensMaxDeg));
+        Assert.Equal(["Pan", "Pan fine", "Tilt", "Tilt fine", "Dimmer"], spot.Modes.Single().Channels.Select(c => c.Channel.Name));
+        var wash = defs["Import/Wash 4"];
+        Assert.Equal(["IntensityRed", "IntensityGreen", "IntensityBlue", "IntensityMasterDimmer"], wash.Modes.Single().Channels.Select(c => c.Channel.Preset));
+        lib.Close();
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public void EachVenueWindowOpensFromTheMenu()
     {
         var (rig, main) = Open();
