@@ -268,6 +268,58 @@ public class VenueTests
     }
 
     [AvaloniaFact]
+    public void ScreensEditorAddsAScreenShowsItsTestCardAndSaves()
+    {
+        var (rig, main) = Open();
+        using var _ = rig;
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => opened.Add(w));
+        Assert.True(main.InvokeMenu("Écrans"));
+        var ed = Win<ScreensEditorWindow>(main);
+        Click(ed, "+ Écran");
+        Click(ed, "🔎 Identifier l'écran");
+        var card = HeadlessApp.Until(() => opened.FirstOrDefault(w => w.GetType().Name == "ScreenTestCard"));
+        Assert.Contains(Loc.T("Écran {0}", 1), card.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        card.Close();
+        Click(ed, "Enregistrer");
+        Pump();
+        var screen = JsonStore.Load<Venue>(rig.VenuePath).Screens.Single();
+        Assert.Equal((Loc.T("Écran {0}", 1), "monitor", 1), (screen.Name, screen.Kind, screen.Monitor));
+        ed.Close();
+        main.Close();
+    }
+
+    [AvaloniaFact]
+    public void BackstageDisplaysEditorSavesADisplayServedOn8091()
+    {
+        var (rig, _) = (new TestRig(), 0);
+        using var __ = rig;
+        var show = Path.Combine(rig.Dir, "essai.show.json");
+        JsonStore.Save(show, new Show { Name = "Essai", Venue = "Test", Steps = [new ShowStep { Name = "Un" }] });
+        var main = new MainWindow(["--no-welcome", "--no-recovery", "--mute", show]);   // with devices: 8091 starts
+        main.Show();
+        HeadlessApp.SceneList(main);
+        try
+        {
+            Assert.True(main.InvokeMenu("Afficheurs backstage"));
+            var ed = Win<AfficheursEditorWindow>(main);
+            Click(ed, "+ Afficheur");
+            ed.GetLogicalDescendants().OfType<TextBox>().First().Text = "Régie";
+            Pump();
+            var url = ed.GetLogicalDescendants().OfType<TextBox>().First(t => t.IsReadOnly).Text!;
+            Assert.EndsWith(":8091/?zone=R%C3%A9gie", url);
+            Click(ed, "Enregistrer");
+            Assert.Equal(["Régie"], JsonStore.Load<Venue>(rig.VenuePath).Monitors);
+            using var http = new HttpClient();
+            var t = Task.Run(() => http.GetStringAsync("http://127.0.0.1:8091/?zone=R%C3%A9gie"));
+            HeadlessApp.Until(() => t.IsCompleted ? t : null);
+            Assert.StartsWith("<!doctype html>", t.Result, StringComparison.OrdinalIgnoreCase);
+            ed.Close();
+        }
+        finally { main.Close(); ShowSession.NoDevices = true; }
+    }
+
+    [AvaloniaFact]
     public void EachVenueWindowOpensFromTheMenu()
     {
         var (rig, main) = Open();
