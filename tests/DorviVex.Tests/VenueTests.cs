@@ -320,6 +320,57 @@ public class VenueTests
     }
 
     [AvaloniaFact]
+    public void CalibrationWindowAimsCapturesAndSaves()
+    {
+        var (rig, main) = Open();
+        using var _ = rig;
+        main.AutomationPick("spot-1");
+        Assert.True(main.InvokeMenu("Calibrer"));
+        var cal = Win<CalibrationWindow>(main);
+        Click(cal, "Pré-remplir tout (modèle)");
+        cal.GetLogicalDescendants().OfType<NumericUpDown>().First().Value = 30;   // pan 30 %: the head is driven there
+        Click(cal, "Capturer");                                                      // the first corner
+        Click(cal, "Enregistrer le calibrage");
+        Pump();
+        var c = JsonStore.Load<Venue>(rig.VenuePath).Fixtures.Single(f => f.Id == "spot-1").Calibration!;
+        Assert.True(c.Ok && c.WallOk);
+        Assert.Equal(0.3, c.Pan[0], 4);
+        var (p0, t0) = LyreAim.FromCalibration(c, 0, 0);   // aiming at that corner now takes the captured values
+        Assert.Equal((0.3, c.Tilt[0]), (Math.Round(p0, 4), t0));
+        main.Close();
+    }
+
+    [AvaloniaFact]
+    public void TrajectoryMadeEditedSavedAndDuplicated()
+    {
+        var (rig, main) = Open();
+        using var _ = rig;
+        main.AutomationPick("spot-1");
+        Assert.True(main.InvokeMenu("Trajectoires"));
+        var lib = Win<TrajectoriesWindow>(main);
+        Click(lib, "+ trajectoire (sélection)");
+        Answer(main, "Nouvelle trajectoire", "Balayage");
+        var ed = Win<TrajectoryEditorWindow>(main);
+        Click(ed, "+ Clé à la fin (+2 s)");
+        Click(ed, "Enregistrer");
+        Pump();
+        var dir = Path.Combine(rig.Dir, "trajectoires");
+        var t = JsonStore.Load<Trajectory>(Trajectory.PathFor(dir, "Balayage"));
+        Assert.Equal([0.0, 2.0], t.Keys.Select(k => k.Time));
+        Assert.Equal(["spots"], t.Targets);   // the group that holds just the pick
+        ed.Close();
+
+        lib.GetLogicalDescendants().OfType<ListBox>().First().SelectedItem = "Balayage";
+        Click(lib, "Dupliquer…");
+        Answer(main, "Dupliquer la trajectoire", "Retour");
+        Pump();
+        Assert.Equal(2, JsonStore.Load<Trajectory>(Trajectory.PathFor(dir, "Retour")).Keys.Count);
+        Assert.Equal(["Balayage", "Retour"], lib.GetLogicalDescendants().OfType<ListBox>().First().Items.Cast<string>());
+        lib.Close();
+        main.Close();
+    }
+
+    [AvaloniaFact]
     public void EachVenueWindowOpensFromTheMenu()
     {
         var (rig, main) = Open();
