@@ -179,6 +179,7 @@ public class VenueTests
         Pump();
 
         var v = JsonStore.Load<Venue>(Path.Combine(rig.Dir, "Club.venue.json"));
+        Assert.Contains("Test/Spot", PatchRuntime.Load(Path.Combine(rig.Dir, "Club.venue.json")).Definitions.Keys);   // from the library it was picked in
         Assert.Equal(new[] { "spot-1", "spot-2", "spot-3" }, v.Fixtures.Select(f => f.Id));
         Assert.Equal(new[] { 1, 7, 13 }, v.Fixtures.Select(f => f.Address));
         Assert.Equal("Spot", v.Groups.Single().Name);

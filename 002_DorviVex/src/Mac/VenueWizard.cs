@@ -18,7 +18,7 @@ namespace DorviVex.Mac;
 
 public sealed class VenueWizard : Window
 {
-    private readonly string dataDir;
+    private readonly string dataDir, libDir;
     private readonly List<FixEntry> all;
     private List<FixEntry> hits = new();
     private readonly List<Wanted> wanted = new();
@@ -48,7 +48,7 @@ public sealed class VenueWizard : Window
 
     public VenueWizard(string dataDir, string libDir)
     {
-        this.dataDir = dataDir;
+        this.dataDir = dataDir; this.libDir = libDir;
         Title = Loc.T("Déclarer mes projecteurs");
         Width = 900; SizeToContent = SizeToContent.Height; CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner; Background = MacDialogs.Back;
@@ -202,6 +202,7 @@ public sealed class VenueWizard : Window
         { await MacDialogs.Info(this, Loc.T("Une salle « {0} » existe déjà : choisissez un autre nom.", nm), Title, MacIcon.Info); return; }
 
         var v = BuildFromList(nm, wanted);
+        v.FixtureLibraries = [System.IO.Path.GetRelativePath(dataDir, libDir)];   // la bibliothèque où les modèles ont été choisis
         // The file name comes from FixtureLibrary.Safe applied to the venue name, with "salle"
         // passed as its second argument.
         string path = System.IO.Path.Combine(dataDir, FixtureLibrary.Safe(nm, "salle"));
