@@ -293,8 +293,7 @@ public class VenueTests
     [AvaloniaFact]
     public void BackstageDisplaysEditorSavesADisplayServedOn8091()
     {
-        var (rig, _) = (new TestRig(), 0);
-        using var __ = rig;
+        using var rig = new TestRig();
         var show = Path.Combine(rig.Dir, "essai.show.json");
         JsonStore.Save(show, new Show { Name = "Essai", Venue = "Test", Steps = [new ShowStep { Name = "Un" }] });
         var main = new MainWindow(["--no-welcome", "--no-recovery", "--mute", show]);   // with devices: 8091 starts
