@@ -131,7 +131,7 @@ public class HelpAndSettingsTests
         Click(wiz, Loc.T("Suivant →"));
         Click(wiz, Loc.T("Créer le show ✨"));                  // energetic mood; the song is analysed by ffmpeg
         Click(wiz, Loc.T("Voir et écouter le show ▶"));
-        HeadlessApp.Until(() => w.Title!.Contains("Ma chanson.show.json") && w.AutomationPosition().EndsWith("playing") ? w : null);
+        HeadlessApp.Until(() => w.Title!.Contains("Ma chanson.show.json") && w.AutomationPosition() is var p && p.StartsWith("ok 0 ") && p.EndsWith("playing") ? w : null);
         Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(wiz.CreatedShow)!, "medias", "Ma chanson", "Ma chanson.wav")));
         Assert.Equal(0, w.AutomationStep());                   // the song plays; GO waits for its end
         Click(w, Loc.T("GO (Espace)"));

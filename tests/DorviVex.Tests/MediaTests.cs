@@ -127,6 +127,7 @@ public class MediaTests
         var w = Open("--no-devices", show);
         Session(w);
         w.AutomationVolume(50);
+        Until(() => w.AutomationStep() == 0);                       // the first scene is up: a GO before would only reach it
         w.AutomationGo();                                           // scene B and its sound
         Until(() => pulse.Pactl("list", "sink-inputs").Contains(": 32768 /  50%"));   // the master slider at 50
         Assert.InRange(pulse.Peak("dv_out.monitor"), 1000, 32767);  // clicks heard on the sink
@@ -137,6 +138,7 @@ public class MediaTests
 
         var muted = Open("--no-devices", "--mute", show);            // --mute: the master is 0
         Session(muted);
+        Until(() => muted.AutomationStep() == 0);
         muted.AutomationGo();
         Until(() => pulse.Pactl("list", "sink-inputs").Contains(": 0 /   0%"));
         muted.Close();
@@ -155,6 +157,7 @@ public class MediaTests
         var w = Open("--no-devices", "--mute", "--windowed-video", show);
         var video = Field(Session(w).Audio, "forward");             // the video sink behind the sound's
         w.AutomationView("3d");                                     // the 3D view previews the screens
+        Until(() => w.AutomationStep() == 0);
         w.AutomationGo();
         var screens = (System.Collections.IDictionary)Field(video, "screens");
         var screen = HeadlessApp.Until(() => screens[1] as Window);
@@ -244,11 +247,11 @@ internal sealed class NullAudio : IDisposable
         return text;
     }
 
-    /// <summary>The loudest sample heard on a source over half a second.</summary>
+    /// <summary>The loudest sample heard on a source over a second and a half.</summary>
     public int Peak(string source)
     {
         using var p = Start("parec", "-d", source, "--raw", "--format=s16le", "--channels=1", "--rate=8000");
-        var buf = new byte[8000];
+        var buf = new byte[24000];
         int n = 0;
         while (n < buf.Length && p.StandardOutput.BaseStream.Read(buf, n, buf.Length - n) is > 0 and var r) n += r;
         p.Kill();

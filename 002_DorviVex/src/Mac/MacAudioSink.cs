@@ -428,8 +428,9 @@ public sealed class MacAudioSink : IModuleSink, IDisposable
             }
             int v = (int)Math.Round(Math.Clamp(volume, 0, 1) * 100);
             if (player == null || v == vlcVolume) return;
-            vlcVolume = v;
             player.Volume = v;
+            // VLC keeps no volume before its output is open (it reads -1 then): tried again next time.
+            vlcVolume = player.Volume;
         }
 
         public void Dispose()
