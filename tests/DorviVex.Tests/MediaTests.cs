@@ -166,6 +166,7 @@ public class MediaTests
         var feeds = (System.Collections.IDictionary)Field(Field(w, "screenSim"), "feeds");
         Until(() => feeds["Écran"] is { } f && f.GetType().GetProperty("Bitmap")!.GetValue(f) is WriteableBitmap { PixelSize.Width: 320 });
         w.Close();
+        Until(() => !screen.IsVisible);                             // quitting closes the screen windows too
     }
 
     [AvaloniaFact]

@@ -246,14 +246,17 @@ public class SceneEditingTests
         Assert.Contains("bottom=log^", w.AutomationCustomMode(["custommode", "status"]));
         Assert.Equal("ok", w.AutomationCustomMode(["custommode", "dock", "log"]));
         Assert.DoesNotContain("log^", w.AutomationCustomMode(["custommode", "status"]));
-        // All: the usual layout, where the Windows menu detaches a panel and docks it back
+        // All: the usual layout, where the Windows menu detaches a panel (a side tab, a part of the band) and docks it back
         Assert.Equal("ok all", w.AutomationScreenMode(["screenmode", "all"]));
-        Assert.True(w.InvokeMenu(Loc.T("Bibliothèque")));
-        var floated = HeadlessApp.Until(() => w.OwnedWindows.FirstOrDefault(x => x.Title == "DorviVex — " + Loc.T("Bibliothèque")));
-        var body = Assert.IsAssignableFrom<Control>(floated.Content);
-        Assert.True(w.InvokeMenu(Loc.T("Bibliothèque")));
-        HeadlessApp.Until(() => w.OwnedWindows.Contains(floated) ? null : "");
-        Assert.Same(w, AppWindows.Of(body));
+        foreach (var name in new[] { Loc.T("Bibliothèque"), Loc.T("Réglages des projecteurs") })
+        {
+            Assert.True(w.InvokeMenu(name));
+            var floated = HeadlessApp.Until(() => w.OwnedWindows.FirstOrDefault(x => x.Title == "DorviVex — " + name));
+            var body = Assert.IsAssignableFrom<Control>(floated.Content);
+            Assert.True(w.InvokeMenu(name));
+            HeadlessApp.Until(() => w.OwnedWindows.Contains(floated) ? null : "");
+            Assert.Same(w, AppWindows.Of(body));
+        }
         // simple mode from the Help menu, and back
         Assert.True(w.InvokeMenu(Loc.T("Mode simple")));
         Assert.True(MacUiMode.Simple);

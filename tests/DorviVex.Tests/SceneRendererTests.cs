@@ -34,7 +34,7 @@ public class SceneRendererTests
         Assert.Equal(32768, pan);
         Assert.Equal(16384, tilt);
         Assert.Equal(255, u[14]);
-        Assert.Equal(255, u[15]);
+        Assert.Equal(11, u[15]);                                          // the generic open 255: the Open slot, not strobe
         Assert.Equal(["par-1", "spot-1"], mentioned.Order());
         Assert.Equal(10, mask[0].Count(m => m != 0));
     }

@@ -38,7 +38,8 @@ public sealed class TestRig : IDisposable
          <Channel Name="Dimmer" Preset="IntensityDimmer"/>
          <Channel Name="Shutter"><Group Byte="0">Shutter</Group>
           <Capability Min="0" Max="7" Preset="ShutterClose">Closed</Capability>
-          <Capability Min="8" Max="255" Preset="ShutterOpen">Open</Capability>
+          <Capability Min="8" Max="15" Preset="ShutterOpen">Open</Capability>
+          <Capability Min="16" Max="255" Preset="StrobeSlowToFast">Strobe</Capability>
          </Channel>
          <Mode Name="16bit">
           <Channel Number="0">Pan</Channel><Channel Number="1">Pan fine</Channel>

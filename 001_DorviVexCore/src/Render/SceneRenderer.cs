@@ -105,7 +105,12 @@ public static class SceneRenderer
             if (sh >= 0) Put(sh, OpenValue(mode.Channels[sh].Channel, open));
         }
         foreach (var (name, value) in named)
-            Put(mode.IndexByName(name), value);
+        {
+            int i = mode.IndexByName(name);
+            // The generic open (255) goes to the open slot of a channel named "Shutter" too.
+            bool open255 = i >= 0 && value == 255 && name.Equals("Shutter", StringComparison.OrdinalIgnoreCase);
+            Put(i, open255 ? OpenValue(mode.Channels[i].Channel, value) : value);
+        }
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace DorviVex.Mac;
 /// chaque lecteur dans un <see cref="Image"/> posé dans une fenêtre plein écran sur le
 /// moniteur choisi. Protocole : play, playon, pause, unpause, stop, stopnow, seek, setdir.
 /// </summary>
-public sealed class MacVideoSink : IModuleSink
+public sealed class MacVideoSink : IModuleSink, IDisposable
 {
     /// <summary>
     /// Read once from the static at construction, so changing UseExternal later does not affect an

@@ -134,8 +134,8 @@ public sealed partial class MainWindow : Window
         var propsBtn = BandTools(propsHost, scenePanel.PropsView, "reglages-de-la-scene", false);
         DockPanel.SetDock(propsHost, Dock.Top);
         propsHost.Margin = new Thickness(0, 0, 0, 4);
-        // These two slots only flip the flags that RelayoutWide reads to leave a floated band part
-        // out.
+        // These two slots flip the flags that RelayoutWide reads to leave a floated band part out;
+        // a floated part also leaves the band first, so its window can become its parent.
         floats["scene"] = new FloatSlot
         {
             Key = "scene",
@@ -144,8 +144,8 @@ public sealed partial class MainWindow : Window
             W = 1000,
             H = 200,
             Button = propsBtn,
-            Collapse = () => propsOut = true,
-            Restore = () => propsOut = false,
+            Collapse = () => { propsOut = true; bandStack.Children.Remove(propsHost); RelayoutWork(); },
+            Restore = () => { propsOut = false; RelayoutWork(); },
         };
         propsBtn.Click += (_, _) => ToggleFloat("scene");
         var insp = new FloatSlot
@@ -156,8 +156,8 @@ public sealed partial class MainWindow : Window
             W = 1100,
             H = 360,
             Button = inspBtn,
-            Collapse = () => inspectorOut = true,
-            Restore = () => inspectorOut = false,
+            Collapse = () => { inspectorOut = true; bandStack.Children.Remove(inspectorHost); RelayoutWork(); },
+            Restore = () => { inspectorOut = false; RelayoutWork(); },
         };
         floats["inspector"] = insp;
         inspBtn.Click += (_, _) => ToggleFloat("inspector");

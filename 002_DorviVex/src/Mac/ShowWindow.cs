@@ -65,6 +65,7 @@ public sealed class ShowWindow : Window
     /// return at once and turns the clicks into no-ops.
     /// </summary>
     private readonly Func<ShowSession?> getSession;
+    private ShowSession? pollingOn;   // session dont les prises sont sondées tant que la fenêtre est ouverte
     /// <summary>
     /// Key bindings and their labels. The constructor prints the labels on the buttons once, and
     /// HandleKey asks it which action a key maps to.
@@ -296,7 +297,7 @@ public sealed class ShowWindow : Window
         // While inactive, this window may never see a KeyUp; clearing the set makes every key
         // count as a fresh press when the window comes back.
         Deactivated += (_, _) => held.Clear();
-        Closed += (_, _) => timer.Stop();
+        Closed += (_, _) => { timer.Stop(); pollingOn?.PlugPolling(false); pollingOn = null; };
     }
 
     // ---- view construction --------------------------------------------------------
@@ -765,6 +766,13 @@ public sealed class ShowWindow : Window
     /// </summary>
     private void RefreshPlugs(ShowSession s)
     {
+        // Polls the plugs of the session shown while the window is open, as StageDevicesPanel does.
+        if (!ReferenceEquals(s, pollingOn))
+        {
+            pollingOn?.PlugPolling(false);
+            pollingOn = s;
+            s.PlugPolling(true);
+        }
         // No Plugs object, or an empty snapshot, hides the whole box.
         var snap = s.Plugs?.Snapshot();
         if (snap is null || snap.Count == 0)
