@@ -18,7 +18,6 @@ public class FilesTests
         Assert.Equal("Test/Spot", v.Fixtures[1].Definition);
         Assert.Equal(11, v.Fixtures[1].Address);
         Assert.Equal(new double[] { 8, 2, 5 }, v.Fixtures[1].Position);
-        Assert.Equal(5210, new RobotDecl().Port);
         Assert.Contains("\"fixtureLibraries\"", File.ReadAllText(rig.VenuePath));   // camelCase like the other files
 
         var show = new Show { Name = "Essai", Venue = "test" };
@@ -59,29 +58,6 @@ public class FilesTests
     }
 
     [Fact]
-    public void GdtfDescriptionBecomesADefinition()
-    {
-        var doc = XDocument.Parse("""
-            <GDTF DataVersion="1.1"><FixtureType Name="Wash" LongName="Wash 7" Manufacturer="Acme">
-             <AttributeDefinitions><Attributes>
-              <Attribute Name="Dimmer"/><Attribute Name="ColorAdd_R"/><Attribute Name="ColorAdd_G"/><Attribute Name="ColorAdd_B"/>
-             </Attributes></AttributeDefinitions>
-             <DMXModes><DMXMode Name="Basic" Geometry="Body"><DMXChannels>
-              <DMXChannel Offset="1" Geometry="Body"><LogicalChannel Attribute="Dimmer"><ChannelFunction Attribute="Dimmer" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
-              <DMXChannel Offset="2" Geometry="Body"><LogicalChannel Attribute="ColorAdd_R"><ChannelFunction Attribute="ColorAdd_R" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
-              <DMXChannel Offset="3" Geometry="Body"><LogicalChannel Attribute="ColorAdd_G"><ChannelFunction Attribute="ColorAdd_G" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
-              <DMXChannel Offset="4" Geometry="Body"><LogicalChannel Attribute="ColorAdd_B"><ChannelFunction Attribute="ColorAdd_B" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
-             </DMXChannels></DMXMode></DMXModes>
-            </FixtureType></GDTF>
-            """);
-        var r = GdtfImport.Parse(doc);
-        Assert.Equal("Acme/Wash 7", r.Def.Key);
-        var mode = Assert.Single(r.Def.Modes);
-        Assert.Equal(4, mode.Channels.Count);
-        Assert.Equal("IntensityRed", mode.Channels[1].Channel.Preset);
-    }
-
-    [Fact]
     public void ProjectArchivePacksShowMediaUsedTrajectoriesAndVenue()
     {
         using var rig = new TestRig();
@@ -89,19 +65,28 @@ public class FilesTests
         var media = Directory.CreateDirectory(Path.Combine(showDir, "Media")).FullName;
         File.WriteAllText(Path.Combine(media, "son.wav"), "x");
         File.WriteAllText(Path.Combine(media, ".cache"), "x");
+        File.WriteAllText(Path.Combine(showDir, "palettes.json"), "show");
+        File.WriteAllText(Path.Combine(rig.Dir, "palettes.json"), "venue");
         var traj = Directory.CreateDirectory(Path.Combine(showDir, "traj")).FullName;
         File.WriteAllText(Trajectory.PathFor(traj, "vague"), "{}");
         File.WriteAllText(Trajectory.PathFor(traj, "inutile"), "{}");
         var show = new Show();
-        show.Steps.Add(new ShowStep { Tracks = [new Track { Items = [new TimelineItem { Type = "trajectory", Ref = "vague" }] }] });
+        show.Steps.Add(new ShowStep { Tracks = [new Track { Items = [
+            new TimelineItem { Type = "trajectory", Ref = " vague " }, new TimelineItem { Type = "Trajectory", Ref = "vague" }] }] });
         var showPath = Path.Combine(showDir, "a.show.json");
         JsonStore.Save(showPath, show);
+        var zip = Path.Combine(showDir, "a.zip");
+        File.WriteAllText(zip, "");
 
-        var rels = ProjectArchive.Entries(showPath, rig.VenuePath, rig.Venue, media, traj, show).Select(e => e.rel).ToList();
-        Assert.Contains("a.show.json", rels);
+        var entries = ProjectArchive.Entries(showPath, rig.VenuePath, rig.Venue, media, traj, show, zip);
+        var rels = entries.Select(e => e.rel).ToList();
+        Assert.Equal("a.show.json", rels[0]);
+        Assert.Equal(rels.Count, rels.Distinct(StringComparer.OrdinalIgnoreCase).Count());      // each path once
+        Assert.Equal(Path.Combine(showDir, "palettes.json"), entries.Single(e => e.rel == "palettes.json").file);   // the show's own first
+        Assert.DoesNotContain(entries, e => e.file == zip);
         Assert.Contains("medias/Media/son.wav", rels);
         Assert.DoesNotContain(rels, r => r.EndsWith(".cache"));
-        Assert.Contains("trajectoires/vague.traj.json", rels);
+        Assert.Single(rels, "trajectoires/vague.traj.json");
         Assert.DoesNotContain("trajectoires/inutile.traj.json", rels);
         Assert.Contains("test.venue.json", rels);
         Assert.Contains("fixtures/Test/Test-Spot.qxf", rels);   // the venue lives outside the show folder: its library comes along

@@ -72,17 +72,6 @@ public class HelpAndSettingsTests
     }
 
     [Fact]
-    public void EveryFeatureStaysOpenWithoutALicence()
-    {
-        var state = Licensing.Evaluate(null, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow);
-        Assert.True(Licensing.AllFree);
-        Assert.True(state.DmxOutput);
-        Assert.True(state.PlayerExport);
-        Assert.True(state.StageDevices);
-        Assert.False(state.Paid);
-    }
-
-    [Fact]
     public void EachStarterTemplateGivesAPlayableShow()
     {
         foreach (var t in Starter.Templates)

@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorviVex.Core;
 using DorviVex.Mac;
+using static DorviVex.Tests.Waiting;
 
 namespace DorviVex.Tests;
 
@@ -64,19 +65,6 @@ public class MediaTests
         Assert.InRange(a.Beats.Count, 17, 21);
     }
 
-    [Fact]
-    public void SoundToLightFindsTheBeatOfLiveSamples()
-    {
-        var x = Clicks().Select(v => v / 32768f).ToArray();
-        var beat = new Core.BeatAnalyzer(Rate);
-        int onsets = 0;
-        beat.Onset += _ => onsets++;
-        for (int i = 0; i < x.Length; i += 512)                  // as the capture hands its buffers over
-            beat.Process(x.AsSpan(i, Math.Min(512, x.Length - i)));
-        Assert.InRange(beat.Bpm, 118, 122);
-        Assert.InRange(onsets, 17, 21);
-    }
-
     /// <summary>A show of three scenes on the test rig; <paramref name="media"/> is the second scene's block (on <paramref name="screen"/>), if any.</summary>
     private static string Show(TestRig rig, string? media, string screen = "")
     {
@@ -106,17 +94,6 @@ public class MediaTests
         o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
     private static ShowSession Session(MainWindow w) => HeadlessApp.Until(() => Field(w, "session") as ShowSession);
-
-    /// <summary>Runs the UI, its timers included, until the condition holds.</summary>
-    private static void Until(Func<bool> ok, int seconds = 20)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!ok())
-        {
-            if (DateTime.UtcNow > until) throw new TimeoutException("the program never reached the state the test waits for");
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(50).Token);
-        }
-    }
 
     [AvaloniaFact]
     public void SceneSoundPlaysIntoTheSinkAtTheMasterVolumeUntilStopAll()

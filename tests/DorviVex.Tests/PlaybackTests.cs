@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -10,6 +11,7 @@ using Avalonia.VisualTree;
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Mac;
+using static DorviVex.Tests.Waiting;
 
 namespace DorviVex.Tests;
 
@@ -48,28 +50,6 @@ public sealed class PlaybackTests : IDisposable
 
     static T Field<T>(object o) where T : class =>
         (T)o.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).First(f => f.FieldType == typeof(T)).GetValue(o)!;
-
-    /// <summary>Waits off the UI until the condition holds.</summary>
-    static void Soon(Func<bool> ok)
-    {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (!ok())
-        {
-            if (DateTime.UtcNow > until) throw new TimeoutException("the output never reached the state the test waits for");
-            Thread.Sleep(20);
-        }
-    }
-
-    /// <summary>Runs the UI, its timers included, until the condition holds.</summary>
-    static void Until(Func<bool> ok, int seconds = 15)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!ok())
-        {
-            if (DateTime.UtcNow > until) throw new TimeoutException("the program never reached the state the test waits for");
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
-        }
-    }
 
     /// <summary>The first channels of a universe as the receiver last saw them.</summary>
     static string Seen(DmxInput input, int universe) => string.Join(",", input.CopyTo(null, input.Universes)[universe][..4]);
@@ -158,7 +138,7 @@ public sealed class PlaybackTests : IDisposable
         using var socat = Process.Start("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}")!;
         try
         {
-            Soon(() => File.Exists(a) && File.Exists(b));
+            Until(() => File.Exists(a) && File.Exists(b));
             using var peer = new FileStream(b, FileMode.Open, FileAccess.Read);
             rig.Venue.Connections = [new UniverseRoute { Index = 0, Kind = "usb", Address = a }];
             JsonStore.Save(rig.VenuePath, rig.Venue);
@@ -178,58 +158,55 @@ public sealed class PlaybackTests : IDisposable
         finally { socat.Kill(); }
     }
 
-    // A stand-in for libusb, bound into UdmxOutput's function table: it keeps every control transfer.
-    static readonly List<(byte type, byte request, ushort value, ushort index, byte[] data)> transfers = [];
-    static int FakeInit(out IntPtr ctx) { ctx = 1; return 0; }
-    static void FakeExit(IntPtr ctx) { }
-    static IntPtr FakeOpen(IntPtr ctx, ushort vid, ushort pid) => vid == UdmxOutput.DefaultVid && pid == UdmxOutput.DefaultPid ? 2 : 0;
-    static void FakeClose(IntPtr h) { }
-    static int FakeControl(IntPtr h, byte type, byte request, ushort value, ushort index, byte[] data, ushort length, uint timeout)
+    static PlaybackTests()
     {
-        lock (transfers) transfers.Add((type, request, value, index, data[..length]));
-        return length;
+        // libusb's stand-in (stubs/libusb), loaded by its soname: UdmxOutput then finds it already in the process.
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "libusb"))) dir = dir.Parent!;
+        NativeLibrary.Load(Path.Combine(dir.FullName, "stubs", "libusb", "libusb-1.0.so.0"));
     }
-    static IntPtr FakeErrorName(int code) => 0;
+
+    /// <summary>The stand-in reads the process's own environment, which Environment.SetEnvironmentVariable leaves alone.</summary>
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
 
     [Fact]
     public void UdmxRouteFailsWithoutADeviceAndSendsChangedRangesWithOne()
     {
-        // No uDMX here: the route fails, its universe stays silent, the others keep going.
-        using (var routed = new RoutedOutput([new UniverseRoute { Index = 0, Kind = "udmx" }, new UniverseRoute { Index = 1, Kind = "artnet", Address = "127.0.0.1" }]))
+        // No uDMX of these ids: the route fails, its universe stays silent, the others keep going.
+        using (var routed = new RoutedOutput([new UniverseRoute { Index = 0, Kind = "udmx", Address = "1234:5678" }, new UniverseRoute { Index = 1, Kind = "artnet", Address = "127.0.0.1" }]))
         {
             Assert.Single(routed.Errors);
             Assert.False(routed.IsLive(0));
             Assert.True(routed.IsLive(1));
         }
-        var t = typeof(UdmxOutput);
-        var apiType = t.GetNestedType("Api", BindingFlags.NonPublic)!;
-        var api = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(apiType);
-        foreach (var (field, fn) in new[] { ("Init", "InitFn"), ("Exit", "ExitFn"), ("Open", "OpenFn"), ("Close", "CloseFn"), ("Control", "ControlFn"), ("ErrorName", "ErrorNameFn") })
-            apiType.GetField(field)!.SetValue(api, Delegate.CreateDelegate(t.GetNestedType(fn, BindingFlags.NonPublic)!,
-                typeof(PlaybackTests).GetMethod("Fake" + field, BindingFlags.NonPublic | BindingFlags.Static)!));
-        var slot = t.GetField("api", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var real = slot.GetValue(null);
-        slot.SetValue(null, api);
-        try
+        // The stand-in's uDMX on the venue's route: each control transfer is a line "request value index bytes".
+        var log = Path.Combine(rig.Dir, "udmx.log");
+        setenv("DORVIVEX_UDMX_LOG", log, 1);
+        string[] Lines() => File.Exists(log) ? File.ReadAllLines(log) : [];
+        rig.Venue.Connections = [new UniverseRoute { Index = 0, Kind = "udmx", Address = "16c0:05dc" }];
+        JsonStore.Save(rig.VenuePath, rig.Venue);
+        var show = Path.Combine(rig.Dir, "udmx.show.json");           // B differs from A by the blue (channel 4) alone
+        File.WriteAllText(show, """
+            {"schemaVersion":1,"name":"Udmx","venue":"Test","steps":[
+             {"name":"A","trigger":"go","fadeSeconds":0,"final":{"groups":[{"group":"pars","dimmer":1,"rgb":[255,0,0]}]}},
+             {"name":"B","trigger":"go","fadeSeconds":0,"final":{"groups":[{"group":"pars","dimmer":1,"rgb":[255,0,255]}]}}]}
+            """);
+        ShowSession.NoDevices = true;
+        using var s = ShowSession.Open(show, _ => []);
+        Assert.Empty(s.Output.Errors);
+        s.Engine.JumpTo(0);
+        Until(() => Lines().Length > 0);
+        Assert.StartsWith("2 512 0 ", Lines()[0]);                     // the whole universe first
+        Until(() => Lines().Any(l => l.Split(' ') is [_, _, "0", "255", "255", ..]));
+        // Then only what changed; the keep-alive resends from channel 1 every 100 ms, so a change
+        // that falls on it is made again until one goes out alone.
+        for (int i = 0; !Lines().Any(l => l.Split(' ') is ["2", "1", "3", _]); i++)
         {
-            using var routed = new RoutedOutput([new UniverseRoute { Index = 0, Kind = "udmx", Address = "16c0:05dc" }]);
-            Assert.True(routed.IsLive(0));
-            var frame = new byte[512];
-            frame[0] = 10;
-            routed.SendDmx(0, frame);
-            Soon(() => { lock (transfers) return transfers.Count > 0; });
-            frame[9] = 99;                                      // one channel changes: only it goes out
-            routed.SendDmx(0, frame);
-            Soon(() => { lock (transfers) return transfers.Any(x => x.index == 9); });
-            lock (transfers)
-            {
-                var first = transfers[0];
-                Assert.Equal((0x40, 2, 512, 0, 10), (first.type, first.request, first.value, first.index, first.data[0]));
-                var change = transfers.First(x => x.index == 9);
-                Assert.Equal((1, 99), (change.value, change.data.Single()));
-            }
+            Assert.True(i < 20, "no changed range went out alone");
+            s.Engine.JumpTo(1 - i % 2);
+            Thread.Sleep(150);
         }
-        finally { slot.SetValue(null, real); }
     }
 
     [AvaloniaFact]
@@ -331,9 +308,9 @@ public sealed class PlaybackTests : IDisposable
         engine.SetModuleSink(sink);
         engine.Start();
         engine.JumpTo(0);
-        Soon(() => { lock (sink.Sent) return sink.Sent.Contains(("ppip", "P1|DCIMA0")); });
+        Until(() => { lock (sink.Sent) return sink.Sent.Contains(("ppip", "P1|DCIMA0")); });
         engine.JumpTo(1);
-        Soon(() => { lock (sink.Sent) return sink.Sent.Count(m => m.module == "ppip") > 1; });
+        Until(() => { lock (sink.Sent) return sink.Sent.Count(m => m.module == "ppip") > 1; });
         lock (sink.Sent) Assert.Equal("P1|STOP", sink.Sent.Last(m => m.module == "ppip").payload);
     }
 }

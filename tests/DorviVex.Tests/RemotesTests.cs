@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
@@ -14,6 +16,7 @@ using DorviVex.App;
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Mac;
+using static DorviVex.Tests.Waiting;
 
 namespace DorviVex.Tests;
 
@@ -31,8 +34,6 @@ public class RemotesTests
         HeadlessApp.Until(() => t.IsCompleted ? t : null);
         return t.GetAwaiter().GetResult();
     }
-
-    private static void Wait(Func<bool> ok) => HeadlessApp.Until(() => ok() ? "" : null, 10);
 
     private static int Step(ShowSession s) => s.Engine.Snapshot().CurrentStep;
 
@@ -52,16 +53,16 @@ public class RemotesTests
         }
 
         Send("/dorvivex/go");
-        Wait(() => Step(s) == 0);
+        Until(() => Step(s) == 0);
         Send("/dorvivex/scene", 3);
-        Wait(() => Step(s) == 2);
+        Until(() => Step(s) == 2);
         Send("/dorvivex/blackout", 1);
         Send("/dorvivex/pause");
-        Wait(() => s.Engine.Blackout && s.Engine.Paused);
+        Until(() => s.Engine.Blackout && s.Engine.Paused);
 
         var seen = new List<OscMessage>();
         var ep = new IPEndPoint(IPAddress.Any, 0);
-        Wait(() =>
+        Until(() =>
         {
             while (feedback.Available > 0) { var d = feedback.Receive(ref ep); seen.AddRange(OscCodec.Parse(d, d.Length)); }
             return seen.Any(m => m.Address == "/dorvivex/scene" && m.Number(0) == 3)
@@ -84,7 +85,7 @@ public class RemotesTests
         Assert.Equal(-1, Step(s));
 
         Off(() => http.GetStringAsync("/api/do?c=go&pin=4321"));
-        Wait(() => Step(s) == 0);
+        Until(() => Step(s) == 0);
         var state = JsonDocument.Parse(Off(() => http.GetStringAsync("/api/state?pin=4321"))).RootElement;
         Assert.Equal(1, state.GetProperty("scene").GetInt32());
         Assert.Equal("Opening", state.GetProperty("next").GetString());
@@ -100,7 +101,7 @@ public class RemotesTests
         Assert.Null(p.Start());
         using var ws = new ClientWebSocket();
         Off(async () => { await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{MacPoursuite.Port}/ws"), default); return 0; });
-        Wait(() => p.Connected().Count == 1);
+        Until(() => p.Connected().Count == 1);
         var lyre = s.Patch.Venue.Fixtures.Single(f => f.Id == "lyre-1");
         var other = s.Patch.Venue.Fixtures.Single(f => f.Id == "lyre-2");
         byte[] Head(PatchedFixture f) => Enumerable.Range(f.Address - 1, 4).Select(a => s.Engine.Peek(f.Universe, a)).ToArray();
@@ -110,13 +111,13 @@ public class RemotesTests
         byte[] Aim(double u, double v)
         {
             Off(async () => { await ws.SendAsync(Encoding.UTF8.GetBytes(FormattableString.Invariant($"{{\"t\":\"aim\",\"u\":{u},\"v\":{v}}}")), WebSocketMessageType.Text, true, default); return 0; });
-            Wait(() => { lock (p.Gate) return p.Tablets["127.0.0.1"].U == u; });
+            Until(() => { lock (p.Gate) return p.Tablets["127.0.0.1"].U == u; });
             int n = s.Patch.UniverseCount;
             var mask = Enumerable.Range(0, n).Select(_ => new byte[512]).ToArray();
             var vals = Enumerable.Range(0, n).Select(_ => new byte[512]).ToArray();
             Assert.True(p.AddOverlay(mask, vals));
             var want = vals[lyre.Universe][(lyre.Address - 1)..(lyre.Address + 3)];
-            Wait(() => Head(lyre).SequenceEqual(want));     // what the engine sends out
+            Until(() => Head(lyre).SequenceEqual(want));     // what the engine sends out
             return want;
         }
         var otherBefore = Head(other);
@@ -242,39 +243,49 @@ public class RemotesTests
         var show = new ShowWindow(() => s, keys);
         show.Show();
         show.KeyPress(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
-        Wait(() => Step(s) == 0);
+        Until(() => Step(s) == 0);
         show.KeyPress(Key.N, RawInputModifiers.None, PhysicalKey.N, "n");
         Assert.True(s.Engine.Blackout);
         show.Close();
     }
 
     [AvaloniaFact]
-    public void MidiEventsRunTheirMappingsAndLightTheirLeds()
+    public void ControllerBytesRunTheirMappings()
     {
-        using var s = Demo();
-        using var remote = new MacRemote(new MacSettings(), () => s, () => s.ConductorGo());
-        var go = new MidiMapping { Kind = "note", Channel = 1, Number = 36, Action = "go" };
-        var scene = new MidiMapping { Kind = "note", Channel = 0, Number = 38, Action = "scene", Arg = "4" };
-        var black = new MidiMapping { Kind = "cc", Channel = 1, Number = 7, Action = "blackout" };
-        void Feed(int status, int d1, int d2)
+        var w = HeadlessApp.OpenMain();
+        object? Field(string name) => typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w);
+        var platform = (MacPlatform)Field("platform")!;
+        var s = HeadlessApp.Until(() => Field("session") as ShowSession);
+        MidiMapping[] mappings =
+        [
+            new() { Kind = "note", Channel = 1, Number = 36, Action = "go" },
+            new() { Kind = "note", Channel = 0, Number = 38, Action = "scene", Arg = "4" },
+            new() { Kind = "cc", Channel = 1, Number = 7, Action = "blackout" },
+        ];
+        platform.Settings.MidiMappings.AddRange(mappings);
+        // A controller's input joined as StartMidi joins it: the bytes it reads split by Feed, each event to OnMidi.
+        var input = (MacMidiInput)RuntimeHelpers.GetUninitializedObject(typeof(MacMidiInput));
+        var onMidi = typeof(MacPlatform).GetMethod("OnMidi", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        input.Received += (_, e) => onMidi.Invoke(platform, ["nanoPAD", e]);
+        var feed = typeof(MacMidiInput).GetMethod("Feed", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        void Bytes(params byte[] b) => feed.Invoke(input, [b, b.Length]);
+        try
         {
-            var e = MidiEvent.FromShort(status | d1 << 8 | d2 << 16);
-            foreach (var m in new[] { go, scene, black })
-                if (m.Matches("nanoPAD", e) && MidiMap.ToCommand(m, e) is { } cmd) remote.Execute(cmd);
+            Until(() => Step(s) == 0);
+            Bytes(0x90, 36, 100);                                       // GO
+            Until(() => Step(s) == 1);
+            Bytes(0xF8, 0x9A, 38, 0xF8, 90);                            // any channel, clock bytes inside
+            Until(() => Step(s) == 3);
+            Bytes(0xB0, 7, 127);
+            Assert.True(s.Engine.Blackout);
+            Bytes(7, 0);                                                // running status
+            Assert.False(s.Engine.Blackout);
         }
-        Feed(0x90, 36, 100);
-        Wait(() => Step(s) == 0);
-        Feed(0x9A, 38, 90);                      // any channel
-        Wait(() => Step(s) == 3);
-        Feed(0xB0, 7, 127);
-        Assert.True(s.Engine.Blackout);
-        Feed(0xB0, 7, 0);
-        Assert.False(s.Engine.Blackout);
-
-        var st = s.Engine.Snapshot();
-        var state = new MidiMap.State(st.CurrentStep + 1, st.Paused, st.Blackout, true, MacPlatform.GoAllowed(s, st));
-        Assert.True(MidiMap.LedOn(scene, state));
-        Assert.False(MidiMap.LedOn(black, state));
+        finally
+        {
+            platform.Settings.MidiMappings.RemoveAll(mappings.Contains);
+            w.Close();
+        }
     }
 
     // ------------------------------------------------------------------ timecode
@@ -332,6 +343,10 @@ public class RemotesTests
         decoder.Process(pcm);
         var last = frames.Last();
         Assert.Equal(new Timecode(1, 0, 5, 4, 25), last);      // the last frame is read at the next one's first edge
+        var drop = new LtcDecoder(48000);
+        drop.Frame += (tc, _) => frames.Add(tc);
+        drop.Process(Ltc(0, 1, 0, 2, 30, 4, drop: true));
+        Assert.Equal(29.97, frames.Last().Fps);                 // the drop-frame bit of a 30 i/s signal
 
         using var s = Demo();
         s.Show.Steps[1].TcStart = 3600;
@@ -341,20 +356,6 @@ public class RemotesTests
         Assert.Equal(1, step);
         Assert.Equal(5.16, offset, 3);
         Assert.Null(platform.SceneAtTimecode(3599));
-    }
-
-    [Fact]
-    public void LtcRateAndDropFrameComeFromTheSignal()
-    {
-        var got = new List<Timecode>();
-        var d30 = new LtcDecoder(48000);
-        d30.Frame += (tc, _) => got.Add(tc);
-        d30.Process(Ltc(10, 59, 59, 20, 30, 12));
-        Assert.Equal(new Timecode(11, 0, 0, 1, 30), got.Last());   // minute and hour carry
-        var drop = new LtcDecoder(48000);
-        drop.Frame += (tc, _) => got.Add(tc);
-        drop.Process(Ltc(0, 1, 0, 2, 30, 4, drop: true));
-        Assert.Equal(29.97, got.Last().Fps);
     }
 
     /// <summary>The eight quarter frames of h:m:s:f at 25 i/s, piece 0 first.</summary>

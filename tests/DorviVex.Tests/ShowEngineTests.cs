@@ -1,6 +1,7 @@
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Core.Render;
+using static DorviVex.Tests.Waiting;
 
 namespace DorviVex.Tests;
 
@@ -16,13 +17,6 @@ public class ShowEngineTests
         ],
     };
 
-    private static bool WaitFor(Func<bool> ok)
-    {
-        var until = DateTime.UtcNow.AddSeconds(5);
-        while (DateTime.UtcNow < until) { if (ok()) return true; Thread.Sleep(10); }
-        return false;
-    }
-
     [Fact]
     public void GoSendsEachSceneToTheOutput()
     {
@@ -33,9 +27,9 @@ public class ShowEngineTests
         using var engine = new Engine(output, steps, patch.UniverseCount);
         engine.Start();
         engine.Go();
-        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[0] == 255 && f[1] == 255 && f[3] == 0), "scene 1 (red) never reached the output");
+        Until(() => output.Frame(0) is { } f && f[0] == 255 && f[1] == 255 && f[3] == 0);
         engine.Go();
-        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[1] == 0 && f[3] == 255), "scene 2 (blue) never reached the output");
+        Until(() => output.Frame(0) is { } f && f[1] == 0 && f[3] == 255);
     }
 
     [Fact]
@@ -47,10 +41,10 @@ public class ShowEngineTests
         using var engine = new Engine(output, ShowCompiler.Compile(patch, TwoScenes()), patch.UniverseCount);
         engine.Start();
         engine.Go();
-        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[1] == 255));
+        Until(() => output.Frame(0) is { } f && f[1] == 255);
         engine.Blackout = true;
-        Assert.True(WaitFor(() => output.Frame(0) is { } f && f.All(b => b == 0)), "blackout left channels lit");
+        Until(() => output.Frame(0) is { } f && f.All(b => b == 0));
         engine.Blackout = false;
-        Assert.True(WaitFor(() => output.Frame(0) is { } f && f[1] == 255), "the scene did not come back");
+        Until(() => output.Frame(0) is { } f && f[1] == 255);
     }
 }

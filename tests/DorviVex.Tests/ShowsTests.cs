@@ -189,31 +189,6 @@ public class ShowsTests
     }
 
     [Fact]
-    public void ArchiveListsEachPathOnceWithTheShowFolderFirst()
-    {
-        using var rig = new TestRig();
-        var showDir = Directory.CreateDirectory(Path.Combine(rig.Dir, "spectacle")).FullName;
-        File.WriteAllText(Path.Combine(showDir, "palettes.json"), "show");
-        File.WriteAllText(Path.Combine(rig.Dir, "palettes.json"), "venue");
-        var traj = Directory.CreateDirectory(Path.Combine(showDir, "trajectoires")).FullName;
-        File.WriteAllText(Trajectory.PathFor(traj, "Orbite"), "{}");
-        var show = new Show();
-        show.Steps.Add(new ShowStep { Tracks = [new Track { Items = [
-            new TimelineItem { Type = "trajectory", Ref = " Orbite " }, new TimelineItem { Type = "Trajectory", Ref = "orbite" }] }] });
-        var showPath = Path.Combine(showDir, "a.show.json");
-        JsonStore.Save(showPath, show);
-        var zip = Path.Combine(showDir, "a.zip");
-        File.WriteAllText(zip, "");
-
-        var entries = ProjectArchive.Entries(showPath, rig.VenuePath, rig.Venue, null, traj, show, zip);
-        Assert.Equal(entries.Count, entries.Select(e => e.rel.ToLowerInvariant()).Distinct().Count());
-        Assert.Equal(Path.Combine(showDir, "palettes.json"), entries.Single(e => e.rel == "palettes.json").file);
-        Assert.Single(entries, e => e.rel == "trajectoires/Orbite.traj.json");
-        Assert.DoesNotContain(entries, e => e.file == zip);
-        Assert.Equal("a.show.json", entries[0].rel);
-    }
-
-    [Fact]
     public void PpshowDmxIniBecomesScenesWithFadersNamesSoundsAndGotos()
     {
         using var rig = new TestRig();

@@ -93,3 +93,17 @@ public sealed class CaptureOutput : IDmxOutput
     public byte[]? Frame(int universe) { lock (Last) return Last.TryGetValue(universe, out var f) ? f : null; }
     public void Dispose() { }
 }
+
+/// <summary>The tests' one wait: until the condition holds, running the UI jobs and timers meanwhile when on the UI thread.</summary>
+public static class Waiting
+{
+    public static void Until(Func<bool> ok, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!ok())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("the program never reached the state the test waits for");
+            StandIn.Pump();
+        }
+    }
+}

@@ -17,6 +17,7 @@ using DorviVex.Core.Files;
 using DorviVex.Core.Render;
 using DorviVex.Mac;
 using SkiaSharp;
+using static DorviVex.Tests.Waiting;
 
 namespace DorviVex.Tests;
 
@@ -39,13 +40,6 @@ public class TimelineTests
     }
 
     private static byte At(Engine e, double seconds, int channel) { e.RenderTick((long)(seconds * Sec)); return e.RenderFrame[0][channel]; }
-
-    private static bool WaitFor(Func<bool> ok, int ms = 5000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(ms);
-        while (DateTime.UtcNow < until) { if (ok()) return true; Thread.Sleep(10); }
-        return false;
-    }
 
     [Fact]
     public void LightBlockLightsItsSpanOnly()
@@ -133,15 +127,15 @@ public class TimelineTests
         using var engine = new Engine(new CaptureOutput(), ShowCompiler.Compile(patch, show), patch.UniverseCount);
         engine.Start();
         engine.Go();
-        Assert.True(WaitFor(() => engine.Snapshot().WaitUntil is { } u && u > DateTime.Now.AddMinutes(59) && engine.Paused));
+        Until(() => engine.Snapshot().WaitUntil is { } u && u > DateTime.Now.AddMinutes(59) && engine.Paused);
         engine.Go();
-        Assert.True(WaitFor(() => engine.Snapshot().WaitKey == "F5"));
+        Until(() => engine.Snapshot().WaitKey == "F5");
         Assert.Null(engine.Snapshot().WaitUntil);
         Assert.False(engine.ReleaseWaitKey("Space"));
         Assert.True(engine.ReleaseWaitKey("F5"));
         Assert.False(engine.Paused);
         engine.Go();
-        Assert.True(WaitFor(() => engine.Snapshot().CurrentStep == 2 && engine.Paused));
+        Until(() => engine.Snapshot().CurrentStep == 2 && engine.Paused);
     }
 
     [Fact]
@@ -187,7 +181,7 @@ public class TimelineTests
         engine.JumpTo(0);
         engine.RenderTick(0);
         Assert.Equal(("finale.show.json", 3), chained);
-        Assert.True(WaitFor(() => File.Exists(mark)), "EXEC= never ran its command");
+        Until(() => File.Exists(mark));
     }
 
     [Fact]
@@ -213,7 +207,7 @@ public class TimelineTests
         var buf = new byte[64];
         var n = peer.GetStream().Read(buf);
         Assert.Equal("play:logo", System.Text.Encoding.Latin1.GetString(buf, 0, n).TrimEnd('\0'));
-        Assert.True(WaitFor(() => { lock (got) return got.Count == 3; }));
+        Until(() => { lock (got) return got.Count == 3; });
         Assert.Equal(["video play:intro.mp4", "ppip 12;13|DCIMA0", "ppip *|STOP"], got);
         listener.Stop();
     }
@@ -237,13 +231,13 @@ public class TimelineTests
         using var engine = new Engine(output, ShowCompiler.Compile(patch, show), patch.UniverseCount);
         engine.Start();
         engine.Go();
-        Assert.True(WaitFor(() => output.Frame(0) is { } fr && fr[0] == 7 && fr[3] == 10), "REPLAYDMX= never reached the output");
+        Until(() => output.Frame(0) is { } fr && fr[0] == 7 && fr[3] == 10);
         engine.Go();
-        Assert.True(WaitFor(() =>
+        Until(() =>
         {
             engine.SetAmbiColors(200, 100, 50, 10, 20, 30);
             return output.Frame(0) is { } fr && fr[19] == 200 && fr[21] == 50 && fr[29] == 10 && fr[32] == 10;
-        }), "AMBILIGHT= never coloured its fixtures");
+        });
     }
 
     // ---- in the main window, from the program's start ----
@@ -267,19 +261,8 @@ public class TimelineTests
         var s = HeadlessApp.Until(() => typeof(MainWindow).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w) as ShowSession);
         var bar = HeadlessApp.Until(() => w.GetVisualDescendants().OfType<TimelineBar>().FirstOrDefault());
         var tv = bar.View;
-        UiUntil(() => tv.Step == 0 && tv.Bounds.Height > 0);
+        Until(() => tv.Step == 0 && tv.Bounds.Height > 0);
         return (w, s, bar, tv);
-    }
-
-    /// <summary>Runs the UI, its timers included, until the condition holds.</summary>
-    private static void UiUntil(Func<bool> ok, int seconds = 15)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!ok())
-        {
-            if (DateTime.UtcNow > until) throw new TimeoutException("the program never reached the state the test waits for");
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
-        }
     }
 
     /// <summary>A point of the timeline view (ruler at y 10, first row's blocks at y 37) in window coordinates.</summary>
@@ -315,7 +298,7 @@ public class TimelineTests
         var show = ShowFile(rig, "[]");
         var (w, s, bar, tv) = Open(show);
         AddOther(bar, 5);                                              // « Noir » : 10 s at the red line
-        UiUntil(() => tv.SelectedItem is { Type: "blackout" });
+        Until(() => tv.SelectedItem is { Type: "blackout" });
         Drag(w, At(tv, w, TimelineView.X0 + 10 * 20 - 3, 37), 40);     // right edge: +2 s
         Drag(w, At(tv, w, TimelineView.X0 + 50, 37), 60);              // body: +3 s
         var it = Assert.Single(Saved(w, show));
@@ -325,7 +308,7 @@ public class TimelineTests
         var sheet = HeadlessApp.Until(() => w.OwnedWindows.OfType<BlockPropertiesWindow>().FirstOrDefault());
         sheet.GetLogicalDescendants().OfType<TextBox>().First().Text = "4";
         Click(sheet, b => b.Content as string == "OK");
-        UiUntil(() => !w.OwnedWindows.Contains(sheet));
+        Until(() => !w.OwnedWindows.Contains(sheet));
         Assert.Equal(4, Assert.Single(Saved(w, show)).Start);
         Click(bar, b => b.Content as string == Loc.T("Supprimer le bloc"));
         Assert.Empty(Saved(w, show));
@@ -341,11 +324,11 @@ public class TimelineTests
         var e = s.Engine;
         w.MouseDown(At(tv, w, TimelineView.X0 + 1.5 * 20, 10), MouseButton.Left);     // the ruler: seek into the block
         w.MouseUp(At(tv, w, TimelineView.X0 + 1.5 * 20, 10), MouseButton.Left);
-        UiUntil(() => e.Snapshot() is { Paused: true, SecondsInStep: > 1.4 and < 1.6 } && e.RenderFrame[0][1] == 255);
+        Until(() => e.Snapshot() is { Paused: true, SecondsInStep: > 1.4 and < 1.6 } && e.RenderFrame[0][1] == 255);
         var play = bar.GetLogicalDescendants().OfType<ToggleButton>().First(b => b.Content as string == "▶");
         play.IsChecked = true;
         play.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        UiUntil(() => e.Snapshot() is { Paused: false, SecondsInStep: > 1.8 });
+        Until(() => e.Snapshot() is { Paused: false, SecondsInStep: > 1.8 });
         play.IsChecked = false;                                                       // stop
         play.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var held = e.Snapshot().SecondsInStep;
@@ -353,10 +336,10 @@ public class TimelineTests
         Assert.True(e.Snapshot().Paused && Math.Abs(e.Snapshot().SecondsInStep - held) < 0.05);
         play.IsChecked = true;                                                        // on to the end of the timeline
         play.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        UiUntil(() => e.Snapshot() is { Paused: true, SecondsInStep: > 3 } && e.RenderFrame[0][1] == 0);
+        Until(() => e.Snapshot() is { Paused: true, SecondsInStep: > 3 } && e.RenderFrame[0][1] == 0);
         Assert.InRange(e.Snapshot().SecondsInStep, 3, 3.5);
         Click(w, b => b.Content as string == Loc.T("GO (Espace)"));                    // the step player: next scene
-        UiUntil(() => e.Snapshot().CurrentStep == 1);
+        Until(() => e.Snapshot().CurrentStep == 1);
         w.AutomationSave();
         w.Close();
     }
@@ -382,7 +365,7 @@ public class TimelineTests
             AddOther(bar, entry);
             return HeadlessApp.Until(() => w.OwnedWindows.OfType<T>().FirstOrDefault());
         }
-        void Ok(Window dlg) { Click(dlg, b => b.Content as string == "OK"); UiUntil(() => !w.OwnedWindows.Contains(dlg)); }
+        void Ok(Window dlg) { Click(dlg, b => b.Content as string == "OK"); Until(() => !w.OwnedWindows.Contains(dlg)); }
 
         Ok(Editor<StepPickWindow>(10));                                             // « Aller à la scène… » : the next one
         var keyWait = Editor<BlockPropertiesWindow>(7);                             // « Attendre une touche… »
@@ -405,7 +388,7 @@ public class TimelineTests
         Assert.Equal(("R2", RobotCatalog.Actions[0].Key), (items["robot"].Ref, items["robot"].Command));
         Assert.Equal(("pars", "square"), (items["dynfx"].Fx!.Target, items["dynfx"].Fx!.Shape));
         Assert.Equal(("image", "vert.png"), (items["pixelmap"].Pix!.Content, items["pixelmap"].Pix!.Image));
-        UiUntil(() => s.Engine.RenderFrame[0][2] > 200 && s.Engine.RenderFrame[0][1] == 0);   // the image, read through MacImage, on the par
+        Until(() => s.Engine.RenderFrame[0][2] > 200 && s.Engine.RenderFrame[0][1] == 0);   // the image, read through MacImage, on the par
         w.Close();
     }
 }

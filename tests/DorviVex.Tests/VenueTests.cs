@@ -245,6 +245,7 @@ public class VenueTests
                   <DMXChannel Offset="1,2" Geometry="Yoke"><LogicalChannel Attribute="Pan"><ChannelFunction Attribute="Pan" DMXFrom="0/2" PhysicalFrom="-270" PhysicalTo="270"/></LogicalChannel></DMXChannel>
                   <DMXChannel Offset="3,4" Geometry="Head"><LogicalChannel Attribute="Tilt"><ChannelFunction Attribute="Tilt" DMXFrom="0/2" PhysicalFrom="-135" PhysicalTo="135"/></LogicalChannel></DMXChannel>
                   <DMXChannel Offset="5" Geometry="Beam"><LogicalChannel Attribute="Dimmer"><ChannelFunction Attribute="Dimmer" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
+                  <DMXChannel Offset="6" Geometry="Beam"><LogicalChannel Attribute="ColorAdd_R"><ChannelFunction Attribute="ColorAdd_R" DMXFrom="0/1"/></LogicalChannel></DMXChannel>
                  </DMXChannels></DMXMode></DMXModes>
                 </FixtureType></GDTF>
                 """);
@@ -261,7 +262,8 @@ public class VenueTests
         var defs = FixtureLibrary.Scan(libDir).Where(e => e.Source == FixtureLibrary.Source.Imported).ToDictionary(e => e.Key, e => e.Def);
         var spot = defs["Acme/Mini Spot"];
         Assert.Equal(("Moving Head", 14.0), (spot.Type, spot.LensMaxDeg));
-        Assert.Equal(["Pan", "Pan fine", "Tilt", "Tilt fine", "Dimmer"], spot.Modes.Single().Channels.Select(c => c.Channel.Name));
+        Assert.Equal(["Pan", "Pan fine", "Tilt", "Tilt fine", "Dimmer", "Red"], spot.Modes.Single().Channels.Select(c => c.Channel.Name));
+        Assert.Equal("IntensityRed", spot.Modes.Single().Channels[^1].Channel.Preset);
         var wash = defs["Import/Wash 4"];
         Assert.Equal(["IntensityRed", "IntensityGreen", "IntensityBlue", "IntensityMasterDimmer"], wash.Modes.Single().Channels.Select(c => c.Channel.Preset));
         lib.Close();
