@@ -72,8 +72,10 @@ public sealed class PlaybackTests : IDisposable
         Until(() => Seen(input, 0) == "255,255,0,0" && Seen(input, 1) == "255,255,0,0");
         Press(w, Key.Enter, PhysicalKey.Enter);                 // GO: scene B
         Until(() => Seen(input, 0) == "128,0,0,255" && Seen(input, 1) == "128,0,0,255");
-        Press(w, Key.Space, PhysicalKey.Space);                 // GO: scene C
+        w.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().First(b => b.Content as string == " LIVE ").Focus();
+        Press(w, Key.Space, PhysicalKey.Space);                 // GO: scene C, though a toolbar button has the focus
         Until(() => s.Engine.Snapshot().CurrentStep == 2 && Seen(input, 1) == "51,0,255,0");
+        Assert.True(s.Engine.OutputEnabled);                    // and the button did not take it
         Press(w, Key.Back, PhysicalKey.Backspace);              // previous: scene B
         Until(() => s.Engine.Snapshot().CurrentStep == 1 && Seen(input, 0) == "128,0,0,255");
         Press(w, Key.N, PhysicalKey.N);                         // blackout

@@ -277,10 +277,18 @@ public class TimelineTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Picks an entry of the « ＋ Autre… » menu (by its place in the list).</summary>
-    private static void AddOther(TimelineBar bar, int entry) =>
-        ((MenuFlyout)bar.GetLogicalDescendants().OfType<Button>().First(b => b.Flyout is MenuFlyout).Flyout!)
-            .Items.OfType<MenuItem>().ElementAt(entry).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    /// <summary>Opens the « ＋ Autre… » menu with the mouse (nothing may lie over the button) and picks an entry by its place.</summary>
+    private static void AddOther(Window w, TimelineBar bar, int entry)
+    {
+        var other = bar.GetLogicalDescendants().OfType<Button>().First(b => b.Flyout is MenuFlyout);
+        var at = other.TranslatePoint(new Point(other.Bounds.Width / 2, other.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(at, MouseButton.Left);
+        w.MouseUp(at, MouseButton.Left);
+        var menu = (MenuFlyout)other.Flyout!;
+        Until(() => menu.IsOpen);
+        menu.Items.OfType<MenuItem>().ElementAt(entry).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        menu.Hide();
+    }
 
     private static void Click(Control root, Func<Button, bool> which) =>
         root.GetLogicalDescendants().OfType<Button>().First(which).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -297,7 +305,7 @@ public class TimelineTests
         using var rig = new TestRig();
         var show = ShowFile(rig, "[]");
         var (w, s, bar, tv) = Open(show);
-        AddOther(bar, 5);                                              // « Noir » : 10 s at the red line
+        AddOther(w, bar, 5);                                              // « Noir » : 10 s at the red line
         Until(() => tv.SelectedItem is { Type: "blackout" });
         Drag(w, At(tv, w, TimelineView.X0 + 10 * 20 - 3, 37), 40);     // right edge: +2 s
         Drag(w, At(tv, w, TimelineView.X0 + 50, 37), 60);              // body: +3 s
@@ -362,7 +370,7 @@ public class TimelineTests
         var (w, s, bar, tv) = Open(show);
         T Editor<T>(int entry) where T : Window
         {
-            AddOther(bar, entry);
+            AddOther(w, bar, entry);
             return HeadlessApp.Until(() => w.OwnedWindows.OfType<T>().FirstOrDefault());
         }
         void Ok(Window dlg) { Click(dlg, b => b.Content as string == "OK"); Until(() => !w.OwnedWindows.Contains(dlg)); }

@@ -96,11 +96,12 @@ public sealed class MacStarter
         // Update notices go to the same status output that reports venue load errors.
         Updates.Notice = this.status;
 
-        // Passing no button and no action makes Hint add only the text; the banner sits top-left,
-        // 40 px down.
+        // Passing no button and no action makes Hint add only the text; the banner sits bottom-left
+        // of the timeline's cell, below the buttons it names, and lets clicks through to them.
         SceneHint = Hint(Loc.T("Scène vide. Pour l'éclairer : choisissez des groupes dans « Cibles (groupes) » (à droite) et réglez l'intensité et la couleur. Pour l'animer : « ＋ Son / vidéo… » ou « ＋ Autre… » sur la timeline (en bas)."), null, null);
         SceneHint.HorizontalAlignment = HorizontalAlignment.Left;
-        SceneHint.VerticalAlignment = VerticalAlignment.Top;
+        SceneHint.VerticalAlignment = VerticalAlignment.Bottom;
+        SceneHint.IsHitTestVisible = false;
         SceneHint.Margin = new Thickness(12, 40, 12, 12);
 
         VenueHint = Hint(Loc.T("Cette salle n'a encore aucun projecteur."),

@@ -456,8 +456,10 @@ public sealed partial class MainWindow : Window
         // Screen modes receive the toolbar, transport and bottom block to show or hide.
         InitScreenModes(toolbar, transport, bottom);
 
-        KeyDown += EditorKeyDown;
-        KeyUp += EditorKeyUp;
+        // Tunnel: the show keys reach the window before a focused control (a button takes Space);
+        // EditorKeyDown leaves the keys of a text field to it.
+        AddHandler(KeyDownEvent, EditorKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, EditorKeyUp, RoutingStrategies.Tunnel);
         // Keys released while the window is inactive never raise KeyUp here, so the held set is
         // emptied.
         Deactivated += (_, _) => held.Clear();

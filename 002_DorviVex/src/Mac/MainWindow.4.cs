@@ -585,5 +585,7 @@ public sealed partial class MainWindow : Window
     private void EditorKeyUp(object sender, KeyEventArgs e)
     {
         held.Remove(e.Key); // a missed KeyUp may not bleed into the next click
+        // With a show open EditorKeyDown took Space's press; its release would click a focused button.
+        if (session != null && e.Source is not TextBox && e.Key == Key.Space) e.Handled = true;
     }
 }
