@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Xml.Linq;
 using DorviVex.Core;
 using DorviVex.Core.Files;
 using DorviVex.Core.Qlc;

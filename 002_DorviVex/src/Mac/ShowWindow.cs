@@ -65,7 +65,10 @@ public sealed class ShowWindow : Window
     /// return at once and turns the clicks into no-ops.
     /// </summary>
     private readonly Func<ShowSession?> getSession;
-    private ShowSession? pollingOn;   // session dont les prises sont sondées tant que la fenêtre est ouverte
+    /// <summary>
+    /// The session whose plugs RefreshPlugs has turned polling on for; Closed turns it off again.
+    /// </summary>
+    private ShowSession? pollingOn;
     /// <summary>
     /// Key bindings and their labels. The constructor prints the labels on the buttons once, and
     /// HandleKey asks it which action a key maps to.
