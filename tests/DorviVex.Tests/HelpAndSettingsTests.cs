@@ -122,7 +122,8 @@ public class HelpAndSettingsTests
         Click(wiz, Loc.T("Voir et écouter le show ▶"));
         HeadlessApp.Until(() => w.Title!.Contains("Ma chanson.show.json") && w.AutomationPosition() is var p && p.StartsWith("ok 0 ") && p.EndsWith("playing") ? w : null);
         Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(wiz.CreatedShow)!, "medias", "Ma chanson", "Ma chanson.wav")));
-        Assert.Equal(0, w.AutomationStep());                   // the song plays; GO waits for its end
+        HeadlessApp.Until(() => w.GetVisualDescendants().OfType<Button>()   // the song plays; GO is greyed until its end
+            .FirstOrDefault(b => b.Content as string == Loc.T("GO (Espace)") && !b.IsEnabled));
         Click(w, Loc.T("GO (Espace)"));
         HeadlessApp.Until(() => w.AutomationStep() == 1 ? w : null);   // the bows
         w.Close();
