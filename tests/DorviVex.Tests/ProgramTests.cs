@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorviVex.Mac;
 
@@ -33,17 +32,12 @@ public static class HeadlessApp
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<DorviVex.Mac.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    /// <summary>Runs the UI jobs until <paramref name="found"/> gives a value, or fails after the timeout.</summary>
+    /// <summary>Waits as <see cref="Waiting.Until"/> until <paramref name="found"/> gives a value, and gives it.</summary>
     public static T Until<T>(Func<T?> found, int seconds = 30) where T : class
     {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (found() is { } v) return v;
-            Thread.Sleep(20);
-        }
-        throw new TimeoutException("the window never showed what the test waits for");
+        T? v = null;
+        Waiting.Until(() => (v = found()) is not null, seconds);
+        return v!;
     }
 
     /// <summary>
