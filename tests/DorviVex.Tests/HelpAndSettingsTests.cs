@@ -65,7 +65,7 @@ public class HelpAndSettingsTests
             Loc.Load(Data, "en");
             Assert.Equal("File", Loc.T("Fichier"));
             Assert.Equal("Salut {0}", Loc.T("Salut {0}"));   // a text the catalogue lacks stays French
-            Loc.Load(Data, "zh");                             // no zh.json shipped
+            Loc.Load(Data, "pt");                             // no catalogue for it
             Assert.Equal("Fichier", Loc.T("Fichier"));
         }
         finally { Loc.Load(Data, before); }

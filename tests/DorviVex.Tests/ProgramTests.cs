@@ -63,10 +63,11 @@ public class ProgramTests
     [AvaloniaFact]
     public void MainWindowOpensTheDemoShow()
     {
-        var w = HeadlessApp.OpenMain();
+        var w = HeadlessApp.OpenMain("--assistant");
         var list = HeadlessApp.SceneList(w);
         Assert.True(((IEnumerable<string>)list.ItemsSource!).Count() >= 2);
         Assert.Contains(w.GetVisualDescendants().OfType<MenuItem>(), m => m.Header as string is "Fichier" or "File");
+        HeadlessApp.Until(() => w.OwnedWindows.OfType<AssistantWindow>().FirstOrDefault());   // once the show has loaded
         w.Close();
     }
 

@@ -42,9 +42,9 @@ public class SceneEditingTests
         return Path.Combine(dir, show);
     }
 
-    private static (MainWindow W, ShowSession S, ScenePanel P) Open(int scene)
+    private static (MainWindow W, ShowSession S, ScenePanel P) Open(int scene, string? show = null)
     {
-        var w = HeadlessApp.OpenMain(Demo());
+        var w = HeadlessApp.OpenMain(show ?? Demo());
         HeadlessApp.SceneList(w);
         var s = HeadlessApp.Until(() => F<ShowSession?>(w, "session"));
         Assert.True(w.AutomationScene(scene));
@@ -88,6 +88,26 @@ public class SceneEditingTests
         Assert.Equal(new byte[] { 255, 128, 0 }, dmx[..3]);
         Assert.InRange(dmx[4], 127, 128);
         w.AutomationSave();   // a changed show would ask before closing
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void StrobeKnobAtZeroOpensTheShutterAndReadsBackAtZero()
+    {
+        using var rig = new TestRig();
+        var show = Path.Combine(rig.Dir, "s.show.json");
+        File.WriteAllText(show, """{"schemaVersion":1,"name":"S","venue":"Test","steps":[{"name":"A","trigger":"go","final":{"groups":[{"group":"spots","dimmer":1}]}}]}""");
+        var (w, s, p) = Open(0, show);
+        Assert.Equal("ok 1", w.AutomationPick("spot-1"));
+        var strobe = F<Slider>(p, "strobe");
+        strobe.Value = 0.5;
+        Fire(F<DispatcherTimer>(p, "strobeDebounce"));
+        strobe.Value = 0;                                 // the Shutter channel reads Closed 0-7, Open 8-15, Strobe 16-255
+        Fire(F<DispatcherTimer>(p, "strobeDebounce"));
+        Assert.Equal(11, Render(s, s.Show.Steps[0].Final)[15]);
+        p.Refresh();                                      // the scene read back into the panel: the knob stays at 0
+        Assert.Equal(0, strobe.Value);
+        w.AutomationSave();
         w.Close();
     }
 

@@ -101,6 +101,8 @@ public class ShowsTests
         Assert.EndsWith(before[0], Rows()[0]);
         Keys(Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
         Keys(Key.Z, PhysicalKey.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Keys(Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);   // « Enregistrer sous… »: not written in place
+        Assert.Equal(before, Names(path));
         Assert.Equal("ok", w.AutomationSave());
         var after = Names(path);
         Assert.Equal(before.Count, after.Count);

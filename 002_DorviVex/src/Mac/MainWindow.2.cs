@@ -550,7 +550,7 @@ public sealed partial class MainWindow : Window
         }
 
         if (args.Contains("--assistant"))
-            Opened += (_, _) => OpenAssistant();
+            Opened += async (_, _) => { await initialLoad!; OpenAssistant(); };
 
         if (args.Contains("--mcp-test"))
             Opened += (_, _) => status.Text = mcp.SetEnabled(true) ?? $"MCP {mcp.Port}";

@@ -45,9 +45,9 @@ public sealed partial class MainWindow : Window
                          && e.Key is Key.Back or Key.Enter or Key.Space or Key.N or Key.P;
         if (repeatKey) { e.Handled = true; return; }
         // Save is checked before the TextBox test, so Cmd+S (Meta) or Ctrl+S saves even while a
-        // text field has focus.
+        // text field has focus; with Shift it is « Enregistrer sous… ».
         if (e.Key == Key.S && (e.KeyModifiers.HasFlag(KeyModifiers.Meta) || e.KeyModifiers.HasFlag(KeyModifiers.Control)))
-        { SaveShow(); e.Handled = true; return; }
+        { if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) _ = SaveShowAs(); else SaveShow(); e.Handled = true; return; }
         if (e.Source is TextBox) return;                          // ne pas voler les touches à la saisie
         var engine = session!.Engine;
         // A key bound to a pending wait is consumed here, before the switch, so it releases the
@@ -56,6 +56,8 @@ public sealed partial class MainWindow : Window
         // Annuler (Cmd/Ctrl+Z) et Rétablir (Cmd/Ctrl+Y ou Cmd/Ctrl+Maj+Z) ; une zone de texte garde les siennes.
         if (e.Key == Key.Z && e.KeyModifiers == Cmd) { DoUndo(); e.Handled = true; return; }
         if (e.Key == Key.Y && e.KeyModifiers == Cmd || e.Key == Key.Z && e.KeyModifiers == (Cmd | KeyModifiers.Shift)) { DoRedo(); e.Handled = true; return; }
+        // The show keys take no Ctrl/Cmd: Ctrl+N and Ctrl+P are the menus' gestures.
+        if ((e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0) return;
         switch (e.Key)
         {
             case Key.Enter or Key.Space: EditorGo(); break;

@@ -424,8 +424,10 @@ public sealed partial class ScenePanel : DockPanel
                     int sv = ss.Channels![sh.Name];
                     // A value inside the range maps linearly, so with lo 10, hi 30 and a stored 20
                     // the knob shows 0.5. A value outside the range leaves the knob at 0, and a
-                    // range with a single value shows 1.
-                    if (sv >= lo && sv <= hi) st = hi > lo ? (sv - lo) / (double)(hi - lo) : 1;
+                    // range with a single value shows 1. A 255 on a channel named "Shutter" is the
+                    // generic open, as SceneRenderer reads it, so the knob stays at 0.
+                    bool open = sv == 255 && sh.Name.Equals("Shutter", StringComparison.OrdinalIgnoreCase);
+                    if (!open && sv >= lo && sv <= hi) st = hi > lo ? (sv - lo) / (double)(hi - lo) : 1;
                 }
                 // The knob is also reset to 0 when no entry stores the shutter channel.
                 strobe.Value = st;
