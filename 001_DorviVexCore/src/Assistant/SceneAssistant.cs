@@ -69,6 +69,7 @@ public sealed class SceneAssistant
         {
             new UserMessageParam() { Content = context },
         };
+        int keep = history.Count;
 
         var text = new StringBuilder();
         long inTokens = 0, outTokens = 0, cached = 0;
@@ -184,6 +185,7 @@ public sealed class SceneAssistant
             {
                 if (message.StopReason == StopReason.MaxTokens)
                     text.Append('\n').Append(Loc.T("(réponse coupée)"));
+                keep = messages.Count;
                 break;
             }
             messages.Add(new UserMessageParam() { Content = results });
@@ -191,10 +193,10 @@ public sealed class SceneAssistant
                 text.Append('\n').Append(Loc.T("(arrêt : trop d'étapes pour une seule demande)"));
         }
 
-        // Keep the exchange, without a trailing user turn.
+        // Keep the exchange only if it ended on an assistant turn without tool use, without a trailing user turn.
         history.Clear();
-        history.AddRange(messages);
-        if (history[^1].TryPickUser(out _))
+        history.AddRange(messages.Take(keep));
+        if (history.Count > 0 && history[^1].TryPickUser(out _))
             history.RemoveAt(history.Count - 1);
 
         return new Reply(text.ToString().Trim(), tools.Changed, tools.Done,
