@@ -98,7 +98,7 @@ public sealed class SceneTools(PatchRuntime patch, SceneState scene)
         var unknown = new List<string>();
         foreach (var el in arr.EnumerateArray())
         {
-            var raw = (el.GetString() ?? "").Trim();
+            var raw = (el.ValueKind == JsonValueKind.String ? el.GetString() ?? "" : el.GetRawText()).Trim();
             switch (raw)
             {
                 case "*" or "tout" or "all":
@@ -260,7 +260,7 @@ public sealed class SceneTools(PatchRuntime patch, SceneState scene)
             var gs = scene.Groups.First(g => g.Group.Equals(f.Id, StringComparison.OrdinalIgnoreCase));
             Promote(gs, [f], _ => { });
         }
-        Changed = placed > 0;
+        Changed |= placed > 0;
         var zone = $"x {x1:0.##}→{x2:0.##}, y {y1:0.##}→{y2:0.##}";
         Ui = Loc.T("{0} lyre(s) réparties sur la zone", placed);
         Done.Add(Ui);
