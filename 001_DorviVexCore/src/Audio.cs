@@ -262,6 +262,6 @@ public static class Loc
     {
         string pattern = T(frenchPattern);
         try { return string.Format(pattern, args); }
-        catch (FormatException) { AppLog.Warn("langue", T("Motif invalide « {0} » — texte français utilisé.", pattern)); return string.Format(frenchPattern, args); }
+        catch (FormatException) { AppLog.Warn("langue", T("Motif invalide « {0} » — texte français utilisé.").Replace("{0}", pattern)); return string.Format(frenchPattern, args); }
     }
 }
