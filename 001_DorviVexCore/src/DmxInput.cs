@@ -38,7 +38,9 @@ public sealed class DmxInput : IDisposable
             Listen(Open(at, ArtNetPort), ParseArtNet, "artnet-in");
         if (sacn)
         {
-            var u = Open(at, 5568); // lit aussi les univers "multicast"
+            UdpClient u;
+            try { u = Open(at, 5568); } // lit aussi les univers "multicast"
+            catch { Dispose(); throw; }
             // UdpClient.JoinMulticastGroup fixe sa propre option (IP_ADD_MEMBERSHIP) sans
             // l'interface : le noyau joint alors sur l'interface du routeur. On joint donc
             // explicitement sur chaque interface IPv4 active.
