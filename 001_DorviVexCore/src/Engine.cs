@@ -581,7 +581,7 @@ public sealed class Engine : IDisposable
             AppLog.Info("show", Loc.T("GO → scène {0} ({1})", next + 1, snap[next].Name)
                               + (nextEntryFade > 0 ? Loc.T(", fondu {0:0.#} s", nextEntryFade) : ""));
         if (next == snap.Count - 1 && next != cur && snap.Count > 0) MarkShowEnd();
-        Interlocked.Exchange(ref requestedStep, next);
+        if (next != cur) Interlocked.Exchange(ref requestedStep, next);
     }
 
     public void Reset()
@@ -1262,9 +1262,11 @@ public sealed class Engine : IDisposable
     {
         running = false;
         thread?.Join(500);
+        StopReplayDmx(null);
         var sink = moduleSink;
         if (sink != null)
             foreach (var kv in activeMedia) sink.Send(kv.Value.module, kv.Value.stop);
+        ClearVoices();
         output.Dispose();
     }
 
@@ -1300,7 +1302,7 @@ public sealed class Engine : IDisposable
     /// sequence holds the show: a secondary sequence cannot wait, hand the
     /// stage over, or stream. Refused with a warning.</summary>
     private static readonly HashSet<string> MainOnly = new(StringComparer.OrdinalIgnoreCase)
-        { "pause", "waitkey", "wait", "chain", "replaydmx", "ambilight", "extra-na" };
+        { "pause", "waitkey", "waitline", "wait", "chain", "replaydmx", "ambilight", "extra-na" };
 
     public string[] ParallelSequences => voiceNames;
 
