@@ -76,7 +76,9 @@ public static class ProjectArchive {
                     if (!Directory.Exists(libFull)) continue;
                     foreach (string f in Directory.EnumerateFiles(libFull, "*", SearchOption.AllDirectories)) {
                         if (Path.GetFileName(f).StartsWith('.')) continue;
-                        AddFile(f, Path.GetRelativePath(venueDir, f).Replace('\\', '/'));
+                        string libRel = Path.GetRelativePath(venueDir, f).Replace('\\', '/');
+                        if (libRel.StartsWith("../")) continue;  // outside the venue folder: no place inside the archive
+                        AddFile(f, libRel);
                     }
                 }
             }
@@ -130,7 +132,9 @@ public static class ProjectArchive {
                     foreach (var p in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
                     {
                         if (Path.GetFileName(p).StartsWith('.')) continue;
-                        Add(list, seen, p, Path.GetRelativePath(vdir, p).Replace('\\', '/'));
+                        var libRel = Path.GetRelativePath(vdir, p).Replace('\\', '/');
+                        if (libRel.StartsWith("../")) continue;  // outside the venue folder: no place inside the archive
+                        Add(list, seen, p, libRel);
                     }
                 }
             }
