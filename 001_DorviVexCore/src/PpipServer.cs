@@ -178,7 +178,7 @@ public sealed class PpipServer : IDisposable
                     if (body is not null) { AppLog.Info("ppip", Loc.T("player [{0}] envoi de {1} octets…", who, body.Length)); WriteChunked(c.Stream, body); }
                     c.Stream.Flush();
                 }
-                if (cmd.Contains("SLEEP", StringComparison.OrdinalIgnoreCase)) c.Sleeping = true;
+                if (cmd.Contains("SLEEP", StringComparison.OrdinalIgnoreCase) && !cmd.Contains("WAKEUP", StringComparison.OrdinalIgnoreCase)) c.Sleeping = true;
                 if (body is not null) AppLog.Info("ppip", Loc.T("player [{0}] {1} octets envoyés", who, body.Length));
                 sent++;
             }
