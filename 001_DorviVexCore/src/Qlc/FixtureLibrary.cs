@@ -212,7 +212,7 @@ public static class FixtureLibrary
                 if (exists) updated++; else added++;
                 changed.Add(e.Key.Length > 0 ? e.Key : e.Path);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex) { errors.Add(e.Path + ": " + ex.Message); }
         }
 
