@@ -63,6 +63,11 @@ public static class FxtImport
         foreach (var raw in names)
         {
             var (cname, preset, group) = MapChannel(raw);
+            string baseName = cname;
+            for (int d = 2; def.Channels.Any(c => c.Name.Equals(cname, StringComparison.OrdinalIgnoreCase)); d++)
+                cname = baseName.EndsWith(" fine", StringComparison.OrdinalIgnoreCase)
+                    ? $"{baseName[..^5]} {d}{baseName[^5..]}"
+                    : $"{baseName} {d}";
             var ch = new QlcChannel { Name = cname, Preset = preset, Group = group };
             ch.Capabilities.Add(new QlcCapability { Min = 0, Max = 255, Text = raw });
             def.Channels.Add(ch);
