@@ -261,6 +261,7 @@ public static class GdtfImport
                 ch.Capabilities.Add(new QlcCapability { Min = 0, Max = 255, Text = ch.Name });
             }
             ch = Intern(ch, channelsByName);
+            if (sl.Byte == 0) coarseName[sl.Channel][sl.Head] = ch.Name;
 
             if (sl.Head >= 0 && moving)
             {
