@@ -236,6 +236,7 @@ public sealed class QlcFixtureDef
             if (wantPreset == null && wantName == null)
                 continue;
 
+            var head = mode.Heads.FirstOrDefault(h => Array.IndexOf(h, i) >= 0);
             for (var j = 0; j < mode.Channels.Count; j++)
             {
                 if (j == i) continue;
@@ -244,8 +245,11 @@ public sealed class QlcFixtureDef
                     ? string.Equals(c.Preset, wantPreset, StringComparison.OrdinalIgnoreCase)
                     : string.Equals(c.Name, wantName, StringComparison.OrdinalIgnoreCase))
                 {
-                    mode.Channels[i].FineFor = j;
-                    break;
+                    var sameHead = head == null || Array.IndexOf(head, j) >= 0;
+                    if (mode.Channels[i].FineFor < 0 || sameHead)
+                        mode.Channels[i].FineFor = j;
+                    if (sameHead)
+                        break;
                 }
             }
         }
