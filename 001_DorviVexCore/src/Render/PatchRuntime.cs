@@ -77,8 +77,9 @@ public sealed class PatchRuntime
             if (shipped != null && Directory.Exists(shipped) &&
                 libDirs.All(l => !SameDir(l, shipped)))
             {
-                // Adding it to libDirs lets pass 2 scan it too.
-                libDirs.Add(shipped);
+                // Adding it first to libDirs lets pass 2 scan it too, with the venue's own
+                // libraries enumerated after it so their definitions win on a shared key.
+                libDirs.Insert(0, shipped);
                 // The keys resolved by the shipped library are the set before minus the set after.
                 // Example: remaining {A, B} with {B} still missing gives a warning counting 1.
                 var unresolved = new HashSet<string>(remaining, StringComparer.OrdinalIgnoreCase);
@@ -132,6 +133,8 @@ public sealed class PatchRuntime
         // empty.
         var remaining = new HashSet<string>(wanted, StringComparer.OrdinalIgnoreCase);
         if (wanted.Count == 0) return remaining;
+        // Keys already in defs on entry (from earlier libraries) are not replaced.
+        var known = new HashSet<string>(defs.Keys, StringComparer.OrdinalIgnoreCase);
 
         // Slug -> candidate files.
         var bySlug = new Dictionary<string, List<string>>(StringComparer.Ordinal);
@@ -204,7 +207,7 @@ public sealed class PatchRuntime
                 // Every candidate file is loaded into defs. The key only leaves remaining when the
                 // parsed definition's own key equals it, so a slug hit with a different internal
                 // key still leads to the full scan.
-                try { var d = ParseCached(file); defs[d.Key] = d; seen.Add((file, d)); if (string.Equals(d.Key, key, StringComparison.OrdinalIgnoreCase)) remaining.Remove(key); }
+                try { var d = ParseCached(file); if (!known.Contains(d.Key)) defs[d.Key] = d; seen.Add((file, d)); if (string.Equals(d.Key, key, StringComparison.OrdinalIgnoreCase)) remaining.Remove(key); }
                 catch { /* Same, not fatal.*/ }
             }
         }
@@ -221,7 +224,8 @@ public sealed class PatchRuntime
             foreach (var (file, d) in parsed)
             {
                 if (d == null) continue;
-                defs[d.Key] = d; seen.Add((file, d));
+                if (!known.Contains(d.Key)) defs[d.Key] = d;
+                seen.Add((file, d));
                 remaining.Remove(d.Key);
             }
         }
