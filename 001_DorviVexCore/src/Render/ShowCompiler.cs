@@ -606,7 +606,11 @@ public static class ShowCompiler
         {
             Trajectory tj;
             try { tj = JsonStore.Load<Trajectory>(abs); }
-            catch { return null; }
+            catch (Exception ex)
+            {
+                AppLog.Warn("conduite", Loc.T("Trajectoire « {0} » illisible — ignorée : {1}", item.Ref, ex.Message));
+                return null;
+            }
 
             double span = bakeDur;
 
