@@ -139,7 +139,8 @@ public sealed class RobotHub : IDisposable
             link.Client?.Dispose();
             ForgetMode(link);
             var c = new TcpClient { NoDelay = true };
-            ConnectWithTimeout(c, host, link.State.Port, 800);
+            try { ConnectWithTimeout(c, host, link.State.Port, 800); }
+            catch { c.Dispose(); throw; }
             link.Client = c;
             link.Stream = c.GetStream();
             link.State.Connected = true;
