@@ -48,7 +48,8 @@ public sealed class SacnOutput : IDmxOutput, IDisposable
         }
         else
         {
-            unicast = new IPEndPoint(IPAddress.Parse(address.Trim()), Port);
+            try { unicast = new IPEndPoint(IPAddress.Parse(address.Trim()), Port); }
+            catch { udp.Dispose(); throw; }
             Description = Loc.T("sACN vers {0}", address.Trim());
         }
         BuildHeader(packet, Cid(), sourceName, priority);
