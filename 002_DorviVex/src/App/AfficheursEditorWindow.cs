@@ -35,6 +35,8 @@ public sealed class AfficheursEditorWindow : Window
     private readonly TextBlock status = new() { FontSize = 11, Margin = new Thickness(0, 6, 0, 0) };
     private readonly StackPanel layoutPanel = new();
     private bool loading, dirty;
+    // Layout of the selected zone while its name equals another zone's name.
+    private MonitorLayout? parked;
 
     public AfficheursEditorWindow(IEnumerable<string> source,
         IEnumerable<MonitorLayout> sourceLayouts,
@@ -130,7 +132,10 @@ public sealed class AfficheursEditorWindow : Window
             var i = list.SelectedIndex;
             if (loading || i < 0 || i >= names.Count) return;
             var n = nameBox.Text.Trim();
-            if (layouts.Remove(names[i], out var l)) { l.Zone = n; layouts[n] = l; }
+            bool Taken(string s) => names.Where((x, j) => j != i).Any(x => x.Equals(s, StringComparison.OrdinalIgnoreCase));
+            MonitorLayout? l = parked; parked = null;
+            if (l is null && !Taken(names[i])) layouts.Remove(names[i], out l);
+            if (l is not null) { l.Zone = n; if (Taken(n)) parked = l; else layouts[n] = l; }
             names[i] = n; Touch();
             if (list.Items[i] is ListBoxItem item) item.Content = names[i];
             urlBox.Text = baseUrl + Uri.EscapeDataString(names[i]);
@@ -252,6 +257,7 @@ public sealed class AfficheursEditorWindow : Window
     private void Select(int i)
     {
         loading = true;
+        parked = null;
         bool enabled = i >= 0 && i < names.Count;
         nameBox.IsEnabled = enabled;
         layoutPanel.IsEnabled = enabled;
