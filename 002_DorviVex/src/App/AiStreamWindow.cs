@@ -39,6 +39,7 @@ public sealed class AiStreamWindow : Window
 
     AudioAnalysis? analysis;
     bool quietSelect;
+    int analyseGen;                // numéro de la dernière analyse lancée
     string? analysedPath;          // musique analysée (nom sur la fiche, nom de la consigne, import)
     string? importedFile;          // fichier vérifié, copié dans le dossier média du show cible
     double importedSeconds;
@@ -200,6 +201,7 @@ public sealed class AiStreamWindow : Window
     // donnée qu'à l'IA, elle doit correspondre au fichier copié dans le show cible.
     async Task Analyse(string path)
     {
+        int gen = ++analyseGen;
         analysis = null;
         analysedPath = null;
         audioInfo.Foreground = Muted;
@@ -208,6 +210,7 @@ public sealed class AiStreamWindow : Window
         try
         {
             var a = await Task.Run(() => AudioAnalysis.Analyze(path));
+            if (gen != analyseGen) return;
             analysis = a;
             analysedPath = path;
             audioInfo.Text = Loc.T("{0:0.0} s, {1:0} BPM, {2} temps, {3} mesures, {4} sections, {5} accents.",
@@ -215,10 +218,11 @@ public sealed class AiStreamWindow : Window
         }
         catch (Exception ex)
         {
+            if (gen != analyseGen) return;
             audioInfo.Foreground = Warn;
             audioInfo.Text = Loc.T("Lecture impossible : {0}", ex.Message);
         }
-        finally { copyBtn.IsEnabled = saveBtn.IsEnabled = true; }
+        finally { if (gen == analyseGen) copyBtn.IsEnabled = saveBtn.IsEnabled = true; }
     }
 
     // Nom de média : dérivé de la musique, sinon du show. Sert à nommer la consigne.
@@ -270,7 +274,8 @@ public sealed class AiStreamWindow : Window
         if (req is null) return;
         var dlg = new SaveFileDialog { Filter = "Markdown|*.md|" + Loc.T("Texte") + "|*.txt", FileName = RequestName() + "-consigne.md" };
         if (dlg.ShowDialog(this) != true) return;
-        File.WriteAllText(dlg.FileName, req);
+        try { File.WriteAllText(dlg.FileName, req); }
+        catch (Exception ex) { status.Foreground = Warn; status.Text = ex.Message; return; }
         status.Text += "\n" + Loc.T("Enregistrée : {0}", dlg.FileName);
     }
 
