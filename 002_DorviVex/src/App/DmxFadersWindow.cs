@@ -140,7 +140,8 @@ public sealed class DmxFadersWindow : Window
             var below = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
             fader.Value = new TextBox { Width = 46, HorizontalContentAlignment = HorizontalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
             fader.Value.KeyDown += (_, e) => { if (e.Key == Key.Enter) TypeValue(fader); };
-            fader.Value.LostFocus += (_, _) => TypeValue(fader);
+            fader.Value.TextChanged += (_, _) => { if (fader.Value.IsKeyboardFocused) fader.Edited = true; };
+            fader.Value.LostFocus += (_, _) => { if (fader.Edited) TypeValue(fader); };
             fader.Release = new Button { Content = "×", Width = 46, Margin = new Thickness(0, 4, 0, 0), ToolTip = Loc.T("Relâcher : le canal revient à la conduite"), HorizontalAlignment = HorizontalAlignment.Center };
             fader.Release.Click += (_, _) => { hooks.Release(universe.SelectedIndex, fader.Channel); Tick(); };
             below.Children.Add(fader.Value);
@@ -168,7 +169,10 @@ public sealed class DmxFadersWindow : Window
     /// <summary>A typed value ("120", "46%") takes the channel like a slide.</summary>
     private void TypeValue(Fader f)
     {
-        int text = f.Value.Text.Trim().TrimEnd('%') is var raw && int.TryParse(raw, out int n) ? Math.Clamp(n, 0, 255) : -1;
+        f.Edited = false;
+        string typed = f.Value.Text.Trim();
+        bool percent = typed.EndsWith('%');
+        int text = int.TryParse(typed.TrimEnd('%'), out int n) ? Math.Clamp(percent ? (int)Math.Round(n * 255 / 100.0) : n, 0, 255) : -1;
         if (text < 0) return;
         bool taken = hooks.IsTaken(universe.SelectedIndex, f.Channel);
         if (taken && (int)Math.Round(f.Slider.Value) == text) return;
@@ -224,5 +228,6 @@ public sealed class DmxFadersWindow : Window
         public Button Release = null!;
         public TextBlock Address = null!, Fixture = null!, Function = null!;
         public Border Frame = null!;
+        public bool Edited;
     }
 }
