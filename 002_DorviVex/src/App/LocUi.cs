@@ -71,7 +71,7 @@ public static class LocUi
         if (node is HeaderedContentControl hcc && hcc.Header is string s2)
             hcc.Header = Loc.T(s2);
         // Boutons a libelle texte.
-        else if (node is ContentControl cc && cc.Content is string s3)
+        if (node is ContentControl cc && cc.Content is string s3)
             if (!(cc.Tag is string ctag && ctag == "noloc") && Loc.T(s3) != s3) cc.Content = Loc.T(s3);
         // Info-bulles.
         if (node is FrameworkElement fe && fe.ToolTip is string tip)
