@@ -156,7 +156,7 @@ public partial class MainWindow : Window, IMcpHost
             if (!ss && !sfs) continue;
             int v = live && engine != null
                 ? SimPeek(fx.Universe, fx.Address - 1 + i)
-                : gs?.Channels?.GetValueOrDefault(qc.Name) ?? (sfs ? 0 : 255);
+                : (gs?.Channels is { } chs && chs.TryGetValue(qc.Name, out var cv) ? cv : (sfs ? 0 : 255));
             return Math.Clamp(ss ? v / 255.0 : 1.0 - v / 255.0, 0.12, 1.0);
         }
         return 1.0;
@@ -275,7 +275,7 @@ public partial class MainWindow : Window, IMcpHost
             {
                 string cat = CategoryOf(fx, def);
                 double envelope = dim * Math.Max(color.R, Math.Max(color.G, color.B)) / 255.0;
-                if ((cat == "LEDs couleur" || cat == "Dimmers") && envelope > 0.03) lit = true; // washes: light cone
+                if ((cat == Core.Loc.T("LEDs couleur") || cat == "Dimmers") && envelope > 0.03) lit = true; // washes: light cone
             }
             if (lit)
             {
