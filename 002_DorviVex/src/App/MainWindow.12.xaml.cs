@@ -353,7 +353,7 @@ public partial class MainWindow : Window
         {
             var st = engine.Snapshot();
             if (st.CurrentStep >= 0 && st.CurrentStep == StepList.SelectedIndex && !ShowtimeActive)
-                totalSec = Math.Max(totalSec, st.SecondsInStep + AudioLaneTop);
+                totalSec = Math.Max(totalSec, st.SecondsInStep + 30);
         }
         timelineTotalSec = totalSec;
         double width = totalSec * pxPerSec;
