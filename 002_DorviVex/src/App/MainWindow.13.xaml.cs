@@ -135,7 +135,7 @@ public partial class MainWindow : Window, IMcpHost
             TimelineItem host = track.Items[idx];
             double hostDur = host.TotalDuration; if (hostDur <= 0) hostDur = 1;
             double at = pending?.Item == selectedItem ? pending.FrameProgress * hostDur
-                      : SnapToGrid(Math.Clamp(ev.GetPosition(canvas).X / pxPerSecond, 0, hostDur));
+                      : SnapToGrid(Math.Clamp(ev.GetPosition(canvas).X / pxPerSecond - host.Start, 0, hostDur));
             AddToolBlock(step, track, host, at, tool);
             ev.Handled = true;
         };
