@@ -81,7 +81,7 @@ public partial class MainWindow : Window, IMcpHost
             Type = "media",
             Ref = name,
             Start = 0,
-            Duration = ProbeMediaDuration(name) ?? AudioLaneTop
+            Duration = ProbeMediaDuration(name) ?? 30
         };
         audio.Items.Add(item);
         RefineMediaDurationAsync(item, step);
@@ -141,8 +141,8 @@ public partial class MainWindow : Window, IMcpHost
             limit.Tick -= OnLimit;
             limit.Stop();
             mp.Close();
-            if (seconds.HasValue && seconds.Value > 0
-                && refineWaiting.Remove(path, out var waiters))
+            if (refineWaiting.Remove(path, out var waiters)
+                && seconds.HasValue && seconds.Value > 0)
             {
                 foreach (var w in waiters)
                 {
