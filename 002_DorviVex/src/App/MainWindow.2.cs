@@ -182,7 +182,7 @@ namespace DorviVex.App
         public static void StudioPark(Window w)
         {
             void Park() => WinApi.SetWindowPos(new System.Windows.Interop.WindowInteropHelper(w).Handle,
-                -2 /*HWND_BOTTOM*/, 0, 0, 0, 0,
+                1 /*HWND_BOTTOM*/, 0, 0, 0, 0,
                 WinApi.SWP_NOACTIVATE | WinApi.SWP_NOMOVE | WinApi.SWP_NOSIZE);
             Park();
             w.Dispatcher.BeginInvoke((Action)Park, System.Windows.Threading.DispatcherPriority.ContextIdle);
