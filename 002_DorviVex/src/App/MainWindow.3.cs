@@ -29,7 +29,7 @@ public partial class MainWindow : Window, IMcpHost
                 Loc.T("Supprimer la trajectoire"),
                 MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
         if (editingTraj is { } open && open.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-            EndTrajectoryMode(open);
+        { trajEditor?.Close(); if (trajEditor != null) return; EndTrajectoryMode(open); }
         try { File.Delete(Trajectory.PathFor(TrajDir, name)); }
         catch (Exception ex) { MessageBox.Show(ex.Message, Loc.T("Suppression")); return; }
         AppLog.Info("trajectoire", Loc.T("« {0} » supprimée", name));
@@ -263,6 +263,7 @@ public partial class MainWindow : Window, IMcpHost
 
     private void EnterEffectMode(Effect ef)
     {
+        if (editingTraj is { } openTraj) { trajEditor?.Close(); EndTrajectoryMode(openTraj); }
         editingEffect = ef;
         ModeBanner.Background = new SolidColorBrush(Color.FromRgb(74, 46, 8));
         ModeText.Foreground = new SolidColorBrush(Color.FromRgb(250, 199, 117));
