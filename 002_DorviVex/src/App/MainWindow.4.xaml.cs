@@ -52,11 +52,12 @@ public partial class MainWindow : Window, IMcpHost
 
         string mic = keySettings.SpeechMic;
         string lang = show.SpeechLanguage;
+        var cues = CueVoices;
         _ = Task.Run(() =>
         {
             try
             {
-                var v = new PrompterVoice(srv!, sp!, mic, lang, CueVoices);
+                var v = new PrompterVoice(srv!, sp!, mic, lang, cues);
                 Dispatcher.BeginInvoke(() =>
                 {
                     if (prompterVoiceSig == sig) prompterVoice = v;
