@@ -91,8 +91,11 @@ public partial class MainWindow : Window, Core.Mcp.IMcpHost
         });
     }
 
+    private static bool updateCheckFailed;   // la dernière interrogation du serveur a échoué
+
     private static async Task<UpdateInfo?> FetchUpdate(string versionUrl)
     {
+        updateCheckFailed = false;
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -106,7 +109,7 @@ public partial class MainWindow : Window, Core.Mcp.IMcpHost
             return IsNewer(version, "2026.296")
                 ? new UpdateInfo(version, S(r, "url"), S(r, "date"), notes) : null;
         }
-        catch { return null; }   // pas de réseau, pas d'inquiétude
+        catch { updateCheckFailed = true; return null; }   // pas de réseau, pas d'inquiétude
     }
 
     public static bool IsNewer(string candidate, string current)
@@ -143,6 +146,7 @@ public partial class MainWindow : Window, Core.Mcp.IMcpHost
             return;
         }
         var info = updateAvailable ?? await FetchUpdate(keySettings.VersionUrl ?? "https://updates.example/dorvivex/version.json");
+        if (info == null && updateCheckFailed) { MessageBox.Show(this, Loc.T("Impossible de vérifier les mises à jour pour le moment."), Loc.T("Mises à jour"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         if (info == null) { MessageBox.Show(this, Loc.T("Vous avez la dernière version ({0}).", "2026.296"), Loc.T("Mises à jour")); return; }
         AnnounceUpdate(info, false);
         string msg = Loc.T("DorviVex {0} est disponible (vous avez la {1}).", info.Version, "2026.296");
