@@ -165,7 +165,7 @@ public partial class MainWindow : Window
                 var venues = Directory.EnumerateFiles(data, "*.venue.json")
                                       .OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
                 venuePath = venues.FirstOrDefault(v => string.Equals(v, keySettings.LastVenue, StringComparison.OrdinalIgnoreCase))
-                            ?? venues.First();
+                            ?? venues.FirstOrDefault();
                 showPath = keySettings.RecentShows.FirstOrDefault(File.Exists) ?? FirstLaunchShow(data);
 
                 if (showPath != null)
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
                 // otherwise the last venue used, otherwise the first one.
                 string? byNameVenue = FindVenueForShow(data, show.Venue);
                 if (byNameVenue != null) venuePath = byNameVenue;
-                try { patch = PatchRuntime.Load(venuePath); }
+                try { patch = venuePath == null ? new PatchRuntime(new Venue { Name = "(vide)", Universes = 1 }, ".") : PatchRuntime.Load(venuePath); }
                 catch (Exception ex)
                 {
                     // Same principle as the corrupted show: one illegible
