@@ -11,6 +11,8 @@ namespace DorviVex.App;
 // list, the engine's start and the backstage display server.
 public partial class MainWindow : Window
 {
+	DispatcherTimer? videoLaunchTimer;
+
 	/// <summary>Starts ppvideoplayer when the show has videos (or when
 	/// <paramref name="force"/> is set). A running instance whose pipe is gone
 	/// is killed and relaunched; a failed launch is retried after 30 s.</summary>
@@ -91,6 +93,7 @@ public partial class MainWindow : Window
 			// Wait for its pipe (30 × 500 ms), then hand over the media folder and the loads.
 			var tries = 0;
 			var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+			videoLaunchTimer = timer;
 			timer.Tick += (_, _) =>
 			{
 				if (VideoPipeUp())
@@ -158,6 +161,8 @@ public partial class MainWindow : Window
 			}
 			catch { }
 		}
+		videoLaunchTimer?.Stop();
+		videoLaunchPending = false;
 		videoPlayerLaunchFailed = false;
 		videoRetryAfterMs = 0;
 		videoBuildChecked = false;
