@@ -174,6 +174,7 @@ public partial class MainWindow
 
         var sig = new StringBuilder(data.Count * 16)
             .Append((int)cw).Append('x').Append((int)ch).Append(showPlan ? 'P' : 'p').Append(zh > 0 ? 'Z' : 'z')
+            .Append(RoomW).Append(',').Append(RoomD).Append(',').Append(RoomH).Append('|')
             .Append(StageX0.ToString("0.#")).Append(',').Append(StageW.ToString("0.#")).Append(',').Append(StageD.ToString("0.#")).Append('|')
             .Append(ScreensSig()).Append('|');
         foreach (var f in data)
