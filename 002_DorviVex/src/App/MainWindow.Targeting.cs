@@ -214,11 +214,12 @@ public partial class MainWindow
 
     private void OnSelectionChanged()
     {
-        SelLabel.Text = selectedTargets.Count switch
+        var effective = EffectiveTargets().ToList();
+        SelLabel.Text = effective.Count switch
         {
             0 => Loc.T("Réglages — aucune sélection"),
-            1 => Loc.T("Réglages — ") + selectedTargets.First(),
-            _ => Loc.T("Réglages — {0} cibles", selectedTargets.Count),
+            1 => Loc.T("Réglages — ") + effective[0],
+            _ => Loc.T("Réglages — {0} cibles", effective.Count),
         };
         LoadSelectionIntoSliders();
         UpdateSettingsPanel();
