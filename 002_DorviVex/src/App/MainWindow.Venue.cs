@@ -276,9 +276,11 @@ public partial class MainWindow
         if (patch is null) return;
         if (monitorsEditor is { IsLoaded: true }) { monitorsEditor.Activate(); return; }
         EnsureCallboardServer();
+        var editedPath = venuePath ?? "";
+        var editedName = patch.Venue.Name;
         monitorsEditor = new AfficheursEditorWindow(patch.Venue.Monitors, patch.Venue.MonitorLayouts, patch.Venue.Name, (list, layouts) =>
         {
-                if (patch is null) return;
+                if (patch is null || !SameVenueStillLoaded(editedPath, editedName)) return;
                 var v = DorviVex.Core.Files.JsonStore.Clone(patch.Venue);
                 v.Monitors = list;
                 v.MonitorLayouts = layouts.Count > 0 ? layouts : null;
