@@ -170,7 +170,7 @@ public partial class MainWindow
             else
             {
                 FirstStepDone("music");
-                var tl = new TimelineItem { Type = "media", Start = t, Duration = ProbeMediaDuration(name) ?? AudioLaneTop, Ref = name };
+                var tl = new TimelineItem { Type = "media", Start = t, Duration = ProbeMediaDuration(name) ?? 30, Ref = name };
                 track.Items.Add(tl);
                 RefineMediaDurationAsync(tl, step, true);      // vraie durée probée en tâche de fond
             }
