@@ -89,17 +89,19 @@ public partial class MainWindow : Window, IMcpHost
                         StepList.SelectedIndex = int.Parse(t[2]);
                         return "ok " + Selected?.Name;
                     case "rgb":
+                        var (rgbR, rgbG, rgbB) = (int.Parse(t[2]), int.Parse(t[3]), int.Parse(t[4]));
                         loadingUi = true;
-                        RS.Value = int.Parse(t[2]);
-                        GS.Value = int.Parse(t[3]);
-                        BS.Value = int.Parse(t[4]);
+                        RS.Value = rgbR;
+                        GS.Value = rgbG;
+                        BS.Value = rgbB;
                         loadingUi = false;
                         OnSceneSlider(RS, null);
                         return "ok";
                     case "pantilt":
+                        var (ptPan, ptTilt) = (Num(2), Num(3));
                         loadingUi = true;
-                        PanS.Value = Num(2);
-                        TiltS.Value = Num(3);
+                        PanS.Value = ptPan;
+                        TiltS.Value = ptTilt;
                         loadingUi = false;
                         OnSceneSlider(PanS, null);
                         OnSceneSlider(TiltS, null);
@@ -476,7 +478,7 @@ public partial class MainWindow : Window, IMcpHost
                     // Le chemin peut contenir des espaces : tout le reste de la ligne.
                     var rest = string.Join(' ', t.Skip(1));
                     // shotwin rend la fenêtre entière, shot le panneau de simulation.
-                    var basisS = t[0] == "shotwin"
+                    var basisS = t[0].Equals("shotwin", StringComparison.OrdinalIgnoreCase)
                         ? (Content as FrameworkElement ?? PanelSim)
                         : PanelSim;
                     var basis = basisS;
@@ -836,7 +838,7 @@ public partial class MainWindow : Window, IMcpHost
                     FrameworkElement? cca;
                     Brush? fond;
                     var tel = SizeToContent.Manual;
-                    if (t[0] == "winshotc")
+                    if (t[0].Equals("winshotc", StringComparison.OrdinalIgnoreCase))
                     {
                         var mfenetre = System.Windows.Application.Current.Windows.OfType<Window>().LastOrDefault(a => a.Title.EndsWith(t[2], StringComparison.OrdinalIgnoreCase));
                         cca = mfenetre is not null && VisualTreeHelper.GetChildrenCount(mfenetre) > 0
@@ -859,7 +861,7 @@ public partial class MainWindow : Window, IMcpHost
                     // le texte des cartes se réorganiserait autrement.
                     var cw = (int)Math.Max(1, cca.ActualWidth);
                     var ch = (int)Math.Max(1, cca.ActualHeight);
-                    if (t[0] == "winshotc" && tel != SizeToContent.Manual)
+                    if (t[0].Equals("winshotc", StringComparison.OrdinalIgnoreCase) && tel != SizeToContent.Manual)
                     {
                         cca.Measure(new Size(cw, double.PositiveInfinity));
                         if (cca.DesiredSize.Height > ch + 1)
@@ -868,7 +870,7 @@ public partial class MainWindow : Window, IMcpHost
                             cca.Arrange(new Rect(0, 0, cw, ch));
                         }
                     }
-                    if (t[0] == "winshotc")
+                    if (t[0].Equals("winshotc", StringComparison.OrdinalIgnoreCase))
                     {
                         var box = VisualTreeHelper.GetDescendantBounds(cca);
                         if (!box.IsEmpty)
@@ -949,7 +951,7 @@ public partial class MainWindow : Window, IMcpHost
             case "winshotx":
                 {
                     var scale = 1.0;
-                    if (t[0] == "winshotx")
+                    if (t[0].Equals("winshotx", StringComparison.OrdinalIgnoreCase))
                     {
                         if (t.Length < 4 || !double.TryParse(t[1], NumberStyles.Float, CultureInfo.InvariantCulture, out scale))
                         {
