@@ -48,7 +48,7 @@ public sealed class ManualControlWindow : Window
         add.Click += (_, _) =>
         {
             if (addCombo.SelectedItem is not string id) return;
-            var fx = patch.Venue.Fixtures.FirstOrDefault(f => f.Id == id);
+            var fx = this.patch.Venue.Fixtures.FirstOrDefault(f => f.Id == id);
             if (fx == null) return;
             fx.Manual = true;
             fx.ManualLevels ??= new int[ChannelCount(fx)];
@@ -128,7 +128,7 @@ public sealed class ManualControlWindow : Window
 
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
             var remove = new Button { Content = Loc.T("Retirer"), Padding = new Thickness(6, 1, 6, 1) };
-            remove.Click += (_, _) => { fx.Manual = false; Rebuild(); Changed(); };
+            remove.Click += (_, _) => { fx.Manual = false; FillAddCombo(); Rebuild(); Changed(); };
             DockPanel.SetDock(remove, Dock.Right);
             head.Children.Add(remove);
             head.Children.Add(new TextBlock { Text = Loc.T("{0}  (U{1} @{2}, {3} canaux)", fx.Id, fx.Universe + 1, fx.Address, n), FontWeight = FontWeights.Bold });
