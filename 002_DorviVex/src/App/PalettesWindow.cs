@@ -131,10 +131,16 @@ public sealed class PalettesWindow : Window
 
     private void Save(string kind)
     {
-        var count = Copy().OfKind(kind).Count() + 1;
-        var suggested = kind == "color" ? Loc.T("Couleur {0}", count)
-            : kind == "position" ? Loc.T("Position {0}", count)
-            : Loc.T("Faisceau {0}", count);
+        var library = Copy();
+        var count = library.OfKind(kind).Count() + 1;
+        string suggested;
+        do
+        {
+            suggested = kind == "color" ? Loc.T("Couleur {0}", count)
+                : kind == "position" ? Loc.T("Position {0}", count)
+                : Loc.T("Faisceau {0}", count);
+            count++;
+        } while (library.Find(kind, suggested) != null);
         var name = PromptName(Loc.T("Nom de la palette"), suggested);
         if (name == null) return;
         status.Text = SaveAs(kind, name);
