@@ -71,6 +71,7 @@ public sealed class PrompteurWindow : Window
     readonly Button prepBtn = new Button();
     readonly Button againBtn = new Button();
     System.Threading.CancellationTokenSource? prepCts;
+    bool prepAgain;   // a newer request came while preparing: start again when it ends
     string prepFailed = "";
     List<string>? windowsVoices;
 
@@ -178,7 +179,7 @@ public sealed class PrompteurWindow : Window
             prepBtn.Padding = new Thickness(10, 2, 10, 2);
             prepBtn.Click += (_, _) =>
             {
-                if (prepCts != null) prepCts.Cancel();
+                if (prepCts != null) { prepAgain = false; prepCts.Cancel(); }
                 else { prepFailed = ""; StartPreparing(); }
             };
             DockPanel.SetDock(prepBtn, Dock.Left);
@@ -289,7 +290,7 @@ public sealed class PrompteurWindow : Window
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) => UpdateStatus();
         timer.Start();
-        Closed += (_, _) => { timer.Stop(); prepCts?.Cancel(); };
+        Closed += (_, _) => { timer.Stop(); prepAgain = false; prepCts?.Cancel(); };
         // R7: reopening a rehearsal that was being prepared picks up where it stopped —
         // the clips already made are kept, nothing asks to be redone.
         if (getShow().Prompter is { } pr && Prompter.Rehearsing(pr)) StartPreparing();
@@ -299,7 +300,8 @@ public sealed class PrompteurWindow : Window
     // has none yet.
     void StartPreparing()
     {
-        if (prepCts != null || getShow().Prompter is not { } p || !Prompter.Rehearsing(p)) return;
+        if (prepCts != null) { prepAgain = true; prepCts.Cancel(); return; }
+        if (getShow().Prompter is not { } p || !Prompter.Rehearsing(p)) return;
         var needed = CueSpeaker.Needed(p).Where(x => !CueSpeaker.HasClip(x.voice, x.text)).ToList();
         if (needed.Count == 0) { UpdatePrepStatus(); return; }
         var cts = prepCts = new System.Threading.CancellationTokenSource();
@@ -337,6 +339,7 @@ public sealed class PrompteurWindow : Window
                 prepBtn.Content = Loc.T("Préparer les voix");
                 if (err.Length > 0) AppLog.Warn("prompteur", Loc.T("Préparation des voix interrompue : {0}", err));
                 UpdatePrepStatus();
+                if (prepAgain) { prepAgain = false; prepFailed = ""; StartPreparing(); }
             }));
         });
     }
