@@ -333,6 +333,7 @@ public sealed class RobotsWindow : Window
     {
         if (Cur is not { } r) { status.Text = "—"; status.Foreground = Muted; offset.Text = ""; return; }
         var st = hooks?.State(r.Name);
+        offset.Text = "";
         if (st is null)
         {
             status.Text = Loc.T("Robot non déclaré dans la salle enregistrée : enregistrez d\'abord.");
