@@ -318,6 +318,7 @@ public sealed class TrajectoryEditorWindow : Window
             dragMoved = true;
             double t = Math.Max(0, Math.Round(T(x) * 100) / 100);
             dk.Time = t; Dirty = true;
+            traj.SortKeys(); cur = traj.Keys.IndexOf(dk);
             playhead = t;
             Redraw();
             timeBox.Text = t.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
