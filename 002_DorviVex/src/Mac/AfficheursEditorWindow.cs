@@ -41,6 +41,8 @@ public sealed class AfficheursEditorWindow : Window
     /// </summary>
     private readonly Dictionary<string, Files.MonitorLayout> layouts =
         new(System.StringComparer.OrdinalIgnoreCase);
+    // Layout of the selected display while its name equals another display's name.
+    private Files.MonitorLayout? parked;
     private readonly Func<List<string>, List<Files.MonitorLayout>, Task<bool>> apply;
     private readonly Action<List<Files.MonitorLayout>, string?> preview;
     private readonly Func<IReadOnlyList<string>> connectedZones;
@@ -194,8 +196,12 @@ public sealed class AfficheursEditorWindow : Window
             var v = (nameBox.Text ?? "").Trim();
             if (v == names[i]) return;
             // Renaming moves the layout to the new key and updates its Zone, so the layout stays
-            // with the display.
-            if (layouts.Remove(names[i], out var lay)) { lay.Zone = v; layouts[v] = lay; }
+            // with the display. While the name matches another display's, ignoring case, the
+            // layout is parked and the other display keeps its own.
+            bool Taken(string s) => names.Where((n, k) => k != i).Any(n => n.Equals(s, System.StringComparison.OrdinalIgnoreCase));
+            var lay = parked; parked = null;
+            if (lay is null && !Taken(names[i])) layouts.Remove(names[i], out lay);
+            if (lay is not null) { lay.Zone = v; if (Taken(v)) parked = lay; else layouts[v] = lay; }
             names[i] = v;
             Touch();
             // Only this item's text is updated. A Rebuild would clear the selection in the middle
@@ -382,6 +388,7 @@ public sealed class AfficheursEditorWindow : Window
         // An index out of range clears and disables the fields. A display with no stored layout
         // shows a new MonitorLayout, and UpdateStatus runs once loading is false again.
         loading = true;
+        parked = null;
         bool any = i >= 0 && i < names.Count;
         nameBox.IsEnabled = any; layoutPanel.IsEnabled = any;
         nameBox.Text = any ? names[i] : "";
