@@ -318,7 +318,8 @@ public sealed class AiShowWindow : Window
         AccueilUi.Inl(report).Clear();
         report.Text = null;
         EnsureBase();
-        Plan? plan = Parse(answer.Text ?? "", out string? problem);
+        string text = answer.Text ?? "";
+        Plan? plan = Parse(text, out string? problem);
         // Parse gives no plan and, normally, a problem message. The "?" covers the case where it
         // gives none.
         if (plan == null) { Line(problem ?? "?", AccueilUi.Bad); return; }
@@ -332,7 +333,10 @@ public sealed class AiShowWindow : Window
         string mediaDir = MediaDir;
         // The build runs on the thread pool so the window stays responsive. EnsureWav is passed as
         // a per-file callback that receives the media folder and a file name.
-        last = await Task.Run(() => AiShow.Build(plan, patch, media, fr, f => MacAudioDecode.EnsureWav(mediaDir, f)));
+        var built = await Task.Run(() => AiShow.Build(plan, patch, media, fr, f => MacAudioDecode.EnsureWav(mediaDir, f)));
+        // An answer edited while this check ran has already reset the verdict, so this result is dropped.
+        if ((answer.Text ?? "") != text) return;
+        last = built;
 
         // Errors come first, then warnings, then the summary counts, each on its own line in its
         // own colour.
