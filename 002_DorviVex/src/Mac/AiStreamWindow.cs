@@ -78,6 +78,10 @@ public sealed class AiStreamWindow : Window
     private bool quietSelect;
     private string? analysedPath;
     /// <summary>
+    /// Incremented by each analysis, so that only the most recent one publishes its result.
+    /// </summary>
+    private int analyseGen;
+    /// <summary>
     /// Set only after a check reports the imported stream usable. importedSeconds is the length
     /// that check reported, and it becomes the DMX item duration.
     /// </summary>
@@ -289,14 +293,17 @@ public sealed class AiStreamWindow : Window
         analysedPath = null;
         audioInfo.Foreground = Muted;
         audioInfo.Text = Loc.T("Analyse de la musique…");
-        // Copy and save stay disabled while decoding runs and are re-enabled in finally in every
-        // case. After a failure they still refuse, because BuildRequest finds analysis null.
+        // Copy and save stay disabled while decoding runs and are re-enabled in finally by the
+        // latest analysis. After a failure they still refuse, because BuildRequest finds analysis null.
         copyBtn.IsEnabled = saveBtn.IsEnabled = false;
+        int gen = ++analyseGen;
         try
         {
             // Decoding runs on the thread pool so the window stays responsive. The assignments
             // after the await run back on the UI context.
             AudioAnalysis a = await System.Threading.Tasks.Task.Run(() => MacAudioDecode.Analyze(path));
+            if (gen != analyseGen)
+                return;
             analysis = a;
             analysedPath = path;
             audioInfo.Text = Loc.T("{0:0.0} s, {1:0} BPM, {2} temps, {3} mesures, {4} sections, {5} accents.",
@@ -304,12 +311,15 @@ public sealed class AiStreamWindow : Window
         }
         catch (Exception ex)
         {
+            if (gen != analyseGen)
+                return;
             audioInfo.Foreground = Warn;
             audioInfo.Text = Loc.T("Lecture impossible : {0}", ex.Message);
         }
         finally
         {
-            copyBtn.IsEnabled = saveBtn.IsEnabled = true;
+            if (gen == analyseGen)
+                copyBtn.IsEnabled = saveBtn.IsEnabled = true;
         }
     }
 
