@@ -190,7 +190,9 @@ public sealed class DmxFadersWindow : Window
             var above = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
             fader.Value = new TextBox { Width = 50, HorizontalContentAlignment = HorizontalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, MinHeight = 0, Padding = new Thickness(2) };
             fader.Value.KeyDown += (_, e) => { if (e.Key == Key.Enter) TypeValue(fader); };
-            fader.Value.LostFocus += (_, _) => TypeValue(fader);
+            string? shown = null;
+            fader.Value.GotFocus += (_, _) => shown = fader.Value.Text;
+            fader.Value.LostFocus += (_, _) => { if (fader.Value.Text != shown) TypeValue(fader); };
             fader.Release = new Button { Content = "×", Width = 50, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center };
             ToolTip.SetTip(fader.Release, Loc.T("Relâcher : le canal revient à la conduite"));
             fader.Release.Click += (_, _) => { hooks.Release(Universe, fader.Channel); Tick(); };
