@@ -679,15 +679,24 @@ public sealed class FirstShowWizard : Window
         Directory.CreateDirectory(media);
 
         // Copies a file into this show's medias folder and returns its name there.
+        var copied = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         string CopyToMedia(string src)
         {
+            var full = Path.GetFullPath(src);
+            if (copied.TryGetValue(full, out var known)) return known;
             var dest = Path.Combine(media, Path.GetFileName(src));
             // The copy is skipped when the source already is the destination, since copying a file
-            // onto itself would fail; an existing file of the same name is overwritten. Only the
+            // onto itself would fail; a file copied earlier for this show keeps its name and the
+            // new one gets a numbered name, while any other existing file is overwritten. Only the
             // bare file name is returned for the show to store.
-            if (!string.Equals(Path.GetFullPath(src), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(full, Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+            {
+                if (copied.Values.Contains(Path.GetFileName(dest), StringComparer.OrdinalIgnoreCase))
+                    dest = Unique(Path.Combine(media, Path.GetFileNameWithoutExtension(src)), Path.GetExtension(src));
                 File.Copy(src, dest, true);
-            return Path.GetFileName(src);
+            }
+            copied[full] = Path.GetFileName(dest);
+            return Path.GetFileName(dest);
         }
 
         Show show;
