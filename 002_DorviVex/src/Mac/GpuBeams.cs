@@ -388,8 +388,8 @@ public static class GpuBeams
                 float r1 = (-b + s) / (2.0 * a);
                 t0 = min(r0, r1);
                 t1 = max(r0, r1);
-                // two nappes: inside the wanted one between the roots when a < 0, outside them when a > 0
-                if (a > 0) { t0 = t1; t1 = 1e9; }
+                // two nappes: inside the wanted one between the roots when a < 0, outside them when a > 0 on the side the axis points to
+                if (a > 0) { if (dw >= 0) { t0 = t1; t1 = 1e9; } else { t1 = t0; t0 = -1e9; } }
             }
             // the slab between the lens plane and the impact plane along the axis
             float sa = -1e9;
