@@ -373,6 +373,7 @@ public sealed class UdmxOutput : IDmxOutput
         if (!worker.Join(FullRefreshMs)) return;
         lu.Close(usb);
         lu.Exit(ctx);
+        wake.Dispose();
     }
 
     public static string LibraryState()

@@ -144,5 +144,6 @@ public sealed class UsbProOutput : IDmxOutput
         if (!worker.Join(2000)) return;
         try { port?.Dispose(); } catch (Exception) { }
         port = null;
+        wake.Dispose();
     }
 }
