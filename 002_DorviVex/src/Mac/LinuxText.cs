@@ -33,7 +33,7 @@ internal static class LinuxText
     };
 
     // Longest patterns first so "Ce que joue ce Mac" wins over "ce Mac".
-    // (?<![\p{L}\d]) / (?![\p{L}\d]) keeps French plural "Macs" intact.
+    // Lookarounds on letters and digits (Han characters excepted) keep French plural "Macs" intact.
     private static readonly (Regex Pattern, string Replacement)[] rules = Build(
     [
         // French
@@ -105,13 +105,14 @@ internal static class LinuxText
     /// Sorting puts longer sources first. OrderByDescending is stable, so sources of equal length
     /// keep their table order. Worked case: "sur un Mac" (10 chars) becomes "sur Linux" before "un
     /// Mac" (6 chars) could turn it into "sur un ordinateur". Regex.Escape makes each source
-    /// literal. The lookarounds reject a match that touches a letter or digit, so "iMac" and "Macs"
+    /// literal. The lookarounds reject a match that touches a non-Han letter or digit, so "iMac" and "Macs"
     /// stay as they are. Doubling "$" keeps each replacement literal in Regex.Replace.
     /// </summary>
     private static (Regex Pattern, string Replacement)[] Build((string From, string To)[] pairs)
         => pairs.OrderByDescending(p => p.From.Length)
                 .Select(p => (new Regex(
-                        @"(?<![\p{L}\d])" + Regex.Escape(p.From) + @"(?![\p{L}\d])",
+                        @"(?<![\p{L}\d-[\p{IsCJKUnifiedIdeographs}]])" + Regex.Escape(p.From)
+                            + @"(?![\p{L}\d-[\p{IsCJKUnifiedIdeographs}]])",
                         RegexOptions.CultureInvariant),
                     p.To.Replace("$", "$$")))
                 .ToArray();
