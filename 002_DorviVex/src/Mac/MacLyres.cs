@@ -66,6 +66,11 @@ public sealed class MacLyres
     private Trajectory? editingTraj;
     private TrajectoryEditorWindow? trajEditor;
     /// <summary>
+    /// Scene index whose track names were handed to the open editor, and those names.
+    /// </summary>
+    private int trajStep = -1;
+    private List<string> trajTracks = new();
+    /// <summary>
     /// Session whose KeyEdited event currently feeds OnKeyEdited, kept so Adopted can unsubscribe
     /// it before hooking the next one.
     /// </summary>
@@ -708,7 +713,8 @@ public sealed class MacLyres
         SetPreview(keyScene);
         // Track names of the selected scene are handed to the window, which passes the chosen
         // track index back to InsertTrajectoryItem.
-        var tracks = s.TrackNames(step());
+        trajStep = step();
+        var tracks = trajTracks = s.TrackNames(trajStep);
         // Callbacks in order: key selected, preview at a time, save, insert on a track, closed.
         trajEditor = new TrajectoryEditorWindow(traj, tracks, key =>
         {
@@ -875,6 +881,10 @@ public sealed class MacLyres
         // A valid selected scene is required; otherwise the user is told to pick one.
         if (sc < 0 || sc >= s.Show.Steps.Count)
         { await MacDialogs.Info(owner, Loc.T("Sélectionnez d'abord une scène."), "DorviVex", MacIcon.Info); return; }
+        // The track index refers to the track list of the scene selected when the editor opened;
+        // another scene takes it only if its tracks are the same.
+        if (sc != trajStep && !s.TrackNames(sc).SequenceEqual(trajTracks))
+        { await MacDialogs.Info(owner, Loc.T("La scène sélectionnée a changé depuis l'ouverture de l'éditeur : rouvrez-le pour choisir une piste de cette scène."), "DorviVex", MacIcon.Info); return; }
         double position = 0;
         // The playhead is used only when the engine is playing the selected scene, rounded to a
         // tenth of a second: 12.34 s gives 123.4, rounded to 123, so 12.3 s.
