@@ -236,6 +236,8 @@ public sealed class MacPlatform : IDisposable
         tick.Stop();
         StopMidi();
         StopSoundToLight();
+        s2lTimer?.Stop();
+        Tempo.Beat -= OnTempoBeat;
         StopTimecode();
         DisposeSpeech();
     }
