@@ -138,6 +138,8 @@ public sealed class MacPrompterVoice : IDisposable
             server.PrompterChanged -= OnServerMoved;
             mic.Dispose();
             listener.Dispose();
+            wav?.Dispose();
+            journal?.Dispose();
             throw;
         }
         AppLog.Info(Log, Loc.T("Prompteur à la voix : écoute sur {0}", mic.Name));
