@@ -288,13 +288,13 @@ public static class MacSecrets
             // Standard input is closed even when there is no input, so the tool does not wait for
             // more.
             p.StandardInput.Close();
-            var output = p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEndAsync();
             // Standard error is read and discarded so its contents are not kept.
-            p.StandardError.ReadToEnd();
+            p.StandardError.ReadToEndAsync();
             // If the process has not exited after 15 seconds it is killed and the call reports -1,
             // which callers treat as failure.
             if (!p.WaitForExit(15000)) { try { p.Kill(); } catch { } return (-1, ""); }
-            return (p.ExitCode, output);
+            return (p.ExitCode, output.Result);
         }
 
         public static string? Read()
