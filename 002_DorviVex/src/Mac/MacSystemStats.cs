@@ -26,12 +26,19 @@ public static class MacSystemStats
             if (OperatingSystem.IsMacOS())
             {
                 var host = mach_host_self();
-                var info = new int[HOST_VM_INFO64_COUNT];
-                var count = HOST_VM_INFO64_COUNT;
-                // If either call fails, the method reports 0 free alongside the GC total.
-                if (host_statistics64(host, HOST_VM_INFO64, info, ref count) != 0 || host_page_size(host, out var page) != 0) return (0, total);
-                double avail = (uint)(info[0] + info[2]); // pages libres + pages inactives : ce que macOS peut rendre sans swapper
-                return (avail * page / GiB, total);
+                try
+                {
+                    var info = new int[HOST_VM_INFO64_COUNT];
+                    var count = HOST_VM_INFO64_COUNT;
+                    // If either call fails, the method reports 0 free alongside the GC total.
+                    if (host_statistics64(host, HOST_VM_INFO64, info, ref count) != 0 || host_page_size(host, out var page) != 0) return (0, total);
+                    double avail = (uint)(info[0] + info[2]); // pages libres + pages inactives : ce que macOS peut rendre sans swapper
+                    return (avail * page / GiB, total);
+                }
+                finally
+                {
+                    mach_port_deallocate(mach_task_self(), host);
+                }
             }
             if (OperatingSystem.IsWindows())
             {
@@ -72,7 +79,10 @@ public static class MacSystemStats
             {
                 var info = new int[4];
                 var count = 4;
-                if (host_statistics(mach_host_self(), HOST_CPU_LOAD_INFO, info, ref count) != 0) return lastCpu;
+                var host = mach_host_self();
+                var rc = host_statistics(host, HOST_CPU_LOAD_INFO, info, ref count);
+                mach_port_deallocate(mach_task_self(), host);
+                if (rc != 0) return lastCpu;
                 idle = (uint)info[2]; // user, system, idle, nice
                 // Busy is the total of all four tick counters, idle included, and the formula
                 // below subtracts idle from it.
@@ -136,6 +146,12 @@ public static class MacSystemStats
 
     [DllImport("libSystem.dylib")]
     private static extern uint mach_host_self();
+
+    [DllImport("libSystem.dylib")]
+    private static extern uint mach_task_self();
+
+    [DllImport("libSystem.dylib")]
+    private static extern int mach_port_deallocate(uint task, uint name);
 
     [DllImport("libSystem.dylib")]
     private static extern int host_statistics(uint host, int flavor, int[] info, ref int count);
