@@ -8,6 +8,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using System.Runtime.CompilerServices;
 using DorviVex.Core;
 
 namespace DorviVex.Mac;
@@ -50,7 +51,7 @@ public static class MacUiMode
             if (Simple && c.IsVisible)
             {
                 c.IsVisible = false;
-                hiddenByMode.Add(c);
+                hiddenByMode.AddOrUpdate(c, true);
             }
         }
     }
@@ -73,7 +74,7 @@ public static class MacUiMode
         foreach (var w in advanced)
         {
             if (!w.TryGetTarget(out var c)) continue;
-            if (Simple) { if (c.IsVisible) { c.IsVisible = false; hiddenByMode.Add(c); } }
+            if (Simple) { if (c.IsVisible) { c.IsVisible = false; hiddenByMode.AddOrUpdate(c, true); } }
             else if (hiddenByMode.Remove(c)) c.IsVisible = true;
         }
         SyncToggles();
@@ -91,7 +92,7 @@ public static class MacUiMode
             if (applying) return;
             Set(t.IsChecked == true);
         };
-        toggles.Add(t);
+        toggles.Add(new WeakReference<ToggleButton>(t));
         return t;
     }
 
@@ -102,14 +103,17 @@ public static class MacUiMode
         mi.Click += (_, _) => Set(!Simple);
         // Menu items are not in the toggles list, so this handler is what keeps their check mark
         // in step.
-        Changed += () => mi.IsChecked = Simple;
+        Action sync = () => mi.IsChecked = Simple;
+        mi.AttachedToVisualTree += (_, _) => { sync(); Changed += sync; };
+        mi.DetachedFromVisualTree += (_, _) => Changed -= sync;
         return mi;
     }
 
     private static void SyncToggles()
     {
         applying = true;
-        try { foreach (var t in toggles) t.IsChecked = Simple; }
+        toggles.RemoveAll(w => !w.TryGetTarget(out _));
+        try { foreach (var w in toggles) if (w.TryGetTarget(out var t)) t.IsChecked = Simple; }
         finally { applying = false; }
     }
 
@@ -118,7 +122,7 @@ public static class MacUiMode
     /// These are the controls this class hid itself, as opposed to ones already hidden when the
     /// mode changed.
     /// </summary>
-    private static readonly HashSet<Control> hiddenByMode = [];
-    private static readonly List<ToggleButton> toggles = [];
+    private static readonly ConditionalWeakTable<Control, object> hiddenByMode = new();
+    private static readonly List<WeakReference<ToggleButton>> toggles = [];
     private static bool applying;
 }
