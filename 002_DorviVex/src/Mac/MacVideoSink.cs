@@ -167,7 +167,7 @@ public sealed class MacVideoSink : IModuleSink, IDisposable
                 // For "clip.mp4:2:1000:500:800" there are 5 fields, so paused is false and head is
                 // 1; "clip.mp4:2:1000:500:800:1" has 6 fields, so head is 1 and the clip starts
                 // paused.
-                bool paused = p.Length >= 6;
+                bool paused = p.Length >= 6 && int.TryParse(p[^5], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out _);
                 int head = paused ? p.Length - 5 : p.Length - 4;
                 // With fewer than five fields, the whole rest is taken as a file name and played
                 // with the defaults.
@@ -457,7 +457,7 @@ public sealed class MacVideoSink : IModuleSink, IDisposable
         readonly object gate = new();
         nint buffer;
         int width, height;
-        bool frameReady, disposed;
+        bool frameReady, disposed, writing;
 
         WriteableBitmap? bitmap;
         DispatcherTimer? fade;   // minuterie du fondu, pas de 20 ms
@@ -577,22 +577,24 @@ public sealed class MacVideoSink : IModuleSink, IDisposable
 
         void Cleanup(ref nint opaque) { }
 
-        // Lock et Display tournent sur des threads différents : le verrou est tenu de Lock
+        // Lock et Display tournent sur des threads différents : un drapeau est levé de Lock
         // jusqu'à Display, le temps que VLC écrive l'image dans le tampon.
         nint Lock(nint opaque, nint planes)
         {
-            // The lock stays held until Display releases it, so CopyFrame never reads a frame that
+            // writing stays set until Display clears it, so CopyFrame never reads a frame that
             // is only partly written.
-            Monitor.Enter(gate);
-            // Points VLC's first plane at the shared buffer.
-            Marshal.WriteIntPtr(planes, buffer);
+            lock (gate)
+            {
+                writing = true;
+                // Points VLC's first plane at the shared buffer.
+                Marshal.WriteIntPtr(planes, buffer);
+            }
             return IntPtr.Zero;
         }
 
         void Display(nint opaque, nint picture)
         {
-            frameReady = true;
-            Monitor.Exit(gate);
+            lock (gate) { writing = false; frameReady = true; }
             // Several posted copies can pile up; the first one clears frameReady, so the others
             // return without copying.
             Dispatcher.UIThread.Post(CopyFrame, DispatcherPriority.Render);
@@ -607,7 +609,7 @@ public sealed class MacVideoSink : IModuleSink, IDisposable
             {
                 // Dispose frees the buffer on its background task and sets it to zero, which ends
                 // any copy that is still queued.
-                if (buffer == IntPtr.Zero) return;
+                if (buffer == IntPtr.Zero || writing) return;
                 frameReady = false;
                 // A new bitmap is made only for the first frame or after a size change, and it
                 // replaces the window's Image source.
