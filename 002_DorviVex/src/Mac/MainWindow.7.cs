@@ -106,18 +106,19 @@ public sealed partial class MainWindow : Window
         // right-docked strip.
         top.Children.Add(others);
 
-        MacUiMode.Changed += () =>
+        void OnUiModeChanged()
         {
             // Switching the simple setting from anywhere else also updates the checked button
             // here.
             SyncModeButtons();           // the essential mode and its exit button follow the setting
             AppLog.Info("ui", "advanced views " + (MacUiMode.Simple ? "hidden" : "shown"));
-        };
+        }
+        MacUiMode.Changed += OnUiModeChanged;
 
         KeyDown += ModeKeyDown;
         // A null screenMode is logged as "all", which stands for the normal layout.
         Opened += (_, _) => { AppLog.Info("ui", "screen mode mode=" + (screenMode ?? "all")); PersistMaximized(); };
-        Closed += (_, _) => { AppLog.Info("ui", "screen mode mode=" + (screenMode ?? "all")); SaveFloatsGeometry(); };
+        Closed += (_, _) => { MacUiMode.Changed -= OnUiModeChanged; AppLog.Info("ui", "screen mode mode=" + (screenMode ?? "all")); SaveFloatsGeometry(); };
         // Gives the buttons their first checked state before any mode has been chosen.
         SyncModeButtons();
     }
