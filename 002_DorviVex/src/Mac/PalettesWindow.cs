@@ -236,10 +236,10 @@ public sealed class PalettesWindow : Window
         if (lib.Find(old.Kind, name) != null) { status.Text = Loc.T("Une palette porte déjà ce nom."); return; }
         var p = lib.Find(old.Kind, old.Name); if (p is null) return;
         // Renames the cloned palette; the session's references are moved to the new name before
-        // the clone is committed.
+        // the clone is committed, and moved back if the session refuses it.
         p.Name = name;
         s.RenamePaletteRefs(old.Kind, old.Name, name);
-        await Commit(s, lib);
+        if (!await Commit(s, lib)) s.RenamePaletteRefs(old.Kind, name, old.Name);
     }
 
     private async Task Delete(Palette old)
