@@ -101,6 +101,7 @@ public sealed class PpVideoLink : IDisposable
         }
         catch (ObjectDisposedException) { }
         catch (InvalidOperationException) { }
+        finally { if (disposed) Drop(); }
     }
 
     /// <summary>
