@@ -279,7 +279,7 @@ public sealed class ScreenSim : IDisposable
             // A back face, an idle screen or a fully faded cue draws only the bare panel.
             if (!facing || show is not { } shown || shown.Opacity <= .001) continue;
             // A video feed has no bitmap until its first frame has been copied.
-            if (ContentOf(shown.Cue.MediaName) is not { } src || src.Size.Width <= 0 || src.Size.Height <= 0) continue;  // pas encore prête
+            if (ContentOf(sc.Name, shown.Cue.MediaName) is not { } src || src.Size.Width <= 0 || src.Size.Height <= 0) continue;  // pas encore prête
             // On découpe le centre, comme sur un vrai écran : l'image a un rapport de forme, le
             // panneau un autre, et un étirement n'aurait rien d'un panneau.
             double ia = src.Size.Width / src.Size.Height, sa = q.Width / q.Height;
@@ -323,8 +323,8 @@ public sealed class ScreenSim : IDisposable
     }
 
     /// <summary>La source dont un écran montre le signal : une image telle quelle, une vidéo image par image.</summary>
-    Avalonia.Media.IImage? ContentOf(string file) =>
-        IsImageFile(file) ? ImageFor(file) : feeds.Values.FirstOrDefault(f => string.Equals(f.File, file, StringComparison.OrdinalIgnoreCase))?.Bitmap;
+    Avalonia.Media.IImage? ContentOf(string screen, string file) =>
+        IsImageFile(file) ? ImageFor(file) : feeds.TryGetValue(screen, out var f) && string.Equals(f.File, file, StringComparison.OrdinalIgnoreCase) ? f.Bitmap : null;
 
     Bitmap? ImageFor(string file)
     {
@@ -394,7 +394,7 @@ public sealed class ScreenSim : IDisposable
         /// Set by Display and cleared by CopyFrame, so queued copies after the first one return
         /// early.
         /// </summary>
-        private bool frameReady;
+        private bool frameReady, writing;
         private bool disposed;
         /// <summary>
         /// Mirrors the last pause request, so SetPause is only called when the state changes.
@@ -482,10 +482,10 @@ public sealed class ScreenSim : IDisposable
 
         private nint Lock(nint opaque, nint planes)
         {
-            // The monitor is still held when this returns, so CopyFrame cannot read a frame while
-            // it is being written.
-            Monitor.Enter(gate);                       // held while libvlc draws; released in Display
-            Marshal.WriteIntPtr(planes, buffer);
+            // The gate is held only while the buffer is handed out, since libvlc may call Display
+            // on another thread; writing stays set until Display, so CopyFrame never reads a frame
+            // that is being written.
+            lock (gate) { writing = true; Marshal.WriteIntPtr(planes, buffer); }
             // This return value is the picture id libvlc passes back to Display, which does not
             // use it.
             return IntPtr.Zero;
@@ -493,10 +493,8 @@ public sealed class ScreenSim : IDisposable
 
         private void Display(nint opaque, nint picture)
         {
-            // The flag is set before the lock is released, so a copy already waiting on the gate
-            // sees the new frame.
-            frameReady = true;
-            Monitor.Exit(gate);
+            // The flag is set under the gate, so a copy already waiting on it sees the new frame.
+            lock (gate) { writing = false; frameReady = true; }
             // Posts can pile up when the UI is slow; frameReady makes the extra ones return
             // without copying.
             Dispatcher.UIThread.Post(CopyFrame, DispatcherPriority.Render);
@@ -507,7 +505,7 @@ public sealed class ScreenSim : IDisposable
             if (disposed || !frameReady) return;
             lock (gate)
             {
-                if (buffer == IntPtr.Zero) return;
+                if (buffer == IntPtr.Zero || writing) return;
                 frameReady = false;
                 // A new bitmap is made only on the first frame or a size change.
                 if (Bitmap is null || Bitmap.PixelSize.Width != width || Bitmap.PixelSize.Height != height)
@@ -529,6 +527,8 @@ public sealed class ScreenSim : IDisposable
         {
             if (disposed) return;
             disposed = true;
+            Bitmap?.Dispose();
+            Bitmap = null;
             var p = player;
             // libvlc's own advice: never tear the player down on the thread that received its
             // events; its buffer follows once it has let go.
