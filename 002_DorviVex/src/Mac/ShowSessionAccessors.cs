@@ -66,7 +66,7 @@ public sealed partial class ShowSession
         {
             // Each covered fixture's entry is moved to the end in id order, so it comes after any
             // group entry in scene order.
-            var gs = scene.Groups.FirstOrDefault(g => g.Group.Equals(id, StringComparison.OrdinalIgnoreCase));
+            var gs = scene.Groups.FirstOrDefault(g => string.Equals(g.Group, id, StringComparison.OrdinalIgnoreCase));
             if (gs is null) continue;
             scene.Groups.Remove(gs);
             scene.Groups.Add(gs);
