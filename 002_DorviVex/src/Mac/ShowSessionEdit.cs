@@ -332,9 +332,9 @@ public sealed partial class ShowSession
     private static bool IsBeamChannel(QlcChannel ch) =>
         ch.Group is "Beam" or "Gobo" or "Prism" || ch.Preset.StartsWith("Beam", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Groupes de la scène rangée ; null en dehors d'un pas valide.</summary>
+    /// <summary>Groupes de la scène que le panel touche ; null sans scène à toucher.</summary>
     private List<GroupState>? EditGroups(int step) =>
-        step >= 0 && step < Show.Steps.Count ? Show.Steps[step].Final.Groups : null;
+        EditScene(step)?.Groups;
 
     /// <summary>Le nom désigne un groupe de la salle.</summary>
     private bool IsGroup(string name) =>
@@ -546,7 +546,7 @@ public sealed partial class ShowSession
         // done counts the targets written; when it is zero nothing is recompiled and a message is
         // returned.
         if (done == 0) return T("Aucun projecteur sélectionné n'a de position (pan/tilt).");
-        Changed(step);
+        EditSceneChanged(step, "palette");
         return "";
     }
 
