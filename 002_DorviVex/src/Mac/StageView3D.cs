@@ -35,9 +35,20 @@ namespace DorviVex.Mac
             // Clip so projected geometry stays inside the control; redraw when the
             // GPU beam layer drops out.
             ClipToBounds = true;
-            // Because of this subscription, a GPU failure reported at any time triggers a repaint,
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            // Because of this subscription, a GPU failure reported while attached triggers a repaint,
             // and on that next Render GpuMode is false, so beams take the CPU cone path.
             GpuBeams.Unavailable += InvalidateVisual;
+        }
+
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnDetachedFromVisualTree(e);
+            GpuBeams.Unavailable -= InvalidateVisual;
         }
 
         /// <summary>High quality uses the GPU beam layer unless it has been found
