@@ -110,7 +110,7 @@ public sealed class SupportWindow : Window
             if (attach.IsChecked == true && !diagSent) { payload["diag"] = diagnostic.Invoke(); diagSent = true; }
             using var content = new System.Net.Http.StringContent(System.Text.Json.JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json");
             using var res = await Http.PostAsync(url + "?api=1", content);
-            var doc = System.Text.Json.JsonDocument.Parse(await res.Content.ReadAsStringAsync());
+            using var doc = System.Text.Json.JsonDocument.Parse(await res.Content.ReadAsStringAsync());
             // The status code is not checked, so any body is parsed. A missing "reply" shows the
             // unreadable-answer text, a null one shows "", and a non-JSON body throws and falls
             // into the catch.
