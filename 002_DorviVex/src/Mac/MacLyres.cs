@@ -631,7 +631,7 @@ public sealed class MacLyres
             Loc.T("Supprimer la trajectoire"), MacIcon.Warning)) return false;
         // The names are compared ignoring case, the same way file names are matched.
         if (editingTraj is { } editing && editing.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-            EndTrajectoryMode(editing); // sinon son prochain bouton Enregistrer recrée le fichier
+            CloseEditor(); // sinon son prochain bouton Enregistrer recrée le fichier
         // If the delete fails, false is returned, though the editor has already been closed by
         // then.
         try { File.Delete(Trajectory.PathFor(s.TrajDir, name)); }
