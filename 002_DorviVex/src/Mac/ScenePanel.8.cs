@@ -104,11 +104,12 @@ public sealed partial class ScenePanel : DockPanel
     {
         // For example, three selected targets give the header plus "3 cibles", and a single one
         // appends that target's key.
-        selLabel.Text = selectedTargets.Count switch
+        var effective = EffectiveTargets().ToList();
+        selLabel.Text = effective.Count switch
         {
             0 => Loc.T("Réglages — aucune sélection"),
-            1 => Loc.T("Réglages — ") + selectedTargets.First(),
-            _ => Loc.T("Réglages — {0} cibles", selectedTargets.Count),
+            1 => Loc.T("Réglages — ") + effective[0],
+            _ => Loc.T("Réglages — {0} cibles", effective.Count),
         };
         if (!syncingPlan)
         {
