@@ -255,10 +255,11 @@ public sealed class DmxFadersWindow : Window
     /// <summary>What the value box holds decides.</summary>
     private void TypeValue(Fader f)
     {
-        // A trailing percent sign is stripped, but the number is still taken as a 0–255 count, so
-        // "50%" means 50. Text that does not parse is ignored.
-        if (!int.TryParse((f.Value.Text ?? "").Trim().TrimEnd('%'), out int v)) return;
-        v = Math.Clamp(v, 0, 255);
+        // A trailing percent sign makes the number a percentage, so "50%" means 128. Text that
+        // does not parse is ignored.
+        string typed = (f.Value.Text ?? "").Trim();
+        if (!int.TryParse(typed.TrimEnd('%'), out int v)) return;
+        v = Math.Clamp(typed.EndsWith('%') ? (int)Math.Round(v * 255 / 100.0) : v, 0, 255);
 
         // Typing the level the taken channel already holds changes nothing.
         if (hooks.IsTaken(Universe, f.Channel) && (int)Math.Round(f.Slider.Value) == v) return;
