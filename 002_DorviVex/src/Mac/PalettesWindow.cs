@@ -178,11 +178,14 @@ public sealed class PalettesWindow : Window
     private async Task Save(string kind)
     {
         if (session() == null) return;
-        // The default name numbers from the current count of that kind; with two colours it
-        // proposes "Couleur 3". If that name already exists, SaveAs replaces that palette.
-        int n = Copy().OfKind(kind).Count() + 1;
-        var name = await PromptName(Loc.T("Nom de la palette"), kind == "color" ? Loc.T("Couleur {0}", n)
-            : kind == "position" ? Loc.T("Position {0}", n) : Loc.T("Faisceau {0}", n));
+        // The default name numbers from the current count of that kind, skipping taken names;
+        // with two colours it proposes "Couleur 3". A typed existing name replaces that palette.
+        var lib = Copy();
+        int n = lib.OfKind(kind).Count() + 1;
+        string Suggest(int k) => kind == "color" ? Loc.T("Couleur {0}", k)
+            : kind == "position" ? Loc.T("Position {0}", k) : Loc.T("Faisceau {0}", k);
+        while (lib.Find(kind, Suggest(n)) != null) n++;
+        var name = await PromptName(Loc.T("Nom de la palette"), Suggest(n));
         if (name == null) return;
         status.Text = await SaveAs(kind, name);
     }
