@@ -526,7 +526,7 @@ public sealed class RobotsWindow : Window
 
     /// <summary>
     /// Called by the timer and by Select. ShowOffset runs only for a connected robot, so when the
-    /// link is down the offset text and the home button keep their last state.
+    /// link is down the offset text is cleared and the home button keeps its last state.
     /// </summary>
     void RefreshStatus()
     {
@@ -536,6 +536,7 @@ public sealed class RobotsWindow : Window
         // The state is looked up by name in the session, so a robot added or renamed here has no
         // state until the list is saved.
         var st = s?.Robots?.StateOf(r.Name);
+        offset.Text = "";
         if (st == null)
         {
             // NoDevices is checked first, so with devices turned off every robot gets that
