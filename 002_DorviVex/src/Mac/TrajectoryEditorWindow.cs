@@ -328,9 +328,10 @@ public sealed class TrajectoryEditorWindow : Window
 
     internal void StripMoved(TrajectoryKey k, double t)
     {
-        // During a drag only the time changes; Redraw re-sorts the list, so cur may refer to
-        // another key until StripDropped recomputes it.
+        // During a drag only the time changes; the list is re-sorted and cur found again by
+        // reference, so the dragged key stays the selected one.
         k.Time = t;
+        traj.SortKeys(); cur = traj.Keys.IndexOf(k);
         Dirty = true;
         playhead = t;
         Redraw();
