@@ -53,8 +53,8 @@ public sealed class MacUpdates
     public async Task CheckNow(Window owner)
     {
         var info = Available ?? await Fetch(VersionUrl);
-        // A failed fetch also lands here, because Fetch returns null for errors as well as for no
-        // newer version.
+        // Fetch returns null for errors as well as for no newer version; fetchFailed tells them apart.
+        if (info is null && fetchFailed) { await MacDialogs.Info(owner, Loc.T("Impossible de vérifier les mises à jour pour le moment."), Loc.T("Mises à jour"), MacIcon.Warning); return; }
         if (info is null) { await MacDialogs.Info(owner, Loc.T("Vous avez la dernière version ({0}).", AppInfo.Version), Loc.T("Mises à jour"), MacIcon.Info); return; }
         Announce(info, false);
         var msg = Loc.T("DorviVex {0} est disponible (vous avez la {1}).", info.Version, AppInfo.Version);
@@ -68,6 +68,7 @@ public sealed class MacUpdates
     /// <summary>Interroge le fichier de contrôle et renvoie l'information seulement si la version y est plus récente. <paramref name="versionUrl"/> : l'adresse du fichier.</summary>
     public static async Task<UpdateInfo?> Fetch(string versionUrl)
     {
+        fetchFailed = false;
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -93,8 +94,10 @@ public sealed class MacUpdates
             if (notes.Length == 0) notes = S("notes_en");
             return IsNewer(version, AppInfo.Version) ? new UpdateInfo(version, url, date, notes) : null;
         }
-        catch { return null; }
+        catch { fetchFailed = true; return null; }
     }
+
+    private static bool fetchFailed;   // la dernière interrogation a échoué
 
     /// <summary>version "plus récente que" : composantes numériques comparées dans l'ordre.</summary>
     public static bool IsNewer(string candidate, string current)
