@@ -111,8 +111,8 @@ public sealed class SimReadout
         // the target.
         bool running = !stats.Paused && stats.CurrentStep >= 0;
         bool strobeAny = false, slewAny = false;
-        // Categories are compared as localized labels, so this label is translated the same way.
-        string lensOnlyLbl = Loc.T("LEDs couleur");
+        // VenueUi.CategoryOf gives the untranslated labels, so this one is not translated either.
+        string lensOnlyLbl = "LEDs couleur";
         foreach (PatchedFixture fx in patch.Venue.Fixtures)
         {
             if (fx.OutOfOrder || fx.Invisible) continue; // hors service / invisible : pas simulé
