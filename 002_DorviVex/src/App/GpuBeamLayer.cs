@@ -278,8 +278,9 @@ float4 PS(PSIn i) : SV_Target
         float r0 = (-b - s) / (2 * a), r1 = (-b + s) / (2 * a);
         t0 = min(r0, r1); t1 = max(r0, r1);
         // the quadric has two nappes: inside the wanted one when a < 0 the
-        // ray is inside between the roots, when a > 0 it is outside between them
-        if (a > 0) { t0 = t1; t1 = 1e9; }
+        // ray is inside between the roots, when a > 0 it is outside between them,
+        // on the side the axis points to
+        if (a > 0) { if (dw >= 0) { t0 = t1; t1 = 1e9; } else { t1 = t0; t0 = -1e9; } }
     }
     // the slab between the lens plane and the impact plane along the axis
     float h0 = pw, dh = dw;
