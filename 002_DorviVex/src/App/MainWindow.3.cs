@@ -83,8 +83,10 @@ public partial class MainWindow : Window, IMcpHost
         LoadSelectionIntoSliders();
         RefreshFinalList();
         Recompile();
+        trajStep = Selected;
+        trajTracks = Selected?.Tracks.Select((t, i) => string.IsNullOrEmpty(t.Name) ? Loc.T("Piste {0}", i + 1) : t.Name).ToList() ?? new List<string>();
         trajEditor = new TrajectoryEditorWindow(traj,
-            Selected?.Tracks.Select((t, i) => string.IsNullOrEmpty(t.Name) ? Loc.T("Piste {0}", i + 1) : t.Name).ToList() ?? new List<string>(),
+            trajTracks,
             key =>
             {
                 if (editingEffect == null || editingTraj != traj) return;
@@ -201,6 +203,9 @@ public partial class MainWindow : Window, IMcpHost
     {
         ShowStep? st = Selected;
         if (st == null) { MessageBox.Show(Loc.T("Sélectionnez d'abord une scène."), "DorviVex"); return; }
+        // L'indice de piste vient des pistes de la scène choisie à l'ouverture de l'éditeur.
+        if (st != trajStep && !st.Tracks.Select((t, i) => string.IsNullOrEmpty(t.Name) ? Loc.T("Piste {0}", i + 1) : t.Name).SequenceEqual(trajTracks))
+        { MessageBox.Show(Loc.T("La scène sélectionnée a changé depuis l'ouverture de l'éditeur : rouvrez-le pour choisir une piste de cette scène."), "DorviVex"); return; }
         if (st.Tracks.Count == 0) st.Tracks.Add(new Track { Name = Loc.T("Piste 1") });
         Track track = st.Tracks[Math.Clamp(trackIdx, 0, st.Tracks.Count - 1)];
 

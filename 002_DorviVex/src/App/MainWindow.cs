@@ -159,6 +159,9 @@ namespace DorviVex.App
         private Trajectory? editingTraj;
         private SceneState? trajPreviewOut;
         private TrajectoryEditorWindow? trajEditor;
+        // La scène dont les pistes ont été données à l'éditeur, et ces pistes.
+        private ShowStep? trajStep;
+        private List<string> trajTracks = new();
         private Sim3DView? sim3d;
         private double simScale, simOx, simOy;
         private readonly Dictionary<string, Point> simScreenPos = new();
