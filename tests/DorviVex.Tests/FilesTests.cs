@@ -54,6 +54,35 @@ public class FilesTests
         Assert.Same(mode, def.FindMode("nope"));   // unknown mode name: the first mode
         var shutter = mode.Channels[5].Channel.Capabilities;
         Assert.Equal("ShutterOpen", shutter[1].Preset);
+
+        // Each head's fine channel pairs with the coarse channel of its own head.
+        var bar = Path.Combine(rig.Dir, "bar.qxf");
+        File.WriteAllText(bar, """
+            <FixtureDefinition xmlns="http://www.qlcplus.org/FixtureDefinition">
+             <Manufacturer>Test</Manufacturer><Model>Bar</Model><Type>Moving Head</Type>
+             <Channel Name="Tilt 1" Preset="PositionTilt"/><Channel Name="Tilt 1 fine" Preset="PositionTiltFine"/>
+             <Channel Name="Tilt 2" Preset="PositionTilt"/><Channel Name="Tilt 2 fine" Preset="PositionTiltFine"/>
+             <Mode Name="2 heads">
+              <Channel Number="0">Tilt 1</Channel><Channel Number="1">Tilt 1 fine</Channel>
+              <Channel Number="2">Tilt 2</Channel><Channel Number="3">Tilt 2 fine</Channel>
+              <Head><Channel>0</Channel><Channel>1</Channel></Head><Head><Channel>2</Channel><Channel>3</Channel></Head>
+             </Mode>
+            </FixtureDefinition>
+            """);
+        var heads = QlcFixtureDef.Load(bar).Modes[0].Channels;
+        Assert.Equal([0, 2], new[] { heads[1].FineFor, heads[3].FineFor });
+    }
+
+    [Fact]
+    public void TheVenuesOwnDefinitionWinsOverTheShippedLibrary()
+    {
+        using var rig = new TestRig();
+        File.WriteAllText(Path.Combine(rig.Dir, "fixtures", "Test", "Own-Par64.qxf"), TestRig.ParQxf
+            .Replace("<Manufacturer>Test</Manufacturer><Model>Par</Model>", "<Manufacturer>Eurolite</Manufacturer><Model>LED PAR64 White</Model>"));
+        rig.Venue.Fixtures.Add(new PatchedFixture { Id = "par64", Definition = "Eurolite/LED PAR64 White", Mode = "4ch", Address = 30 });
+        rig.Venue.Fixtures.Add(new PatchedFixture { Id = "lost", Definition = "Nobody/Nothing", Mode = "1ch", Address = 40 });   // sends the load to the shipped library
+        JsonStore.Save(rig.VenuePath, rig.Venue);
+        Assert.Equal("4ch", rig.Patch().Definitions["Eurolite/LED PAR64 White"].Modes.Single().Name);
     }
 
     [Fact]

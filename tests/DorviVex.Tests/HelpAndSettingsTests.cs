@@ -129,6 +129,22 @@ public class HelpAndSettingsTests
         w.Close();
     }
 
+    [Fact]
+    public void FirstShowWizardKeepsTwoCueSoundsOfOneNameApart()
+    {
+        var dir = Directory.CreateTempSubdirectory("dorvivex-wizard-").FullName;
+        string Sound(string folder)
+        {
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, folder)).FullName, "x.wav");
+            File.WriteAllText(path, folder);
+            return path;
+        }
+        var plan = new FirstShowWizard.Plan { Theatre = true, Cues = [new Starter.Cue { Sound = Sound("A") }, new Starter.Cue { Sound = Sound("B") }] };
+        var (show, _) = FirstShowWizard.Generate(dir, null, true, "club", plan);
+        var media = Path.Combine(dir, "medias", Path.GetFileName(show)[..^".show.json".Length]);
+        Assert.Equal(["A", "B"], plan.Cues.Select(c => File.ReadAllText(Path.Combine(media, c.Sound!))));
+    }
+
     [AvaloniaFact]
     public void FirstStepsListOpensFromItsMenuAndTicksAStepDoneInTheProgram()
     {

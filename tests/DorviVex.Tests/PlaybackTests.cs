@@ -231,6 +231,11 @@ public sealed class PlaybackTests : IDisposable
         Until(() => Field<byte[]>(grid) is [255, 255, 200, 0, ..]);
         tools.ReleaseAll();
         Until(() => Seen(input, 0) == "255,255,0,0");
+        var box = sliders[2].FindAncestorOfType<DockPanel>()!.GetVisualDescendants().OfType<TextBox>().Single();
+        box.Focus();
+        box.Text = "50%";                                       // a typed percentage of full
+        Press(faders, Key.Enter, PhysicalKey.Enter);
+        Until(() => Seen(input, 0) == "255,255,128,0");
         w.Close();
     }
 

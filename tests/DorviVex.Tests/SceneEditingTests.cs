@@ -69,6 +69,7 @@ public class SceneEditingTests
         var (w, s, p) = Open(1);
         Click(p, Loc.T("Tout"));
         Assert.Contains("PAR", p.Selected());
+        Assert.Equal(Loc.T("Réglages — {0} cibles", p.Selected().Length), F<TextBlock>(p, "selLabel").Text);
         var scene = s.Show.Steps[1].Final;
         GroupState Par() => scene.Groups.First(g => g.Group == "PAR");
         F<Slider>(p, "intensity").Value = 50;

@@ -30,6 +30,12 @@ public class ShowEngineTests
         Until(() => output.Frame(0) is { } f && f[0] == 255 && f[1] == 255 && f[3] == 0);
         engine.Go();
         Until(() => output.Frame(0) is { } f && f[1] == 0 && f[3] == 255);
+        // GO on the last scene leaves it playing: its clock runs on.
+        Until(() => engine.Snapshot().SecondsInStep > 1);
+        long frames = engine.Snapshot().Frames;
+        engine.Go();
+        Until(() => engine.Snapshot().Frames > frames + 4);
+        Assert.True(engine.Snapshot().SecondsInStep > 1);
     }
 
     [Fact]
