@@ -130,7 +130,7 @@ public sealed class SceneTools(PatchRuntime patch, SceneState scene)
     /// projecteur isolé. Créée a la volée — c'est exactement ce que fait la grille.</summary>
     private GroupState Entry(string id)
     {
-        var gs = scene.Groups.FirstOrDefault(g => g.Group.Equals(id, StringComparison.OrdinalIgnoreCase));
+        var gs = scene.Groups.FirstOrDefault(g => string.Equals(g.Group, id, StringComparison.OrdinalIgnoreCase));
         if (gs == null) { gs = new GroupState { Group = id }; scene.Groups.Add(gs); }
         return gs;
     }
@@ -257,7 +257,7 @@ public sealed class SceneTools(PatchRuntime patch, SceneState scene)
         var placed = ZonePlanner.Cover(patch, area, movers.Select(f => f.Id), spread, scene, out var where);
         foreach (var f in movers)
         {
-            var gs = scene.Groups.First(g => g.Group.Equals(f.Id, StringComparison.OrdinalIgnoreCase));
+            var gs = scene.Groups.First(g => string.Equals(g.Group, f.Id, StringComparison.OrdinalIgnoreCase));
             Promote(gs, [f], _ => { });
         }
         Changed |= placed > 0;

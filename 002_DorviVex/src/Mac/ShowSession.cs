@@ -951,7 +951,7 @@ public sealed partial class ShowSession : IDisposable
     }
 
     private static bool UsesGroup(SceneState s, string name) =>
-        s.Groups.Any(gs => gs.Group.Equals(name, StringComparison.OrdinalIgnoreCase));
+        s.Groups.Any(gs => string.Equals(gs.Group, name, StringComparison.OrdinalIgnoreCase));
 
     public void PushManualOverlay() => PushOverlays();
 
