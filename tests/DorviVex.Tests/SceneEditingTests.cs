@@ -200,6 +200,13 @@ public class SceneEditingTests
         Click(prompt, Loc.T("OK"));
         HeadlessApp.Until(() => s.Patch.Palettes.Find("color", "Rouge maison"));
         Assert.Null(s.Patch.Palettes.Find("color", "Essai"));
+        // while an effect is edited, the palette goes into the effect and the scene stays as it is
+        Assert.Null(s.CreateEffect("Lueur", 1, ["*"]));
+        s.EditEffect("Lueur", 1);
+        Btn("Rouge maison").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("Rouge maison", s.EditingEffect!.Scene.Groups.First(g => g.Group == "PAR").ColorPalette);
+        Assert.Null(s.Show.Steps[1].Final.Groups.First(g => g.Group == "PAR").ColorPalette);
+        s.EndEffectEdit(1);
         // applied to the selection of scene 4 (index 3): the scene takes its colour and follows it
         Assert.True(w.AutomationScene(3));
         HeadlessApp.Until(() => { Tick(w); return F<int>(w, "shownStep") == 3 ? "" : null; });
