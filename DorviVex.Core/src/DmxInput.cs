@@ -39,7 +39,7 @@ public sealed class DmxInput : IDisposable
         if (sacn)
         {
             UdpClient u;
-            try { u = Open(at, 5568); } // lit aussi les univers "multicast"
+            try { u = Open(at, SacnOutput.Port); } // lit aussi les univers "multicast"
             catch { Dispose(); throw; }
             // UdpClient.JoinMulticastGroup fixe sa propre option (IP_ADD_MEMBERSHIP) sans
             // l'interface : le noyau joint alors sur l'interface du routeur. On joint donc

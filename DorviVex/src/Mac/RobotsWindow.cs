@@ -555,7 +555,7 @@ public sealed class RobotsWindow : Window
             // host that cannot be reached is shown in red with its last error.
             status.Foreground = st.Host == null ? Muted : Bad;
             status.Text = st.Host == null
-                ? Loc.T("En attente de l'annonce du robot sur le réseau (UDP {0})…\nLe service dorvivex_robot.py tourne-t-il ? Même réseau que la régie ?", 5211)
+                ? Loc.T("En attente de l'annonce du robot sur le réseau (UDP {0})…\nLe service dorvivex_robot.py tourne-t-il ? Même réseau que la régie ?", RobotHub.BeaconPort)
                 : Loc.T("Injoignable : {0}:{1}\n{2}", st.Host, st.Port, st.LastError);
             return;
         }

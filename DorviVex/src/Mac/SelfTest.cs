@@ -326,7 +326,7 @@ public static class SelfTest
         System.Text.Encoding.ASCII.GetBytes("Art-Net\0").CopyTo(poll, 0);
         poll[9] = 0x20;
         poll[11] = 14;
-        u.Send(poll, poll.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 6454));
+        u.Send(poll, poll.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, ArtNetOutput.Port));
         var found = new List<string>();
         // Listens for two seconds and checks Available every 50 ms, so Receive is only called when
         // data is waiting and never blocks past the deadline.
