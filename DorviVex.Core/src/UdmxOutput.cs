@@ -392,7 +392,7 @@ public sealed class UdmxOutput : IDmxOutput
             // Uses its own short-lived context, independent of any open output, and checks only
             // the default IDs.
             if (a.Init(out IntPtr c) != 0) return Loc.T("libusb : initialisation impossible ({0})", "init");
-            IntPtr h = a.Open(c, (ushort)DefaultVid, (ushort)DefaultPid);
+            IntPtr h = a.Open(c, DefaultVid, DefaultPid);
             if (h != IntPtr.Zero) a.Close(h);
             a.Exit(c);
             return h != IntPtr.Zero ? Loc.T("uDMX détecté") : Loc.T("uDMX non détecté");

@@ -50,7 +50,7 @@ public static class ZonePlanner
         // Near-square cells: rows run along the zone's local x (A), stacked along local y (B).
         double lineSpan = 2 * zone.A, crossSpan = 2 * zone.B;
         int n = fixtures.Count;
-        int rows = Math.Clamp((int)Math.Round(Math.Sqrt((double)n * Math.Max(0.2, crossSpan) / Math.Max(0.2, lineSpan))), 1, n);
+        int rows = Math.Clamp((int)Math.Round(Math.Sqrt(n * Math.Max(0.2, crossSpan) / Math.Max(0.2, lineSpan))), 1, n);
         var perRowCounts = new int[rows];
         for (int r = 0; r < rows; r++) perRowCounts[r] = n / rows;
         var order = Enumerable.Range(0, rows).OrderBy(r => Math.Abs(r - (rows - 1) / 2.0)).ToList();
@@ -103,7 +103,7 @@ public static class ZonePlanner
             else
             {
                 (pan, tilt) = LyreAim.AimAt(pos, mx, my, def.PanMaxDeg, def.TiltMaxDeg, mz,
-                    panSeed != null && panSeed.TryGetValue(fx.Id, out var ps) ? ps : (double?)null, fx.Upright,
+                    panSeed != null && panSeed.TryGetValue(fx.Id, out var ps) ? ps : null, fx.Upright,
                     YawOf(fx));
             }
             var gs = into.Groups.FirstOrDefault(g => string.Equals(g.Group, fx.Id, StringComparison.OrdinalIgnoreCase));

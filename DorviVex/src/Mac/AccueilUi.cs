@@ -40,8 +40,7 @@ internal static class AccueilUi {
 
     // Inlines d'un TextBlock, créées au besoin.
     public static Avalonia.Controls.Documents.InlineCollection Inl(TextBlock t) {
-        var tb = t as TextBlock;
-        return tb.Inlines ??= new Avalonia.Controls.Documents.InlineCollection();
+        return t.Inlines ??= new Avalonia.Controls.Documents.InlineCollection();
     }
 
     /// <summary>

@@ -173,7 +173,7 @@ namespace DorviVex.Mac
                 };
                 // placed is true only when target is non-null, so the null-forgiving operator
                 // matches the check above.
-                f.ShowAt(placed ? target! : (Control)fallback);
+                f.ShowAt(placed ? target! : fallback);
                 bubble = f;
                 bubbleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(12) };
                 var mine = f; // une bulle A ne doit pas masquer une bulle B

@@ -356,7 +356,7 @@ public sealed class MacLyres
         if (s == null) return;
         // The cast works because an Avalonia Window is a TopLevel and exposes the storage
         // provider.
-        var pick = await ((TopLevel)owner).StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var pick = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = ppshow ? Loc.T("Importer lyrescal.ini") : Loc.T("Importer les calibrations des lyres"),
             AllowMultiple = false,
@@ -429,10 +429,10 @@ public sealed class MacLyres
             Title = Loc.T("Exporter les calibrations des lyres"),
             SuggestedFileName = "calibrations.ini",
             DefaultExtension = "ini",
-            SuggestedStartLocation = await UserData.PickerStart(((TopLevel)owner).StorageProvider, data),
+            SuggestedStartLocation = await UserData.PickerStart(owner.StorageProvider, data),
             FileTypeChoices = new[] { new FilePickerFileType("Calibrations") { Patterns = new[] { "*.ini" } } }
         };
-        var file = await ((TopLevel)owner).StorageProvider.SaveFilePickerAsync(dlg);
+        var file = await owner.StorageProvider.SaveFilePickerAsync(dlg);
         var path = file?.TryGetLocalPath();
         if (path == null) return;
         try

@@ -36,7 +36,7 @@ internal static class MacNative
 
     /// <summary>CFString UTF-16 du texte ; à libérer par <see cref="CFRelease"/>.</summary>
     public static IntPtr CfString(string text)
-        => CFStringCreateWithCharacters(IntPtr.Zero, text, (IntPtr)text.Length);
+        => CFStringCreateWithCharacters(IntPtr.Zero, text, text.Length);
 
     /// <summary>Texte d'une CFString (null pour un pointeur nul) ; <paramref name="release"/> la libère après lecture.</summary>
     public static string? Read(IntPtr str, bool release)
@@ -48,7 +48,7 @@ internal static class MacNative
             // unit, so no conversion is needed.
             int length = (int)CFStringGetLength(str);
             var chars = new char[length];
-            if (length > 0) CFStringGetCharacters(str, new CFRange { Location = IntPtr.Zero, Length = (IntPtr)length }, chars);
+            if (length > 0) CFStringGetCharacters(str, new CFRange { Location = IntPtr.Zero, Length = length }, chars);
             return new string(chars);
         }
         finally { if (release) CFRelease(str); }

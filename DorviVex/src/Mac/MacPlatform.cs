@@ -448,7 +448,7 @@ public sealed class MacPlatform : IDisposable
         SoundToLightOn = false;
         if (session() is { } s)
         {
-            s.Engine.SetModulation((byte[][]?)null);
+            s.Engine.SetModulation(null);
             s.Engine.Modulation = 1f;
         }
         S2lEnvelope = 0;
@@ -462,7 +462,7 @@ public sealed class MacPlatform : IDisposable
         // chosen.
         if (!SoundToLightOn || Settings.S2lMode == "none" || string.IsNullOrEmpty(Settings.S2lGroup))
         {
-            engine.SetModulation((byte[][]?)null);
+            engine.SetModulation(null);
             engine.Modulation = 1f;
             return;
         }

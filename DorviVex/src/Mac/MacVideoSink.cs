@@ -613,7 +613,7 @@ public sealed class MacVideoSink : IModuleSink, IDisposable
                 frameReady = false;
                 // A new bitmap is made only for the first frame or after a size change, and it
                 // replaces the window's Image source.
-                if ((object)bitmap == null || bitmap.PixelSize.Width != width || bitmap.PixelSize.Height != height)
+                if (bitmap == null || bitmap.PixelSize.Width != width || bitmap.PixelSize.Height != height)
                 {
                     bitmap = new WriteableBitmap(new PixelSize(width, height), new Vector(96, 96), MacVlc.FramePixels, AlphaFormat.Opaque);
                     Screen.Image.Source = bitmap;
@@ -641,7 +641,7 @@ public sealed class MacVideoSink : IModuleSink, IDisposable
             fade?.Stop();
             MediaPlayer player = Player;
             // The Image is cleared only if it still shows this clip's bitmap.
-            if ((object)Screen.Image.Source == (object)bitmap) Screen.Image.Source = null;
+            if (Screen.Image.Source == bitmap) Screen.Image.Source = null;
             // L'arrêt de VLC se fait hors du fil d'interface, puis le tampon est libéré
             Task.Run(() =>
             {

@@ -331,15 +331,15 @@ public sealed partial class MainWindow : Window
     {
         // The parent is checked as a Panel, then a ContentControl, then a Decorator; any other
         // parent, or no parent, leaves the control where it is.
-        if (((StyledElement)c).Parent is Panel p)
+        if (c.Parent is Panel p)
         {
             p.Children.Remove(c);
         }
-        else if (((StyledElement)c).Parent is ContentControl cc)
+        else if (c.Parent is ContentControl cc)
         {
             cc.Content = null;
         }
-        else if (((StyledElement)c).Parent is Decorator d)
+        else if (c.Parent is Decorator d)
         {
             d.Child = null;
         }

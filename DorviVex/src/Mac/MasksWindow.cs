@@ -194,8 +194,8 @@ public sealed class MasksWindow : Window
         tries.IsEnabled = false;
         foreach (var (label, tip) in new[]
         {
-            (Loc.T("Repos"), (string?)null), (Loc.T("Surprise"), (string?)null), (Loc.T("Allumer"), (string?)null),
-            (Loc.T("Noir"), (string?)null), (Loc.T("Arrêter"), Loc.T("Arrête une séquence ou une parole en cours")),
+            (Loc.T("Repos"), null), (Loc.T("Surprise"), null), (Loc.T("Allumer"), null),
+            (Loc.T("Noir"), null), (Loc.T("Arrêter"), Loc.T("Arrête une séquence ou une parole en cours")),
             (Loc.T("Reconnecter"), Loc.T("MaskCtl : reconnecte les masques absents")),
         })
         {

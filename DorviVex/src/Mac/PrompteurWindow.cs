@@ -450,7 +450,7 @@ public sealed class PrompteurWindow : Window
             if (pg.Who.Length > 0)
             {
                 // A colour string Avalonia cannot parse falls back to the default text brush.
-                var brush = Color.TryParse(pg.Color, out var col) ? (IBrush)new SolidColorBrush(col) : Fg;
+                var brush = Color.TryParse(pg.Color, out var col) ? new SolidColorBrush(col) : Fg;
                 // Part above 1 marks a continuation screen of a long line that was split.
                 inl.Add(new Run(pg.Who + (pg.Part > 1 ? Loc.T(" (suite)") : "") + "  ")
                 { Foreground = brush, FontWeight = FontWeight.Bold });

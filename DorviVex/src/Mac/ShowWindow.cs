@@ -677,7 +677,7 @@ public sealed class ShowWindow : Window
         foreach (var child in sideColumn.Children)
             if (!ReferenceEquals(child, goBtn) && child.IsVisible)
             {
-                var measured = ReferenceEquals(child, secondaryScroll) ? (Control)secondaryStack : child;
+                var measured = ReferenceEquals(child, secondaryScroll) ? secondaryStack : child;
                 measured.Measure(new Size(sideColumn.Bounds.Width, double.PositiveInfinity));
                 needed += measured.DesiredSize.Height;
             }

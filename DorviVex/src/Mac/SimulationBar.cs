@@ -168,7 +168,7 @@ public sealed class SimulationBar : WrapPanel
         // Centres every child present at this point except the power toggle. Tools added later
         // with AddLyreTools are not touched by this loop.
         foreach (var c in Children)
-            if (c is Control { } layoutable && c != (Control)renderToggle) layoutable.VerticalAlignment = VerticalAlignment.Center;
+            if (c is Control { } layoutable && c != renderToggle) layoutable.VerticalAlignment = VerticalAlignment.Center;
         // Commandes expertes, réservées au mode avancé.
         MacUiMode.MarkAdvanced(ellipse, rotLabel, rot, expoLabel, expo, expoText);
         // Réglages de vue persistés par utilisateur.

@@ -194,7 +194,7 @@ public sealed class StageDevicesPanel : StackPanel
                 ? new TextBlock { Text = "⚠", FontSize = 14, Foreground = swatch, Width = 14,
                     TextAlignment = TextAlignment.Center }
                 : on.HasValue
-                    ? (Control)new Avalonia.Controls.Shapes.Ellipse
+                    ? new Avalonia.Controls.Shapes.Ellipse
                         { Width = 11, Height = 11, Fill = on == true ? swatch : null, Stroke = swatch, StrokeThickness = 1.5 }
                     : new Avalonia.Controls.Shapes.Ellipse
                     {

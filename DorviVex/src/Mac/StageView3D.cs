@@ -861,7 +861,7 @@ namespace DorviVex.Mac
             (double X, double Y) = lastRoom.ToStage(sh.Pt.Item1, sh.Pt.Item2);
             // A floor or deck hit passes no height. A wall hit passes its height above the deck,
             // never below 0: a wall point at 1.5 with a deck of 1 gives 0.5.
-            plan.AimMove(X, Y, sh.Surface != 0 ? Math.Max(0, sh.Pt.Item3 - lastRoom.StageH) : (double?)null);
+            plan.AimMove(X, Y, sh.Surface != 0 ? Math.Max(0, sh.Pt.Item3 - lastRoom.StageH) : null);
         }
 
         protected override void OnPointerPressed(PointerPressedEventArgs e)

@@ -84,7 +84,7 @@ public sealed class SupportWindow : Window
             Child = t, CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 7),
             Margin = new Thickness(mine ? 60 : 0, 0, mine ? 0 : 60, 8),
             HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left,
-            Background = new SolidColorBrush(mine ? (Color)Color.FromRgb(44, 74, 158) : Color.FromRgb(42, 42, 54)),
+            Background = new SolidColorBrush(mine ? Color.FromRgb(44, 74, 158) : Color.FromRgb(42, 42, 54)),
         });
         scroll.ScrollToEnd();
         return t;

@@ -261,7 +261,7 @@ public sealed class TimecodeWindow : Window
             {
                 var text = (box.Text ?? "").Trim();
                 var start = text.Length == 0
-                    ? (double?)null
+                    ? null
                     : (Timecode.TryParse(text, out var v, platform.TimecodeFps) ? v : st.TcStart);
 
                 // Nullable comparison covers null on either side. The session is only notified
