@@ -77,7 +77,7 @@ public sealed class PlanView : Control
     /// </summary>
     private bool aiming;
 
-    /// <summary>Body orientation just set (normalised plan coords): heading + optional lean.</summary>
+    /// <summary>Body orientation just set (room metres from the plan origin): heading + optional lean.</summary>
     public event Action<double, double>? OrientRequested;
 
     /// <summary>The active tool. Leaving Zone drops the edit in progress; any switch drops a pending aim.</summary>
