@@ -55,7 +55,7 @@ public static class ProjectArchive {
                 AddFile(f, dest + "/" + Path.GetRelativePath(mediaDir, f).Replace('\\', '/'));
             }
         }
-        // #34 – trajectories: only those used by the show, listed by normalized reference.
+        // Trajectories: only those used by the show, listed by normalized reference.
         foreach (string reference in trajDir is null ? [] : ReferencedTrajectories(show)) {
             // AddFile skips a reference whose file does not exist, so an unresolved trajectory
             // yields no entry instead of an error.

@@ -14,7 +14,7 @@ using System.Text.RegularExpressions;
 
 namespace DorviVex.Core.Files;
 
-/// <summary>A play script shown on the prompter output. Prompter document (#25 & #81): prompter.json
+/// <summary>A play script shown on the prompter output. Prompter document: prompter.json
 /// inside the project archive, read by the prompter app.</summary>
 public sealed class PrompterScript
 {
@@ -51,7 +51,7 @@ public sealed class PrompterLine
 {
     public string Who { get; set; } = "";
     public string Text { get; set; } = "";
-    public string? Scene { get; set; }  // associated scene (#70)
+    public string? Scene { get; set; }  // associated scene
 
     [JsonExtensionData] public Dictionary<string, JsonElement>? Extra { get; set; }
 }
@@ -59,7 +59,7 @@ public sealed class PrompterLine
 /// <summary>Another part's replique shown before the rehearsed role's turn.</summary>
 public sealed record PrompterCue(int Line, string Who, string Text, string Color);
 
-/// <summary>One prompter page (#81): a part of a replique, with the cues that lead into it.</summary>
+/// <summary>One prompter page: a part of a replique, with the cues that lead into it.</summary>
 public sealed record PrompterPage(int Line, string Who, string Text, string? Scene, string Color, int Part, int Parts, IReadOnlyList<PrompterCue>? Cues = null)
 {
     /// <summary>The last cue before this page, if any.</summary>
