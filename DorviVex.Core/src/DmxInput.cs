@@ -93,7 +93,7 @@ public sealed class DmxInput : IDisposable
     }
 
     /// <summary>Thread de réception : chaque paquet reconnu est copié dans son univers.</summary>
-    private void Listen(UdpClient s, Func<byte[], (int awi, int offset, int count)?> parse, string name)
+    private void Listen(UdpClient s, Func<byte[], (int universe, int offset, int count)?> parse, string name)
     {
         var t = new Thread(() =>
         {
@@ -105,15 +105,15 @@ public sealed class DmxInput : IDisposable
                 catch (SocketException) { if (!running) break; continue; }
                 catch (ObjectDisposedException) { break; }
                 if (parse(d) is not { } p) continue;
-                if (p.awi < 0 || p.awi >= frames.Length)
+                if (p.universe < 0 || p.universe >= frames.Length)
                 {
                     Interlocked.Increment(ref ignored);
                     continue;
                 }
                 lock (sync)
                 {
-                    Array.Copy(d, p.offset, frames[p.awi], 0, Math.Min(p.count, 512));
-                    lastSeen[p.awi] = DateTime.Now;
+                    Array.Copy(d, p.offset, frames[p.universe], 0, Math.Min(p.count, 512));
+                    lastSeen[p.universe] = DateTime.Now;
                     sources[from.Address.ToString()] = DateTime.Now;
                 }
                 Interlocked.Increment(ref packets);
@@ -124,32 +124,32 @@ public sealed class DmxInput : IDisposable
     }
 
     // ─── parsing ──────────────────────────────────────────────────────
-    /// <summary>Art-Net DMX (OpDmx = 0x5000) vers un awi 0-indexé unique Net/Sub/Univ.</summary>
-    public static (int awi, int offset, int count)? ParseArtNet(byte[] d)
+    /// <summary>Art-Net DMX (OpDmx = 0x5000) vers un univers 0-indexé unique Net/Sub/Univ.</summary>
+    public static (int universe, int offset, int count)? ParseArtNet(byte[] d)
     {
         if (d.Length < 18 || d[0] != 'A' || d[1] != 'r' || d[2] != 't' || d[7] != 0) return null;
         ushort op = (ushort)(d[8] | (d[9] << 8));
         if (op != 0x5000) return null;
-        int awi = ((d[15] & 0x7F) << 8) | d[14];
+        int universe = ((d[15] & 0x7F) << 8) | d[14];
         int length = (d[16] << 8) | d[17];
         int count = Math.Min(length, d.Length - 18);
         if (count <= 0) return null;
-        return (awi, 18, count);
+        return (universe, 18, count);
     }
 
-    /// <summary>sACN ACN vers un awi 0-indexé fondé sur l'univers complet 15 bits.</summary>
-    public static (int awi, int offset, int count)? ParseSacn(byte[] d)
+    /// <summary>sACN ACN vers un univers 0-indexé fondé sur l'univers complet 15 bits.</summary>
+    public static (int universe, int offset, int count)? ParseSacn(byte[] d)
     {
         // El. racine ACN + vecteur de données DMX (0x02).
         if (d.Length < 126 || d[4] != 'A' || d[5] != 'S' || d[6] != 'C') return null;
         if (d[21] != 0x04 || d[43] != 0x02 || d[117] != 0x02) return null;
         if ((d[112] & 0xC0) != 0) return null; // options : aperçu ou flux terminé
         if (d[125] != 0) return null;          // slot 0 NULL STARTCODE
-        int awi = (d[113] << 8) | d[114];
+        int universe = (d[113] << 8) | d[114];
         int propCount = (d[123] << 8) | d[124];
         int count = Math.Min(propCount - 1, d.Length - 126);
         if (count <= 0) return null;
-        return (awi - 1, 126, count);
+        return (universe - 1, 126, count);
     }
 
     // ─── API ──────────────────────────────────────────────────────────

@@ -1186,9 +1186,9 @@ public sealed class Engine : IDisposable
                 {
                     if (!activeMedia.ContainsKey(mk))
                     {
-                        int tev = cue.FadeOut is double fe && fe > 0 ? (int)Math.Round(fe * 1000) : -1;
+                        int fadeOutMs = cue.FadeOut is double fe && fe > 0 ? (int)Math.Round(fe * 1000) : -1;
                         long resume = (long)Math.Round(((cue.MediaOffset ?? 0) + since) * 1000);
-                        moduleSink?.Send("video", $"playon:{cue.MediaName}:{cue.Monitor ?? 0}:{Math.Max(1, resume)}:0:{tev}:{(paused ? 1 : 0)}");
+                        moduleSink?.Send("video", $"playon:{cue.MediaName}:{cue.Monitor ?? 0}:{Math.Max(1, resume)}:0:{fadeOutMs}:{(paused ? 1 : 0)}");
                         activeMedia[mk] = ("video", "stop:" + cue.MediaName);
                         AppLog.Info("vidéo", Loc.T("{0} : {1} à {2} s{3}",
                             paused ? Loc.T("Image") : Loc.T("Reprise"),

@@ -106,10 +106,10 @@ public static class LyreAim
     /// to -1..2 first, and the result to 0..1.</summary>
     public static (double U, double V) FromCalibration(LyreCalibration cal, double u, double v)
     {
-        var d = new di { u = Math.Clamp(u, -1, 2) };
+        var d = new EdgeParam { u = Math.Clamp(u, -1, 2) };
         v = Math.Clamp(v, -1, 2);
-        double p = pb(cal.Pan, ref d) + (pc(cal.Pan, ref d) - pb(cal.Pan, ref d)) * v;
-        double t = pb(cal.Tilt, ref d) + (pc(cal.Tilt, ref d) - pb(cal.Tilt, ref d)) * v;
+        double p = LerpFirstEdge(cal.Pan, ref d) + (LerpSecondEdge(cal.Pan, ref d) - LerpFirstEdge(cal.Pan, ref d)) * v;
+        double t = LerpFirstEdge(cal.Tilt, ref d) + (LerpSecondEdge(cal.Tilt, ref d) - LerpFirstEdge(cal.Tilt, ref d)) * v;
         return (Math.Clamp(p, 0, 1), Math.Clamp(t, 0, 1));
     }
 
@@ -357,8 +357,8 @@ public static class LyreAim
         return n;
     }
 
-    private static double pb(double[] a, ref di d) => a[0] + (a[1] - a[0]) * d.u;
-    private static double pc(double[] a, ref di d) => a[2] + (a[3] - a[2]) * d.u;
+    private static double LerpFirstEdge(double[] a, ref EdgeParam d) => a[0] + (a[1] - a[0]) * d.u;
+    private static double LerpSecondEdge(double[] a, ref EdgeParam d) => a[2] + (a[3] - a[2]) * d.u;
 
-    private struct di { public double u; }
+    private struct EdgeParam { public double u; }
 }

@@ -106,17 +106,17 @@ public static class PpshowImport
             {
                 if (!byAdr.TryGetValue(addr[pi], out var pf)) continue;
                 var type = Fxts[pi].Type;
-                double id = SceneChan(IntensitySuffix(type), s, pi) / 255.0;
-                if (MasterScaled(type)) id *= master;
+                double dimmer = SceneChan(IntensitySuffix(type), s, pi) / 255.0;
+                if (MasterScaled(type)) dimmer *= master;
                 var g = new GroupState { Group = pf.Id };
                 if (type == Fx.Prgbled)
                 {
                     // Couleur : un octet par composante, poids faible en premier
                     int c = SceneChan("C", s, pi);
                     g.Rgb = new[] { c & 0xff, (c >> 8) & 0xff, (c >> 16) & 0xff };
-                    g.Dimmer = id;
+                    g.Dimmer = dimmer;
                 }
-                else g.Dimmer = id;   // autres types : intensité seule
+                else g.Dimmer = dimmer;   // autres types : intensité seule
                 scene.Groups.Add(g);
                 res.Matched++;
             }

@@ -67,14 +67,14 @@ public static class FixtureReadback
         if (mode.Heads.Count == 0) return null;
         var inHead = new HashSet<int>(mode.Heads.SelectMany(h => h));
         var groups = new List<(int r, int g, int b, int w, int dim)>();
-        int className = -1;
+        int freeDimmer = -1;
         for (int i = 0; i < mode.Channels.Count; i++)
         {
             string pr = mode.Channels[i].Channel.Preset;
             if (pr.Equals("IntensityDimmer", StringComparison.OrdinalIgnoreCase) && !inHead.Contains(i))
-                className = i;
+                freeDimmer = i;
             if (!pr.Equals("IntensityRed", StringComparison.OrdinalIgnoreCase) || inHead.Contains(i)) continue;
-            var grp = (lead: i, g: -1, b: -1, w: -1, dim: className);
+            var grp = (lead: i, g: -1, b: -1, w: -1, dim: freeDimmer);
             for (int j = i + 1; j < mode.Channels.Count; j++)
             {
                 if (inHead.Contains(j)) continue;

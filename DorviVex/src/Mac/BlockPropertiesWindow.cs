@@ -384,11 +384,11 @@ public sealed class BlockPropertiesWindow : Window
             rowDate.IsVisible = index == 2;
             rowSun.IsVisible = index == 3;
             rowDays.IsVisible = index is 1 or 3;
-            var (kind, prm, val, days) = Leer();
+            var (kind, prm, val, days) = Lire();
             preview.Text = WaitPreview(kind, prm, val, days, venue);
         }
 
-        (string kind, string param, double value, string days) Leer()
+        (string kind, string param, double value, string days) Lire()
         {
             var kind = kindBox.SelectedIndex switch { 0 => "duration", 2 => "date", 3 => "sun", _ => "time" };
             var param = kind switch
@@ -408,7 +408,7 @@ public sealed class BlockPropertiesWindow : Window
             return (kind, param, value, applyDays && days != "1111111" && days.Contains('1') ? days : null);
         }
         Rafraîchir();
-        return Leer;
+        return Lire;
     }
 
     /// <summary>Aperçu d'une attente : sa description, puis la prochaine échéance ou, à défaut, l'avis

@@ -650,19 +650,19 @@ public sealed class FirstShowWizard : Window
         }
         else
         {
-            var vj = Starter.BuildTemplate(venueTag, fr);
+            var template = Starter.BuildTemplate(venueTag, fr);
             // A venue already saved under the template's name is loaded instead of writing another
             // copy on every run.
-            var existing = FindVenuePathByName(dataDir, vj.Name);
+            var existing = FindVenuePathByName(dataDir, template.Name);
             if (existing is not null)
                 runtime = PatchRuntime.Load(existing);
             else
             {
                 // Commas are stripped from the name before it is made file-safe, and Unique then
                 // avoids overwriting an existing file.
-                var vp = Unique(Path.Combine(dataDir, FixtureLibrary.Safe(vj.Name.Replace(",", ""), "salle")), ".venue.json");
-                runtime = Starter.Patch(vj, dataDir);
-                JsonStore.Save(vp, vj);
+                var vp = Unique(Path.Combine(dataDir, FixtureLibrary.Safe(template.Name.Replace(",", ""), "salle")), ".venue.json");
+                runtime = Starter.Patch(template, dataDir);
+                JsonStore.Save(vp, template);
             }
         }
 

@@ -17,15 +17,15 @@ public static class MacImage
     {
         try
         {
-            using var code = SKBitmap.Decode(path);
-            if (code is null || code.Width <= 0 || code.Height <= 0) return null;
+            using var decoded = SKBitmap.Decode(path);
+            if (decoded is null || decoded.Width <= 0 || decoded.Height <= 0) return null;
             // Largeur bornee, hauteur proportionnelle
-            var w = Math.Min(256, code.Width);
+            var w = Math.Min(256, decoded.Width);
             // For 1024x768, w=256 and h=round(768*256/1024)=192; for 1000x1, 0.256 rounds to 0,
             // and Max lifts it to 1.
-            var h = Math.Max(1, (int)Math.Round((double)code.Height * w / code.Width));
-            using var bmp = code.Resize(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Unpremul),
-                SKFilterQuality.Medium) ?? code.Copy(SKColorType.Rgba8888);
+            var h = Math.Max(1, (int)Math.Round((double)decoded.Height * w / decoded.Width));
+            using var bmp = decoded.Resize(new SKImageInfo(w, h, SKColorType.Rgba8888, SKAlphaType.Unpremul),
+                SKFilterQuality.Medium) ?? decoded.Copy(SKColorType.Rgba8888);
             if (bmp is null) return null;
             w = bmp.Width;
             h = bmp.Height;

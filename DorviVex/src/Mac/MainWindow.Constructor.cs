@@ -389,18 +389,18 @@ public sealed partial class MainWindow : Window
         workArea.Children.Add(starter.VenueHint);
         // The simulation bar is docked top and its FPS text bottom, and the work area fills the
         // space between.
-        var stageColumn = new SimulationBar(plan, view3d, () => session);
-        MacHelp.SetTopic(stageColumn, "simulation");
+        var simBar = new SimulationBar(plan, view3d, () => session);
+        MacHelp.SetTopic(simBar, "simulation");
         // Le compteur FPS occupe la barre horizontale en bas de la scène.
         var stageScene = new DockPanel();
-        DockPanel.SetDock(stageColumn, Dock.Top);
-        DockPanel.SetDock(stageColumn.FpsText, Dock.Bottom);
-        stageScene.Children.Add(stageColumn);
-        stageScene.Children.Add(stageColumn.FpsText);
+        DockPanel.SetDock(simBar, Dock.Top);
+        DockPanel.SetDock(simBar.FpsText, Dock.Bottom);
+        stageScene.Children.Add(simBar);
+        stageScene.Children.Add(simBar.FpsText);
         stageScene.Children.Add(workArea);
         var inspectorFloat = FloatButton();
         inspectorFloat.Margin = new Thickness(8, 2, 4, 2);
-        stageColumn.Children.Add(inspectorFloat);
+        simBar.Children.Add(inspectorFloat);
         var timelineFloat = FloatButton();
         timelineFloat.Margin = new Thickness(14, 0, 0, 0);
         timeline.AddTool(timelineFloat);
@@ -452,7 +452,7 @@ public sealed partial class MainWindow : Window
         // Gets every part that can float or be hidden, so it must be called after the whole tree
         // is built.
         InitFloats(new FloatParts(root, stepsSection, sideDock, side, sidePanel,
-            stageScene, work, workSplit, stepsFloat, inspectorFloat, timelineFloat, sideToggle, stageColumn));
+            stageScene, work, workSplit, stepsFloat, inspectorFloat, timelineFloat, sideToggle, simBar));
         // Screen modes receive the toolbar, transport and bottom block to show or hide.
         InitScreenModes(toolbar, transport, bottom);
 

@@ -501,11 +501,11 @@ public sealed partial class MainWindow : Window
         session.Patch.Venue.Connections = result;
         session.SaveVenueNow();
         AppLog.Info("dmx", Loc.T("Connexions enregistrées dans {0} : {1} univers", Path.GetFileName(session.VenuePath), result.Count));
-        int pos2 = session.Engine.Snapshot().CurrentStep;
+        int stepBefore = session.Engine.Snapshot().CurrentStep;
         // The new connections only take effect through the rebuild; the current scene is then
         // restored.
         Adopt(session.Rebuild(settings.RoutesFor));                     // reconstruit la sortie comme à l'ouverture du show
-        if (pos2 >= 0) session.Engine.JumpTo(pos2);
+        if (stepBefore >= 0) session.Engine.JumpTo(stepBefore);
         // Interfaces that failed on rebuild are listed in one dialog.
         if (session.Output.Errors.Count > 0) await MacDialogs.Info(this, string.Join("\n", session.Output.Errors),
             Loc.T("Connexions DMX — interfaces en échec"), MacIcon.Warning);

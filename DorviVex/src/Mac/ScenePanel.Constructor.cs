@@ -509,10 +509,10 @@ public sealed partial class ScenePanel : DockPanel
         finalButtons.Children.Add(clearAbsent);
         finalBox.Children.Add(finalButtons);
 
-        var coverVoid = new Button { Content = Loc.T("Éteindre dans cette scène"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
+        var turnOffButton = new Button { Content = Loc.T("Éteindre dans cette scène"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         // Records the selection at zero intensity, so it is switched off in this scene.
-        coverVoid.Click += delegate { Apply("set_light", new { targets = Selected(), intensity = 0 }); };
-        finalBox.Children.Add(coverVoid);
+        turnOffButton.Click += delegate { Apply("set_light", new { targets = Selected(), intensity = 0 }); };
+        finalBox.Children.Add(turnOffButton);
 
         // ---------------------------------------------------------------
         // Venue map

@@ -149,7 +149,7 @@ public sealed partial class ScenePanel : DockPanel
         // shown in the rows. It is null when nothing is targeted or the scene is missing.
         var entry = selectedTargets.Count >= 1 ? scene?.Groups.FirstOrDefault(g => selectedTargets.Contains(g.Group)) : null;
         var cells = new SortedDictionary<int, Dictionary<string, string>>();
-        var prect = new List<(string name, QlcChannel ch)>();
+        var plainRows = new List<(string name, QlcChannel ch)>();
         // Extras are taken in name order so the rows and cells come out the same way on every
         // rebuild. Names matching the cell pattern are filed by cell number (group 2) and axis
         // (group 1). Ring colour and ring dimmer channels are dropped because the chips and the
@@ -164,7 +164,7 @@ public sealed partial class ScenePanel : DockPanel
                 axes[cell.Groups[1].Value] = name;
             }
             else if (!ringChans.ContainsValue(name) && !string.Equals(name, ringDimName, StringComparison.OrdinalIgnoreCase))
-                prect.Add((name, ch));
+                plainRows.Add((name, ch));
         }
 
         // The scene is KEYED by the targeted set + this step: the chips are rebuilt on every refresh, so the
@@ -183,7 +183,7 @@ public sealed partial class ScenePanel : DockPanel
         {
             // A cell without a Red axis is not treated as a colour cell, so its channels fall back
             // to ordinary rows.
-            if (!axes.ContainsKey("Red")) { foreach (var name in axes.Values) prect.Add((name, extras[name])); continue; }
+            if (!axes.ContainsKey("Red")) { foreach (var name in axes.Values) plainRows.Add((name, extras[name])); continue; }
             multiCells.Add((idx, axes));
         }
 
@@ -213,7 +213,7 @@ public sealed partial class ScenePanel : DockPanel
 
         RefreshPartSwatches(true);
 
-        foreach (var (name, ch) in prect)
+        foreach (var (name, ch) in plainRows)
         {
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
             var nameBox = new TextBlock { Text = name, Width = 84, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Foreground = Muted, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };

@@ -256,12 +256,12 @@ public sealed class ScreenSim : IDisposable
         foreach (var (sc, show) in hits)
         {
             var q = sc.Place;
-            // face and nrm form the 'A' face normal, the same as ax and ay in DrawPlan.
-            double yaw = q.Yaw * Math.PI / 180, face = Math.Sin(yaw), nrm = Math.Cos(yaw);
+            // normalX and normalY form the 'A' face normal, the same as ax and ay in DrawPlan.
+            double yaw = q.Yaw * Math.PI / 180, normalX = Math.Sin(yaw), normalY = Math.Cos(yaw);
             double rx = Math.Cos(yaw), ry = -Math.Sin(yaw);              // le long de sa largeur (cf. VenueSim)
             // The bottom-left corner of the panel in venue space, pushed 0.03 along the normal so
             // the panel lies in front of the bezel drawn just below.
-            double bx = q.X + face * .03 - rx * q.Width / 2, by = q.Y + nrm * .03 - ry * q.Width / 2, bz = q.Z;
+            double bx = q.X + normalX * .03 - rx * q.Width / 2, by = q.Y + normalY * .03 - ry * q.Width / 2, bz = q.Z;
             // The bezel is the same panel grown by 0.06 and drawn first. It is skipped when any of
             // its corners cannot be projected.
             var bez = Quad(Pt(0, 0, .06), Pt(1, 0, .06), Pt(1, 1, .06), Pt(0, 1, .06));
@@ -274,7 +274,7 @@ public sealed class ScreenSim : IDisposable
             double cx0 = q.X, cy0 = q.Y;
             // The sign of the dot product of the eye offset with the 'A' normal tells which side
             // is seen; the back gets a lighter fill.
-            bool facing = (eyeX - cx0) * face + (eyeY - cy0) * nrm > 0;    // vue depuis sa face 'A'
+            bool facing = (eyeX - cx0) * normalX + (eyeY - cy0) * normalY > 0;    // vue depuis sa face 'A'
             ctx.DrawGeometry(facing ? ScreenOff : ScreenBack, null, panel);
             // A back face, an idle screen or a fully faded cue draws only the bare panel.
             if (!facing || show is not { } shown || shown.Opacity <= .001) continue;

@@ -96,7 +96,7 @@ public sealed class SimReadout
     {
         // Reads 0 for a null frame or an out-of-range universe or channel, so a short frame reads
         // as dark.
-        byte fso(int u, int ch) => frame != null && u >= 0 && u < frame.Length && ch >= 0 && ch < frame[u].Length ? frame[u][ch] : (byte)0;
+        byte peek(int u, int ch) => frame != null && u >= 0 && u < frame.Length && ch >= 0 && ch < frame[u].Length ? frame[u][ch] : (byte)0;
         var outList = new List<SimFixture>();
         PatchRuntime patch = session.Patch;
         SimRoom stage = SimRoom.Of(patch.Venue); // Z = haut, +Y = aval
@@ -128,7 +128,7 @@ public sealed class SimReadout
             double dim = 0; Avalonia.Media.Color colour = Avalonia.Media.Colors.Black; int shutter = 0; double pan = 0.5, tilt = 0.5, beamDeg = 0; Avalonia.Media.Color[]? modules = null; double strobeHz = 0; int strobeKind = 0; Avalonia.Media.Color? ring = null;
             if (fxMode is not null && frame is not null)
             {
-                FixtureState st = FixtureReadback.Read(fx, fxMode, def, fso);
+                FixtureState st = FixtureReadback.Read(fx, fxMode, def, peek);
                 dim = st.Dim; colour = C(st.Colour); shutter = st.Shutter;
                 pan = st.Pan; tilt = st.Tilt; beamDeg = st.BeamDeg;
                 // ToArray makes a new array, so the in-place strobe scaling below only changes
@@ -150,7 +150,7 @@ public sealed class SimReadout
                     // Per-build step limits. With speed factor 1, a 540° pan and a 0.02 s
                     // interval, pan may move 300/540·0.02 ≈ 0.011. Math.Max(1, …) keeps a zero
                     // range from dividing by zero.
-                    double sf = SpeedFactor(fx, fxMode!, fso), ds = PanSlewFastDeg * sf / Math.Max(1, def!.PanMaxDeg) * rawDt, dl = TiltSlewFastDeg * sf / Math.Max(1, def!.TiltMaxDeg) * rawDt;
+                    double sf = SpeedFactor(fx, fxMode!, peek), ds = PanSlewFastDeg * sf / Math.Max(1, def!.PanMaxDeg) * rawDt, dl = TiltSlewFastDeg * sf / Math.Max(1, def!.TiltMaxDeg) * rawDt;
                     // Rattrapage de la DIFFÉRENCE à la consigne, jamais par saut.
                     s.P += Math.Clamp(tp - s.P, -ds, ds);
                     s.T += Math.Clamp(tt - s.T, -dl, dl);

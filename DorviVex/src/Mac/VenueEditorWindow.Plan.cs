@@ -469,9 +469,9 @@ public sealed partial class VenueEditorWindow : Window
 	private void EnsureExplicitAim(PatchedFixture f)
 	{
 		if (FixtureAim.HasOrientation(f)) return;
-		var pudo = PosOf(f);
+		var pos = PosOf(f);
 		var impact = AimImpact(f);
-		var (yaw, pitch) = FixtureAim.AimAt(pudo, impact.X, impact.Y, impact.Z, 0);
+		var (yaw, pitch) = FixtureAim.AimAt(pos, impact.X, impact.Y, impact.Z, 0);
 		FixtureAim.SetOrientation(f, yaw, pitch);
 	}
 
