@@ -155,13 +155,15 @@ public static class LyreAim
         return 0;
     }
 
-    /// <summary>Stage (x,y,z) for the calibrated quad — floor or wall.</summary>
+    /// <summary>Stage (x,y,z) for the calibrated quad — floor or wall. The wall
+    /// points were aimed halfway between the stage and the ceiling
+    /// (<paramref name="roomH"/>).</summary>
     public static (double X, double Y, double Z)? CalibratedImpact(
-        LyreCalibration cal, double pan, double tilt, double stageX0, double stageW, double stageD, double stageH = 0)
+        LyreCalibration cal, double pan, double tilt, double stageX0, double stageW, double stageD, double stageH = 0, double roomH = 0)
     {
         int kind = AimResolve(cal, pan, tilt, out double u, out double v);
         if (kind == 1) return (stageX0 + u * stageW, Math.Max(0, v) * stageD, stageH);
-        if (kind == 2) return (stageX0 + u * stageW, 0, 0);      // wall quad
+        if (kind == 2) return (stageX0 + u * stageW, 0, stageH + v * (roomH - stageH) / 2);      // wall quad
         return null;                                              // off both quads
     }
 

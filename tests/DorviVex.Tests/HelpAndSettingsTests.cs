@@ -71,6 +71,20 @@ public class HelpAndSettingsTests
         finally { Loc.Load(Data, before); }
     }
 
+    [AvaloniaFact]
+    public void OnLinuxMacWordingReadsInTheShownLanguage()
+    {
+        var before = Loc.Current;
+        try
+        {
+            Loc.Load(Data, "it");
+            Assert.Equal("Copia del computer", new TextBlock { Text = "Copia del Mac" }.Text);
+            Loc.Load(Data, "es");
+            Assert.Equal("Copia del ordenador", new TextBlock { Text = "Copia del Mac" }.Text);
+        }
+        finally { Loc.Load(Data, before); }
+    }
+
     [Fact]
     public void EachStarterTemplateGivesAPlayableShow()
     {

@@ -154,6 +154,24 @@ public class SceneEditingTests
     }
 
     [AvaloniaFact]
+    public void APlainParOnItsStrobeFlashesInTheSimulation()
+    {
+        using var rig = new TestRig();
+        // the rig's par gets a shutter channel, which the scene sets to a strobe rate
+        File.WriteAllText(Path.Combine(rig.Dir, "fixtures", "Test", "Test-Par.qxf"), TestRig.ParQxf
+            .Replace("<Mode Name=\"4ch\">", "<Channel Name=\"Shutter\"><Capability Min=\"0\" Max=\"255\" Preset=\"StrobeSlowToFast\">Strobe</Capability></Channel><Mode Name=\"4ch\">")
+            .Replace("<Channel Number=\"3\">Blue</Channel>", "<Channel Number=\"3\">Blue</Channel><Channel Number=\"4\">Shutter</Channel>"));
+        var show = Path.Combine(rig.Dir, "strobe.show.json");
+        JsonStore.Save(show, new Show { Name = "Strobe", Venue = "Test", Steps = [new ShowStep { Name = "Un", Final = new SceneState { Groups =
+            [new GroupState { Group = "par-1", Dimmer = 1, Rgb = [255, 0, 0], Channels = new() { ["Shutter"] = 128 } }] } }] });
+        var (w, s, _) = Open(0, show);
+        var plan = F<PlanView>(w, "plan");
+        plan.Readout.Build(s, s.CopyFrame(null!));
+        Assert.True(plan.Readout.HasStrobe);      // the plan keeps repainting the flashes
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void View3DOpensDrawsBeamsAndFollowsTheSelection()
     {
         var (w, s, _) = Open(1);

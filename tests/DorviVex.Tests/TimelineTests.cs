@@ -320,6 +320,15 @@ public class TimelineTests
         Assert.Equal(4, Assert.Single(Saved(w, show)).Start);
         Click(bar, b => b.Content as string == Loc.T("Supprimer le bloc"));
         Assert.Empty(Saved(w, show));
+        // a field typed into, then another block picked before the typing applies: it stays with its block
+        AddOther(w, bar, 5);
+        var first = HeadlessApp.Until(() => tv.SelectedItem);
+        AddOther(w, bar, 5);
+        var second = HeadlessApp.Until(() => tv.SelectedItem != first ? tv.SelectedItem : null);
+        tv.SelectItem(first);
+        bar.GetLogicalDescendants().OfType<NumericUpDown>().ElementAt(2).Value = 1.5m;   // « Fondu entrée (s) »
+        tv.SelectItem(second);
+        Assert.Equal([1.5, null], Saved(w, show).Select(i => i.FadeIn));
         w.Close();
     }
 

@@ -339,6 +339,13 @@ public class VenueTests
         Assert.Equal(0.3, c.Pan[0], 4);
         var (p0, t0) = LyreAim.FromCalibration(c, 0, 0);   // aiming at that corner now takes the captured values
         Assert.Equal((0.3, c.Tilt[0]), (Math.Round(p0, 4), t0));
+        // a beam aimed at a back wall point lands on the wall at the height the model aimed it
+        var patch = rig.Patch();
+        var spot = patch.Venue.Fixtures.Single(f => f.Id == "spot-1");
+        var room = SimRoom.Of(patch.Venue);
+        var wall = FixtureAim.BeamImpact(spot, patch.Definitions[spot.Definition], spot.Position!, c.WPan[1], c.WTilt[1], true,
+            room.W, room.D, room.H, room.StageX0, room.StageW, room.StageD, room.StageH)!.Value;
+        Assert.Equal((room.StageX0 + room.StageW, 0, (room.H + room.StageH) / 2), (Math.Round(wall.X, 2), wall.Y, Math.Round(wall.Z, 2)));
         main.Close();
     }
 

@@ -126,7 +126,7 @@ public static class FixtureAim
     /// </summary>
     public static (double dirX, double dirY, double dirZ)? BeamDirection(
         PatchedFixture f, QlcFixtureDef? def, double[] pos, double pan, double tilt,
-        bool mover, double roomW, double roomD, double stageX0, double stageW, double stageD)
+        bool mover, double roomW, double roomD, double stageX0, double stageW, double stageD, double roomH)
     {
         if (f.NoDirection || f.Invisible)
         {
@@ -138,7 +138,7 @@ public static class FixtureAim
         {
             var cal = f.Calibration;
             if (cal is { Ok: true }
-                && LyreAim.CalibratedImpact(cal, pan, tilt, stageX0, stageW, stageD, 0) is { } hit)
+                && LyreAim.CalibratedImpact(cal, pan, tilt, stageX0, stageW, stageD, 0, roomH) is { } hit)
             {
                 beam = hit;
             }
@@ -186,7 +186,7 @@ public static class FixtureAim
         }
         var cal = f.Calibration;
         if (cal is { Ok: true }
-            && LyreAim.CalibratedImpact(cal, pan, tilt, stageX0, stageW, stageD, stageH) is { } floor)
+            && LyreAim.CalibratedImpact(cal, pan, tilt, stageX0, stageW, stageD, stageH, roomH) is { } floor)
         {
             return floor;
         }

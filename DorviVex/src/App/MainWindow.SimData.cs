@@ -255,6 +255,12 @@ public partial class MainWindow : Window, IMcpHost
 
             // Shutter closed or no dimmer: no beam (QLC isOpen threshold > 2).
             bool lit = isMover && dim > 0 && shutter > 2 && Math.Max(color.R, Math.Max(color.G, color.B)) > 8;
+            if (!lit && !isMover)
+            {
+                string cat = CategoryOf(fx, def);
+                double envelope = dim * Math.Max(color.R, Math.Max(color.G, color.B)) / 255.0;
+                if ((cat == Core.Loc.T("LEDs couleur") || cat == "Dimmers") && envelope > 0.03) lit = true; // washes: light cone
+            }
             if (lit && strobeHz > 0) // FX Strobe: shutter gate, as written to DMX
             {
                 anyStrobe = true;
@@ -271,12 +277,6 @@ public partial class MainWindow : Window, IMcpHost
                 }
             }
             (double X, double Y)? imp = null; double impZ = 0;
-            if (!lit && !isMover)
-            {
-                string cat = CategoryOf(fx, def);
-                double envelope = dim * Math.Max(color.R, Math.Max(color.G, color.B)) / 255.0;
-                if ((cat == Core.Loc.T("LEDs couleur") || cat == "Dimmers") && envelope > 0.03) lit = true; // washes: light cone
-            }
             if (lit)
             {
                 if (FixtureAim.BeamImpact(fx, def, pos, pan, tilt, isMover, RoomW, RoomD, RoomH, StageX0, StageW, StageD, StageH) is { } hit)
@@ -314,7 +314,7 @@ public partial class MainWindow : Window, IMcpHost
                 Id = fx.Id, Name = fx.Name, Pos = pos, Color = color,
                 Selected = isSel, Mover = isMover, Lit = lit,
                 Impact = imp, ImpactZ = impZ,
-                Dir = FixtureAim.BeamDirection(fx, def, pos, pan, tilt, isMover, RoomW, RoomD, StageX0, StageW, StageD),
+                Dir = FixtureAim.BeamDirection(fx, def, pos, pan, tilt, isMover, RoomW, RoomD, StageX0, StageW, StageD, RoomH),
                 BeamDeg = pw, Modules = modColors, Ring = ringColor,
                 BeamLevel = beamLevel, SpotLevel = spotLevel
             });

@@ -260,7 +260,7 @@ public partial class MainWindow
 
     private void ZoomTimeline(double factor)
     {
-        pxPerSec = Math.Clamp(pxPerSec * factor, 0.5, TiltSlewFastDeg);
+        pxPerSec = Math.Clamp(pxPerSec * factor, 0.5, 200);
         if (Selected is { } s) BuildTimeline(s);
     }
 

@@ -11,6 +11,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using DorviVex.Core;
 
 namespace DorviVex.Mac;
 
@@ -31,6 +32,9 @@ internal static class LinuxText
         ['⧉'] = '❐',
         ['⏻'] = '◉',
     };
+
+    /// <summary>Replacements of the Spanish rules whose source an Italian rule shares.</summary>
+    private static readonly string[] spanishReadings = ["su ordenador", "del ordenador"];
 
     // Longest patterns first so "Ce que joue ce Mac" wins over "ce Mac".
     // Lookarounds on letters and digits (Han characters excepted) keep French plural "Macs" intact.
@@ -137,8 +141,11 @@ internal static class LinuxText
             && !text.Contains("Cmd+", StringComparison.Ordinal)) return text;
         // Each rule runs on the output of the rules before it. That is why the longest-first order
         // decides which phrase wins.
+        // Spanish and Italian share "su Mac" and "del Mac"; the Spanish readings come first in the
+        // table, so an Italian text skips them to get its own.
         foreach (var (pattern, replacement) in rules)
-            text = pattern.Replace(text, replacement);
+            if (Loc.Current != "it" || !spanishReadings.Contains(replacement))
+                text = pattern.Replace(text, replacement);
         // Cmd+ is replaced anywhere, with no word boundary, so "Cmd+Shift+S" becomes
         // "Ctrl+Shift+S".
         text = text.Replace("Cmd+", "Ctrl+", StringComparison.Ordinal);

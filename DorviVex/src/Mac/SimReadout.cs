@@ -162,6 +162,17 @@ public sealed class SimReadout
             // A moving head is lit only with dim above 0, shutter above 2 and a brightest channel
             // above 8.
             bool lit = movingHead && dim > 0 && shutter > 2 && Math.Max(colour.R, Math.Max(colour.G, colour.B)) > 8;
+            // Fixtures that are not movers light only in the colour-LED, Dimmers and Autres
+            // categories, and only when dim times the brightest channel over 255 exceeds 0.03. For
+            // example, dim 0.1 with a 255 channel gives 0.1, so the fixture is lit.
+            if (!lit && !movingHead)
+            {
+                double fs = dim * Math.Max(colour.R, Math.Max(colour.G, colour.B)) / 255.0;
+                if (fxCat == lensOnlyLbl || fxCat == "Dimmers" || fxCat == "Autres")
+                {
+                    if (fs > 0.03) lit = true;
+                }
+            }
             if (lit && strobeHz > 0)
             {
                 strobeAny = true;
@@ -173,17 +184,6 @@ public sealed class SimReadout
                 // brightness.
                 if (sg <= 0.08) lit = false; // entièrement éteint : pas de faisceau (comme du noir)
                 else if (sg < 0.97) { double k = 0.25 + 0.75 * sg; colour = Scale(colour, k); if (modules is not null) for (int i = 0; i < modules.Length; i++) modules[i] = Scale(modules[i], k); } // descente du fondu ; le plateau reste plein
-            }
-            // Fixtures that are not movers light only in the colour-LED, Dimmers and Autres
-            // categories, and only when dim times the brightest channel over 255 exceeds 0.03. For
-            // example, dim 0.1 with a 255 channel gives 0.1, so the fixture is lit.
-            if (!lit && !movingHead)
-            {
-                double fs = dim * Math.Max(colour.R, Math.Max(colour.G, colour.B)) / 255.0;
-                if (fxCat == lensOnlyLbl || fxCat == "Dimmers" || fxCat == "Autres")
-                {
-                    if (fs > 0.03) lit = true;
-                }
             }
             // Où le faisceau central frappe l'environnement : intersection au plafond ou au sol, dans l'emprise de la scène si connue.
             (double X, double Y, double Z)? impact = null;
@@ -221,7 +221,7 @@ public sealed class SimReadout
                 }
             }
             // Dir is computed even for unlit fixtures whenever the position has a Z entry.
-            SimFixture result = new SimFixture { Fx = fx, Pos = pos, Color = colour, Mover = movingHead, Lit = lit, Impact = impact, Dir = pos.Length >= 3 ? FixtureAim.BeamDirection(fx, def, pos, pan, tilt, movingHead, stage.W, stage.D, stage.StageX0, stage.StageW, stage.StageD) : null, BeamDeg = beamDeg, Modules = modules, Ring = ring, BeamLevel = beamLevel, SpotLevel = spotLevel };
+            SimFixture result = new SimFixture { Fx = fx, Pos = pos, Color = colour, Mover = movingHead, Lit = lit, Impact = impact, Dir = pos.Length >= 3 ? FixtureAim.BeamDirection(fx, def, pos, pan, tilt, movingHead, stage.W, stage.D, stage.StageX0, stage.StageW, stage.StageD, stage.H) : null, BeamDeg = beamDeg, Modules = modules, Ring = ring, BeamLevel = beamLevel, SpotLevel = spotLevel };
             outList.Add(result);
         }
         // Both flags reflect only this build.

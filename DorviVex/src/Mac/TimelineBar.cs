@@ -74,6 +74,8 @@ public sealed class TimelineBar : DockPanel
     /// l'arrêt en fin de timeline reste suspendu.</summary>
     public void GoIssued(int targetStep) { pendingGoStep = targetStep; }
     private bool syncing;
+    /// <summary>Le bloc dont les champs montrent les valeurs : une saisie en attente lui revient.</summary>
+    private TimelineItem? shown;
     private readonly StackPanel extra;
 
     private readonly ToggleButton playToggle;
@@ -627,7 +629,9 @@ public sealed class TimelineBar : DockPanel
 
     private void Sync()
     {
-        var it = View.SelectedItem;
+        // Une saisie encore en attente va au bloc qu'elle visait avant que les champs montrent l'autre.
+        if (debounce.IsEnabled && shown != View.SelectedItem) { debounce.Stop(); Commit(); }
+        var it = shown = View.SelectedItem;
         syncing = true;
         foreach (var n in new[] { start, length, fadeIn, fadeOut }) n.IsEnabled = it != null;
         delete.IsEnabled = it != null;
@@ -645,7 +649,7 @@ public sealed class TimelineBar : DockPanel
     private void Commit()
     {
         var s = session();
-        if (s == null || View.SelectedItem is not { } it) return;
+        if (s == null || shown is not { } it) return;
         it.Start = (double)(start.Value ?? 0);
         double dur = (double)(length.Value ?? 0);
         it.Duration = dur > 0 || it.Duration > 0 ? dur : it.Duration;
